@@ -1,0 +1,6 @@
+namespace MultiGitGui.Core.Bootstrap;
+
+using MultiGitGui.Core.Diagnostics;
+
+public static partial class AppBootstrap {
+}

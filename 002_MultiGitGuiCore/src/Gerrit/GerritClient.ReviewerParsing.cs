@@ -1,0 +1,6 @@
+namespace MultiGitGui.Core.Gerrit;
+
+using System.Text.Json;
+
+public sealed partial class GerritClient {
+}

@@ -1,0 +1,6 @@
+namespace MultiGitGui.Core.Gerrit;
+
+using MultiGitGui.Core.Git;
+
+public sealed partial class GerritClient : IGerritChangeApi {
+}

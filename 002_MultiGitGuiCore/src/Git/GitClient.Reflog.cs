@@ -1,0 +1,5 @@
+namespace MultiGitGui.Core.Git;
+
+
+public sealed partial class GitClient {
+}

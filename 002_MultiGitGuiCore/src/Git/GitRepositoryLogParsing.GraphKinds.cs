@@ -1,0 +1,5 @@
+namespace MultiGitGui.Core.Git;
+
+
+internal static partial class GitRepositoryLogParsing {
+}

@@ -1,0 +1,7 @@
+namespace MultiGitGui.Core.Merge;
+
+public enum MergeSideRowKind
+{
+    Context,
+    Conflict
+}

@@ -1,0 +1,9 @@
+namespace MultiGitGui.Core.Release;
+
+using MultiGitGui.Core.Diagnostics;
+
+/// <summary>
+/// Static inspector for checks around release upgrades.
+/// </summary>
+public static class ReleaseUpgradeInspector {
+}
