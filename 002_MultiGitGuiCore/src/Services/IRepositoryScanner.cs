@@ -6,7 +6,7 @@ public enum DiscoveredRepositoryKind
 {
     Standard,
     Bare,
-    LinkedWorktree,
+    Worktree,
     Submodule
 }
 

@@ -138,15 +138,14 @@ public sealed class GitEnvironmentOptions
 }
 
 /// <summary>
-/// Settings for finding repositories under a folder tree. Unlike most sections, these properties
-/// have no initializers.
+/// Settings for finding repositories under a folder tree.
 /// </summary>
 [DeepClone]
 public sealed class ScanOptions
 {
-    public int MaxDepth { get; set; }
+    public int MaxDepth { get; set; } = 6;
 
-    public List<string> IgnoredDirectoryNames { get; set; }
+    public List<string> IgnoredDirectoryNames { get; set; } = ["node_modules", "bin", "obj"];
 
     public bool DescendIntoRepositories { get; set; }
 
@@ -154,7 +153,7 @@ public sealed class ScanOptions
 
     public bool FollowSymbolicLinks { get; set; }
 
-    public int MaxVisitedDirectories { get; set; }
+    public int MaxVisitedDirectories { get; set; } = 50_000;
 
     /// <summary>
     /// ToList gives the copy its own list of names, so adding or removing names in one does not

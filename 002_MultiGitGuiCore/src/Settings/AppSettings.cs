@@ -1,7 +1,6 @@
 namespace MultiGitGui.Core.Settings;
 
 using MultiGitGui.Core.Models;
-using MultiGitGui.Core.Diagnostics;
 
 /// <summary>
 /// Controls when a column shows its progress bar; serialized by name because the JSON context uses
@@ -17,38 +16,29 @@ public enum ColumnProgressBarDisplayMode {
 /// Size and position for a diff window; X and Y stay null until a position is known, and null
 /// values are left out of the JSON.
 /// </summary>
-public sealed record DiffToolWindowPlacement(
-  double Width,
-  double Height,
-  int? X = null,
-  int? Y = null,
-  bool Maximized = false);
+public sealed class DiffToolWindowPlacement {
+  public double Width { get; set; }
+  public double Height { get; set; }
+  public int? X { get; set; }
+  public int? Y { get; set; }
+  public bool Maximized { get; set; }
 
-/// <summary>
-/// Review-server options stored in the application settings; the list properties start empty so a
-/// missing JSON array still yields a usable list.
-/// </summary>
-public sealed class GerritOptions {
-  public string? BaseUrl { get; set; }
-  public string? Username { get; set; }
-  public bool AutoRefreshEnabled { get; set; }
-  public int AutoRefreshIntervalSeconds { get; set; }
-  public double DetailWidth { get; set; }
-  public List<GerritSavedQuery> SavedQueries { get; set; } = [];
-  public List<GerritRecentReviewerSet> RecentReviewers { get; set; } = [];
+  public DiffToolWindowPlacement Clone() => new() { Width = Width, Height = Height, X = X, Y = Y, Maximized = Maximized };
 }
 
-public sealed record GerritSavedQuery(string Name = "", string Query = "");
+/// <summary>
+/// A reviewer picked before, remembered per server; Nick is the short name shown on a chip.
+/// </summary>
+public sealed class GerritRecentReviewer {
+  public int AccountId { get; init; }
+  public string Nick { get; init; } = "";
+  public string DisplayName { get; init; } = "";
+}
 
-public sealed record GerritRecentReviewer(
-  string AccountId = "",
-  string DisplayName = "",
-  string Username = "",
-  string UsernameFallback = "",
-  string Email = "",
-  bool IsGroup = false);
-
-public sealed record GerritRecentReviewerSet(
-  GerritRecentReviewer[]? Reviewers = null,
-  string Scope = "",
-  string Description = "Reviewers");
+/// <summary>
+/// The recent reviewers of one server, newest first.
+/// </summary>
+public sealed class GerritRecentReviewerSet {
+  public string? BaseUrl { get; init; }
+  public List<GerritRecentReviewer> Accounts { get; init; } = [];
+}

@@ -39,9 +39,8 @@ namespace MultiGitGui.Core.Storage
         /// not change where it lives through the UI -- doing so would silently be overridden
         /// next start.
         /// </summary>
-        public bool IsRootPinnedExternally => Source is StorageRootSource.EnvironmentVariable
-                                                  or StorageRootSource.EnvironmentHostFolder
-                                                  or StorageRootSource.BootstrapPointer;
+        public bool IsRootPinnedExternally => Source is StorageRootSource.Environment
+                                                  or StorageRootSource.Pointer;
 
         /// <summary>Convenience: canonical settings-category file paths, used by every store ctor.</summary>
         public string SettingsFile => Path.Combine(SettingsDirectory, "settings.json");
