@@ -20,5 +20,6 @@ public enum PushMode
 public enum InlineSpanKind
 {
     Unchanged,
-    Changed
+    Changed,
+    Search
 }

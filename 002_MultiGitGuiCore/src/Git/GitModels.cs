@@ -1,11 +1,6 @@
 namespace MultiGitGui.Core.Git;
 
-/// <summary>
-/// Normal is a plain git push; Gerrit enables the review push options in GerritReviewOptions.
-/// </summary>
-public enum PushMode { Normal, Gerrit }
-
-/// <summary>Advanced Gerrit "Push Options" — only used when <see cref="PushMode.Gerrit"/> is selected.</summary>
+/// <summary>Advanced Gerrit "Push Options" — only used when <see cref="PushMode.Review"/> is selected.</summary>
 public sealed record GerritReviewOptions
 {
     /// <summary><c>topic=&lt;name&gt;</c> — names a Gerrit topic grouping related changes.</summary>

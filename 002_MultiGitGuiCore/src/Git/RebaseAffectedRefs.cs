@@ -9,7 +9,7 @@ namespace MultiGitGui.Core.Git;
 /// <param name="Name">Ref name, or a worktree path.</param>
 /// <param name="Kind">What sort of thing it is.</param>
 /// <param name="Disposition">
-/// Whether the abort will rewrite it (<see cref="RebaseAffectedRefDisposition.WillBeRewritten"/>),
+/// Whether the abort will rewrite it (<see cref="RebaseAffectedRefDisposition.WillUpdate"/>),
 /// skip it (<see cref="RebaseAffectedRefDisposition.SkippedCheckedOut"/>,
 /// <see cref="RebaseAffectedRefDisposition.SkippedUpdateRefsOff"/>), or merely inform
 /// (<see cref="RebaseAffectedRefDisposition.WarningOnly"/>).
@@ -114,7 +114,7 @@ public static class RebaseAffectedRefs
             // A branch is rewritten only when update-refs is both enabled and supported; either
             // one off yields the update-refs-off skip.
             var disposition = updateRefsEnabled && supportsUpdateRefs
-                ? RebaseAffectedRefDisposition.WillBeRewritten
+                ? RebaseAffectedRefDisposition.WillUpdate
                 : RebaseAffectedRefDisposition.SkippedUpdateRefsOff;
 
             affected.Add(new RebaseAffectedRef(

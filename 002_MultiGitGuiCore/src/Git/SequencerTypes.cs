@@ -12,7 +12,7 @@ public enum IndexStage
 
 public enum SquashDatePolicy
 {
-    First, Latest, Now
+    Keep, Latest, Author, Refresh
 }
 
 public enum RebaseSessionPhase
@@ -27,7 +27,13 @@ public enum RebaseSessionPhase
     ErrorStop,
     Completed,
     Aborted,
-    Degraded
+    Degraded,
+    Starting,
+    Replaying,
+    Pausing,
+    Resuming,
+    Aborting,
+    Failed
 }
 
 public enum RebaseTodoAction
@@ -67,6 +73,7 @@ public enum RebaseAffectedRefDisposition
 {
     WillUpdate,
     SkippedCheckedOut,
+    SkippedUpdateRefsOff,
     WarningOnly
 }
 

@@ -30,5 +30,6 @@ public enum RepositoryInterruptState
     CherryPick = 4,
     Revert = 8,
     Bisect = 16,
-    ApplyMailbox = 32
+    ApplyMailbox = 32,
+    NotInProgress = None
 }
