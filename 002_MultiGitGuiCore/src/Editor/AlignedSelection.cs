@@ -65,15 +65,15 @@ public sealed class AlignedSelection
         RaiseChanged();
     }
 
-    public void PressBody(DiffEditSide side, ViewPosition pos, bool shift)
+    public void PressBody(DiffEditSide side, ViewPosition pos, bool extend = false)
     {
-        // Read before EnsureSide, which resets state on a side change; shift only extends when the
-        // press stays on the same side.
+        // Read before EnsureSide, which resets state on a side change; extend only applies when
+        // the press stays on the same side.
         var sameSide = Side == side;
         EnsureSide(side);
         pos = ClampPosition(side, pos);
 
-        if (shift && sameSide)
+        if (extend && sameSide)
         {
             Caret = pos;
             BlockStart = Math.Min(Origin.ViewLine, pos.ViewLine);

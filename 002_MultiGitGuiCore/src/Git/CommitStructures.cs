@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MultiGitGui.Core.Results;
 
 namespace MultiGitGui.Core.Git;
 

@@ -92,7 +92,7 @@ public sealed class GitCli
             new GitCommandRequest
             {
                 WorkingDirectory = repositoryPath,
-                Arguments = PorcelainStatusParser.BuildArguments(includeUntrackedDirectories: false),
+                Arguments = PorcelainStatusParser.BuildArguments(includeIgnored: false),
                 ConfigOverrides = PorcelainStatusParser.ConfigOverrides,
                 Log = false,
                 Label = "Read repository status"

@@ -2,7 +2,6 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
-using MultiGitGui.Core.Git.Process;
 using MultiGitGui.Core.Settings;
 
 namespace MultiGitGui.Core.Git;

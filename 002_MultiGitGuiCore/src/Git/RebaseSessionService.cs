@@ -151,7 +151,7 @@ public sealed class RebaseSessionService : IRebaseSessionService
         if (persisted.Phase == RebaseSessionPhase.NeedsReconfirm && !acceptReconciliation)
             return persisted;
 
-        var status = await _queries.GetStatusAsync(repositoryPath, includeUntracked: true, cancellationToken)
+        var status = await _queries.GetStatusAsync(repositoryPath, isBackgroundRefresh: false, cancellationToken)
             .ConfigureAwait(false);
         var onto = spec.Onto is { Length: > 0 } value ? value : spec.Upstream;
         if (string.IsNullOrWhiteSpace(onto))
@@ -270,7 +270,7 @@ public sealed class RebaseSessionService : IRebaseSessionService
             var stagedLines = capturedAfterConflict is null ? new List<RebaseTodoLine>() : CommitLines(capturedAfterConflict);
             if (capturedAfterConflict is not null && IsStagedRow(stagedLines, state.NextIndex))
             {
-                var status = await _queries.GetStatusAsync(repositoryPath, includeUntracked: true, cancellationToken)
+                var status = await _queries.GetStatusAsync(repositoryPath, isBackgroundRefresh: false, cancellationToken)
                     .ConfigureAwait(false);
                 // Conflicts are still unresolved, so the pause stays as it is. The snapshot is
                 // returned unchanged so the user can keep resolving.
@@ -324,7 +324,7 @@ public sealed class RebaseSessionService : IRebaseSessionService
             {
                 var statusAfterFailure = await _queries.GetStatusAsync(
                     repositoryPath,
-                    includeUntracked: true,
+                    isBackgroundRefresh: false,
                     cancellationToken).ConfigureAwait(false);
                 // When the continue fails, the pause is re-classified from the fresh status. If
                 // neither a conflict nor an empty result is found, the earlier pause is kept.
@@ -668,7 +668,7 @@ public sealed class RebaseSessionService : IRebaseSessionService
             // "empty".
             if (!pick.Succeeded)
             {
-                var status = await _queries.GetStatusAsync(repositoryPath, includeUntracked: true, cancellationToken)
+                var status = await _queries.GetStatusAsync(repositoryPath, isBackgroundRefresh: false, cancellationToken)
                     .ConfigureAwait(false);
                 if (status.HasConflicts)
                 {
@@ -833,7 +833,7 @@ public sealed class RebaseSessionService : IRebaseSessionService
 
     private async Task<RebaseSessionSnapshot> FinishAsync(string repositoryPath, RebaseSessionPaths paths, RebaseSessionState state, GitCommandResult? lastResult, CancellationToken cancellationToken)
     {
-        var status = await _queries.GetStatusAsync(repositoryPath, includeUntracked: true, cancellationToken).ConfigureAwait(false);
+        var status = await _queries.GetStatusAsync(repositoryPath, isBackgroundRefresh: false, cancellationToken).ConfigureAwait(false);
         var targetRef = state.TargetBranch ?? state.OriginalBranch;
         // The replay ran on a detached HEAD, so the target branch is force-moved to the final
         // commit here. When no branch is recorded, HEAD is left detached.
@@ -867,7 +867,7 @@ public sealed class RebaseSessionService : IRebaseSessionService
         state.Aborted = false;
         state.FinishedUtc = DateTimeOffset.UtcNow;
 
-        var afterStatus = await _queries.GetStatusAsync(repositoryPath, includeUntracked: true, cancellationToken).ConfigureAwait(false);
+        var afterStatus = await _queries.GetStatusAsync(repositoryPath, isBackgroundRefresh: false, cancellationToken).ConfigureAwait(false);
         state.CompletedHead = afterStatus.HeadCommitId;
 
         var transformed = RebaseSessionStore.TryReadTodo(paths.TransformedTodo);
@@ -1037,7 +1037,7 @@ public sealed class RebaseSessionService : IRebaseSessionService
             }
             else
             {
-                var status = await _queries.GetStatusAsync(repositoryPath, includeUntracked: true, cancellationToken).ConfigureAwait(false);
+                var status = await _queries.GetStatusAsync(repositoryPath, isBackgroundRefresh: false, cancellationToken).ConfigureAwait(false);
                 if (status.HasConflicts)
                     phase = RebaseSessionPhase.ConflictStop;
                 else
