@@ -4,7 +4,7 @@ using MultiGitGui.Core.Models;
 namespace MultiGitGui.Core.Services;
 
 /// <summary>
-/// Facts a plan depended on; a change in one makes a plan difference Material rather than Ordinary.
+/// Facts a plan depended on; a change in one makes a plan difference Material.
 /// </summary>
 public enum MaterialFactKind
 {
@@ -16,11 +16,4 @@ public enum MaterialFactKind
     CleanSignature,
     SparseBaseline,
     Published
-}
-
-public enum PlanDiffKind
-{
-    None,
-    Ordinary,
-    Material
 }

@@ -1,6 +1,5 @@
 namespace MultiGitGui.Core.Update;
 
-using MultiGitGui.Core.Diagnostics;
 using System.Collections.Concurrent;
 
 /// <summary>
