@@ -13,7 +13,7 @@ public interface IGitEnvironment
     /// Builds a fresh variable map for each launched process.
     /// </summary>
     IReadOnlyDictionary<string, string> BuildEnvironment();
-    Task<GitExecutableInfo> RefreshAsync(CancellationToken cancellationToken);
+    Task<GitExecutableInfo> RefreshAsync(CancellationToken cancellationToken = default);
     Task<GitExecutableInfo> ValidateAsync(GitEnvironmentOptions options, CancellationToken cancellationToken);
     TimeSpan LocalTimeout { get; }
     /// <summary>

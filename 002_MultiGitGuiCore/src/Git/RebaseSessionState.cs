@@ -153,9 +153,10 @@ public sealed class RebaseSessionState
     /// <summary>
     /// Copies only the start options and the plan head; progress, checkout and replay fields keep
     /// their defaults until the engine fills them. A null spec upstream is stored as an empty
-    /// string, matching the property default.
+    /// string, matching the property default. The capture path knows no plan head yet and leaves
+    /// it empty.
     /// </summary>
-    public static RebaseSessionState FromSpec(RebaseStartSpec spec, string planHead) => new()
+    public static RebaseSessionState FromSpec(RebaseStartSpec spec, string planHead = "") => new()
     {
         SchemaVersion = CurrentSchemaVersion,
         TargetBranch = spec.TargetBranch,
