@@ -3,8 +3,7 @@ using System.IO;
 namespace MultiGitGui.Core.SyntaxHighlighting;
 
 /// <summary>
-/// Picks the <see cref="SyntaxLanguage"/> for a file from its extension (or, for a few
-/// extension-less names, the name itself).
+/// Picks the <see cref="SyntaxLanguage"/> for a file from its extension.
 /// </summary>
 public static class SyntaxLanguageDetector
 {
@@ -25,22 +24,14 @@ public static class SyntaxLanguageDetector
         [".yml"] = SyntaxLanguage.Yaml, [".yaml"] = SyntaxLanguage.Yaml,
         [".toml"] = SyntaxLanguage.Toml,
         [".ini"] = SyntaxLanguage.Ini, [".cfg"] = SyntaxLanguage.Ini, [".editorconfig"] = SyntaxLanguage.Ini, [".gitconfig"] = SyntaxLanguage.Ini,
+        [".gitmodules"] = SyntaxLanguage.Ini,
         [".md"] = SyntaxLanguage.Markdown, [".markdown"] = SyntaxLanguage.Markdown,
         [".ps1"] = SyntaxLanguage.PowerShell, [".psm1"] = SyntaxLanguage.PowerShell, [".psd1"] = SyntaxLanguage.PowerShell,
-        [".sh"] = SyntaxLanguage.Shell, [".bash"] = SyntaxLanguage.Shell, [".zsh"] = SyntaxLanguage.Shell,
+        [".sh"] = SyntaxLanguage.Shell, [".bash"] = SyntaxLanguage.Shell, [".zsh"] = SyntaxLanguage.Shell, [".bashrc"] = SyntaxLanguage.Shell,
         [".sql"] = SyntaxLanguage.Sql,
         [".py"] = SyntaxLanguage.Python, [".pyw"] = SyntaxLanguage.Python,
         [".go"] = SyntaxLanguage.Go,
         [".rs"] = SyntaxLanguage.Rust,
-    };
-
-    private static readonly Dictionary<string, SyntaxLanguage> ByName = new(StringComparer.OrdinalIgnoreCase)
-    {
-        [".gitconfig"] = SyntaxLanguage.Ini,
-        [".gitmodules"] = SyntaxLanguage.Ini,
-        [".editorconfig"] = SyntaxLanguage.Ini,
-        [".bashrc"] = SyntaxLanguage.Shell,
-        [".profile"] = SyntaxLanguage.Shell,
     };
 
     /// <summary>PlainText when the path is blank or its extension is unknown.</summary>
@@ -51,12 +42,7 @@ public static class SyntaxLanguageDetector
             return SyntaxLanguage.PlainText;
         }
 
-        var name = Path.GetFileName(path);
-        if (ByName.TryGetValue(name, out var byName))
-        {
-            return byName;
-        }
-
-        return ByExtension.TryGetValue(Path.GetExtension(name), out var language) ? language : SyntaxLanguage.PlainText;
+        // A dot file such as ".gitmodules" is its own extension.
+        return ByExtension.TryGetValue(Path.GetExtension(path), out var language) ? language : SyntaxLanguage.PlainText;
     }
 }
