@@ -186,7 +186,7 @@ public sealed partial class ScanDialogViewModel : DialogViewModelBase<ScanDialog
 
             if (outcome.HitVisitLimit)
             {
-                newWarnings.Add(Localization.Format("ScanMaxVisited", MaxVisited));
+                newWarnings.Add(Localization.Format("ScanMaxVisitedWarning", MaxVisited));
             }
 
             // Ignored folders are skipped even inside repositories, so nested repositories in them
