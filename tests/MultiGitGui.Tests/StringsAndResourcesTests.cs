@@ -15,7 +15,8 @@ public class StringsAndResourcesTests
     private static readonly Regex LocCall = new(@"\b(?:Loc|[lL]ocalization|loc|Instance)\.(Get|Format)\(");
     private static readonly Regex TrCall = new(@"\bnew Tr(?:G)?Extension\(\s*""(\w+)""");
     private static readonly Regex MarkupTr = new(@"\{\w+:(?:TrG?|Localize)\s+(?:Key\s*=\s*)?(\w+)\s*\}");
-    private static readonly Regex KeyLiteral = new(@"(?<![$@])""([A-Z]\w*)""|ResourceKey\.(\w+)");
+    // A literal followed by + is the prefix of a key built at run time, not a key.
+    private static readonly Regex KeyLiteral = new(@"(?<![$@])""([A-Z]\w*)""(?!\s*\+)|ResourceKey\.(\w+)");
     private static readonly Regex ResourceRef = new(@"\{(?:StaticResource|DynamicResource)\s+(\w+)\s*\}");
     private static readonly Regex XKey = new(@"x:Key=""(\w+)""");
 
