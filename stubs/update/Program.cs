@@ -163,7 +163,7 @@ IResult Manifest(HttpRequest request, bool flat)
     return Results.Text(body.ToJsonString(), "application/json");
 }
 
-string? FindInstaller(string name) => Directory.Exists(releases)
+string? FindInstaller(string name) => Directory.Exists(releases) && Path.GetFileName(name) == name
     ? Directory.GetDirectories(releases).Select(dir => Path.Combine(dir, name)).FirstOrDefault(path =>
         File.Exists(path) && !name.Equals("changelog.md", StringComparison.OrdinalIgnoreCase))
     : null;
