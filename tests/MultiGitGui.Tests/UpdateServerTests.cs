@@ -74,9 +74,11 @@ public sealed class UpdateServerTests : IDisposable
     public async Task The_installer_is_put_together_from_parts_when_its_direct_url_is_missing()
     {
         var installer = Release("1.2.0", 50_000);
-        var client = new UpdateClient(StartStub("--chunk-size", "8192", "--parts-only"), _storage);
+        var http = StartStub("--chunk-size", "8192", "--parts-only");
+        var client = new UpdateClient(http, _storage);
         var manifest = await client.GetLatestAsync(default);
         Assert.Equal(7, manifest.Installer.Parts);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(manifest.Installer.DirectUrl)).StatusCode);
 
         var path = await client.DownloadInstallerAsync(manifest.Installer, null, default);
 
