@@ -81,7 +81,13 @@ public sealed partial class ChangeQuery
         if (token == "(")
         {
             var inner = Or();
-            return Peek == ")" && _position++ >= 0 ? inner : throw new QueryException("Missing ')' in query");
+            if (Peek != ")")
+            {
+                throw new QueryException("Missing ')' in query");
+            }
+
+            _position++;
+            return inner;
         }
 
         return Term(token);

@@ -248,7 +248,13 @@ public static partial class StubServer
             return null;
         }
 
-        var pair = Encoding.UTF8.GetString(Convert.FromBase64String(header[6..].Trim())).Split(':', 2);
+        var bytes = new byte[header.Length];
+        if (!Convert.TryFromBase64String(header[6..].Trim(), bytes, out var length))
+        {
+            return null;
+        }
+
+        var pair = Encoding.UTF8.GetString(bytes, 0, length).Split(':', 2);
         return store.Accounts.FirstOrDefault(a => pair.Length == 2 && a.Username == pair[0] && a.HttpPassword.Length > 0 && a.HttpPassword == pair[1]);
     }
 

@@ -196,9 +196,9 @@ public sealed class GerritRestGateway : IGerritGateway
             if (!response.IsSuccessStatusCode)
             {
                 var status = (int)response.StatusCode;
-                var failure = GerritFailure.FromStatus(status, body.Trim());
-                var detail = string.IsNullOrWhiteSpace(body) ? string.Empty : ": " + body.Trim();
-                throw new GerritException(failure, $"Gerrit: {status} {response.ReasonPhrase}{detail}");
+                var text = body.Trim();
+                var detail = text.Length == 0 || text.Equals(response.ReasonPhrase, StringComparison.OrdinalIgnoreCase) ? string.Empty : ": " + text;
+                throw new GerritException(GerritFailure.FromStatus(status, text), $"Gerrit answered {status} {response.ReasonPhrase}{detail}");
             }
 
             return body.StartsWith(")]}'", StringComparison.Ordinal) ? body[4..].TrimStart('\r', '\n') : body;
