@@ -82,7 +82,7 @@ public sealed class RebaseWorkbenchHost : IRebaseSessionGuard
 
     public bool HasRunningExecution =>
         TrackedViewModels().Any(vm =>
-            vm.Phase is RebaseWorkbenchPhase.Planned or RebaseWorkbenchPhase.Running);
+            vm.Phase is RebaseWorkbenchPhase.Starting or RebaseWorkbenchPhase.Running);
 
     public bool IsOpen(string repositoryPath) =>
         !string.IsNullOrEmpty(repositoryPath) &&
@@ -97,8 +97,7 @@ public sealed class RebaseWorkbenchHost : IRebaseSessionGuard
 
     public bool AllowsCommit(string repositoryPath) =>
         TryGetViewModel(repositoryPath, out var viewModel) &&
-        viewModel.Phase is RebaseWorkbenchPhase.Paused or RebaseWorkbenchPhase.Conflict or
-            RebaseWorkbenchPhase.Diverged or RebaseWorkbenchPhase.Foreign;
+        viewModel.IsPausedStop;
 
     public string? GetLocalWriteBlockReason(
         string repositoryPath,
@@ -212,7 +211,7 @@ public sealed class RebaseWorkbenchHost : IRebaseSessionGuard
         {
             // Only the first planned or running session is brought forward; the loop returns after
             // it.
-            if (viewModel.Phase is not (RebaseWorkbenchPhase.Planned or RebaseWorkbenchPhase.Running))
+            if (viewModel.Phase is not (RebaseWorkbenchPhase.Starting or RebaseWorkbenchPhase.Running))
             {
                 continue;
             }

@@ -75,7 +75,7 @@ public sealed class RefreshSession : IRefreshSession
         };
 
         // One toast for the whole session.
-        IToastHandle toast = _toasts.BeginProgress(_localization.Format(phase1Key, total), total);
+        IToastHandle toast = _toasts.BeginProgress(_localization.Format(phase1Key, total), total, indeterminate: false, onCancel: null);
 
         int localCompleted = 0;
         // Paths whose refresh item resolved Failed locally.

@@ -307,8 +307,8 @@ public sealed class ToastService : ObservableObject, IDisposable
         public void ReportPhase(string operation, int total) => _service.ReportPhaseProgress(_item, operation, total);
         public void CompleteSuccess(string message, Action? onOpenDetails = null)
             => _service.Complete(_item, ToastKind.Success, message, onOpenDetails, false);
-        public void CompleteWarning(string message, Action? onOpenDetails = null, bool persistent = false)
-            => _service.Complete(_item, ToastKind.Warning, message, onOpenDetails, persistent);
+        public void CompleteWarning(string message, Action? onOpenDetails = null, bool autoDismiss = true)
+            => _service.Complete(_item, ToastKind.Warning, message, onOpenDetails, persistent: !autoDismiss);
         public void CompleteError(string message, Action? onOpenDetails = null)
             => _service.Complete(_item, ToastKind.Error, message, onOpenDetails, persistent: true);
         public void Dismiss() => _service.Dismiss(_item);

@@ -124,9 +124,9 @@ public class TrayService : IDisposable
 
     internal void ToggleExitWithoutTray()
     {
-        // Any value other than Exit turns into Exit, and Exit turns back into HideToTray.
+        // Any value other than Exit turns into Exit, and Exit turns back into MinimizeToTray.
         var exit = _settings.Current.Ui.CloseBehavior != CloseBehavior.Exit;
-        _settings.Update(x => x.Ui.CloseBehavior = exit ? CloseBehavior.Exit : CloseBehavior.HideToTray);
+        _settings.Update(x => x.Ui.CloseBehavior = exit ? CloseBehavior.Exit : CloseBehavior.MinimizeToTray);
     }
 
     /// <summary>

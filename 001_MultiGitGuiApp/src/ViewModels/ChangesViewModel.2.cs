@@ -616,7 +616,7 @@ public sealed partial class ChangesViewModel : ObservableObject
         await LoadDiffAsync(newValue);
     }
 
-    private async Task LoadDiffAsync(FileChangeViewModel? change, bool revealWorktreeFirstDifference = true)
+    private async Task LoadDiffAsync(FileChangeViewModel? change, bool preserveScroll = false)
     {
         // Any earlier load is cancelled. The checks after each await stop a superseded load from
         // showing its document.
@@ -659,7 +659,7 @@ public sealed partial class ChangesViewModel : ObservableObject
                 WorktreeReadOnlyReason = readOnlyReason
             });
 
-            if (edit is not null && revealWorktreeFirstDifference)
+            if (edit is not null && !preserveScroll)
             {
                 WorktreeDiffRevealRequested?.Invoke(this, EventArgs.Empty);
             }

@@ -119,7 +119,7 @@ public sealed partial class ChangesViewModel : ObservableObject
                 Amend && _amendBaselineRevision.TryGetValue(repository, out var baseline)
                     ? _staging.DiscardAsync(repository, changes, baseline, token)
                     : _staging.DiscardAsync(repository, changes, token),
-            persistExpansion: true);
+            targetedRefresh: true);
     }
 
     private bool CanDiscardRow(FileChangeViewModel? row) => row is not null && !row.IsConflicted;
@@ -343,7 +343,7 @@ public sealed partial class ChangesViewModel : ObservableObject
                 repository,
                 changes.Select(c => c.Path).ToList(),
                 token),
-            persistExpansion: true);
+            targetedRefresh: true);
     }
 
     /// <summary>
@@ -463,10 +463,10 @@ public sealed partial class ChangesViewModel : ObservableObject
                     // A line selection wins over a hunk selection when both exist.
                     if (lineSelection is { } selectedLines)
                     {
-                        return await applyLines(change.RepositoryPath, change.DiffFile!, selectedLines.Hunk, selectedLines.Lines, token);
+                        return await applyLines(change.Repository.RepositoryPath, selectedLines.file, selectedLines.hunk, selectedLines.indices, token);
                     }
 
-                    return await applyHunks(change.RepositoryPath, change.DiffFile!, hunkSelection!.Value, token);
+                    return await applyHunks(change.Repository.RepositoryPath, hunkSelection!.Value.file, hunkSelection.Value.hunks, token);
                 },
                 // Staging rewrites the index, not tracked files in the work tree — an open
                 // preview editor is still safe for that path.
@@ -570,12 +570,12 @@ public sealed partial class ChangesViewModel : ObservableObject
         var error = await _diffToolLauncher.LaunchFileDiffAsync(
             repositoryPath,
             leftRevision,
-            leftPath: null,
+            rightRevision: null,
             rightPath,
             change.Path,
             leftLabel: leftLabel,
             rightLabel: rightLabel,
-            refreshRepositoryAfterExit: () => RefreshAfterExternalToolAsync(repositoryPath));
+            onExit: () => RefreshAfterExternalToolAsync(repositoryPath));
         if (error is not null)
         {
             await _dialogs.ShowMessageAsync(Localization.Get("DiffToolOpenInDiffTool"), error);

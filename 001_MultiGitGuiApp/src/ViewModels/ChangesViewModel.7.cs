@@ -4,7 +4,6 @@ using System.Text.Json;
 
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MultiGitGui.App.Infrastructure;
 using MultiGitGui.App.Services;
 using MultiGitGui.Core.Configuration;
 using MultiGitGui.Core.Git;
@@ -16,7 +15,7 @@ namespace MultiGitGui.App.ViewModels;
 
 public sealed partial class ChangesViewModel : ObservableObject
 {
-    private async Task FinishCommitAsync()
+    private async Task CommitCoreAsync()
     {
         // If the user declines to leave pending worktree edits, the commit stops before any target
         // is computed.
@@ -159,7 +158,7 @@ public sealed partial class ChangesViewModel : ObservableObject
                 progress,
                 ct,
                 baselineTracked),
-            refreshChanges: true);
+            showSummary: true);
 
         // A partial success still clears the message and amend state. A null summary or zero
         // successes keep them for a retry.
@@ -175,7 +174,7 @@ public sealed partial class ChangesViewModel : ObservableObject
         Rebuild();
     }
 
-    private async Task DiscardSelectedAsync()
+    private async Task DiscardSelectedCommandImpl()
     {
         // Conflicted files are never discarded, even when checked.
         var selected = Groups.SelectMany(g => g.All)

@@ -1,6 +1,6 @@
 using MultiGitGui.Core.Git;
 using MultiGitGui.Core.Models;
-using MultiGitGui.Core.PathUtilities;
+using static MultiGitGui.Core.PathUtilities;
 using MultiGitGui.Core.Services;
 using MultiGitGui.Core.Settings;
 using CommunityToolkit.Mvvm.ComponentModel;

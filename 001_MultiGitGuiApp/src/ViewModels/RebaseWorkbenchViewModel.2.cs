@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MultiGitGui.App.Services;
 using MultiGitGui.App.ViewModels.Dialogs;
-using MultiGitGui.App.ViewModels.Models;
 using MultiGitGui.Core;
 using MultiGitGui.Core.Git;
 using MultiGitGui.Core.Models;
@@ -740,7 +739,7 @@ public sealed partial class RebaseWorkbenchViewModel
     private void OnRepositoryStatusChanged(object? sender, PropertyChangedEventArgs e)
     {
         // A null or empty name means every property changed.
-        if (e.PropertyName is null or "" or nameof(RepositoryEntryViewModel.Snapshot))
+        if (e.PropertyName is null or "" or nameof(RepositoryStatusViewModel.Snapshot))
         {
             RebuildDetailFiles();
             OpenConflictsCommand.NotifyCanExecuteChanged();

@@ -9,7 +9,7 @@ using MultiGitGui.App.Services;
 using MultiGitGui.App.ViewModels.Dialogs;
 using MultiGitGui.Core.Git;
 using MultiGitGui.Core.Models;
-using MultiGitGui.Core.PathUtilities;
+using static MultiGitGui.Core.PathUtilities;
 using MultiGitGui.Core.Services;
 using MultiGitGui.Core.Settings;
 using MultiGitGui.Ui.Localization;

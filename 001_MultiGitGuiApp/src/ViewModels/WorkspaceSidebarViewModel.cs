@@ -681,7 +681,8 @@ public sealed partial class WorkspaceSidebarViewModel : ObservableObject
                 _settings.Current.Scan,
                 project?.Repositories.Select(r => r.Entry.Path) ?? [],
                 initialRoot: scanRoot,
-                existingProjects: _workspaceStore.Current.Projects,
+                projects: _workspaceStore.Current.Projects,
+                preferredProjectId: project?.Project.Id,
                 localization: _localization);
 
             ScanDialogResult outcome = await _dialogs.ShowAsync(vm);
@@ -718,8 +719,9 @@ public sealed partial class WorkspaceSidebarViewModel : ObservableObject
             _dialogs,
             _settings.Current.Scan,
             project?.Repositories.Select(r => r.Entry.Path) ?? [],
-            existingProjects: _workspaceStore.Current.Projects,
-            defaultTargetProjectId: targetProject?.Project.Id,
+            initialRoot: null,
+            projects: _workspaceStore.Current.Projects,
+            preferredProjectId: targetProject?.Project.Id,
             localization: _localization);
 
         ScanDialogResult outcome = await _dialogs.ShowAsync(vm);
@@ -737,8 +739,9 @@ public sealed partial class WorkspaceSidebarViewModel : ObservableObject
 
         CloneDialogViewModel vm = new(
             _dialogs,
-            localization: _localization,
-            projectContext: project is not null);
+            initialTargetDirectory: string.Empty,
+            canAddToProject: project is not null,
+            localization: _localization);
 
         CloneDialogResult outcome = await _dialogs.ShowAsync(vm);
 
@@ -842,7 +845,7 @@ public sealed partial class WorkspaceSidebarViewModel : ObservableObject
             _queries,
             projects: projects,
             defaultProjectId: defaultProjectId,
-            defaultFolder: defaultFolder,
+            existingPath: defaultFolder,
             localization: _localization);
 
         InitRepositoryResult result = await _dialogs.ShowAsync(vm);

@@ -27,7 +27,7 @@ public sealed class GerritDialogRouter : IDialogService
     public Task<string?> PickFolderAsync(string title, string? startPath = null) => _target.PickFolderAsync(title, startPath);
     public Task<string?> PickFileAsync(string title, string? startPath = null) => _target.PickFileAsync(title, startPath);
     public Task ShowMessageAsync(string title, string message, bool isError = false) => _target.ShowMessageAsync(title, message, isError);
-    public Task ShowSummaryAsync(MultiGitGui.Core.Services.LastOperationRecord record) => _target.ShowSummaryAsync(record);
+    public Task ShowSummaryAsync(LastOperationRecord record) => _target.ShowSummaryAsync(record);
     public Task<UnsavedEditsChoice> PromptUnsavedEditsAsync() => _target.PromptUnsavedEditsAsync();
     /// <summary>
     /// Reflects only the current target, not dialogs still open on a previous one.

@@ -7,7 +7,7 @@ using MultiGitGui.App.Services;
 using MultiGitGui.Core.Git;
 using MultiGitGui.Core.Models;
 using MultiGitGui.Core.Services;
-using MultiGitGui.Core.PathUtilities;
+using static MultiGitGui.Core.PathUtilities;
 using MultiGitGui.Ui.Collections;
 using MultiGitGui.Ui.Localization;
 

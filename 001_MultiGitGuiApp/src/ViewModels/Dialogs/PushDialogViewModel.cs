@@ -4,7 +4,7 @@ using MultiGitGui.App.Services;
 using MultiGitGui.Core;
 using MultiGitGui.Core.Git;
 using MultiGitGui.Core.Models;
-using MultiGitGui.Core.PathUtilities;
+using static MultiGitGui.Core.PathUtilities;
 using MultiGitGui.Core.Services;
 using MultiGitGui.Core.Settings;
 using MultiGitGui.Ui.Collections;

@@ -3,7 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using MultiGitGui.App.Services;
 using MultiGitGui.Core.Git;
 using MultiGitGui.Core.Models;
-using MultiGitGui.Core.PathUtilities;
+using static MultiGitGui.Core.PathUtilities;
 using MultiGitGui.Core.Services;
 using MultiGitGui.Ui.Collections;
 using MultiGitGui.Ui.Localization;

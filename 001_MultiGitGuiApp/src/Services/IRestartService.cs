@@ -1,0 +1,7 @@
+namespace MultiGitGui.App.Services;
+
+/// <summary>Relaunches the program.</summary>
+public interface IRestartService
+{
+    void Restart();
+}
