@@ -86,9 +86,9 @@ public partial class App : Application
             // is replayed after Show.
             if (SingleInstance is { } coordinator) coordinator.ActivationRequested += OnActivationRequested;
             var storage = StorageLocationService.Resolve(options);
-            // Crash reports go to the temp fallback until this line sets the storage diagnostics
+            // Crash reports go to the temp fallback until this line sets the storage logs
             // directory.
-            CrashReporter.UseDirectory(storage.EnsureDirectory(StorageCategory.Diagnostics));
+            CrashReporter.UseDirectory(storage.EnsureDirectory(StorageCategory.Logs));
             var services = ServiceRegistration.Build(storage);
             _services = services;
             var operationLog = services.GetRequiredService<MultiGitGui.Core.Services.IOperationLog>();
@@ -155,7 +155,7 @@ public partial class App : Application
             // These steps run strictly in sequence: the storage problem dialog is awaited before
             // the Git environment refresh, the setup wizard and the initial status refresh.
             await ReportStartupProblemsAsync(services, storage);
-            await services.GetRequiredService<MultiGitGui.Core.Git.IGitEnvironment>().RefreshAsync();
+            await services.GetRequiredService<MultiGitGui.Core.Git.IGitEnvironment>().RefreshAsync(CancellationToken.None);
             await MaybeShowSetupWizardAsync(services);
             await services.GetRequiredService<MultiGitGui.App.ViewModels.MainWindowViewModel>().RefreshInitialStatusAsync();
         }

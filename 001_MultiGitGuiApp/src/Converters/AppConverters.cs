@@ -4,7 +4,6 @@ using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Media;
 using MultiGitGui.Core.Models;
-using MultiGitGui.App.Controls;
 using MultiGitGui.Ui.Converters;
 using MultiGitGui.Ui.Localization;
 

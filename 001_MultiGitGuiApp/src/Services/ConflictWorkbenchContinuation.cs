@@ -55,7 +55,7 @@ public sealed class ConflictWorkbenchContinuation : IConflictWorkbenchContinuati
                 SequencerOperation.CherryPick => _localization.Get("InterruptCherryPick"),
                 SequencerOperation.Merge => _localization.Get("InterruptMerge"),
                 SequencerOperation.Revert => _localization.Get("InterruptRevert"),
-                SequencerOperation.Apply => _localization.Get("InterruptApply"),
+                SequencerOperation.ApplyMailbox => _localization.Get("InterruptApply"),
                 _ => string.Empty
             };
         }

@@ -33,7 +33,7 @@ public sealed class GitDiffMediaSource : IDiffMediaSource
         // Resolve the revision per diff mode:
         //   Commit: old = "<commit>^", new = "<commit>"
         //   Staged: old = HEAD,        new = the index (":0")
-        //   Working / RangeToWorking / Repository:
+        //   WorkingTree / HeadToWorkingTree:
         //           old = the index, else HEAD; new = the working tree (filesystem)
         //   Anything else:
         //           old = HEAD,        new = the working tree (filesystem)
@@ -54,7 +54,7 @@ public sealed class GitDiffMediaSource : IDiffMediaSource
                 : await this.history.ReadBlobAsync(context.RepositoryPath, ":0", path, cancellationToken);
         }
 
-        if (context.Scope is DiffScope.Working or DiffScope.RangeToWorking or DiffScope.Repository)
+        if (context.Scope is DiffScope.WorkingTree or DiffScope.HeadToWorkingTree)
         {
             if (oldSide)
             {

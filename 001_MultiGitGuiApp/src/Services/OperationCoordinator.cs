@@ -474,7 +474,7 @@ public sealed partial class OperationCoordinator : ObservableObject, IDisposable
                     // Any other terminal state advances the bar without adding to a tally.
                     switch (update.State)
                     {
-                        case RepositoryOperationState.Succeeded:
+                        case RepositoryOperationState.Success:
                             succeeded++;
                             break;
                         case RepositoryOperationState.Failed:

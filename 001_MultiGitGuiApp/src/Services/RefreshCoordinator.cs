@@ -154,7 +154,7 @@ public sealed class RefreshCoordinator : IRepositoryActivity, ITargetedRefresh, 
     private void OnFetchItemChanged(object? sender, BackgroundFetchItemChanged e)
         => _ui.Post(() => SetFetchRefreshing(
             e.RepositoryPath,
-            e.State == BackgroundFetchItemState.Queued || e.State == BackgroundFetchItemState.Running));
+            e.State == BackgroundFetchItemState.Pending || e.State == BackgroundFetchItemState.Running));
 
     internal async Task AutoRefreshTickAsync()
     {
@@ -394,7 +394,7 @@ public sealed class RefreshCoordinator : IRepositoryActivity, ITargetedRefresh, 
                 progress?.Report(new BatchItemUpdate
                 {
                     Target = repository.ToTarget(),
-                    State = snapshot.IsFaulted ? RepositoryOperationState.Failed : RepositoryOperationState.Succeeded
+                    State = snapshot.IsFaulted ? RepositoryOperationState.Failed : RepositoryOperationState.Success
                 });
             }
             finally

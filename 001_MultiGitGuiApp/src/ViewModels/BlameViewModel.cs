@@ -146,7 +146,7 @@ public sealed partial class BlameViewModel : ObservableObject
             var filePath = FilePath;
             var result = await _scheduler.RunAsync(
                 repositoryPath!,
-                GitWorkKind.Query,
+                GitWorkKind.LocalRead,
                 token => _queries.GetBlameAsync(repositoryPath!, filePath!, Revision,
                     token,
                     UseLineRange ? RangeStart : null,

@@ -1,8 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MultiGitGui.App.Diagnostics;
 using MultiGitGui.App.Services;
-using MultiGitGui.Core.Diagnostics;
 using MultiGitGui.Core.DiffTool;
 using MultiGitGui.Core.Git;
 using MultiGitGui.Core.Models;
@@ -249,7 +247,7 @@ public sealed partial class ChangesViewModel : ObservableObject
 
         // The token only stops the read from starting; once running it isn't cancelled.
         var working = await Task.Run(() => TextFileReader.Read(fullPath), cancellationToken);
-        if (working.ErrorKind is TextFileReadErrorKind.IsDirectory or TextFileReadErrorKind.NonTextContent or TextFileReadErrorKind.TooLarge)
+        if (working.ErrorKind is TextFileReadErrorKind.Io or TextFileReadErrorKind.Binary)
         {
             return (null, Localization.Get("WorktreeReadOnlyNonText"));
         }
@@ -272,7 +270,7 @@ public sealed partial class ChangesViewModel : ObservableObject
             if (blob is { Length: > 0 })
             {
                 var baseline = TextFileReader.Decode(blob);
-                if (baseline.ErrorKind is TextFileReadErrorKind.NonTextContent or TextFileReadErrorKind.TooLarge)
+                if (baseline.ErrorKind is TextFileReadErrorKind.Binary)
                 {
                     return (null, Localization.Get("WorktreeReadOnlyNonText"));
                 }
@@ -300,9 +298,9 @@ public sealed partial class ChangesViewModel : ObservableObject
     private DiffScope WorktreeScopeFor(FileChangeViewModel change)
         => change.Area switch
         {
-            ChangeArea.Untracked => DiffScope.Untracked,
-            ChangeArea.Conflict => DiffScope.Conflict,
-            _ => DiffScope.Unstaged,
+            ChangeArea.Untracked => DiffScope.WorkingTree,
+            ChangeArea.Conflicted => DiffScope.Conflict,
+            _ => DiffScope.HeadToWorkingTree,
         };
 
     /// <summary>
@@ -321,7 +319,7 @@ public sealed partial class ChangesViewModel : ObservableObject
         {
             Scope = scope,
             Paths = new[] { change.Path },
-            FromRevision = scope == DiffScope.Unstaged ? fromRevision : null,
+            FromRevision = scope == DiffScope.HeadToWorkingTree ? fromRevision : null,
             ContextLines = Diff.ContextLines,
             IgnoreWhitespace = Diff.IgnoreWhitespace,
             IncludeUntracked = change.Area == ChangeArea.Untracked,

@@ -5,7 +5,6 @@ using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MultiGitGui.App.Services;
-using MultiGitGui.Core.Configuration;
 using MultiGitGui.Core.Git;
 using MultiGitGui.Core.Models;
 using MultiGitGui.Core.Services;
@@ -112,8 +111,7 @@ public sealed partial class ChangesViewModel : ObservableObject
                 await LoadAmendBaselineAsync();
             }
 
-            var unavailable = targets.Where(t => !AmendInspectionAvailability.HasReliableInspection(
-                t.RepositoryPath, _amendInspection, _lastAmendPreview))
+            var unavailable = targets.Where(t => !_amendBaselineLoaded.Contains(t.RepositoryPath))
                 .ToList();
             // One target without a reliable inspection cancels the amend for every target.
             if (unavailable.Count > 0)
@@ -139,7 +137,7 @@ public sealed partial class ChangesViewModel : ObservableObject
 
         IReadOnlyDictionary<string, IReadOnlyList<string>>? inclusion =
             GetCommitInclusionPathsByRepository();
-        IReadOnlyDictionary<string, IReadOnlyList<string>>? baselineTracked = null;
+        IReadOnlyDictionary<string, IReadOnlyList<FileChange>>? baselineTracked = null;
         if (Amend)
         {
             // Baseline tracked paths are passed only when amending; otherwise null.
@@ -150,14 +148,14 @@ public sealed partial class ChangesViewModel : ObservableObject
         var summary = await _coordinator.RunAsync(
             Localization.Get("Commit"),
             targets.Count,
-            async (progress, ct) => await _staging.CommitAsync(
+            async (progress, ct) => await _operations.CommitAsync(
                 targets,
                 request,
                 inclusion,
-                allowPublished,
+                baselineTracked,
                 progress,
                 ct,
-                baselineTracked),
+                allowPublished),
             showSummary: true);
 
         // A partial success still clears the message and amend state. A null summary or zero
@@ -173,6 +171,13 @@ public sealed partial class ChangesViewModel : ObservableObject
         // The list is rebuilt whether or not the commit ran or succeeded.
         Rebuild();
     }
+
+    /// <summary>
+    /// A repository takes part in the commit when one of its files is checked (conflicted files
+    /// never count), or for every repository when amending or allowing empty commits.
+    /// </summary>
+    private bool HasCommittableChanges(RepositoryChangesGroupViewModel group)
+        => Amend || AllowEmpty || group.All.Any(c => c.IsChecked && !c.IsConflicted);
 
     private async Task DiscardSelectedCommandImpl()
     {

@@ -102,7 +102,7 @@ public sealed partial class CommitDetailsViewModel : ObservableObject
         {
         var details = await _scheduler.RunAsync(
             repositoryPath,
-            GitWorkKind.Query,
+            GitWorkKind.LocalRead,
             token => _queries.GetCommitDetailsAsync(repositoryPath, commitId, token),
             cancellation.Token);
         // Clear or a newer load may have cancelled this one during the await; its result must not
@@ -169,7 +169,7 @@ public sealed partial class CommitDetailsViewModel : ObservableObject
             Diff.IsBusy = true;
             var document = await _scheduler.RunAsync(
                 repositoryPath,
-                GitWorkKind.Query,
+                GitWorkKind.LocalRead,
                 token => _queries.GetDiffAsync(
                     repositoryPath,
                     new DiffRequest

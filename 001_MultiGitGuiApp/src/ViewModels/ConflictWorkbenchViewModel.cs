@@ -241,7 +241,7 @@ public sealed partial class ConflictWorkbenchViewModel
         Conflicts.Clear();
         if (Repository.Snapshot?.Changes is { } changes)
             foreach (var change in changes)
-                if (change.Area == ChangeArea.Conflict)
+                if (change.Area == ChangeArea.Conflicted)
                     Conflicts.Add(change);
         NotifyConflictState();
     }

@@ -19,9 +19,9 @@ public sealed partial class FileChangeViewModel : ObservableObject
     /// <summary>
     /// The icon comes from the file name alone and is always treated as a non-directory file.
     /// </summary>
-    public FileTreeIconKind IconKind => FileTreeIcons.KindForNode(System.IO.Path.GetFileName(Path), isDirectory: false, isProtected: false);
+    public FileTreeIconKind IconKind => FileTreeIcons.KindForNode(System.IO.Path.GetFileName(Path), isDirectory: false);
     public bool IsStaged => Change.Area == ChangeArea.Staged;
-    public bool IsConflicted => Change.Area == ChangeArea.Conflict;
+    public bool IsConflicted => Change.Area == ChangeArea.Conflicted;
     public bool IsUntracked => Change.Area == ChangeArea.Untracked;
     /// <summary>
     /// Only the Unstaged area counts. Staged, conflicted and untracked entries all report false.

@@ -296,7 +296,7 @@ public sealed partial class HistoryViewModel : ObservableObject
     /// Paths are sorted with PathComparer so the key doesn't depend on repository order. They are
     /// joined with U+001F so adjacent paths can't run together.
     /// </summary>
-    private string ScopeKey => string.Join('\u001F', _scope.Repositories.Select(r => r.RepositoryPath).OrderBy(p => p, PathComparer.Comparer));
+    private string ScopeKey => string.Join('\u001F', _scope.Repositories.Select(r => r.RepositoryPath).OrderBy(p => p, PathComparer));
 
     /// <summary>
     /// Both checks are needed. MarkStale forces a reload for the same scope, and the key catches a
@@ -824,7 +824,7 @@ public sealed partial class HistoryViewModel : ObservableObject
             Localization.Get("Reset"),
             1,
             (progress, token) => _operations.ResetAsync(new[] { target.ToTarget() }, choice.Mode, choice.Revision, progress, token),
-            destructive: true);
+            showSummary: true);
     }
 
     [RelayCommand]
@@ -873,7 +873,7 @@ public sealed partial class HistoryViewModel : ObservableObject
 
         await _coordinator.RunSingleAsync(
             Localization.Get("CherryPickCommit"),
-            token => _commands.CherryPickAsync(row.RepositoryPath, [row.Commit.Id], record: false, token),
+            token => _commands.CherryPickAsync(row.RepositoryPath, [row.Commit.Id], noCommit: false, token),
             [row.RepositoryPath]);
     }
 
@@ -888,7 +888,7 @@ public sealed partial class HistoryViewModel : ObservableObject
         if (result is null) return;
         await _coordinator.RunAsync(Localization.Get("Merge"), result.Prepared.Plans.Count,
             (progress, token) => _operations.MergeAsync(result.Prepared, result.Request, progress, token),
-            destructive: true);
+            showSummary: true);
     }
 
     [RelayCommand]
@@ -904,7 +904,7 @@ public sealed partial class HistoryViewModel : ObservableObject
         await _coordinator.RunAsync(Localization.Get("Rebase"), result.SelectedTargets.Count * 2,
             (progress, token) => _rebaseFlow.RunPreparedAsync(result, null, progress, token,
                 prepared => _operations.RebaseAsync(prepared, result.Request, progress, token)),
-            destructive: true);
+            showSummary: true);
     }
 
     [RelayCommand]
@@ -928,11 +928,11 @@ public sealed partial class HistoryViewModel : ObservableObject
 
         var dialog = new InteractiveRebaseDialogViewModel(_history, _scheduler, _state, row.RepositoryPath,
             target.DisplayName, Localization, _dialogs,
-            upstreamRef: row.Commit.Id + "^");
+            presetUpstream: row.Commit.Id + "^");
         if (await _dialogs.ShowAsync(dialog) is not { } request) return;
         await _coordinator.RunAsync(Localization.Get("InteractiveRebase"), 1,
             (progress, token) => _operations.RebaseAsync(new[] { target.ToTarget() }, request, progress, token),
-            destructive: true);
+            showSummary: true);
     }
 
     [RelayCommand]
@@ -958,12 +958,12 @@ public sealed partial class HistoryViewModel : ObservableObject
             Upstream = upstream,
             Interactive = true,
             TodoContent = null,
-            Autosquash = GitSwitch.On,
-            Autostash = GitSwitch.On
+            Autosquash = GitSwitch.Enable,
+            Autostash = GitSwitch.Enable
         };
         await _coordinator.RunAsync(Localization.Get("AutosquashFromHere"), 1,
             (progress, token) => _operations.RebaseAsync(new[] { target.ToTarget() }, request, progress, token),
-            destructive: true);
+            showSummary: true);
     }
 
     /// <summary>
@@ -1050,12 +1050,12 @@ public sealed partial class HistoryViewModel : ObservableObject
                     rows.Add(new CommitRowViewModel { Commit = commit, Graph = null });
                 HasMore = page.HasMore;
                 if (page.Failures.Length > 0)
-                    loadNotice = string.Join("; ", page.Failures.Select(f => $"{f.RepositoryPath}: {f.Message}"));
+                    loadNotice = string.Join("; ", page.Failures.Select(f => $"{f.RepositoryName}: {f.Error}"));
             }
             else
             {
                 var target = targets[0];
-                var result = await _scheduler.RunAsync(target.RepositoryPath, GitWorkKind.HistoryRead,
+                var result = await _scheduler.RunAsync(target.RepositoryPath, GitWorkKind.LocalRead,
                     token => _history.GetLogAsync(target.RepositoryPath, target.RepositoryName, query, token), cancellation.Token);
                 if (generation != _loadGeneration)
                     return;

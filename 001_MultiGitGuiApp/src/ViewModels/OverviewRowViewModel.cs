@@ -51,7 +51,7 @@ public abstract class OverviewRowViewModel : CommunityToolkit.Mvvm.ComponentMode
     public virtual string LastCommitSummary => string.Empty;
     public virtual string LastCommitAuthor => string.Empty;
     public virtual DateTimeOffset? LastCommitWhen => null;
-    public virtual RepositoryOperationState OperationState => RepositoryOperationState.None;
+    public virtual RepositoryOperationState OperationState => RepositoryOperationState.Idle;
     public virtual bool IsRefreshing => false;
     public virtual bool IsUnpushedLoading => false;
     public virtual bool HasLfsWarning => false;

@@ -420,16 +420,16 @@ public sealed partial class RebaseWorkbenchViewModel
         // Aborting is shown as Planning, and any phase not listed keeps the current page phase.
         var mapped = snapshot.Phase switch
         {
-            RebaseSessionPhase.NotStarted or RebaseSessionPhase.PlanReady
+            RebaseSessionPhase.None or RebaseSessionPhase.Captured
                 or RebaseSessionPhase.Aborting => RebaseWorkbenchPhase.Planning,
             RebaseSessionPhase.Starting => RebaseWorkbenchPhase.Running,
-            RebaseSessionPhase.EditStopped => RebaseWorkbenchPhase.EditStop,
-            RebaseSessionPhase.EmptyStopped => RebaseWorkbenchPhase.EmptyStop,
-            RebaseSessionPhase.ConflictStopped => RebaseWorkbenchPhase.ConflictStop,
-            RebaseSessionPhase.ErrorStopped => RebaseWorkbenchPhase.ErrorStop,
+            RebaseSessionPhase.EditStop => RebaseWorkbenchPhase.EditStop,
+            RebaseSessionPhase.EmptyStop => RebaseWorkbenchPhase.EmptyStop,
+            RebaseSessionPhase.ConflictStop => RebaseWorkbenchPhase.ConflictStop,
+            RebaseSessionPhase.ErrorStop => RebaseWorkbenchPhase.ErrorStop,
             RebaseSessionPhase.Completed => RebaseWorkbenchPhase.Completed,
             RebaseSessionPhase.Aborted => RebaseWorkbenchPhase.Aborted,
-            RebaseSessionPhase.Foreign => RebaseWorkbenchPhase.Foreign,
+            RebaseSessionPhase.Degraded => RebaseWorkbenchPhase.Foreign,
             _ => Phase,
         };
 

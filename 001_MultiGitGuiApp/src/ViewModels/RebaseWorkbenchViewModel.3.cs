@@ -409,7 +409,7 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
             // working tree, unstaged, to be committed again in parts.
             var result = await _scheduler.RunAsync(
                 RepositoryPath,
-                GitWorkKind.Write,
+                GitWorkKind.LocalWrite,
                 token => commands.ResetAsync(RepositoryPath, ResetMode.Mixed, "HEAD^", token),
                 CancellationToken.None);
             if (!result.Succeeded)
@@ -530,7 +530,7 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
         {
             return await _scheduler.RunAsync(
                 RepositoryPath,
-                GitWorkKind.Read,
+                GitWorkKind.LocalRead,
                 token => _queries.GetCommitDetailsAsync(RepositoryPath, id, token),
                 CancellationToken.None);
         }

@@ -16,7 +16,7 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
     {
         try
         {
-            var branches = await _scheduler.RunAsync(RepositoryPath, GitWorkKind.BackgroundRead, token => _queries.GetBranchesAsync(RepositoryPath, token), cancellationToken);
+            var branches = await _scheduler.RunAsync(RepositoryPath, GitWorkKind.LocalRead, token => _queries.GetBranchesAsync(RepositoryPath, token), cancellationToken);
             var snapshot = Repository.Snapshot;
             LocalBranches.Clear();
             UpstreamCandidates.Clear();
@@ -86,7 +86,7 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
         try
         {
             // At most 10000 commits of the range are loaded into the plan.
-            var commits = await _scheduler.RunAsync(RepositoryPath, GitWorkKind.BackgroundRead, token => _queries.GetRangeCommitsAsync(RepositoryPath, revisionRange, maxCount: 10000, token), cancellationToken);
+            var commits = await _scheduler.RunAsync(RepositoryPath, GitWorkKind.LocalRead, token => _queries.GetRangeCommitsAsync(RepositoryPath, revisionRange, maxCount: 10000, token), cancellationToken);
             ReplaceRows(commits);
             if (Rows.Count == 0)
                 Notice = _localization.Get("InteractiveRebaseNoCommits");
@@ -118,7 +118,7 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
         try
         {
             // In root mode the tip alone is the range, so all history reachable from it is loaded.
-            var commits = await _scheduler.RunAsync(RepositoryPath, GitWorkKind.BackgroundRead, token => _queries.GetRangeCommitsAsync(RepositoryPath, tip, maxCount: 10000, token), cancellationToken);
+            var commits = await _scheduler.RunAsync(RepositoryPath, GitWorkKind.LocalRead, token => _queries.GetRangeCommitsAsync(RepositoryPath, tip, maxCount: 10000, token), cancellationToken);
             ReplaceRows(commits);
             if (Rows.Count == 0)
                 Notice = _localization.Get("InteractiveRebaseNoCommits");
@@ -208,7 +208,7 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
             if (!string.IsNullOrEmpty(revisionRange))
                 arguments.Add(revisionRange);
             var planIds = Rows.Select(row => row.CommitId).ToArray();
-            var annotations = await _scheduler.RunAsync(RepositoryPath, GitWorkKind.BackgroundRead, async token =>
+            var annotations = await _scheduler.RunAsync(RepositoryPath, GitWorkKind.LocalRead, async token =>
             {
                 var signatureResult = await _runner.RunAsync(new GitCommandRequest
                 {
@@ -286,7 +286,7 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
         try
         {
             // Adding is not tied to the dialog's cancellation, and any failure ends up in Error.
-            var details = await _scheduler.RunAsync(RepositoryPath, GitWorkKind.BackgroundRead, token => _queries.GetCommitDetailsAsync(RepositoryPath, commitId, token), CancellationToken.None);
+            var details = await _scheduler.RunAsync(RepositoryPath, GitWorkKind.LocalRead, token => _queries.GetCommitDetailsAsync(RepositoryPath, commitId, token), CancellationToken.None);
             if (details is null)
             {
                 Error = _localization.Get("RebaseWorkbenchAddMissing");
@@ -323,7 +323,7 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
         }
         try
         {
-            var references = await _scheduler.RunAsync(RepositoryPath, GitWorkKind.BackgroundRead, async token =>
+            var references = await _scheduler.RunAsync(RepositoryPath, GitWorkKind.LocalRead, async token =>
             {
                 var branches = await _queries.GetBranchesAsync(RepositoryPath, token);
                 var tags = await _queries.GetTagsAsync(RepositoryPath, token);
@@ -345,11 +345,11 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
     {
         { Kind: RebaseAffectedRefKind.LocalBranch, Disposition: RebaseAffectedRefDisposition.WillUpdate }
             => _localization.Format("RebaseWorkbenchAffectedWillUpdate", item.Name),
-        { Kind: RebaseAffectedRefKind.LocalBranch, Disposition: RebaseAffectedRefDisposition.WillNotUpdateCheckedOut }
+        { Kind: RebaseAffectedRefKind.LocalBranch, Disposition: RebaseAffectedRefDisposition.SkippedCheckedOut }
             => _localization.Format("RebaseWorkbenchAffectedCheckedOut", item.Name),
         { Kind: RebaseAffectedRefKind.Tag } => _localization.Format("RebaseWorkbenchAffectedTag", item.Name),
         { Kind: RebaseAffectedRefKind.RemoteTracking } => _localization.Format("RebaseWorkbenchAffectedRemote", item.Name),
-        { Kind: RebaseAffectedRefKind.Worktree } => _localization.Format("RebaseWorkbenchAffectedWorktree", item.Name),
+        { Kind: RebaseAffectedRefKind.OtherWorktree } => _localization.Format("RebaseWorkbenchAffectedWorktree", item.Name),
         _ => _localization.Format("RebaseWorkbenchAffectedWarning", item.Name)
     };
 
@@ -426,7 +426,7 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
         RebaseSessionSnapshot? snapshot;
         // Phase is set here only when the session reports no errors and no failed last result. A
         // session no longer in progress maps to Completed.
-        try { snapshot = await _sessions.StartAsync(RepositoryPath, spec!, plan, allowProtectedPath: true, started.Token, progress); ApplySnapshot(snapshot); if (snapshot.Phase is RebaseSessionPhase.InProgress or RebaseSessionPhase.ConflictStopped or RebaseSessionPhase.ErrorStopped && snapshot.Errors.Count == 0 && snapshot.LastResult?.Succeeded != false) Phase = snapshot.Native.IsInProgress ? MapInProgress(snapshot) : RebaseWorkbenchPhase.Completed; }
+        try { snapshot = await _sessions.StartAsync(RepositoryPath, spec!, plan, acceptReconciliation: true, started.Token, progress); ApplySnapshot(snapshot); if (snapshot.Phase is RebaseSessionPhase.Replaying or RebaseSessionPhase.ConflictStop or RebaseSessionPhase.ErrorStop && snapshot.Errors.Count == 0 && snapshot.LastResult?.Succeeded != false) Phase = snapshot.Native.IsInProgress ? MapInProgress(snapshot) : RebaseWorkbenchPhase.Completed; }
         catch (OperationCanceledException) { await InspectAfterCancelAsync(); }
         catch (Exception exception) { Phase = RebaseWorkbenchPhase.ErrorStop; Error = exception.Message; }
         finally { IsWorking = false; ProgressIndeterminate = Phase is RebaseWorkbenchPhase.Starting or RebaseWorkbenchPhase.Continuing; NotifyPlanCommands(); await RefreshShellAsync(); }

@@ -48,10 +48,10 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
 
             // Error and Foreign sessions both load refs. Only a foreign session restores its
             // branch, onto and rows.
-            if (snapshot.Phase == RebaseSessionPhase.Error || snapshot.Phase == RebaseSessionPhase.Foreign)
+            if (snapshot.Phase == RebaseSessionPhase.ErrorStop || snapshot.Phase == RebaseSessionPhase.Degraded)
             {
                 await LoadRefsAsync(cancellationToken);
-                if (snapshot.Phase == RebaseSessionPhase.Foreign)
+                if (snapshot.Phase == RebaseSessionPhase.Degraded)
                 {
                     ApplyForeignRefs(snapshot);
                     if (!HydrateRowsFromTodo(snapshot))
@@ -73,7 +73,7 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
             await Task.WhenAll(refsTask, commitsTask);
             // In these phases there is no session state worth showing, so the planning defaults
             // stay.
-            if (snapshot.Phase is not (RebaseSessionPhase.None or RebaseSessionPhase.Unrelated or RebaseSessionPhase.Released))
+            if (snapshot.Phase is not RebaseSessionPhase.None)
             {
                 ApplySnapshot(snapshot);
             }
@@ -178,7 +178,7 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
     /// </summary>
     private bool HydrateRowsFromTodo(RebaseSessionSnapshot snapshot)
     {
-        var document = snapshot.Phase == RebaseSessionPhase.Foreign
+        var document = snapshot.Phase == RebaseSessionPhase.Degraded
             ? ParseForeignTodo(snapshot.Native)
             : snapshot.TransformedTodo;
         if (document is null
@@ -260,7 +260,7 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
         // A resolved onto hash is preferred over the symbolic name. The native onto is the last
         // resort.
         var onto = snapshot.OntoHash ?? snapshot.Onto ?? snapshot.Native.Onto;
-        var head = snapshot.Phase == RebaseSessionPhase.Foreign
+        var head = snapshot.Phase == RebaseSessionPhase.Degraded
             ? snapshot.Native.HeadName
             : snapshot.OriginalHead;
         if (string.IsNullOrWhiteSpace(onto) || string.IsNullOrWhiteSpace(head))
@@ -273,7 +273,7 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
         {
             var commits = await _scheduler.RunAsync(
                 RepositoryPath,
-                GitWorkKind.Normal,
+                GitWorkKind.LocalRead,
                 token => _queries.GetRangeCommitsAsync(RepositoryPath, range, 10000, token),
                 cancellationToken);
             if (commits.Count == 0)
@@ -407,7 +407,7 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
 
         var status = await _scheduler.RunAsync(
             RepositoryPath,
-            GitWorkKind.Normal,
+            GitWorkKind.LocalRead,
             token => _queries.GetStatusAsync(RepositoryPath, false, token),
             CancellationToken.None);
         if (status.IsFaulted)
@@ -427,7 +427,7 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
         {
             var trees = await _scheduler.RunAsync(
                 RepositoryPath,
-                GitWorkKind.Normal,
+                GitWorkKind.LocalRead,
                 token => _queries.GetWorktreesAsync(RepositoryPath, token),
                 CancellationToken.None);
             // A target branch that is checked out in another worktree cannot be rebased from here.
@@ -461,7 +461,7 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
         {
             return await _scheduler.RunAsync(
                 RepositoryPath,
-                GitWorkKind.Normal,
+                GitWorkKind.LocalRead,
                 async token =>
                 {
                     var status = await _queries.GetStatusAsync(RepositoryPath, false, token);
@@ -541,15 +541,15 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
                     Onto = string.IsNullOrWhiteSpace(Onto) ? null : Onto!.Trim(),
                     Root = Root,
                     Interactive = true,
-                    Autostash = Autostash ? GitSwitch.Always : GitSwitch.Never,
-                    Autosquash = Autosquash ? GitSwitch.Always : GitSwitch.Never,
-                    RebaseMerges = RebaseMerges ? GitSwitch.Always : GitSwitch.Never,
+                    Autostash = Autostash ? GitSwitch.Enable : GitSwitch.Disable,
+                    Autosquash = Autosquash ? GitSwitch.Enable : GitSwitch.Disable,
+                    RebaseMerges = RebaseMerges ? GitSwitch.Enable : GitSwitch.Disable,
                     ForceReplay = ForceReplay,
                     KeepEmpty = KeepEmpty,
                     EmptyPolicy = EmptyPolicy,
-                    ReapplyCherryPicks = ReapplyCherryPicks ? GitSwitch.Always : GitSwitch.Never,
-                    UpdateRefs = UpdateRefs ? GitSwitch.Always : GitSwitch.Never,
-                    GpgSign = GpgSign ? GitSwitch.Always : GitSwitch.Default,
+                    ReapplyCherryPicks = ReapplyCherryPicks ? GitSwitch.Enable : GitSwitch.Disable,
+                    UpdateRefs = UpdateRefs ? GitSwitch.Enable : GitSwitch.Disable,
+                    GpgSign = GpgSign ? GitSwitch.Enable : GitSwitch.Default,
                     SquashDate = SquashDate
                 },
                 _git.Executable.Capabilities,
@@ -592,10 +592,10 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
 
         return snapshot.Phase switch
         {
-            RebaseSessionPhase.EmptyCommit => RebaseWorkbenchPhase.EmptyStop,
-            RebaseSessionPhase.Conflict => RebaseWorkbenchPhase.ConflictStop,
-            RebaseSessionPhase.Error => RebaseWorkbenchPhase.ErrorStop,
-            RebaseSessionPhase.Foreign => RebaseWorkbenchPhase.Foreign,
+            RebaseSessionPhase.EmptyStop => RebaseWorkbenchPhase.EmptyStop,
+            RebaseSessionPhase.ConflictStop => RebaseWorkbenchPhase.ConflictStop,
+            RebaseSessionPhase.ErrorStop => RebaseWorkbenchPhase.ErrorStop,
+            RebaseSessionPhase.Degraded => RebaseWorkbenchPhase.Foreign,
             _ => RebaseWorkbenchPhase.Running
         };
     }

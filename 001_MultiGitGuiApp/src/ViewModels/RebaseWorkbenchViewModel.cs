@@ -67,15 +67,15 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
         ];
         EmptyPolicyChoices =
         [
-            new RebaseLabeledValue<RebaseEmptyPolicy>(RebaseEmptyPolicy.ImpliedByRewordStops, localization.Get("RebaseWorkbenchEmptyImplied")),
-            new RebaseLabeledValue<RebaseEmptyPolicy>(RebaseEmptyPolicy.KeepAll, localization.Get("RebaseWorkbenchEmptyKeep")),
-            new RebaseLabeledValue<RebaseEmptyPolicy>(RebaseEmptyPolicy.DropAll, localization.Get("RebaseWorkbenchEmptyDrop"))
+            new RebaseLabeledValue<RebaseEmptyPolicy>(RebaseEmptyPolicy.ImpliedStop, localization.Get("RebaseWorkbenchEmptyImplied")),
+            new RebaseLabeledValue<RebaseEmptyPolicy>(RebaseEmptyPolicy.Keep, localization.Get("RebaseWorkbenchEmptyKeep")),
+            new RebaseLabeledValue<RebaseEmptyPolicy>(RebaseEmptyPolicy.Drop, localization.Get("RebaseWorkbenchEmptyDrop"))
         ];
         SquashDateChoices =
         [
-            new RebaseLabeledValue<SquashDatePolicy>(SquashDatePolicy.FirstCommitDate, localization.Get("RebaseWorkbenchSquashDateFirst")),
-            new RebaseLabeledValue<SquashDatePolicy>(SquashDatePolicy.LatestCommitDate, localization.Get("RebaseWorkbenchSquashDateLatest")),
-            new RebaseLabeledValue<SquashDatePolicy>(SquashDatePolicy.CurrentDate, localization.Get("RebaseWorkbenchSquashDateNow"))
+            new RebaseLabeledValue<SquashDatePolicy>(SquashDatePolicy.Keep, localization.Get("RebaseWorkbenchSquashDateFirst")),
+            new RebaseLabeledValue<SquashDatePolicy>(SquashDatePolicy.Latest, localization.Get("RebaseWorkbenchSquashDateLatest")),
+            new RebaseLabeledValue<SquashDatePolicy>(SquashDatePolicy.Refresh, localization.Get("RebaseWorkbenchSquashDateNow"))
         ];
         // ApplyRequest runs before any handler below is attached, so changes it makes to
         // CommitDetails or Repository do not reach those handlers. The initial detail-file list is

@@ -34,7 +34,7 @@ public sealed partial class RefsViewModel : ObservableObject
 
         await coordinator.RunAsync(
             Localization.Get("Checkout"),
-            completedSteps: 1,
+            targetCount: 1,
             async (progress, token) =>
             {
                 var targets = new[] { Repository.ToTarget() };
@@ -42,7 +42,7 @@ public sealed partial class RefsViewModel : ObservableObject
                     targets,
                     SelectedLocalBranch.Name,
                     [],
-                    allowConflictResolution: false,
+                    force: false,
                     progress,
                     token);
             },
@@ -235,7 +235,7 @@ public sealed partial class RefsViewModel : ObservableObject
 
         await coordinator.RunAsync(
             Localization.Get("Merge"),
-            completedSteps: 1,
+            targetCount: 1,
             async (progress, token) =>
             {
                 var targets = new[] { Repository.ToTarget() };
@@ -287,7 +287,7 @@ public sealed partial class RefsViewModel : ObservableObject
         // Two steps per selected target; for example 3 targets give 6.
         await coordinator.RunAsync(
             Localization.Get("Rebase"),
-            completedSteps: result.SelectedTargets.Count * 2,
+            targetCount: result.SelectedTargets.Count * 2,
             async (progress, token) => await rebaseFlow.RunPreparedAsync(
                 result,
                 prepareUpstream: null,
@@ -324,7 +324,7 @@ public sealed partial class RefsViewModel : ObservableObject
             Repository,
             RebaseWorkbenchOpenRequest.Interactive(
                 upstream,
-                openedFromInterruptBanner: false));
+                autosquash: false));
         _ = history;
         _ = state;
     }
@@ -348,12 +348,12 @@ public sealed partial class RefsViewModel : ObservableObject
         var shortName = ShortRemoteBranchName(SelectedRemoteBranch);
         await coordinator.RunAsync(
             Localization.Get("Checkout"),
-            completedSteps: 1,
+            targetCount: 1,
             async (progress, token) => await operations.CheckoutAsync(
                 [Repository.ToTarget()],
                 shortName,
                 [],
-                allowConflictResolution: false,
+                force: false,
                 progress,
                 token),
             showSummary: true);

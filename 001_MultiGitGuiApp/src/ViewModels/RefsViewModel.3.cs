@@ -102,7 +102,7 @@ public sealed partial class RefsViewModel : ObservableObject
                 SelectedSubmodule.Path,
                 initialize: true,
                 recursive: true,
-                merge: false,
+                remote: false,
                 token),
             Repository.RepositoryPath);
         await ReloadLocalAsync();
@@ -391,7 +391,7 @@ public sealed partial class RefsViewModel : ObservableObject
         {
             await scheduler.RunAsync(
                 repositoryPath,
-                GitWorkKind.Read,
+                GitWorkKind.LocalRead,
                 token => LoadLfsAsync(repositoryPath, generation, token),
                 CancellationToken.None);
         }
@@ -509,7 +509,7 @@ public sealed partial class RefsViewModel : ObservableObject
             Localization);
         var stateTask = metadata.GetOrRefreshAsync(
             repository.RepositoryPath,
-            RepositoryMetadataField.SparseCheckout,
+            RepositoryMetadataField.SparseState,
             token => queries.GetSparseCheckoutStateAsync(repository.RepositoryPath, token),
             CancellationToken.None);
         _ = ApplySparseStateWhenLoadedAsync(dialog, stateTask);
@@ -582,7 +582,7 @@ public sealed partial class RefsViewModel : ObservableObject
         // Invalidated so that the next dialog queries fresh state instead of the cached snapshot.
         metadata.Invalidate(
             repository.RepositoryPath,
-            RepositoryMetadataField.SparseCheckout);
+            RepositoryMetadataField.SparseState);
         await ReloadLocalAsync();
     }
 

@@ -346,7 +346,7 @@ public sealed partial class RefsViewModel : ObservableObject
         UiThread.Post(() =>
         {
             UpdateRemoteStatusText(e);
-            if (e.State == BackgroundFetchItemState.Updated)
+            if (e.State == BackgroundFetchItemState.Succeeded)
             {
                 _isStale = true;
             }
@@ -375,14 +375,14 @@ public sealed partial class RefsViewModel : ObservableObject
 
         RemoteStatusText = latest.State switch
         {
-            BackgroundFetchItemState.Queued or BackgroundFetchItemState.Running =>
+            BackgroundFetchItemState.Pending or BackgroundFetchItemState.Running =>
                 Localization.Get("RefsRemoteRefreshing"),
-            BackgroundFetchItemState.Updated => Localization.Format(
+            BackgroundFetchItemState.Succeeded => Localization.Format(
                 "RefsLastFetch",
                 (latest.CompletedAt ?? DateTimeOffset.Now)
                 .ToLocalTime()
                 .ToString("g")),
-            BackgroundFetchItemState.Cancelled =>
+            BackgroundFetchItemState.Canceled =>
                 latest.Message ?? Localization.Get("RefsRemoteTrackingStale"),
             BackgroundFetchItemState.Failed => Localization.Format(
                 "RefsRemoteFetchFailed",
@@ -498,7 +498,7 @@ public sealed partial class RefsViewModel : ObservableObject
             IsLfsLoading = true;
             await scheduler.RunAsync(
                 repositoryPath,
-                GitWorkKind.Read,
+                GitWorkKind.LocalRead,
                 token => LoadLfsAsync(repositoryPath, generation, token),
                 cancellationToken);
         }
@@ -654,7 +654,7 @@ public sealed partial class RefsViewModel : ObservableObject
             // All six queries run at once inside one Read slot. WhenAll rethrows the first
             // failure, so a single failing query fails the whole load and no list is partly
             // refreshed.
-            var result = await scheduler.RunAsync(path, GitWorkKind.Read, async token =>
+            var result = await scheduler.RunAsync(path, GitWorkKind.LocalRead, async token =>
             {
                 var branchesTask = queries.GetBranchesAsync(path, token);
                 var tagsTask = queries.GetTagsAsync(path, token);

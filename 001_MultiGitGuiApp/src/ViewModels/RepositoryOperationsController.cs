@@ -262,7 +262,7 @@ public sealed partial class RepositoryOperationsController(
         if (targets.Count == 0 || !await EnsureLocalWritesAllowedAsync())
             return;
 
-        var dialog = new MergeDialogViewModel(operations, queries, scheduler, targets, preSelected: null, localization, dialogs);
+        var dialog = new MergeDialogViewModel(operations, queries, scheduler, targets, initialRevision: null, localization, dialogs);
         var result = await dialogs.ShowAsync(dialog);
         if (result is null)
             return;
@@ -292,7 +292,7 @@ public sealed partial class RepositoryOperationsController(
         if (targets.Count == 0 || !await EnsureLocalWritesAllowedAsync())
             return;
 
-        var dialog = new RebaseDialogViewModel(queries, scheduler, state, targets, preSelected: null, localization, dialogs);
+        var dialog = new RebaseDialogViewModel(queries, scheduler, state, targets, initialUpstream: null, localization, dialogs);
         var result = await dialogs.ShowAsync(dialog);
         if (result is null)
             return;
@@ -435,7 +435,7 @@ public sealed partial class RepositoryOperationsController(
             localization.Get(pick.Pop ? "PopStash" : "ApplyStash"),
             selectedTargets.Count,
             (progress, token) => operations.StashApplyManyAsync(
-                selectedTargets, pick.Selections, restore: pick.Pop, restoreIndex: pick.RestoreIndex, progress: progress, token: token));
+                selectedTargets, pick.Selections, pop: pick.Pop, restoreIndex: pick.RestoreIndex, progress: progress, cancellationToken: token));
     }
 
     [RelayCommand(CanExecute = nameof(HasTargets))]

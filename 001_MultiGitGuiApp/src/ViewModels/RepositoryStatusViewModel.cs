@@ -259,7 +259,7 @@ public sealed partial class RepositoryStatusViewModel : ObservableObject
         RepositoryInterruptState.CherryPick => _localization.Get("InterruptCherryPick"),
         RepositoryInterruptState.Revert => _localization.Get("InterruptRevert"),
         RepositoryInterruptState.Bisect => _localization.Get("InterruptBisect"),
-        RepositoryInterruptState.Apply => _localization.Get("InterruptApply"),
+        RepositoryInterruptState.ApplyMailbox => _localization.Get("InterruptApply"),
         _ => _localization.Get("InterruptMerge"),
     };
 

@@ -263,8 +263,8 @@ public sealed partial class SearchViewModel : ObservableObject
                     {
                         OperationName = Localization.Get("TabSearch"),
                         Targets = targets,
-                        WorkKind = GitWorkKind.ReadOnly,
-                        CancelPolicy = BatchCancelPolicy.ContinueAll,
+                        WorkKind = GitWorkKind.LocalRead,
+                        CancelPolicy = BatchCancelPolicy.StopDispatchOnly,
                         Progress = progress,
                         // Each item observes both the batch token and this
                         // search's own cancellation.
@@ -463,7 +463,7 @@ public sealed partial class SearchViewModel : ObservableObject
                 MessageFilter = message,
                 AuthorFilter = author,
             },
-            take: maxPerRepo + 1,
+            pageSize: maxPerRepo + 1,
             cancellationToken);
 
         // One extra row was requested, so a full extra row means the repository had more matches
@@ -592,7 +592,7 @@ public sealed partial class SearchViewModel : ObservableObject
 
     /// <summary>
     /// Builds highlight spans for the needle against <paramref name="text"/>:
-    /// regex or case-folded substring matches become <see cref="InlineSpanKind.Match"/>
+    /// regex or case-folded substring matches become <see cref="InlineSpanKind.Search"/>
     /// spans; everything else (or an entirely non-matching line) stays plain.
     /// Invalid regexes fall back to no highlight rather than throwing.
     /// </summary>
@@ -652,7 +652,7 @@ public sealed partial class SearchViewModel : ObservableObject
         if (matchRanges.Count == 0)
         {
             return System.Collections.Immutable.ImmutableArray.Create(
-                new InlineSpan(0, text.Length, InlineSpanKind.Default));
+                new InlineSpan(0, text.Length, InlineSpanKind.Unchanged));
         }
 
         var spans = System.Collections.Immutable.ImmutableArray.CreateBuilder<InlineSpan>();
@@ -668,16 +668,16 @@ public sealed partial class SearchViewModel : ObservableObject
 
             if (match.Start > cursor)
             {
-                spans.Add(new InlineSpan(cursor, match.Start - cursor, InlineSpanKind.Default));
+                spans.Add(new InlineSpan(cursor, match.Start - cursor, InlineSpanKind.Unchanged));
             }
 
-            spans.Add(new InlineSpan(match.Start, match.Length, InlineSpanKind.Match));
+            spans.Add(new InlineSpan(match.Start, match.Length, InlineSpanKind.Search));
             cursor = match.Start + match.Length;
         }
 
         if (cursor < text.Length)
         {
-            spans.Add(new InlineSpan(cursor, text.Length - cursor, InlineSpanKind.Default));
+            spans.Add(new InlineSpan(cursor, text.Length - cursor, InlineSpanKind.Unchanged));
         }
 
         return spans.ToImmutable();

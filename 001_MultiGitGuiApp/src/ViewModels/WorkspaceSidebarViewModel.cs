@@ -778,7 +778,7 @@ public sealed partial class WorkspaceSidebarViewModel : ObservableObject
                     BatchItemUpdate item = new()
                     {
                         Target = target,
-                        State = result.Succeeded ? RepositoryOperationState.Completed : RepositoryOperationState.Failed,
+                        State = result.Succeeded ? RepositoryOperationState.Success : RepositoryOperationState.Failed,
                         Message = result.Succeeded ? null : result.FailureSummary,
                         CommandLine = result.CommandLine,
                         ExitCode = result.ExitCode,
@@ -901,7 +901,7 @@ public sealed partial class WorkspaceSidebarViewModel : ObservableObject
                 BatchItemUpdate item = new()
                 {
                     Target = target,
-                    State = outcome.Succeeded ? RepositoryOperationState.Completed : RepositoryOperationState.Failed,
+                    State = outcome.Succeeded ? RepositoryOperationState.Success : RepositoryOperationState.Failed,
                     Message = outcome.Succeeded ? null : outcome.FailureSummary,
                     CommandLine = outcome.CommandLine,
                     ExitCode = outcome.ExitCode,

@@ -111,9 +111,8 @@ public sealed class GerritOperationCoordinator
     }
 
     /// <summary>
-    /// Maps Gerrit outcomes onto the coordinator's flags. Uncertain counts as failed, and
-    /// AlreadyMerged and PolicyRejected count as skipped. Any other terminal kind sets none of the
-    /// three flags.
+    /// Maps Gerrit outcomes onto the coordinator's flags. Uncertain counts as failed. Any other
+    /// terminal kind than the three sets none of the flags.
     /// </summary>
     private sealed class ProgressAdapter : IProgress<GerritProgressUpdate>
     {
@@ -134,7 +133,7 @@ public sealed class GerritOperationCoordinator
                 IsTerminal = value.IsTerminal,
                 IsSuccess = value.TerminalKind == GerritChangeOutcomeKind.Succeeded,
                 IsFailed = value.TerminalKind is GerritChangeOutcomeKind.Failed or GerritChangeOutcomeKind.Uncertain,
-                IsSkipped = value.TerminalKind is GerritChangeOutcomeKind.AlreadyMerged or GerritChangeOutcomeKind.PolicyRejected
+                IsSkipped = value.TerminalKind == GerritChangeOutcomeKind.Skipped
             });
         }
     }

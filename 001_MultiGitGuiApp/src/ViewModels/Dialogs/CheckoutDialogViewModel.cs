@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MultiGitGui.App.Services;
-using MultiGitGui.App.ViewModels.Rows;
 using MultiGitGui.Core;
 using MultiGitGui.Ui.Collections;
 using MultiGitGui.Ui.Localization;
@@ -371,7 +370,7 @@ public sealed partial class CheckoutDialogViewModel : AsyncGitDialogViewModelBas
             {
                 var target = _targets[index];
                 var candidate = await _scheduler.RunAsync(
-                    target.RepositoryPath, GitWorkKind.Read,
+                    target.RepositoryPath, GitWorkKind.LocalRead,
                     innerToken => _queries.InspectCheckoutAsync(target.RepositoryPath, branch, innerToken), token);
                 candidates.Add(candidate);
                 progress.Report(new RepositoryWorkUpdate(target.RepositoryPath, target.RepositoryName));
@@ -503,10 +502,10 @@ public sealed partial class CheckoutDialogViewModel : AsyncGitDialogViewModelBas
         foreach (var target in _targets)
         {
             var candidate = await _scheduler.RunAsync(
-                target.RepositoryPath, GitWorkKind.Read,
+                target.RepositoryPath, GitWorkKind.LocalRead,
                 innerToken => _queries.InspectCheckoutAsync(target.RepositoryPath, branch, innerToken), token);
             var status = await _scheduler.RunAsync(
-                target.RepositoryPath, GitWorkKind.Read,
+                target.RepositoryPath, GitWorkKind.LocalRead,
                 innerToken => _queries.GetStatusAsync(target.RepositoryPath, true, innerToken), token);
             plans.Add(new RepositoryPlan<Core.Git.CheckoutCandidate>
             {

@@ -203,7 +203,7 @@ public sealed partial class CommitDetailsDialogViewModel : DialogViewModelBase<o
         Error = null;
         try
         {
-            var result = await _scheduler.RunAsync(Repository.RepositoryPath, GitWorkKind.Mutation, token =>
+            var result = await _scheduler.RunAsync(Repository.RepositoryPath, GitWorkKind.LocalWrite, token =>
                 _rebase.AmendMessageOnlyAsync(Repository.RepositoryPath, EditableMessage, token),
                 _lifetime.Token);
             if (!result.Succeeded)
@@ -273,7 +273,7 @@ public sealed partial class CommitDetailsDialogViewModel : DialogViewModelBase<o
         {
             var eligibility = await _scheduler.RunAsync(
                 Repository.RepositoryPath,
-                GitWorkKind.BackgroundRead,
+                GitWorkKind.LocalRead,
                 token => ResolveEligibilityAsync(token),
                 cancellationToken);
             IsHead = eligibility.IsHead;

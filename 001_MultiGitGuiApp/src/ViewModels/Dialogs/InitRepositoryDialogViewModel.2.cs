@@ -66,7 +66,7 @@ public sealed partial class InitRepositoryDialogViewModel : AsyncGitDialogViewMo
             {
                 var snapshot = await _metadata.GetOrRefreshAsync(
                         path,
-                        RepositoryMetadataField.InitialBranch,
+                        RepositoryMetadataField.InitDefaultBranch,
                         query => _queries.GetConfigValueAsync(path, "init.defaultBranch", query),
                         token);
                 var value = snapshot.Value;

@@ -163,7 +163,7 @@ public sealed partial class InteractiveRebaseDialogViewModel : AsyncGitDialogVie
         var upstream = Upstream.Trim();
         var commits = await _scheduler.RunAsync(
             _repositoryPath,
-            GitWorkKind.FastContinuous,
+            GitWorkKind.LocalRead,
             token => _history.GetLogAsync(
                 _repositoryPath,
                 RepositoryName,
@@ -312,9 +312,9 @@ public sealed partial class InteractiveRebaseDialogViewModel : AsyncGitDialogVie
                 Interactive = true,
                 TodoContent = content,
                 MessageFiles = messageFiles,
-                Autosquash = Autosquash ? GitSwitch.Enabled : GitSwitch.Disabled,
-                RebaseMerges = RebaseMerges ? GitSwitch.Enabled : GitSwitch.Disabled,
-                Autostash = Autostash ? GitSwitch.Enabled : GitSwitch.Disabled
+                Autosquash = Autosquash ? GitSwitch.Enable : GitSwitch.Disable,
+                RebaseMerges = RebaseMerges ? GitSwitch.Enable : GitSwitch.Disable,
+                Autostash = Autostash ? GitSwitch.Enable : GitSwitch.Disable
             });
         }
         catch (ArgumentException error)

@@ -85,7 +85,7 @@ public sealed partial class MergeDialogViewModel : AsyncGitDialogViewModelBase<P
             foreach (var inspection in inspections)
             {
                 var row = new RevisionPreviewRowViewModel { Inspection = inspection, Localization = Localization };
-                row.DefaultSkipForDirty(defaultChecked: true);
+                row.DefaultSkipForDirty(skipDirty: true);
                 // Toggling Skip changes ActionableCount, so every row change refreshes CanMerge.
                 row.PropertyChanged += (_, _) => Recalculate();
                 rows.Add(row);
@@ -127,7 +127,7 @@ public sealed partial class MergeDialogViewModel : AsyncGitDialogViewModelBase<P
         // sync, or snapshot capture on the working tree.
         try
         {
-            return await _scheduler.RunAsync(target.RepositoryPath, GitWorkKind.IndexMutation, async innerToken =>
+            return await _scheduler.RunAsync(target.RepositoryPath, GitWorkKind.LocalWrite, async innerToken =>
             {
                 var status = await _queries.GetStatusAsync(target.RepositoryPath, true, innerToken);
                 if (status.IsFaulted)

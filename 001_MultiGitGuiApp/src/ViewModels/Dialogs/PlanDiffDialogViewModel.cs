@@ -85,11 +85,11 @@ public sealed partial class PlanDiffDialogViewModel : DialogViewModelBase<bool>
         {
             MaterialFactKind.SourceCommit => "PlanDiffSourceCommit",
             MaterialFactKind.CurrentBranch => "PlanDiffCurrentBranch",
-            MaterialFactKind.RemoteHead => "PlanDiffRemote",
+            MaterialFactKind.Remote => "PlanDiffRemote",
             MaterialFactKind.TargetRef => "PlanDiffTargetRef",
-            MaterialFactKind.StashState => "PlanDiffStash",
-            MaterialFactKind.WorktreeCleanliness => "PlanDiffClean",
-            MaterialFactKind.SparseConfig => "PlanDiffSparse",
+            MaterialFactKind.StashCommitId => "PlanDiffStash",
+            MaterialFactKind.CleanSignature => "PlanDiffClean",
+            MaterialFactKind.SparseBaseline => "PlanDiffSparse",
             _ => "PlanDiffPublished",
         };
         // A missing old or new value is shown as "?".

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.Input;
 using MultiGitGui.Core.Services;
 using MultiGitGui.Ui.Collections;
 using MultiGitGui.Ui.Localization;
-using MultiGitGui.Ui.Settings;
 
 namespace MultiGitGui.App.ViewModels.Dialogs;
 

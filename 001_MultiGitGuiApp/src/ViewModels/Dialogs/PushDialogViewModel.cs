@@ -468,7 +468,7 @@ public sealed partial class PushDialogViewModel : AsyncGitDialogViewModelBase<Pu
         }
         return await _scheduler.RunAsync(
             target.RepositoryPath,
-            GitWorkKind.Read,
+            GitWorkKind.LocalRead,
             token => _queries.GetStatusAsync(target.RepositoryPath, includeAheadBehind: true, token),
             cancellationToken);
     }
@@ -498,7 +498,7 @@ public sealed partial class PushDialogViewModel : AsyncGitDialogViewModelBase<Pu
         }
         var remotes = await _scheduler.RunAsync(
             target.RepositoryPath,
-            GitWorkKind.Read,
+            GitWorkKind.LocalRead,
             token => _queries.GetRemotesAsync(target.RepositoryPath, token),
             cancellationToken);
         // A live result is published back to the metadata cache so later cached reads see it.

@@ -222,7 +222,7 @@ public sealed partial class RebaseDialogViewModel : AsyncGitDialogViewModelBase<
         {
             return await _scheduler.RunAsync(
                 target.RepositoryPath,
-                GitWorkKind.Read,
+                GitWorkKind.LocalRead,
                 async innerToken =>
                 {
                     var status = await _queries.GetStatusAsync(target.RepositoryPath, true, innerToken);
@@ -337,8 +337,8 @@ public sealed partial class RebaseDialogViewModel : AsyncGitDialogViewModelBase<
         {
             Upstream = Upstream.Trim(),
             Onto = string.IsNullOrWhiteSpace(Onto) ? null : Onto.Trim(),
-            Autostash = Autostash ? GitSwitch.On : GitSwitch.Off,
-            RebaseMerges = RebaseMerges ? GitSwitch.On : GitSwitch.Off,
+            Autostash = Autostash ? GitSwitch.Enable : GitSwitch.Disable,
+            RebaseMerges = RebaseMerges ? GitSwitch.Enable : GitSwitch.Disable,
         };
         // Stops an in-flight inspection before reading SelectedTargets, so the selection cannot
         // change while the dialog closes.

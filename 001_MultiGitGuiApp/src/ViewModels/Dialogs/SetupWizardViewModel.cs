@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MultiGitGui.App.Models;
 using MultiGitGui.App.Services;
 using MultiGitGui.Core;
 using MultiGitGui.Core.Git;

@@ -121,7 +121,7 @@ public sealed partial class StashPickerDialogViewModel : AsyncGitDialogViewModel
         var plans = new List<RepositoryPlan<StashSelection>>(_targets.Count);
         foreach (var target in _targets)
         {
-            var current = await _scheduler.RunAsync(target.RepositoryPath, GitWorkKind.Read, token => _queries.GetStashesAsync(target.RepositoryPath, token), cancellationToken);
+            var current = await _scheduler.RunAsync(target.RepositoryPath, GitWorkKind.LocalRead, token => _queries.GetStashesAsync(target.RepositoryPath, token), cancellationToken);
             progress.Report(new RepositoryWorkUpdate(target.RepositoryPath, target.RepositoryName));
             // Unselected or excluded repositories are still read and reported, so progress reaches
             // _targets.Count, but they get no plan.

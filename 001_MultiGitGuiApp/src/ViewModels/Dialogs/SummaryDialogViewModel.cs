@@ -276,9 +276,9 @@ public sealed partial class SummaryDialogViewModel : DialogViewModelBase<bool>
         }
         else
         {
-            foreach (RepositoryTranscript repo in Record.Transcripts.Repositories)
+            foreach (RepositoryTranscript transcript in Record.Transcripts.Repositories)
             {
-                AddEntries(repo.Entries, repo.RepositoryName);
+                AddEntries(transcript.Entries, transcript.RepositoryName);
             }
 
             // Unattributed entries go last and have no repository name, so their headers carry no
@@ -339,10 +339,10 @@ public sealed partial class SummaryDialogViewModel : DialogViewModelBase<bool>
 
     private string StateLabel(RepositoryOperationState state) => state switch
     {
-        RepositoryOperationState.Succeeded => Localization.Get("SummarySucceeded"),
+        RepositoryOperationState.Success => Localization.Get("SummarySucceeded"),
         RepositoryOperationState.Skipped => Localization.Get("SummarySkipped"),
         RepositoryOperationState.Failed => Localization.Get("SummaryFailed"),
-        RepositoryOperationState.NeedsAttention => Localization.Get("SummaryNeedsAttention"),
+        RepositoryOperationState.RequiresAttention => Localization.Get("SummaryNeedsAttention"),
         RepositoryOperationState.Canceled => Localization.Get("SummaryCanceled"),
         RepositoryOperationState.Running => Localization.Get("StatusRunningLabel"),
         RepositoryOperationState.Preflight => Localization.Get("SummaryPreflight"),

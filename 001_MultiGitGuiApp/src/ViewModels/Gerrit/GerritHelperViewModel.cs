@@ -168,7 +168,7 @@ public sealed partial class GerritHelperViewModel : ObservableObject, IDisposabl
         _suppressPersist = false;
 
         // While _initializing is set, selecting the default tab here does not start a query.
-        RebuildQueryList(GerritQueryListItem.ForPreset(GerritPreset.MyOpen, PresetDisplayName(GerritPreset.MyOpen)));
+        RebuildQueryList(GerritQueryListItem.ForPreset(GerritPreset.CreatedByMe, PresetDisplayName(GerritPreset.CreatedByMe)));
 
         _settings.Changed += OnSettingsChanged;
         _localization.LanguageChanged += OnLanguageChanged;
@@ -403,7 +403,7 @@ public sealed partial class GerritHelperViewModel : ObservableObject, IDisposabl
         {
             // The deleted query was showing: fall back to the first toolbar tab, and reload it.
             _suppressSelectionRefresh = true;
-            RebuildQueryList(GerritQueryListItem.ForPreset(GerritPreset.MyOpen, PresetDisplayName(GerritPreset.MyOpen)));
+            RebuildQueryList(GerritQueryListItem.ForPreset(GerritPreset.CreatedByMe, PresetDisplayName(GerritPreset.CreatedByMe)));
             _suppressSelectionRefresh = false;
             CurrentPage = 0;
             _ = RefreshCoreAsync(preserveBatch: false);
@@ -462,10 +462,10 @@ public sealed partial class GerritHelperViewModel : ObservableObject, IDisposabl
 
     private string PresetDisplayName(GerritPreset preset) => preset switch
     {
-        GerritPreset.MyOpen => _localization.Get("GerritPresetCreatedByMe"),
-        GerritPreset.ReviewDraft => _localization.Get("GerritPresetDefault"),
+        GerritPreset.CreatedByMe => _localization.Get("GerritPresetCreatedByMe"),
+        GerritPreset.Default => _localization.Get("GerritPresetDefault"),
         GerritPreset.NeedsAttention => _localization.Get("GerritPresetNeedsAttention"),
-        GerritPreset.WatchedCc => _localization.Get("GerritPresetCcMe"),
+        GerritPreset.CcMe => _localization.Get("GerritPresetCcMe"),
         GerritPreset.Custom => _localization.Get("GerritPresetCustom"),
         _ => _localization.Get("GerritPresetCreatedByMe"),
     };
@@ -522,7 +522,7 @@ public sealed partial class GerritHelperViewModel : ObservableObject, IDisposabl
 
         var selected = prefer is null ? null : items.FirstOrDefault(item => item.Matches(prefer));
         if (selected is null)
-            selected = items.First(item => !item.IsSaved && item.Preset is GerritPreset.MyOpen);
+            selected = items.First(item => !item.IsSaved && item.Preset is GerritPreset.CreatedByMe);
 
         SelectedQueryItem = selected;
         if (SelectedQueryItem is not null && !SelectedQueryItem.IsSaved)
@@ -997,7 +997,7 @@ public sealed partial class GerritHelperViewModel : ObservableObject, IDisposabl
             // All affected changes are fetched in one query. For example, 12 and 15 give
             // "change:12 OR change:15".
             var query = string.Join(" OR ", affect.Select(n => $"change:{n}"));
-            var (changes, _) = await _queryService.QueryRawAsync(query);
+            var (changes, _) = await _queryService.QueryRawAsync(query, 0, CancellationToken.None);
             var byNumber = changes.ToDictionary(c => c.Number);
             // Rows are replaced in place, which keeps their position and batch tick. Changes that
             // the query did not return keep their old row.
@@ -1309,7 +1309,7 @@ public sealed partial class GerritHelperViewModel : ObservableObject, IDisposabl
                     // failed git command.
                     return GitCommandResult.Synthetic(
                         _localization.Get("GerritCherryPickOperation"),
-                        GitFailureKind.RemoteNotFound,
+                        GitFailureKind.RefNotFound,
                         message);
                 }
 

@@ -10,7 +10,7 @@ public sealed class GerritQueryListItem
 		=> new() { Preset = preset, DisplayName = displayName, IsSaved = false };
 
 	public static GerritQueryListItem ForSaved(string name, string query)
-		=> new() { Preset = GerritPreset.CustomQuery, DisplayName = name, SavedQuery = query, IsSaved = true };
+		=> new() { Preset = GerritPreset.Custom, DisplayName = name, SavedQuery = query, IsSaved = true };
 
 	public GerritPreset Preset { get; private init; }
 
@@ -20,7 +20,7 @@ public sealed class GerritQueryListItem
 	/// Saved entries also carry CustomQuery, so IsSaved must be excluded to single out the preset
 	/// entry.
 	/// </summary>
-	public bool IsCustomQuery => !IsSaved && Preset == GerritPreset.CustomQuery;
+	public bool IsCustomQuery => !IsSaved && Preset == GerritPreset.Custom;
 
 	public string? SavedQuery { get; private init; }
 

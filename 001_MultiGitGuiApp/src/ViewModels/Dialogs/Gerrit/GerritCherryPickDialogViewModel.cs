@@ -273,7 +273,7 @@ public sealed partial class GerritCherryPickDialogViewModel : AsyncGitDialogView
                 {
                     var snapshot = await metadata.GetOrRefreshAsync(
                         source.Path,
-                        RepositoryMetadataField.Remote,
+                        RepositoryMetadataField.Remotes,
                         loadToken => queries.GetRemotesAsync(source.Path, loadToken),
                         inner);
                     return (source, remotes: snapshot.Value);
@@ -386,7 +386,7 @@ public sealed partial class GerritCherryPickDialogViewModel : AsyncGitDialogView
             if (recommendationsById.TryGetValue(item.Id, out var recommendation))
             {
                 item.RecommendationKind = recommendation.Kind;
-                item.RecommendationLabel = recommendation.Kind == GerritRepositoryMatchKind.RemoteMatch
+                item.RecommendationLabel = recommendation.Kind == GerritRepositoryMatchKind.Remote
                     ? Localization.Get("GerritCherryPickRecommendRemote")
                     : Localization.Get("GerritCherryPickRecommendName");
             }
