@@ -35,7 +35,35 @@ public static class DiffToolWindowPlacementRules
     public const double MinimumWidth = 400;
     public const double MinimumHeight = 300;
 
+    /// <summary>How much of a restored window, in device-independent pixels, must stay on a screen.</summary>
+    public const double VisibleMargin = 48;
+
     public static DiffToolWindowPlacement CreateDefault() => new() { Width = DefaultWidth, Height = DefaultHeight };
+
+    /// <summary>The visible margin in physical pixels for a screen scaling; a non-positive scaling counts as 1.</summary>
+    public static int MarginPixels(double scale) =>
+        (int)Math.Ceiling(VisibleMargin * (scale > 0 ? scale : 1));
+
+    /// <summary>
+    /// True when a window's top-left corner (x, y) lies in some working area, allowing it up to the
+    /// margin left of the area but requiring the margin inside its right and bottom edges and never
+    /// above its top, so the title bar stays reachable.
+    /// </summary>
+    public static bool IsPositionOnAnyScreen(int x, int y, IReadOnlyList<PixelWorkingArea> areas, int marginPixels)
+    {
+        foreach (var area in areas)
+        {
+            if (x + marginPixels > area.X
+                && x + marginPixels <= area.X + area.Width
+                && y >= area.Y
+                && y + marginPixels <= area.Y + area.Height)
+            {
+                return true;
+            }
+        }
+
+        return false;
+    }
 
     public static void Normalize(DiffToolWindowOptions options)
     {

@@ -12,7 +12,7 @@ public static class PlatformCommandModifier
     internal static bool HasCommandModifier(KeyModifiers modifiers, bool isMacOs) =>
         isMacOs ? modifiers.HasFlag(KeyModifiers.Meta) : modifiers.HasFlag(KeyModifiers.Control);
 
-    public static bool HasCommandModifier(KeyModifiers modifiers) =>
+    public static bool HasCommandModifier(this KeyModifiers modifiers) =>
         HasCommandModifier(modifiers, OperatingSystem.IsMacOS());
 
     public static bool HasCommandModifier(KeyEventArgs e) => HasCommandModifier(e.KeyModifiers);
@@ -24,6 +24,6 @@ public static class PlatformCommandModifier
     internal static bool HasCommandAndAlt(KeyModifiers modifiers, bool isMacOs) =>
         HasCommandModifier(modifiers, isMacOs) && modifiers.HasFlag(KeyModifiers.Alt);
 
-    public static bool HasCommandAndAlt(KeyModifiers modifiers) =>
+    public static bool HasCommandAndAlt(this KeyModifiers modifiers) =>
         HasCommandAndAlt(modifiers, OperatingSystem.IsMacOS());
 }

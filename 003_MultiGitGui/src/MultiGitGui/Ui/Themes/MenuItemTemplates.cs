@@ -10,6 +10,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using MultiGitGui.Ui.Controls;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace MultiGitGui.Ui.Themes;
 
