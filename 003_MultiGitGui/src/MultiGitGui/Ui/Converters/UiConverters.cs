@@ -154,10 +154,10 @@ public static class UiConverters
     /// </summary>
     public static readonly IValueConverter OperationStateBrush = new FuncValueConverter<RepositoryOperationState, IBrush?>(state => state switch
     {
-        RepositoryOperationState.Succeeded => ResolveBrush("MggAddedBrush"),
+        RepositoryOperationState.Success => ResolveBrush("MggAddedBrush"),
         RepositoryOperationState.Skipped => ResolveBrush("MggMutedBrush"),
         RepositoryOperationState.Failed => ResolveBrush("MggRemovedBrush"),
-        RepositoryOperationState.NeedsAttention => ResolveBrush("MggModifiedBrush"),
+        RepositoryOperationState.RequiresAttention => ResolveBrush("MggModifiedBrush"),
         RepositoryOperationState.Canceled => ResolveBrush("MggMutedBrush"),
         RepositoryOperationState.Running or RepositoryOperationState.Preflight => ResolveBrush("MggAccentBrush"),
         _ => null
@@ -165,10 +165,10 @@ public static class UiConverters
 
     public static readonly IValueConverter OperationStateLabel = new FuncValueConverter<RepositoryOperationState, string>(state => state switch
     {
-        RepositoryOperationState.Succeeded => Loc.Get("SummarySucceeded"),
+        RepositoryOperationState.Success => Loc.Get("SummarySucceeded"),
         RepositoryOperationState.Skipped => Loc.Get("SummarySkipped"),
         RepositoryOperationState.Failed => Loc.Get("SummaryFailed"),
-        RepositoryOperationState.NeedsAttention => Loc.Get("SummaryNeedsAttention"),
+        RepositoryOperationState.RequiresAttention => Loc.Get("SummaryNeedsAttention"),
         RepositoryOperationState.Canceled => Loc.Get("SummaryCanceled"),
         RepositoryOperationState.Running => Loc.Get("StatusRunningLabel"),
         RepositoryOperationState.Preflight => Loc.Get("SummaryPreflight"),
@@ -179,7 +179,7 @@ public static class UiConverters
     public static readonly IValueConverter ChangeAreaBrush = new FuncValueConverter<ChangeArea, IBrush?>(area => area switch
     {
         ChangeArea.Staged => ResolveBrush("MggAddedBrush"),
-        ChangeArea.Conflict => ResolveBrush("MggRemovedBrush"),
+        ChangeArea.Conflicted => ResolveBrush("MggRemovedBrush"),
         ChangeArea.Ignored => ResolveBrush("MggMutedBrush"),
         ChangeArea.Untracked => ResolveBrush("MggMutedBrush"),
         ChangeArea.Unstaged => ResolveBrush("MggModifiedBrush"),

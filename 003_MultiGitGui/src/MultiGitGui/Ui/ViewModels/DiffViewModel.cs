@@ -729,8 +729,7 @@ public sealed partial class DiffViewModel : ObservableObject
         // both the open path and the temp path, so ClearMediaState later removes it.
         if (path == null && _newBytes is { Length: > 0 })
         {
-            var files = Document?.Files;
-            if (files is { Length: > 0 })
+            if (Document?.Files is { Length: > 0 } files)
             {
                 path = WriteTempBlob(files[0].Path, _newBytes);
                 _tempOpenPath = path;
@@ -747,8 +746,7 @@ public sealed partial class DiffViewModel : ObservableObject
     {
         if (_oldBytes is not { Length: > 0 })
             return;
-        var files = Document?.Files;
-        if (files is not { Length: > 0 })
+        if (Document?.Files is not { Length: > 0 } files)
             return;
 
         var path = WriteTempBlob("old-" + files[0].Path, _oldBytes);
@@ -1009,7 +1007,7 @@ public sealed partial class DiffViewModel : ObservableObject
         SyntaxLanguage language,
         Dictionary<string, ImmutableArray<SyntaxSpan>> cache)
     {
-        if (language == SyntaxLanguage.None || lineText.Length == 0)
+        if (language == SyntaxLanguage.PlainText || lineText.Length == 0)
             return ImmutableArray<SyntaxSpan>.Empty;
         if (cache.TryGetValue(lineText, out var cached))
             return cached;
@@ -1086,8 +1084,8 @@ public sealed partial class DiffViewModel : ObservableObject
             var newPath = file.Path;
             // The old side is read from OldPath when the file was renamed, so both sides can
             // differ in path.
-            _oldBytes = await _media.ReadSideAsync(context, oldPath, isOld: true, cancellationToken: cancellation.Token);
-            _newBytes = await _media.ReadSideAsync(context, newPath, isOld: false, cancellationToken: cancellation.Token);
+            _oldBytes = await _media.ReadSideAsync(context, oldPath, oldSide: true, cancellationToken: cancellation.Token);
+            _newBytes = await _media.ReadSideAsync(context, newPath, oldSide: false, cancellationToken: cancellation.Token);
 
             // Both reads finish before this check, so a load cancelled between them still stops
             // here and never overwrites the state of a newer document.
@@ -1282,7 +1280,7 @@ public sealed partial class DiffViewModel : ObservableObject
             '\n',
             file.Hunks
                 .SelectMany(h => h.Lines)
-                .Where(l => l.Kind is DiffLineKind.Context or DiffLineKind.Addition or DiffLineKind.Deletion)
+                .Where(l => l.Kind is DiffLineKind.Context or DiffLineKind.Added or DiffLineKind.Removed)
                 .Take(5)
                 .Select(l => l.Text));
         return GitLfsPointer.IsPointer(text);
@@ -1408,8 +1406,8 @@ public sealed partial class DiffViewModel : ObservableObject
     {
         return kind switch
         {
-            DiffLineKind.Addition => DiffRowKind.Added,
-            DiffLineKind.Deletion => DiffRowKind.Removed,
+            DiffLineKind.Added => DiffRowKind.Added,
+            DiffLineKind.Removed => DiffRowKind.Removed,
             DiffLineKind.NoNewline => DiffRowKind.NoNewline,
             _ => DiffRowKind.Context,
         };
@@ -1534,8 +1532,8 @@ public sealed partial class DiffViewModel : ObservableObject
             // session.
             kinds[i] = Rows[i].RowKind switch
             {
-                DiffRowKind.Added => DiffEditRowKind.Addition,
-                DiffRowKind.Removed => DiffEditRowKind.Deletion,
+                DiffRowKind.Added => DiffEditRowKind.Added,
+                DiffRowKind.Removed => DiffEditRowKind.Removed,
                 _ => DiffEditRowKind.Context,
             };
             viewLineMapping.Add((i, i));
@@ -2097,13 +2095,13 @@ public sealed partial class DiffViewModel : ObservableObject
             for (var i = 0; i < hunk.Lines.Length; i++)
             {
                 var line = hunk.Lines[i];
-                if (side == DiffEditSide.Right && line.Kind == DiffLineKind.Addition &&
+                if (side == DiffEditSide.Right && line.Kind == DiffLineKind.Added &&
                     line.NewLineNumber == sideLine)
                 {
                     lineIndex = i;
                     break;
                 }
-                if (side == DiffEditSide.Left && line.Kind == DiffLineKind.Deletion &&
+                if (side == DiffEditSide.Left && line.Kind == DiffLineKind.Removed &&
                     line.OldLineNumber == sideLine)
                 {
                     lineIndex = i;

@@ -378,10 +378,10 @@ public sealed partial class MergeEditorViewModel : ObservableObject
 
     private static DiffEditRowKind MapPaneKind(MergeEditorPaneRowKind kind) => kind switch
     {
-        MergeEditorPaneRowKind.CurrentConflict => DiffEditRowKind.ConflictCurrent,
-        MergeEditorPaneRowKind.Ours or MergeEditorPaneRowKind.Theirs => DiffEditRowKind.Changed,
-        MergeEditorPaneRowKind.Base => DiffEditRowKind.Base,
-        _ => DiffEditRowKind.Normal,
+        MergeEditorPaneRowKind.CurrentConflict => DiffEditRowKind.Conflict,
+        MergeEditorPaneRowKind.Ours or MergeEditorPaneRowKind.Theirs => DiffEditRowKind.Modified,
+        MergeEditorPaneRowKind.Base => DiffEditRowKind.Context,
+        _ => DiffEditRowKind.Context,
     };
 
     private void NotifySessionPropertiesChanged()
