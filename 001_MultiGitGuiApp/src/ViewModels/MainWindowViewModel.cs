@@ -10,7 +10,6 @@ using MultiGitGui.Core.Models;
 using MultiGitGui.Core.Services;
 using MultiGitGui.Core.Settings;
 using MultiGitGui.Ui.Localization;
-using MultiGitGui.Ui.Services;
 
 namespace MultiGitGui.App.ViewModels;
 

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MultiGitGui.App.Services;
 using MultiGitGui.Ui.Localization;
-using MultiGitGui.Ui.Services;
 
 namespace MultiGitGui.App.ViewModels;
 
