@@ -47,7 +47,7 @@ internal static class StartupEnvironmentSnapshot
         // apart from an empty one.
         var appleLanguages = macSnapshot.Status switch
         {
-            MacPreferredLanguagesReadStatus.Failed => "<unavailable>",
+            MacPreferredLanguagesReadStatus.Unavailable => "<unavailable>",
             MacPreferredLanguagesReadStatus.Empty => "<empty>",
             _ => string.Join(",", macSnapshot.Languages)
         };

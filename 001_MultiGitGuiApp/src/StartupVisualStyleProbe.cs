@@ -10,7 +10,7 @@ namespace MultiGitGui.App;
 internal static class StartupVisualStyleProbe
 {
     /// <summary>
-    /// Any failure while parsing arguments or locating storage falls back to Neumorphism so startup
+    /// Any failure while parsing arguments or locating storage falls back to Neumorphic so startup
     /// never aborts over the style choice.
     /// </summary>
     public static VisualStyle Resolve(string[] args)
@@ -23,20 +23,20 @@ internal static class StartupVisualStyleProbe
         }
         catch
         {
-            return VisualStyle.Neumorphism;
+            return VisualStyle.Neumorphic;
         }
     }
 
     /// <summary>
     /// Reads only ui.visualStyle from the settings JSON; missing, blank, non-object or unreadable
-    /// input all yield Neumorphism.
+    /// input all yield Neumorphic.
     /// </summary>
     internal static VisualStyle ReadStyle(string settingsFile)
     {
         try
         {
             if (string.IsNullOrWhiteSpace(settingsFile) || !File.Exists(settingsFile))
-                return VisualStyle.Neumorphism;
+                return VisualStyle.Neumorphic;
             using var stream = File.OpenRead(settingsFile);
             // Trailing commas and comments are tolerated so a hand-edited settings file still
             // yields its style.
@@ -48,7 +48,7 @@ internal static class StartupVisualStyleProbe
                     CommentHandling = JsonCommentHandling.Skip,
                 });
             if (document.RootElement.ValueKind != JsonValueKind.Object)
-                return VisualStyle.Neumorphism;
+                return VisualStyle.Neumorphic;
             foreach (var rootProperty in document.RootElement.EnumerateObject())
             {
                 // Scans instead of indexing so a "ui" of the wrong JSON kind is skipped rather
@@ -76,11 +76,11 @@ internal static class StartupVisualStyleProbe
                         Enum.IsDefined(style))
                     {
                         // IsDefined rejects numeric strings such as "42" that TryParse accepts but
-                        // that name no member; LiquidGlass is downgraded where the platform cannot
+                        // that name no member; NativeBlur is downgraded where the platform cannot
                         // host it.
-                        return style == VisualStyle.LiquidGlass &&
+                        return style == VisualStyle.NativeBlur &&
                                !NativeBackdropNormalizer.IsSupportedPlatform
-                            ? VisualStyle.Neumorphism
+                            ? VisualStyle.Neumorphic
                             : style;
                     }
                 }
@@ -90,6 +90,6 @@ internal static class StartupVisualStyleProbe
         {
             // Startup must survive corrupt or partially written settings.
         }
-        return VisualStyle.Neumorphism;
+        return VisualStyle.Neumorphic;
     }
 }

@@ -211,6 +211,13 @@ public sealed partial class OperationCoordinator : ObservableObject, IDisposable
         return succeeded;
     }
 
+    /// <summary>Runs one mutating git command for one repository and refreshes it afterwards.</summary>
+    public Task<bool> RunSingleAsync(
+        string operationName,
+        Func<CancellationToken, Task<Core.Git.GitCommandResult>> action,
+        string targetedRefreshPath)
+        => RunSingleAsync(operationName, action, [targetedRefreshPath]);
+
     /// <summary>
     /// Runs an out-of-process flow under the coordinator's single-operation gate.
     /// The action gets a toast it drives itself.

@@ -184,7 +184,7 @@ public sealed partial class ChangesViewModel : ObservableObject
         // Any failure reading the config or the file is ignored and leaves the message unchanged.
         try
         {
-            var template = await _queries.GetConfigValueAsync(repository.RepositoryPath, "commit.template");
+            var template = await _queries.GetConfigValueAsync(repository.RepositoryPath, "commit.template", CancellationToken.None);
             if (string.IsNullOrWhiteSpace(template) || !File.Exists(template))
             {
                 return;
@@ -217,7 +217,7 @@ public sealed partial class ChangesViewModel : ObservableObject
         var generation = _scopeGeneration;
         try
         {
-            var value = await _queries.GetConfigValueAsync(repository.RepositoryPath, "commit.gpgsign");
+            var value = await _queries.GetConfigValueAsync(repository.RepositoryPath, "commit.gpgsign", CancellationToken.None);
             var current = _scope.SingleRepository ?? (_scope.Repositories.Count > 0 ? _scope.Repositories[0] : null);
             if (generation == _scopeGeneration && ReferenceEquals(repository, current))
             {

@@ -86,7 +86,7 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
         try
         {
             // At most 10000 commits of the range are loaded into the plan.
-            var commits = await _scheduler.RunAsync(RepositoryPath, GitWorkKind.LocalRead, token => _queries.GetRangeCommitsAsync(RepositoryPath, revisionRange, maxCount: 10000, token), cancellationToken);
+            var commits = await _scheduler.RunAsync(RepositoryPath, GitWorkKind.LocalRead, token => _queries.GetRangeCommitsAsync(RepositoryPath, revisionRange, take: 10000, token), cancellationToken);
             ReplaceRows(commits);
             if (Rows.Count == 0)
                 Notice = _localization.Get("InteractiveRebaseNoCommits");
@@ -118,7 +118,7 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
         try
         {
             // In root mode the tip alone is the range, so all history reachable from it is loaded.
-            var commits = await _scheduler.RunAsync(RepositoryPath, GitWorkKind.LocalRead, token => _queries.GetRangeCommitsAsync(RepositoryPath, tip, maxCount: 10000, token), cancellationToken);
+            var commits = await _scheduler.RunAsync(RepositoryPath, GitWorkKind.LocalRead, token => _queries.GetRangeCommitsAsync(RepositoryPath, tip, take: 10000, token), cancellationToken);
             ReplaceRows(commits);
             if (Rows.Count == 0)
                 Notice = _localization.Get("InteractiveRebaseNoCommits");

@@ -75,7 +75,7 @@ public sealed partial class RefsViewModel : ObservableObject
                 Repository.RepositoryPath,
                 name,
                 startPoint: null,
-                switchAfterCreate: true,
+                checkout: true,
                 token),
             Repository.RepositoryPath);
         await ReloadLocalAsync();

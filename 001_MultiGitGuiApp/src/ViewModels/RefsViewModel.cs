@@ -886,7 +886,7 @@ public sealed partial class RefsViewModel : ObservableObject
 
         await coordinator.RunSingleAsync(
             Localization.Get("EditRemoteUrl"),
-            token => commands.SetRemoteUrlAsync(Repository.RepositoryPath, remote.Name, url, push: false, token),
+            token => commands.SetRemoteUrlAsync(Repository.RepositoryPath, remote.Name, url, pushUrl: false, token),
             Repository.RepositoryPath);
         await ReloadLocalAsync();
     }
@@ -1029,7 +1029,7 @@ public sealed partial class RefsViewModel : ObservableObject
         var tag = SelectedTag;
         await coordinator.RunSingleAsync(
             Localization.Get("PushTag"),
-            token => commands.PushTagAsync(Repository.RepositoryPath, remote, tag.Name, force: false, token),
+            token => commands.PushTagAsync(Repository.RepositoryPath, remote, tag.Name, delete: false, token),
             Repository.RepositoryPath);
     }
 }

@@ -295,7 +295,7 @@ public sealed partial class SearchViewModel : ObservableObject
                         },
                     },
                     token),
-                showAllOutcomes: false);
+                showSummary: false);
 
             // A superseded run returns without touching Groups, Notice or IsSearching, which now
             // belong to the newer search.

@@ -796,7 +796,7 @@ public sealed partial class WorkspaceSidebarViewModel : ObservableObject
                     Duration = TimeSpan.Zero
                 };
             },
-            countsAsAttempt: true);
+            showSummary: true);
 
         // Only successfully cloned directories are added. The prompt appears only when the
         // workspace has no project at all. Cancelling it leaves the clones on disk but untracked.
@@ -916,7 +916,7 @@ public sealed partial class WorkspaceSidebarViewModel : ObservableObject
                     Duration = outcome.Duration
                 };
             },
-            countsAsAttempt: true);
+            showSummary: true);
 
         if (!initialized)
         {

@@ -58,7 +58,7 @@ public sealed partial class CommitDetailsDialogViewModel : DialogViewModelBase<o
             workbench.Show(repo, request);
         });
         Localization = localization;
-        DetailsPane = new CommitDetailsViewModel(queries, scheduler);
+        DetailsPane = new CommitDetailsViewModel(queries, scheduler, null);
         // Details, loading, file and selection changes from the pane are re-raised here. A new
         // Details also resyncs the editable message and command states.
         DetailsPane.PropertyChanged += (_, e) =>
@@ -307,7 +307,7 @@ public sealed partial class CommitDetailsDialogViewModel : DialogViewModelBase<o
         var head = await _queries.ResolveRevisionAsync(repositoryPath, "HEAD", cancellationToken);
         if (head is null) return new RewriteEligibility(false, false, false, false, _localization.Get("CommitDetailsDrifted"));
 
-        var status = await _queries.GetStatusAsync(repositoryPath, refresh: true, cancellationToken);
+        var status = await _queries.GetStatusAsync(repositoryPath, isBackgroundRefresh: false, cancellationToken);
         // A faulted status, or a status for a different work tree than this repository, means the
         // view no longer matches the repository.
         if (status.IsFaulted || (!string.IsNullOrEmpty(status.WorkTreePath) && !PathComparer.Equals(status.WorkTreePath, repositoryPath)))

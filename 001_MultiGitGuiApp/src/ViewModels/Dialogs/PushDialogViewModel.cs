@@ -469,7 +469,7 @@ public sealed partial class PushDialogViewModel : AsyncGitDialogViewModelBase<Pu
         return await _scheduler.RunAsync(
             target.RepositoryPath,
             GitWorkKind.LocalRead,
-            token => _queries.GetStatusAsync(target.RepositoryPath, includeAheadBehind: true, token),
+            token => _queries.GetStatusAsync(target.RepositoryPath, isBackgroundRefresh: false, token),
             cancellationToken);
     }
 

@@ -141,7 +141,7 @@ public sealed partial class SetupWizardViewModel : DialogViewModelBase<object>
     [RelayCommand]
     private async Task BrowseDataAsync()
     {
-        string? picked = await _dialogs.PickFolderAsync(title: Localization.Get("StorageSetupPath"), initial: CustomPath);
+        string? picked = await _dialogs.PickFolderAsync(title: Localization.Get("StorageSetupPath"), startPath: CustomPath);
         if (!string.IsNullOrEmpty(picked))
         {
             // UseDefault is cleared first so the final ValidateData call, triggered by CustomPath,
@@ -153,19 +153,19 @@ public sealed partial class SetupWizardViewModel : DialogViewModelBase<object>
 
     [RelayCommand] private async Task BrowseExecutableAsync()
     {
-        string? picked = await _dialogs.PickFileAsync(title: Localization.Get("GitExecutable"), initial: ExecutablePath);
+        string? picked = await _dialogs.PickFileAsync(title: Localization.Get("GitExecutable"), startPath: ExecutablePath);
         if (!string.IsNullOrEmpty(picked)) ExecutablePath = picked;
     }
 
     [RelayCommand] private async Task BrowseHomeAsync()
     {
-        string? picked = await _dialogs.PickFolderAsync(title: Localization.Get("GitHome"), initial: HomeDirectory);
+        string? picked = await _dialogs.PickFolderAsync(title: Localization.Get("GitHome"), startPath: HomeDirectory);
         if (!string.IsNullOrEmpty(picked)) HomeDirectory = picked;
     }
 
     [RelayCommand] private async Task BrowseGlobalConfigAsync()
     {
-        string? picked = await _dialogs.PickFileAsync(title: Localization.Get("GitGlobalConfig"), initial: GlobalConfigPath);
+        string? picked = await _dialogs.PickFileAsync(title: Localization.Get("GitGlobalConfig"), startPath: GlobalConfigPath);
         if (!string.IsNullOrEmpty(picked)) GlobalConfigPath = picked;
     }
 

@@ -1358,9 +1358,9 @@ public sealed partial class GerritHelperViewModel : ObservableObject, IDisposabl
 
         await _gitOperations.RunExternalAsync<GerritChangeInfo?>(
             _localization.Get("GerritCherryPickOperation"),
-            affectedRepositories: 1,
-            cancellable: true,
-            operation: async (toast, token) =>
+            totalCount: 1,
+            indeterminate: true,
+            action: async (toast, token) =>
             {
                 try
                 {
