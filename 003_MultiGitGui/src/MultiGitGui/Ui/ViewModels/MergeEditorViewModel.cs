@@ -316,7 +316,7 @@ public sealed partial class MergeEditorViewModel : ObservableObject
     private static MergeEditorPaneRowKind PaneKind(MergeSideRowKind kind, bool isCurrent, MergeEditorPaneRowKind sideKind)
     {
         // Rows outside any conflict are never highlighted, whichever conflict is current.
-        if (kind == MergeSideRowKind.Normal)
+        if (kind == MergeSideRowKind.Context)
             return MergeEditorPaneRowKind.Normal;
         return isCurrent ? MergeEditorPaneRowKind.CurrentConflict : sideKind;
     }
@@ -596,7 +596,7 @@ public sealed partial class MergeEditorViewModel : ObservableObject
             RebuildResultSession();
         // Row identities are rebuilt after the external edit without flagging the document dirty a
         // second time. The document's own change already did that.
-        ResultSession!.RebuildLeftIdentityRows(markDocumentDirty: false);
+        ResultSession!.RebuildLeftIdentityRows();
         // The undo and redo callbacks drive ResultDocument's own history and then restore the
         // matching span table. The two must stay in step, or later accepts will hit the wrong
         // lines.
@@ -609,7 +609,7 @@ public sealed partial class MergeEditorViewModel : ObservableObject
     {
         if (ResultSession is null)
             RebuildResultSession();
-        ResultSession!.RebuildLeftIdentityRows(markDocumentDirty: false);
+        ResultSession!.RebuildLeftIdentityRows();
         ResultSession.PushExternal(
             () => ApplyWholeFileHistory(beforeSpans, afterSpans, redo: false),
             () => ApplyWholeFileHistory(beforeSpans, afterSpans, redo: true));
@@ -634,7 +634,7 @@ public sealed partial class MergeEditorViewModel : ObservableObject
         }
 
         ApplyCurrentConflictHighlight(CurrentConflictIndex);
-        ResultSession?.RebuildLeftIdentityRows(markDocumentDirty: false);
+        ResultSession?.RebuildLeftIdentityRows();
         OnPropertyChanged(nameof(MergeEditorCountText));
         NotifyConflictStateChanged();
         ConflictNavigationRequested?.Invoke(this, CurrentConflictIndex);
@@ -658,7 +658,7 @@ public sealed partial class MergeEditorViewModel : ObservableObject
         }
 
         ApplyCurrentConflictHighlight(CurrentConflictIndex);
-        ResultSession?.RebuildLeftIdentityRows(markDocumentDirty: false);
+        ResultSession?.RebuildLeftIdentityRows();
         OnPropertyChanged(nameof(MergeEditorCountText));
         NotifyConflictStateChanged();
         ConflictNavigationRequested?.Invoke(this, CurrentConflictIndex);
