@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -197,6 +198,21 @@ public partial class MergeEditorView : UserControl
         _pendingConflictIndex = null;
         SyncConflictMenuEnabled(OursPane.ContextMenu);
         SyncConflictMenuEnabled(TheirsPane.ContextMenu);
+    }
+
+    /// <summary>
+    /// The four per-block picks (the items without a command) are enabled only while a conflict is
+    /// armed; Copy stays enabled.
+    /// </summary>
+    private void SyncConflictMenuEnabled(ContextMenu? menu)
+    {
+        if (menu is null)
+            return;
+        foreach (var item in menu.Items.OfType<MenuItem>())
+        {
+            if (item.Command is null)
+                item.IsEnabled = _pendingConflictIndex is not null;
+        }
     }
 
     /// <summary>
