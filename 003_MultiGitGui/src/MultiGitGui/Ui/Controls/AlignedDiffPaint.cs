@@ -46,6 +46,7 @@ internal sealed class AlignedDiffPaint
     public IBrush RemovedFill => Brush("MggRemovedFillBrush", Color.FromArgb(0x38, 0xF8, 0x51, 0x49));
     public IBrush Added => Brush("MggAddedBrush", Color.FromArgb(0xFF, 0x2E, 0xA0, 0x43));
     public IBrush Removed => Brush("MggRemovedBrush", Color.FromArgb(0xFF, 0xF8, 0x51, 0x49));
+    public IBrush ConflictFill => Brush("MggConflictFillBrush", Color.FromArgb(0x38, 0xE3, 0x8C, 0x00));
     public IBrush Conflict => Brush("MggConflictBrush", Color.FromArgb(0xFF, 0xE3, 0x8C, 0x00));
     public IBrush InlineChanged => Brush("MggInlineChangedBrush", Color.FromArgb(0x66, 0xE3, 0x8C, 0x00));
     public IBrush SearchHighlight => Brush("MggSearchHighlightBrush", Color.FromArgb(0x80, 0xF5, 0x9E, 0x0B));

@@ -153,7 +153,7 @@ public sealed partial class AlignedDiffView
     }
 
     /// <summary>Row background: added and removed lines by kind; a modified row is removed on the
-    /// left and added on the right; a row this pane has no line for is a grey filler.</summary>
+    /// left and added on the right, a conflict row amber; a row this pane has no line for is a grey filler.</summary>
     private IBrush? RowFill(DiffEditRow row, bool hasText, bool ghost)
     {
         var paint = Paint;
@@ -166,6 +166,7 @@ public sealed partial class AlignedDiffView
             DiffEditRowKind.Added => paint.AddedFill,
             DiffEditRowKind.Removed => paint.RemovedFill,
             DiffEditRowKind.Modified => Side == DiffEditSide.Left ? paint.RemovedFill : paint.AddedFill,
+            DiffEditRowKind.Conflict => paint.ConflictFill,
             _ => null,
         };
     }

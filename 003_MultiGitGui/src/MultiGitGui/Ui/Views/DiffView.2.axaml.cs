@@ -140,7 +140,7 @@ namespace MultiGitGui.Ui.Views
 
             var pos = e.GetPosition(UnifiedPane);
             int viewLine = UnifiedPane.HitTestPoint(pos).ViewLine;
-            var row = vm.MapViewLineToRow(viewLine, DiffEditSide.Target);
+            var row = vm.MapViewLineToRow(viewLine, DiffEditSide.Right);
             if (row != null && row.RowKind == Ui.ViewModels.DiffRowKind.ContextSkip)
                 vm.ExpandContextCommand.Execute(row);
         }

@@ -8,6 +8,7 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using MultiGitGui.Core.Editor;
 using MultiGitGui.Core.Git;
+using MultiGitGui.Core.SyntaxHighlighting;
 using MultiGitGui.Ui.Controls;
 using MultiGitGui.Ui.ViewModels;
 
@@ -184,6 +185,12 @@ public partial class DiffView : UserControl
             if (UnifiedPane is not null) UnifiedPane.ShowGhostLines = false;
             SubscribePaneEvents();
         }
+
+        // Syntax colours follow the language of the document's first file.
+        var language = SyntaxLanguageDetector.Detect(vm.Document?.Files.FirstOrDefault()?.Path ?? string.Empty);
+        UnifiedPane.SyntaxLanguage = language;
+        LeftPane.SyntaxLanguage = language;
+        RightPane.SyntaxLanguage = language;
 
         // Opposite panes are wired before the selection is pushed and the bars are updated. This
         // keeps the later steps working with the new session's panes.
