@@ -1,0 +1,44 @@
+using System.Runtime.InteropServices;
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Themes.Fluent;
+
+namespace MultiGitGui.Tests;
+
+/// <summary>
+/// One headless Avalonia session (Skia drawing) shared by the UI tests; each test runs its body on
+/// the session's UI thread. xunit 2 has no Avalonia runner, so the session is started here.
+/// </summary>
+internal static class HeadlessUi
+{
+    private static readonly Lazy<HeadlessUnitTestSession> Session =
+        new(() => HeadlessUnitTestSession.StartNew(typeof(HeadlessUi)));
+
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<TestApp>()
+            .UseSkia()
+            .WithInterFont()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+
+    public static void Run(Func<Task> body) =>
+        Session.Value.Dispatch(async () =>
+        {
+            await body();
+            return true;
+        }, CancellationToken.None).GetAwaiter().GetResult();
+
+    /// <summary>The colour of one pixel of a captured frame.</summary>
+    public static Color Pixel(WriteableBitmap frame, int x, int y)
+    {
+        using var buffer = frame.Lock();
+        // Bgra8888 read as one little-endian word is 0xAARRGGBB.
+        return Color.FromUInt32((uint)Marshal.ReadInt32(buffer.Address, y * buffer.RowBytes + x * 4));
+    }
+
+    private sealed class TestApp : Application
+    {
+        public override void Initialize() => Styles.Add(new FluentTheme());
+    }
+}
