@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
+using Avalonia.Platform;
 using Avalonia.Themes.Fluent;
 
 namespace MultiGitGui.Tests;
@@ -33,8 +34,11 @@ internal static class HeadlessUi
     public static Color Pixel(WriteableBitmap frame, int x, int y)
     {
         using var buffer = frame.Lock();
-        // Bgra8888 read as one little-endian word is 0xAARRGGBB.
-        return Color.FromUInt32((uint)Marshal.ReadInt32(buffer.Address, y * buffer.RowBytes + x * 4));
+        var offset = y * buffer.RowBytes + x * 4;
+        byte At(int i) => Marshal.ReadByte(buffer.Address, offset + i);
+        return buffer.Format == PixelFormat.Rgba8888
+            ? Color.FromRgb(At(0), At(1), At(2))
+            : Color.FromRgb(At(2), At(1), At(0));
     }
 
     private sealed class TestApp : Application
