@@ -55,7 +55,9 @@ public sealed partial class AlignedDiffView
                 context.FillRectangle(fill, rowRect);
             if (hover == entry.ViewLine)
                 context.FillRectangle(paint.Hover, rowRect);
-            if (selection is { HasTextSpan: false } && selection.CoversViewLine(entry.ViewLine))
+            // A plain click leaves a one-line block; only a block of several lines is shaded.
+            if (selection is { HasTextSpan: false } && selection.BlockStart != selection.BlockEnd
+                && selection.CoversViewLine(entry.ViewLine))
                 context.FillRectangle(paint.Selection, rowRect);
 
             using (context.PushClip(textArea))
