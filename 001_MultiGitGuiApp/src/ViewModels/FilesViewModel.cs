@@ -367,7 +367,7 @@ public sealed partial class FilesViewModel : ObservableObject
             Title = Localization.Get("FilesRename"),
             Label = Localization.Get("Rename"),
             InitialValue = node.Name,
-            Validate = value => IsValidNewName(directory, node.Name, value) ? null : Localization.Get("FilesNameInvalid"),
+            Validate = value => IsValidNewName(directory, node.Name, value) ? null! : Localization.Get("FilesNameInvalid"),
         });
         if (name is null || name.Trim() == node.Name)
         {

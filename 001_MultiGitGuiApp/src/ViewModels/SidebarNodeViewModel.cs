@@ -14,10 +14,22 @@ public enum SidebarNodeKind
 /// A node of the workspace sidebar tree: a project, or a repository with the repositories nested
 /// inside its folder as children.
 /// </summary>
-public abstract partial class SidebarNodeViewModel : ObservableObject
+public abstract class SidebarNodeViewModel : ObservableObject
 {
-    [ObservableProperty]
     private bool _isExpanded;
+
+    /// <summary>Every change by the user is saved back to the workspace.</summary>
+    public bool IsExpanded
+    {
+        get => _isExpanded;
+        set
+        {
+            if (SetProperty(ref _isExpanded, value))
+            {
+                PersistExpanded(value);
+            }
+        }
+    }
 
     /// <summary>Unique across the whole tree, so selection and expansion survive a rebuild.</summary>
     public abstract string Id { get; }
@@ -40,6 +52,4 @@ public abstract partial class SidebarNodeViewModel : ObservableObject
     protected void InitializeExpanded(bool expanded) => _isExpanded = expanded;
 
     protected abstract void PersistExpanded(bool expanded);
-
-    partial void OnIsExpandedChanged(bool value) => PersistExpanded(value);
 }

@@ -27,6 +27,12 @@ public interface IGitQueryService
     Task<IReadOnlyList<GrepMatch>> GrepAsync(string repositoryPath, GrepQuery query, CancellationToken cancellationToken);
     Task<IReadOnlyList<string>> FindFilesAsync(
         string repositoryPath, string pattern, int max, CancellationToken cancellationToken);
+    /// <summary>Tracked and untracked, not ignored, files whose path or name contains <paramref name="needle"/>.</summary>
+    Task<IReadOnlyList<string>> ListMatchingWorkingTreeFilesAsync(
+        string repositoryPath, string needle, int max, CancellationToken cancellationToken);
+    /// <summary>The paths a clean with <paramref name="request"/> would remove.</summary>
+    Task<IReadOnlyList<string>> GetCleanCandidatesAsync(
+        string repositoryPath, CleanRequest request, CancellationToken cancellationToken);
     Task<CheckoutCandidate> InspectCheckoutAsync(string repositoryPath, string branchName, CancellationToken cancellationToken);
     Task<byte[]?> ReadIndexStageAsync(string repositoryPath, string path, IndexStage stage, CancellationToken cancellationToken);
     Task<byte[]?> ReadBlobAsync(string repositoryPath, string revision, string path, CancellationToken cancellationToken);
