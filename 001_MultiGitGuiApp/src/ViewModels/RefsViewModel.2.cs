@@ -290,7 +290,7 @@ public sealed partial class RefsViewModel : ObservableObject
             targetCount: result.SelectedTargets.Count * 2,
             async (progress, token) => await rebaseFlow.RunPreparedAsync(
                 result,
-                prepareUpstream: null,
+                pathToName: null,
                 progress,
                 token,
                 prepared => operations.RebaseAsync(
