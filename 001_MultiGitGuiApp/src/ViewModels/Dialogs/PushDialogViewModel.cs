@@ -4,7 +4,7 @@ using MultiGitGui.App.Services;
 using MultiGitGui.Core;
 using MultiGitGui.Core.Git;
 using MultiGitGui.Core.Models;
-using MultiGitGui.Core.PathUtilities;
+using static MultiGitGui.Core.PathUtilities;
 using MultiGitGui.Core.Services;
 using MultiGitGui.Core.Settings;
 using MultiGitGui.Ui.Collections;
@@ -468,8 +468,8 @@ public sealed partial class PushDialogViewModel : AsyncGitDialogViewModelBase<Pu
         }
         return await _scheduler.RunAsync(
             target.RepositoryPath,
-            GitWorkKind.Read,
-            token => _queries.GetStatusAsync(target.RepositoryPath, includeAheadBehind: true, token),
+            GitWorkKind.LocalRead,
+            token => _queries.GetStatusAsync(target.RepositoryPath, isBackgroundRefresh: false, token),
             cancellationToken);
     }
 
@@ -498,7 +498,7 @@ public sealed partial class PushDialogViewModel : AsyncGitDialogViewModelBase<Pu
         }
         var remotes = await _scheduler.RunAsync(
             target.RepositoryPath,
-            GitWorkKind.Read,
+            GitWorkKind.LocalRead,
             token => _queries.GetRemotesAsync(target.RepositoryPath, token),
             cancellationToken);
         // A live result is published back to the metadata cache so later cached reads see it.
