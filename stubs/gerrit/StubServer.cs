@@ -142,6 +142,16 @@ public static partial class StubServer
             change.AddMessage(user!.Id, text.ToString());
             await Json(context, new JsonObject { ["labels"] = applied });
         });
+        MapChange(app, store, "POST", "/revisions/{revision}/rebase", (context, change, user) =>
+            Json(context, ChangeJson.Change(store, store.Rebase(change, Revision(context), user!), new HashSet<string>(), user, BaseUrl(context))));
+        MapChange(app, store, "POST", "/revisions/{revision}/cherrypick", async (context, change, user) =>
+        {
+            var destination = (await JsonNode.ParseAsync(context.Request.Body))?["destination"]?.GetValue<string>() ?? "";
+            var picked = store.CherryPick(change, Revision(context), destination, user!);
+            await Json(context, ChangeJson.Change(store, picked, new HashSet<string>(), user, BaseUrl(context)));
+        });
+        MapChange(app, store, "POST", "/submit", (context, change, user) =>
+            Json(context, ChangeJson.Change(store, store.Submit(change, user!), new HashSet<string>(), user, BaseUrl(context))));
         MapLifecycle(app, store, "/wip", c => c.Wip ? "Change is already work in progress" : null, c => c.Wip = true, "Set Work In Progress");
         MapLifecycle(app, store, "/ready", c => c.Wip ? null : "Change is already ready for review", c => c.Wip = false, "Set Ready For Review");
         MapLifecycle(app, store, "/private", c => c.Private ? "Change is already private" : null, c => c.Private = true, "Set private");
@@ -214,6 +224,10 @@ public static partial class StubServer
         {
             await Text(context, 400, ex.Message);
         }
+        catch (StubRefusal ex)
+        {
+            await Text(context, ex.Status, ex.Message);
+        }
         finally
         {
             store.Gate.Release();
@@ -263,6 +277,8 @@ public static partial class StubServer
         context.Response.Headers.WWWAuthenticate = "Basic realm=\"Gerrit Code Review\"";
         return Text(context, 401, "Unauthorized");
     }
+
+    private static string Revision(HttpContext context) => context.Request.RouteValues["revision"]!.ToString()!;
 
     private static HashSet<string> Options(HttpContext context) =>
         [.. context.Request.Query["o"].Select(o => o!.ToUpperInvariant())];

@@ -215,24 +215,8 @@ public sealed partial class StubStore
                     continue;
                 }
 
-                var now = DateTime.UtcNow;
-                if (change is null)
-                {
-                    change = new Change
-                    {
-                        Number = Changes.Count == 0 ? 1 : Changes.Max(c => c.Number) + 1,
-                        Project = project, Branch = branch, ChangeId = changeId, Owner = user.Id, Created = now,
-                    };
-                    Changes.Add(change);
-                }
-
-                commit.Number = change.PatchSets.Count + 1;
-                commit.Uploader = user.Id;
-                commit.Created = now;
-                change.PatchSets.Add(commit);
-                change.Subject = commit.Message.Split('\n')[0];
+                change = AddPatchSet(change ?? NewChange(project, branch, changeId, user), commit, user);
                 change.Votes.Clear();
-                change.AddMessage(user.Id, $"Uploaded patch set {commit.Number}.");
                 refUpdates.Add($"update {PatchSetRef(change.Number, commit.Number)} {commit.Revision}");
                 touched.Add(change);
                 report.Add($"{baseUrl}c/{change.Number} {change.Subject}");
@@ -249,6 +233,29 @@ public sealed partial class StubStore
 
         SaveChanges();
         return report;
+    }
+
+    private Change NewChange(string project, string branch, string changeId, Account owner)
+    {
+        var change = new Change
+        {
+            Number = Changes.Count == 0 ? 1 : Changes.Max(c => c.Number) + 1,
+            Project = project, Branch = branch, ChangeId = changeId, Owner = owner.Id, Created = DateTime.UtcNow,
+        };
+        Changes.Add(change);
+        return change;
+    }
+
+    /// <summary>Makes <paramref name="commit"/> the change's next patch set (votes stay; a push clears them) with a message.</summary>
+    private static Change AddPatchSet(Change change, PatchSet commit, Account user, string? message = null)
+    {
+        commit.Number = change.PatchSets.Count + 1;
+        commit.Uploader = user.Id;
+        commit.Created = DateTime.UtcNow;
+        change.PatchSets.Add(commit);
+        change.Subject = commit.Message.Split('\n')[0];
+        change.AddMessage(user.Id, message ?? $"Uploaded patch set {commit.Number}.");
+        return change;
     }
 
     public static string PatchSetRef(int change, int patchSet) => $"refs/changes/{change % 100:D2}/{change}/{patchSet}";
@@ -317,6 +324,13 @@ public sealed partial class StubStore
     /// <summary>Runs git in <paramref name="directory"/>; returns its output, throws with its error text on failure.</summary>
     public static string Git(string directory, string? input, params string[] args)
     {
+        var (code, output, error) = RunGit(directory, input, args);
+        return code == 0 ? output : throw new InvalidOperationException($"git {string.Join(' ', args)}: {error}");
+    }
+
+    /// <summary>Runs git in <paramref name="directory"/>; returns its exit code, output and error text.</summary>
+    private static (int Code, string Output, string Error) RunGit(string directory, string? input, params string[] args)
+    {
         var start = new ProcessStartInfo("git") { WorkingDirectory = directory, RedirectStandardInput = input is not null, RedirectStandardOutput = true, RedirectStandardError = true };
         args.ToList().ForEach(start.ArgumentList.Add);
         using var process = Process.Start(start)!;
@@ -329,7 +343,7 @@ public sealed partial class StubStore
         var error = process.StandardError.ReadToEndAsync();
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
-        return process.ExitCode == 0 ? output : throw new InvalidOperationException($"git {string.Join(' ', args)}: {error.Result}");
+        return (process.ExitCode, output, error.Result);
     }
 
     [GeneratedRegex(@"^Change-Id: (I[0-9a-f]{40})\s*$", RegexOptions.Multiline)]

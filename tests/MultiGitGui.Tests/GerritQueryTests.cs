@@ -1,12 +1,5 @@
-using GerritStub;
-using Microsoft.AspNetCore.Builder;
-using MultiGitGui.Core.Bootstrap;
 using MultiGitGui.Core.Gerrit;
 using MultiGitGui.Core.Gerrit.Query;
-using MultiGitGui.Core.Gerrit.Security;
-using MultiGitGui.Core.Git;
-using MultiGitGui.Core.Settings;
-using MultiGitGui.Core.Storage;
 
 namespace MultiGitGui.Tests;
 
@@ -18,78 +11,31 @@ public sealed class GerritQueryTests(GerritQueryTests.Server server) : IClassFix
 {
     private const string HookedSubject = "Fix the frobnicator";
 
-    /// <summary>The stand-in with accounts alice and bob and project demo; alice pushed 101 changes, bob one.</summary>
-    public sealed class Server : IAsyncLifetime
+    /// <summary>The stand-in, where alice pushed 101 changes and bob one.</summary>
+    public sealed class Server : GerritStubHost
     {
-        private readonly TempFolder _stubData = new();
-        private readonly List<TempFolder> _appData = [];
-        private readonly GitRepoFixture _clone = new();
-        private WebApplication? _app;
-
-        public string BaseUrl { get; private set; } = "";
-
-        public async Task InitializeAsync()
+        public override async Task InitializeAsync()
         {
-            var options = new StubOptions { DataDir = _stubData.Path };
-            options.Accounts.AddRange(["alice:alice-pw", "bob:bob-pw"]);
-            options.Projects.Add("demo");
-            _app = await StubServer.StartAsync(options);
-            BaseUrl = StubServer.BaseUrl(_app);
-            string Remote(string user) => BaseUrl.Replace("http://", $"http://{user}:{user}-pw@") + "a/demo";
-
-            _clone.Git("remote", "add", "origin", Remote("alice"));
-            _clone.Git("fetch", "-q", "origin");
-            _clone.Git("reset", "-q", "--hard", "origin/main");
-            var settings = new SettingsStore(Storage());
-            var hook = await new GerritHookService(new LibGitRepositoryFactory(settings)).InstallAsync(_clone.Path, null, Remote("alice"), CancellationToken.None);
-            Assert.True(hook.Succeeded, hook.Message);
-
-            var head = _clone.Git("rev-parse", "HEAD").Trim();
+            await base.InitializeAsync();
+            var head = Clone.Git("rev-parse", "HEAD").Trim();
             for (var i = 1; i <= 100; i++)
             {
-                head = _clone.Git("commit-tree", "HEAD^{tree}", "-p", head, "-m", $"Change {i}\n\nChange-Id: I{i:x40}").Trim();
+                head = Clone.Git("commit-tree", "HEAD^{tree}", "-p", head, "-m", $"Change {i}\n\nChange-Id: I{i:x40}").Trim();
             }
 
-            _clone.Git("reset", "-q", head);
-            _clone.Write("a.txt", "frobnicator\n");
-            _clone.Commit(HookedSubject);
-            _clone.Git("push", "-q", "origin", "HEAD:refs/for/main");
+            Clone.Git("reset", "-q", head);
+            Clone.Write("a.txt", "frobnicator\n");
+            Clone.Commit(HookedSubject);
+            Clone.Git("push", "-q", "origin", "HEAD:refs/for/main");
 
-            _clone.Git("checkout", "-q", "-b", "side", "origin/main");
-            _clone.Write("b.txt", "bob\n");
-            _clone.Commit("Bob's change");
-            _clone.Git("push", "-q", Remote("bob"), "HEAD:refs/for/main");
+            Clone.Git("checkout", "-q", "-b", "side", "origin/main");
+            Clone.Write("b.txt", "bob\n");
+            Clone.Commit("Bob's change");
+            Clone.Git("push", "-q", Remote("bob"), "HEAD:refs/for/main");
         }
 
         /// <summary>The query service of a program whose settings point at the stand-in as alice, with this password stored.</summary>
-        public GerritQueryService Connect(string password)
-        {
-            var storage = Storage();
-            var settings = new SettingsStore(storage);
-            settings.Update(s =>
-            {
-                s.Gerrit.BaseUrl = BaseUrl;
-                s.Gerrit.Username = "alice";
-            });
-            var credentials = new MachineBoundGerritCredentialStore(storage, new MachineFingerprintProvider());
-            Assert.True(credentials.TrySave(password, out var error), error);
-            return new GerritQueryService(new GerritGatewayFactory(settings, credentials));
-        }
-
-        private StorageLocationService Storage()
-        {
-            var folder = new TempFolder();
-            _appData.Add(folder);
-            return StorageLocationService.Resolve(BootstrapOptions.Parse(["--data-dir", folder.Path]));
-        }
-
-        public async Task DisposeAsync()
-        {
-            await _app!.StopAsync();
-            _clone.Dispose();
-            _stubData.Dispose();
-            _appData.ForEach(f => f.Dispose());
-        }
+        public GerritQueryService Connect(string password) => new(Factory(password));
     }
 
     [Fact]
