@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MultiGitGui.App.Services;
 using MultiGitGui.App.ViewModels.Dialogs;
-using MultiGitGui.App.ViewModels.Models;
 using MultiGitGui.Core;
 using MultiGitGui.Core.Git;
 using MultiGitGui.Core.Models;
@@ -421,16 +420,16 @@ public sealed partial class RebaseWorkbenchViewModel
         // Aborting is shown as Planning, and any phase not listed keeps the current page phase.
         var mapped = snapshot.Phase switch
         {
-            RebaseSessionPhase.NotStarted or RebaseSessionPhase.PlanReady
+            RebaseSessionPhase.None or RebaseSessionPhase.Captured
                 or RebaseSessionPhase.Aborting => RebaseWorkbenchPhase.Planning,
             RebaseSessionPhase.Starting => RebaseWorkbenchPhase.Running,
-            RebaseSessionPhase.EditStopped => RebaseWorkbenchPhase.EditStop,
-            RebaseSessionPhase.EmptyStopped => RebaseWorkbenchPhase.EmptyStop,
-            RebaseSessionPhase.ConflictStopped => RebaseWorkbenchPhase.ConflictStop,
-            RebaseSessionPhase.ErrorStopped => RebaseWorkbenchPhase.ErrorStop,
+            RebaseSessionPhase.EditStop => RebaseWorkbenchPhase.EditStop,
+            RebaseSessionPhase.EmptyStop => RebaseWorkbenchPhase.EmptyStop,
+            RebaseSessionPhase.ConflictStop => RebaseWorkbenchPhase.ConflictStop,
+            RebaseSessionPhase.ErrorStop => RebaseWorkbenchPhase.ErrorStop,
             RebaseSessionPhase.Completed => RebaseWorkbenchPhase.Completed,
             RebaseSessionPhase.Aborted => RebaseWorkbenchPhase.Aborted,
-            RebaseSessionPhase.Foreign => RebaseWorkbenchPhase.Foreign,
+            RebaseSessionPhase.Degraded => RebaseWorkbenchPhase.Foreign,
             _ => Phase,
         };
 
@@ -740,7 +739,7 @@ public sealed partial class RebaseWorkbenchViewModel
     private void OnRepositoryStatusChanged(object? sender, PropertyChangedEventArgs e)
     {
         // A null or empty name means every property changed.
-        if (e.PropertyName is null or "" or nameof(RepositoryEntryViewModel.Snapshot))
+        if (e.PropertyName is null or "" or nameof(RepositoryStatusViewModel.Snapshot))
         {
             RebuildDetailFiles();
             OpenConflictsCommand.NotifyCanExecuteChanged();

@@ -7,7 +7,7 @@ using MultiGitGui.App.Services;
 using MultiGitGui.Core.Git;
 using MultiGitGui.Core.Models;
 using MultiGitGui.Core.Services;
-using MultiGitGui.Core.PathUtilities;
+using static MultiGitGui.Core.PathUtilities;
 using MultiGitGui.Ui.Collections;
 using MultiGitGui.Ui.Localization;
 
@@ -58,7 +58,7 @@ public sealed partial class CommitDetailsDialogViewModel : DialogViewModelBase<o
             workbench.Show(repo, request);
         });
         Localization = localization;
-        DetailsPane = new CommitDetailsViewModel(queries, scheduler);
+        DetailsPane = new CommitDetailsViewModel(queries, scheduler, null);
         // Details, loading, file and selection changes from the pane are re-raised here. A new
         // Details also resyncs the editable message and command states.
         DetailsPane.PropertyChanged += (_, e) =>
@@ -203,7 +203,7 @@ public sealed partial class CommitDetailsDialogViewModel : DialogViewModelBase<o
         Error = null;
         try
         {
-            var result = await _scheduler.RunAsync(Repository.RepositoryPath, GitWorkKind.Mutation, token =>
+            var result = await _scheduler.RunAsync(Repository.RepositoryPath, GitWorkKind.LocalWrite, token =>
                 _rebase.AmendMessageOnlyAsync(Repository.RepositoryPath, EditableMessage, token),
                 _lifetime.Token);
             if (!result.Succeeded)
@@ -273,7 +273,7 @@ public sealed partial class CommitDetailsDialogViewModel : DialogViewModelBase<o
         {
             var eligibility = await _scheduler.RunAsync(
                 Repository.RepositoryPath,
-                GitWorkKind.BackgroundRead,
+                GitWorkKind.LocalRead,
                 token => ResolveEligibilityAsync(token),
                 cancellationToken);
             IsHead = eligibility.IsHead;
@@ -307,7 +307,7 @@ public sealed partial class CommitDetailsDialogViewModel : DialogViewModelBase<o
         var head = await _queries.ResolveRevisionAsync(repositoryPath, "HEAD", cancellationToken);
         if (head is null) return new RewriteEligibility(false, false, false, false, _localization.Get("CommitDetailsDrifted"));
 
-        var status = await _queries.GetStatusAsync(repositoryPath, refresh: true, cancellationToken);
+        var status = await _queries.GetStatusAsync(repositoryPath, isBackgroundRefresh: false, cancellationToken);
         // A faulted status, or a status for a different work tree than this repository, means the
         // view no longer matches the repository.
         if (status.IsFaulted || (!string.IsNullOrEmpty(status.WorkTreePath) && !PathComparer.Equals(status.WorkTreePath, repositoryPath)))
