@@ -7,7 +7,6 @@ using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using MultiGitGui.App.Dialogs;
 using MultiGitGui.App.Services;
 using MultiGitGui.App.ViewModels;
 using MultiGitGui.App.ViewModels.Dialogs;
@@ -434,9 +433,9 @@ namespace MultiGitGui.App.Views
 			SplitterPersistence.OnSplitterReleased(
 				SidebarSplitter,
 				DataContext as MainWindowViewModel,
-				isWidth: true,
-				minimum: 1,
-				maximum: 2,
+				horizontal: true,
+				paneIndex: 1,
+				minDefinitions: 2,
 				canResize: model => model.CanResizeSidebar,
 				persist: (model, width) => model.PersistSidebarWidth(width),
 				apply: ApplySidebarColumns);
@@ -447,9 +446,9 @@ namespace MultiGitGui.App.Views
 			SplitterPersistence.OnSplitterReleased(
 				OutputSplitter,
 				DataContext as MainWindowViewModel,
-				isWidth: false,
-				minimum: 2,
-				maximum: 3,
+				horizontal: false,
+				paneIndex: 2,
+				minDefinitions: 3,
 				canResize: model => model.CanResizeOutputPanel,
 				persist: (model, height) => model.PersistOutputPanelHeight(height),
 				apply: ApplyOutputDockRows);
@@ -461,10 +460,10 @@ namespace MultiGitGui.App.Views
 				DataContext as MainWindowViewModel,
 				e.NewSize.Height,
 				OutputDockGrid,
-				isWidth: false,
-				minimum: 2,
+				horizontal: false,
+				paneIndex: 2,
 				updateAvailable: (model, height) => model.UpdateOutputPanelAvailableHeight(height),
-				syncActual: (model, actual) => model.SyncOutputPanelHeightFromActual(actual));
+				syncFromActual: (model, actual) => model.SyncOutputPanelHeightFromActual(actual));
 		}
 
 		private void OnShellContentGridSizeChanged(object? sender, SizeChangedEventArgs e)
@@ -473,18 +472,18 @@ namespace MultiGitGui.App.Views
 				DataContext as MainWindowViewModel,
 				e.NewSize.Width,
 				ShellContentGrid,
-				isWidth: true,
-				minimum: 1,
+				horizontal: true,
+				paneIndex: 1,
 				updateAvailable: (model, width) => model.UpdateSidebarAvailableWidth(width),
-				syncActual: (model, actual) => model.SyncSidebarWidthFromActual(actual));
+				syncFromActual: (model, actual) => model.SyncSidebarWidthFromActual(actual));
 		}
 
 		private void ApplySidebarColumns(MainWindowViewModel model)
 		{
 			SplitterPersistence.TryApply(
 				ShellContentGrid,
-				isWidth: true,
-				minimum: 4,
+				horizontal: true,
+				minDefinitions: 4,
 				ref _applyingSidebarColumns,
 				() =>
 				{
@@ -499,8 +498,8 @@ namespace MultiGitGui.App.Views
 		{
 			SplitterPersistence.TryApply(
 				OutputDockGrid,
-				isWidth: false,
-				minimum: 3,
+				horizontal: false,
+				minDefinitions: 3,
 				ref _applyingOutputDockRows,
 				() =>
 				{
@@ -642,8 +641,8 @@ namespace MultiGitGui.App.Views
 					new Size(width, height),
 					radius,
 					scale,
-					frameDip: 1.5,
-					maximumSegmentDip: 0.65)
+					safetyPixels: 1.5,
+					tolerance: 0.65)
 				.Select(point => new NativePoint((int)Math.Round(point.X), (int)Math.Round(point.Y)))
 				.ToArray();
 			// A polygon region needs at least three points.

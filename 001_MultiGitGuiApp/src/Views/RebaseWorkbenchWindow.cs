@@ -63,7 +63,7 @@ public sealed class RebaseWorkbenchWindow : Window
         {
             return;
         }
-        if (_viewModel.Phase is RebaseWorkbenchPhase.SafetyBackup or RebaseWorkbenchPhase.Executing)
+        if (_viewModel.Phase is RebaseWorkbenchPhase.Starting or RebaseWorkbenchPhase.Running)
         {
             e.Cancel = true;
             _viewModel.Error = Ui.Localization.Loc.Instance.Get("RebaseWorkbenchCannotCloseWhileRunning");

@@ -8,7 +8,7 @@ namespace MultiGitGui.App.Views;
 public partial class SparseCheckoutDialog : UserControl
 {
     /// <summary>
-    /// Code-behind only loads the XAML; behaviour comes from bindings to SparseCheckoutViewModel.
+    /// Code-behind only loads the XAML; behaviour comes from bindings to SparseCheckoutDialogViewModel.
     /// </summary>
     public SparseCheckoutDialog()
     {

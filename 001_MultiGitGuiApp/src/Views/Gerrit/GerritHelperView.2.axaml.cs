@@ -12,7 +12,7 @@ namespace MultiGitGui.App.Views.Gerrit;
 
 public partial class GerritHelperView : UserControl
 {
-    private class GerritHelperBuilders
+    private partial class GerritHelperBuilders
     {
         /// <summary>
         /// Builds one message history entry, with author and time on a single row and the message
