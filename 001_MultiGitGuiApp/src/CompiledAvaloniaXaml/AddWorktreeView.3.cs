@@ -152,20 +152,6 @@ namespace CompiledAvaloniaXaml
             }
 
             /// <summary>
-            /// A localized value may come back either as a binding (so the text can follow a
-            /// language change) or as a plain value; bindings are attached with Bind, anything else
-            /// is set once with SetValue.
-            /// </summary>
-            private static void SetLocalized(AvaloniaObject target, AvaloniaProperty property, string key, IServiceProvider serviceProvider)
-            {
-                object value = new TrExtension(key).ProvideValue(serviceProvider);
-                if (value is BindingBase binding)
-                    target.Bind(property, binding);
-                else
-                    target.SetValue(property, value);
-            }
-
-            /// <summary>
             /// Each cell gets a fresh control from build on every call, so rows never share a
             /// control instance. The template is typed to StashPickerRepoViewModel, so rows of any
             /// other item type will not use it. A result that is not a Control becomes null through

@@ -203,22 +203,6 @@ namespace CompiledAvaloniaXaml
                 // only once one is inherited or assigned.
                 return root;
             }
-
-            private static void SetLocalized(AvaloniaObject target, AvaloniaProperty property, string key, IServiceProvider serviceProvider)
-            {
-                var value = new TrExtension(key).ProvideValue(serviceProvider);
-                // TrExtension may hand back a binding rather than a fixed string, so the value is
-                // bound in that case to keep the text live; anything else is set once as a plain
-                // value.
-                if (value is IBinding binding)
-                {
-                    target.Bind(property, binding);
-                }
-                else
-                {
-                    target.SetValue(property, value);
-                }
-            }
         }
     }
 }

@@ -212,25 +212,6 @@ namespace CompiledAvaloniaXaml
                     (_, _) => (Control)buildCell(serviceProvider));
                 return column;
             }
-
-            /// <summary>
-            /// Applies a localized value to any Avalonia property. TrExtension may return either a
-            /// binding or a plain value, so both cases are handled here.
-            /// </summary>
-            private static void SetLocalized(AvaloniaObject target, AvaloniaProperty property, string key, IServiceProvider serviceProvider)
-            {
-                var value = new TrExtension(key).ProvideValue(serviceProvider);
-                // A binding has to be attached with Bind; passing it to SetValue would not apply
-                // it as a binding.
-                if (value is BindingBase binding)
-                {
-                    target.Bind(property, binding);
-                }
-                else
-                {
-                    target.SetValue(property, value);
-                }
-            }
         }
     }
 }

@@ -153,7 +153,7 @@ public partial class GerritHelperView : UserControl
             Grid.SetIsSharedSizeScope(votes, true);
             // Every vote gets a fresh row. The template ignores its arguments because the row
             // reads the vote through its DataContext.
-            votes.ItemTemplate = new FuncDataTemplate<GerritLabelVote>(
+            votes.ItemTemplate = new FuncDataTemplate<MultiGitGui.Core.Gerrit.GerritLabelVote>(
                 (_, _) => (Control)BuildVoteRow(serviceProvider));
 
             return panel;

@@ -1,0 +1,16 @@
+using System;
+
+namespace CompiledAvaloniaXaml
+{
+    /// <summary>
+    /// The dialog builders DialogHost's template markup joins, through
+    /// <c>{views:BuiltContent {x:Static compiled:AddWorktreeView.Name}}</c>.
+    /// </summary>
+    public partial class AddWorktreeView
+    {
+        public static readonly Func<IServiceProvider, object> SetupWizard = AddWorktreeViewClosure.BuildWizardView;
+        public static readonly Func<IServiceProvider, object> Clone = AddWorktreeViewClosure.BuildDialog;
+        public static readonly Func<IServiceProvider, object> InitRepository = AddWorktreeViewClosure.Build;
+        public static readonly Func<IServiceProvider, object> Feedback = DialogBuildClosure.BuildDialog;
+    }
+}
