@@ -318,6 +318,8 @@ public sealed partial class DiffViewModel : ObservableObject
         TruncationNotice = null;
         DiffStatusText = null;
         OnPropertyChanged(nameof(DiffStatusText));
+        // The view rebuilds its panes from the emptied rows, so the last file's session goes too.
+        DataChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public void Show(DiffDocument? document, DiffLoadContext? context = null)
