@@ -99,16 +99,7 @@ public class DiffToolApp : Application
                         new MultiGitGui.Core.Bootstrap.BootstrapOptions { DataDirectory = dataDirectory }))
                 : null;
 
-            // Any mode not listed, including plain two-file compare, opens MainWindow.
-            Window window = _arguments.Mode switch
-            {
-                DiffToolMode.RepoWorkspace => new RepoModeWindow(_arguments.RepoPath!, localization, WindowStore),
-                DiffToolMode.Viewer => new Viewer.TextViewerWindow(
-                    _arguments.RightPath!, localization, WindowStore),
-                DiffToolMode.PatchApply => new PatchApply.PatchApplyWindow(
-                    _arguments.RepoPath!, localization, _arguments.ApplyPatchPath!, WindowStore),
-                _ => new MainWindow(_arguments, localization, WindowStore)
-            };
+            var window = CreateWindow(_arguments, localization, WindowStore);
             desktop.MainWindow = window;
             DiffToolGlass.Enable(window);
             window.Closed += (_, _) => desktop.Shutdown(ProgramExitCode);
@@ -118,6 +109,24 @@ public class DiffToolApp : Application
 
         base.OnFrameworkInitializationCompleted();
     }
+
+    /// <summary>
+    /// Help and invalid arguments arrive in Diff mode and so open MainWindow, which shows them.
+    /// </summary>
+    internal static Window CreateWindow(
+        DiffToolArguments arguments,
+        ILocalizationService localization,
+        MultiGitGui.Core.Storage.IDiffToolWindowStore? windowStore) =>
+        // Any mode not listed, including plain two-file compare, opens MainWindow.
+        arguments.Mode switch
+        {
+            DiffToolMode.Repo => new RepoModeWindow(arguments.RepoPath!, localization, windowStore),
+            DiffToolMode.View => new Viewer.TextViewerWindow(
+                arguments.RightPath!, localization, windowStore),
+            DiffToolMode.ApplyPatch => new PatchApply.PatchApplyWindow(
+                arguments.RepoPath!, localization, arguments.ApplyPatchPath!, windowStore),
+            _ => new MainWindow(arguments, localization, windowStore)
+        };
 
     internal static void AttachEscToClose(Avalonia.Controls.Window window)
     {

@@ -8,11 +8,9 @@ using Avalonia.Media;
 using Avalonia.VisualTree;
 using MultiGitGui.Core.Editor;
 using MultiGitGui.Core.Git;
-using MultiGitGui.Core.Theming;
-using MultiGitGui.Core.Theming.Themes;
+using MultiGitGui.Core.SyntaxHighlighting;
 using MultiGitGui.Ui.Controls;
 using MultiGitGui.DiffTool.Editor;
-using MultiGitGui.DiffTool.MergeTool;
 using MultiGitGui.DiffTool.PatchApply;
 using MultiGitGui.Ui.Input;
 using MultiGitGui.Ui.Localization;
@@ -24,18 +22,19 @@ namespace MultiGitGui.DiffTool;
 public partial class RepoModeWindow
 {
     public RepoModeWindow(
-        ILocalizationService localization,
         string repositoryPath,
-        PatchApplyLaunchHandoff? handoff = null)
+        ILocalizationService localization,
+        MultiGitGui.Core.Storage.IDiffToolWindowStore? windowStore = null)
     {
         _localization = localization;
         _repositoryPath = repositoryPath;
         // Initialization needs the XAML loaded before any FindControl call. The null-forgiving
         // lookups assume these names exist in the markup.
-        _cli = new GitCli();
+        _cli = new GitCli(new SimpleGitRunner());
         InitializeComponent();
+        WindowPlacementBehavior.Attach(this, windowStore, "repo", 1120, 700, 720, 420);
 
-        Icon = DiffToolIconLoader.LoadWindowIcon();
+        Icon = ToolWindowChrome.CreateWindowIcon();
 
         _branchText = this.FindControl<TextBlock>("BranchText")!;
         _summaryText = this.FindControl<TextBlock>("SummaryText")!;
@@ -46,29 +45,34 @@ public partial class RepoModeWindow
         var refreshButton = this.FindControl<Button>("RefreshButton")!;
         _refreshButton = refreshButton;
         _spinner = this.FindControl<LoadingSpinner>("RefreshSpinner")!;
-        ToolWindowChrome.Localize(this, _localization, ToolWindowChrome.RepoModeTitle);
+        Title = ToolWindowChrome.FormatTitle(repositoryPath);
 
+        // The left side is the HEAD blob, which has no file to save to; the right side is the
+        // working-tree file of the selection.
         var editorViewModel = new DiffEditorViewModel(
+            new DiffEditSession(string.Empty, string.Empty),
             _localization,
-            repositoryPath,
-            ThemePackBrushes.TryResolve(MultiGitGui.DiffTool.DiffToolTheme.Instance.PackId));
+            SyntaxLanguage.PlainText,
+            side => side == DiffEditSide.Right ? _editorTargetPath : null,
+            reload: () => _ = ReloadCurrentReviewAsync(),
+            markResolved: MarkCurrentResolvedAsync)
+        {
+            LeftReadOnly = true,
+        };
         _editorViewModel = editorViewModel;
         _editorTargetPath = null;
+        DataContext = this;
 
         var editorView = this.FindControl<DiffEditorView>("EditorPane")!;
         _editorView = editorView;
-        _diffViewModel = new DiffViewModel(_localization);
+        _diffViewModel = new DiffViewModel(_localization, new DiffToolHost(), new RepoDiffMediaSource(_cli, repositoryPath));
         diffView.DataContext = _diffViewModel;
-        _diffViewModel.LayoutMode = DiffLayoutMode.Unified;
-        // The runner shares the window lifetime token, so its operations are cancelled on close.
-        _diffViewModel.GitOperationRunner = new GitOperationRunner(_cli, _lifetime.Token);
+        _diffViewModel.SideBySide = false;
         editorView.DataContext = editorViewModel;
-        // Both views share one marker coordinator. Its view-bar visibility drives whether the file
-        // list is shown.
-        diffView.ChangeMarkerCoordinator = editorViewModel.MarkerCoordinator;
-        editorViewModel.MarkerCoordinator.PropertyChanged += (_, e) =>
+        // The editor's view-bar visibility drives whether the file list is shown.
+        editorViewModel.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(DiffChangeMarkerCoordinator.IsViewBarVisible))
+            if (e.PropertyName == nameof(DiffEditorViewModel.IsViewBarVisible))
             {
                 _fileList.IsVisible = _editorViewModel.IsViewBarVisible;
             }
@@ -174,28 +178,6 @@ public partial class RepoModeWindow
         // Cancelling the lifetime token ends pending git calls; the cancellations they raise are
         // swallowed by the load handlers.
         Closed += (_, _) => _lifetime.Cancel();
-
-        if (handoff is not null)
-        {
-            // Parsing runs even on failure; the launcher gets the parse-failed flag and decides
-            // the fallback.
-            var parseResult = PatchApplyPatchParser.TryParse(handoff.Source.Patch, _localization);
-            var parsed = parseResult.Patch;
-            var launcher = new PatchApplyLauncher(_localization, repositoryPath);
-            var result = launcher.Apply(handoff, parsed, parseResult.ParseFailed);
-            ToolWindowChrome.ApplyWindowState(this, result.WindowState);
-            if (result.FallbackMessage is not null)
-            {
-                // Not awaited, so construction continues while the warning dialog is shown.
-                global::MultiGitGui.DiffTool.Notifications.DiffToolNotificationDialog.ShowModalAsync(
-                    this,
-                    global::MultiGitGui.DiffTool.Notifications.DiffToolNotification.CreateWarning(
-                        null,
-                        result.FallbackMessage,
-                        DiffToolNotificationContext.ExternalPatch.ParserFallback),
-                    _localization);
-            }
-        }
 
         // Pane mode and action buttons (borderless + overflow toggle).
         var reviewRadio = this.FindControl<RadioButton>("ReviewModeRadio")!;

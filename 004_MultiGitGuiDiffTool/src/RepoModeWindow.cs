@@ -55,6 +55,12 @@ public sealed partial class RepoModeWindow : Avalonia.Controls.Window
     private string? _editorTargetPath;
     private FileChange? _currentChange;
 
+    /// <summary>The window is its own DataContext: the markup binds the editor's commands and the split.</summary>
+    public DiffEditorViewModel EditorViewModel => _editorViewModel;
+
+    /// <summary>File list, splitter and the review/edit pane.</summary>
+    public ColumnDefinitions FileSplitColumns { get; } = new("320,Auto,*");
+
     /// <summary>
     /// Re-entrant calls (refresh button, F5, constructor) are dropped while a load runs rather than
     /// queued, so only one status read is in flight at a time.
@@ -266,9 +272,9 @@ public sealed partial class RepoModeWindow : Avalonia.Controls.Window
             return;
         }
 
-        if (kind == DiffOpenKind.Identity)
+        if (kind == DiffOpenKind.Image)
         {
-            // Identity diff is synchronous; generation check still applies.
+            // The image diff is synchronous; generation check still applies.
             if (generation == _selectionGeneration)
             {
                 // Untracked files count as added, everything else as modified. The document
@@ -283,7 +289,7 @@ public sealed partial class RepoModeWindow : Avalonia.Controls.Window
             return;
         }
 
-        if (kind == DiffOpenKind.BinaryFallback)
+        if (kind == DiffOpenKind.Binary)
         {
             if (generation == _selectionGeneration)
             {
@@ -452,7 +458,7 @@ public sealed partial class RepoModeWindow : Avalonia.Controls.Window
 
     private TextFileResult ReadWorkingTreeText(string relativePath)
     {
-        return TextFileReader.Read(Path.Combine(_repositoryPath, relativePath), _localization);
+        return TextFileReader.Read(Path.Combine(_repositoryPath, relativePath));
     }
 
     /// <summary>

@@ -28,6 +28,50 @@ public sealed partial class DiffEditorRowViewModel : ObservableObject
     private ImmutableArray<InlineSpan> _rightDiffSpans;
 
     /// <summary>
+    /// A Modified row whose sides differ only in whitespace counts as unchanged when whitespace is
+    /// not compared; with <paramref name="ignoreWhitespaceForInline"/> all whitespace is dropped
+    /// for that test, otherwise only its amount. Word spans are computed only when asked to and
+    /// never for such a row.
+    /// </summary>
+    public DiffEditorRowViewModel(
+        DiffEditRow source,
+        DiffEditSession session,
+        bool showWhitespace,
+        bool leftReadOnly,
+        bool rightReadOnly,
+        double leftGutterWidth,
+        double rightGutterWidth,
+        bool treatWhitespaceOnlyAsContext,
+        bool computeWordSpans,
+        bool ignoreWhitespaceForInline = false,
+        bool compareWhitespace = true,
+        DiffEditSide? inlineSide = null)
+    {
+        Source = source;
+        _showWhitespace = showWhitespace;
+        LeftReadOnly = leftReadOnly;
+        RightReadOnly = rightReadOnly;
+        LeftGutterWidth = leftGutterWidth;
+        RightGutterWidth = rightGutterWidth;
+        IsInlineRender = inlineSide is not null;
+        InlineSide = inlineSide ?? DiffEditSide.Left;
+        _leftText = session.GetText(DiffEditSide.Left, source) ?? string.Empty;
+        _rightText = session.GetText(DiffEditSide.Right, source) ?? string.Empty;
+        _leftSpans = ImmutableArray<SyntaxSpan>.Empty;
+        _rightSpans = ImmutableArray<SyntaxSpan>.Empty;
+        _leftDiffSpans = ImmutableArray<InlineSpan>.Empty;
+        _rightDiffSpans = ImmutableArray<InlineSpan>.Empty;
+
+        var differs = source.Kind == DiffEditRowKind.Modified && source.HasLeft && source.HasRight && _leftText != _rightText;
+        var whitespaceOnly = differs && (ignoreWhitespaceForInline
+            ? string.Concat(_leftText.Where(c => !char.IsWhiteSpace(c))) == string.Concat(_rightText.Where(c => !char.IsWhiteSpace(c)))
+            : NormalizeWhitespace(_leftText) == NormalizeWhitespace(_rightText));
+        _isWhitespaceOnlyDiff = treatWhitespaceOnlyAsContext && whitespaceOnly;
+        if (computeWordSpans && differs && (compareWhitespace || !whitespaceOnly))
+            (_leftDiffSpans, _rightDiffSpans) = InlineDiffCalculator.Compute(_leftText, _rightText);
+    }
+
+    /// <summary>
     /// Collapses every whitespace run to one space and drops leading and trailing whitespace, e.g.
     /// "  a \t b  " becomes "a b".
     /// </summary>

@@ -117,7 +117,7 @@ public partial class DiffEditorView : UserControl
 
         // navigate: false leaves scrolling to the pane calls below, which reveal by session index
         // rather than by position in Rows.
-        vm.RevealFirstDifference(navigate: false);
+        vm.RevealFirstDifference(requestNavigation: false);
         // Rows index and session index can differ, so the panes are scrolled by the row's
         // SessionIndex.
         int row = vm.Rows[sourceIndex].SessionIndex;
@@ -246,7 +246,7 @@ public partial class DiffEditorView : UserControl
         var mods = e.KeyModifiers;
         // The command modifier is abstracted so the same shortcuts map to Cmd or Ctrl per
         // platform.
-        bool cmd = mods.HasCommandModifier();
+        bool cmd = PlatformCommandModifier.HasCommandModifier(mods);
 
         // Escape closes the most-recently-opened overlay (state-based, no focus juggling).
         if (e.Key is Key.Escape && e.KeyModifiers == KeyModifiers.None)
@@ -316,7 +316,7 @@ public partial class DiffEditorView : UserControl
         }
         // Checked before the typing guard, so these keys fire even while a search or go-to-line
         // box has focus.
-        if (mods.HasCommandAndAlt())
+        if (PlatformCommandModifier.HasCommandAndAlt(mods))
         {
             if (e.Key == Key.Up)   { vm.PrevInlineDiffCommand.Execute(null); e.Handled = true; return; }
             if (e.Key == Key.Down) { vm.NextInlineDiffCommand.Execute(null); e.Handled = true; return; }

@@ -17,8 +17,8 @@ internal static class PatchApplyLauncher
     /// <summary>Resolve the repository for patch apply (repo mode or compare side paths).</summary>
     public static string? ResolveRepositoryPath(DiffToolArguments arguments)
     {
-        // Working and staged compare modes already carry the repository path.
-        if (arguments.Mode is DiffToolMode.CompareToolWorking or DiffToolMode.CompareToolStaged)
+        // Repo and apply-patch modes already carry the repository path.
+        if (arguments.Mode is DiffToolMode.Repo or DiffToolMode.ApplyPatch)
         {
             return arguments.RepoPath;
         }

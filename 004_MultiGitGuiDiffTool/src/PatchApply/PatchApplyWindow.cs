@@ -36,7 +36,7 @@ public sealed class PatchApplyWindow : Window
         // One runner backs both the apply service and the media source, so both work against the
         // same repository path.
         var git = new SimpleGitRunner();
-        var service = new Core.DiffTool.PatchApplyService(new Core.Git.GitCommandService(git));
+        var service = new PatchApplyService(new Core.Git.GitCommandService(git));
         var diff = new Ui.ViewModels.DiffViewModel(localization, new DiffToolHost(), new RepoDiffMediaSource(new Core.Git.GitCli(git), repositoryPath));
         _viewModel = new PatchApplyViewModel(repositoryPath, localization, service, diff);
         _viewModel.PropertyChanged += (_, e) =>

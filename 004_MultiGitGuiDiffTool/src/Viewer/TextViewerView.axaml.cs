@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
-using MultiGitGui.Ui.Chrome;
 
 namespace MultiGitGui.DiffTool.Viewer;
 

@@ -47,8 +47,8 @@ public sealed partial class TextViewerViewModel(ILocalizationService localizatio
         _encodingLabel = result.Encoding switch
         {
             TextFileEncoding.EditorEncoding.Utf8Bom => "UTF-8 BOM",
-            TextFileEncoding.EditorEncoding.Utf16LittleEndian => "UTF-16 LE",
-            TextFileEncoding.EditorEncoding.Utf16BigEndian => "UTF-16 BE",
+            TextFileEncoding.EditorEncoding.Utf16Le => "UTF-16 LE",
+            TextFileEncoding.EditorEncoding.Utf16Be => "UTF-16 BE",
             TextFileEncoding.EditorEncoding.Ascii => "ASCII",
             _ => "UTF-8"
         };

@@ -58,9 +58,9 @@ public sealed class TextViewerWindow : Window
             if (_loadCts.IsCancellationRequested) return;
             var token = _loadCts.Token;
             var probe = DiffOpenProbe.Probe(_path);
-            // Directories are shown as an empty plain-text view with the unsupported notice
-            // instead of being read.
-            if (probe == DiffOpenKind.Directory)
+            // Directories, links and oversized files are shown as an empty plain-text view with
+            // the unsupported notice instead of being read.
+            if (probe == DiffOpenKind.Unsupported)
             {
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
@@ -79,9 +79,8 @@ public sealed class TextViewerWindow : Window
                 return;
             }
 
-            // Missing or binary repository files share one notice and are never passed to the
-            // reader.
-            if (probe is DiffOpenKind.MissingInRepository or DiffOpenKind.BinaryInRepository)
+            // Binary files and images share one notice and are never passed to the reader.
+            if (probe is DiffOpenKind.Binary or DiffOpenKind.Image)
             {
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
@@ -103,7 +102,7 @@ public sealed class TextViewerWindow : Window
             {
                 // The read runs off the UI thread; the token only stops the task if it has not
                 // started yet, so cancellation is checked again afterwards.
-                result = await System.Threading.Tasks.Task.Run(() => TextFileReader.Read(_path, _localization), token);
+                result = await System.Threading.Tasks.Task.Run(() => TextFileReader.Read(_path), token);
             }
             catch (System.OperationCanceledException)
             {
