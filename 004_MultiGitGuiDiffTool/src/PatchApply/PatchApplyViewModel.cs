@@ -50,7 +50,7 @@ public sealed partial class PatchApplyViewModel : ObservableObject
     public DiffDocument? Document => _document;
 
     /// <summary>Whether apply actions are enabled.</summary>
-    public bool CanApply => _document is not null && !_document.IsEmpty && !IsApplying;
+    public bool CanApply => _document is not null && !_document.Files.IsEmpty && !IsApplying;
 
     /// <summary>Raised after the preview of the selected file is shown.</summary>
     public event EventHandler? PreviewShown;
