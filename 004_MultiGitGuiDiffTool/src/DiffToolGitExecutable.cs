@@ -51,7 +51,7 @@ internal static class DiffToolGitExecutable
         GitExecutableInfo info;
         using (MergeOpenTiming.Segment("tool-locate-git"))
         {
-            info = await GitExecutableLocator.LocateFromDefaultsAsync().ConfigureAwait(false);
+            info = await GitExecutableLocator.LocateFromDefaultsAsync(CancellationToken.None).ConfigureAwait(false);
         }
 
         // Falls back to bare "git" so the system PATH is used when no usable install is found.
