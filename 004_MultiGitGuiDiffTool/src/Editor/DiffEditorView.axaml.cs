@@ -115,7 +115,7 @@ public partial class DiffEditorView : UserControl
         if (sourceIndex < 0 || sourceIndex >= vm.Rows.Count)
             return false;
 
-        // navigate: false leaves scrolling to the pane calls below, which reveal by session index
+        // requestNavigation: false leaves scrolling to the pane calls below, which reveal by session index
         // rather than by position in Rows.
         vm.RevealFirstDifference(requestNavigation: false);
         // Rows index and session index can differ, so the panes are scrolled by the row's
@@ -246,7 +246,7 @@ public partial class DiffEditorView : UserControl
         var mods = e.KeyModifiers;
         // The command modifier is abstracted so the same shortcuts map to Cmd or Ctrl per
         // platform.
-        bool cmd = PlatformCommandModifier.HasCommandModifier(mods);
+        bool cmd = mods.HasCommandModifier();
 
         // Escape closes the most-recently-opened overlay (state-based, no focus juggling).
         if (e.Key is Key.Escape && e.KeyModifiers == KeyModifiers.None)
@@ -316,7 +316,7 @@ public partial class DiffEditorView : UserControl
         }
         // Checked before the typing guard, so these keys fire even while a search or go-to-line
         // box has focus.
-        if (PlatformCommandModifier.HasCommandAndAlt(mods))
+        if (mods.HasCommandAndAlt())
         {
             if (e.Key == Key.Up)   { vm.PrevInlineDiffCommand.Execute(null); e.Handled = true; return; }
             if (e.Key == Key.Down) { vm.NextInlineDiffCommand.Execute(null); e.Handled = true; return; }
