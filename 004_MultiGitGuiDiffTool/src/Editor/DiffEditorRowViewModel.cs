@@ -117,7 +117,7 @@ public sealed partial class DiffEditorRowViewModel : ObservableObject
     /// arrows and fill colors.
     /// </summary>
     public DiffEditRowKind Kind => _isWhitespaceOnlyDiff
-        ? DiffEditRowKind.Unchanged
+        ? DiffEditRowKind.Context
         : Source.Kind;
     public bool HasLeft => Source.HasLeft;
 

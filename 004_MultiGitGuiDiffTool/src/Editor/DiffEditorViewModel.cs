@@ -492,15 +492,15 @@ public sealed partial class DiffEditorViewModel : ObservableObject
             {
                 case DiffEditRowKind.Modified:
                     lines.Add(_session.GetText(DiffEditSide.Left, row) ?? string.Empty);
-                    kinds.Add(DiffEditRowKind.Deleted);
+                    kinds.Add(DiffEditRowKind.Removed);
                     _inlineSourceViewLines.Add(i);
                     lines.Add(_session.GetText(DiffEditSide.Right, row) ?? string.Empty);
                     kinds.Add(DiffEditRowKind.Added);
                     _inlineSourceViewLines.Add(i);
                     break;
-                case DiffEditRowKind.Deleted:
+                case DiffEditRowKind.Removed:
                     lines.Add(_session.GetText(DiffEditSide.Left, row) ?? string.Empty);
-                    kinds.Add(DiffEditRowKind.Deleted);
+                    kinds.Add(DiffEditRowKind.Removed);
                     _inlineSourceViewLines.Add(i);
                     break;
                 case DiffEditRowKind.Added:
@@ -515,7 +515,7 @@ public sealed partial class DiffEditorViewModel : ObservableObject
                         ?? _session.GetText(DiffEditSide.Right, row)
                         ?? string.Empty;
                     lines.Add(context);
-                    kinds.Add(DiffEditRowKind.Unchanged);
+                    kinds.Add(DiffEditRowKind.Context);
                     _inlineSourceViewLines.Add(i);
                     break;
             }
@@ -613,7 +613,7 @@ public sealed partial class DiffEditorViewModel : ObservableObject
                 switch (row.Kind)
                 {
                     case DiffEditRowKind.Added: added++; break;
-                    case DiffEditRowKind.Deleted: deleted++; break;
+                    case DiffEditRowKind.Removed: deleted++; break;
                     case DiffEditRowKind.Modified: added++; deleted++; break;
                 }
             }
@@ -658,7 +658,7 @@ public sealed partial class DiffEditorViewModel : ObservableObject
         if (range && Selection.Side == side)
         {
             // Pair model has no row/range toggle; extend block from anchor.
-            Selection.PressGutter(side, session, extend: true);
+            Selection.PressGutter(side, session, shift: true);
         }
         else
         {
@@ -1031,7 +1031,7 @@ public sealed partial class DiffEditorViewModel : ObservableObject
         foreach (var displayIndex in candidates)
         {
             var rowKind = _inlineDisplaySession!.Rows[displayIndex].Kind;
-            if (sourceSide == DiffEditSide.Left && rowKind == DiffEditRowKind.Deleted)
+            if (sourceSide == DiffEditSide.Left && rowKind == DiffEditRowKind.Removed)
                 return displayIndex;
             if (sourceSide == DiffEditSide.Right && rowKind == DiffEditRowKind.Added)
                 return displayIndex;
@@ -1096,7 +1096,7 @@ public sealed partial class DiffEditorViewModel : ObservableObject
     {
         if (_contextPane is not { } pane || _contextBlock is not { } block)
             return;
-        _session.UseBothBlocks(pane, block.Start, block.Count, firstBlockFirst: true);
+        _session.UseBothBlocks(pane, block.Start, block.Count, thisFirst: true);
     }
 
     [RelayCommand(CanExecute = nameof(CanContextUseBoth))]
@@ -1104,7 +1104,7 @@ public sealed partial class DiffEditorViewModel : ObservableObject
     {
         if (_contextPane is not { } pane || _contextBlock is not { } block)
             return;
-        _session.UseBothBlocks(pane, block.Start, block.Count, firstBlockFirst: false);
+        _session.UseBothBlocks(pane, block.Start, block.Count, thisFirst: false);
     }
 
     [RelayCommand(CanExecute = nameof(CanContextMarkThis))]
@@ -1835,9 +1835,9 @@ public sealed partial class DiffEditorViewModel : ObservableObject
         var i = 0;
         while (i < Rows.Count)
         {
-            if (Rows[i].Kind == DiffEditRowKind.Unchanged) { i++; continue; }
+            if (Rows[i].Kind == DiffEditRowKind.Context) { i++; continue; }
             var start = i;
-            while (i < Rows.Count && Rows[i].Kind != DiffEditRowKind.Unchanged) i++;
+            while (i < Rows.Count && Rows[i].Kind != DiffEditRowKind.Context) i++;
             blocks.Add((start, i - start));
         }
 
@@ -1875,7 +1875,7 @@ public sealed partial class DiffEditorViewModel : ObservableObject
     {
         for (var i = 0; i < Rows.Count; i++)
         {
-            if (Rows[i].Kind != DiffEditRowKind.Unchanged)
+            if (Rows[i].Kind != DiffEditRowKind.Context)
                 return i;
         }
 
@@ -1891,7 +1891,7 @@ public sealed partial class DiffEditorViewModel : ObservableObject
         // Extends to the end of the first difference block so the whole block is selected, not
         // only its first row.
         var blockEnd = firstDiff;
-        while (blockEnd < Rows.Count && Rows[blockEnd].Kind != DiffEditRowKind.Unchanged)
+        while (blockEnd < Rows.Count && Rows[blockEnd].Kind != DiffEditRowKind.Context)
             blockEnd++;
 
         var sessionStart = Rows[firstDiff].SessionIndex;
@@ -2015,9 +2015,9 @@ public sealed partial class DiffEditorViewModel : ObservableObject
             var i = 0;
             while (i < _session.Rows.Count)
             {
-                if (_session.Rows[i].Kind == DiffEditRowKind.Unchanged) { i++; continue; }
+                if (_session.Rows[i].Kind == DiffEditRowKind.Context) { i++; continue; }
                 var start = i;
-                while (i < _session.Rows.Count && _session.Rows[i].Kind != DiffEditRowKind.Unchanged) i++;
+                while (i < _session.Rows.Count && _session.Rows[i].Kind != DiffEditRowKind.Context) i++;
                 blocks.Add((start, i - start));
             }
         }
@@ -2037,7 +2037,7 @@ public sealed partial class DiffEditorViewModel : ObservableObject
         for (var rowIndex = 0; rowIndex < _session.Rows.Count; rowIndex++)
         {
             var row = _session.Rows[rowIndex];
-            var isBlockStart = inCollapsedBlock && row.Kind != DiffEditRowKind.Unchanged;
+            var isBlockStart = inCollapsedBlock && row.Kind != DiffEditRowKind.Context;
             if (isBlockStart)
             {
                 // Find returns a default (0, 0) tuple when no block starts here, so sz > 0 guards
@@ -2068,7 +2068,7 @@ public sealed partial class DiffEditorViewModel : ObservableObject
                 }
             }
 
-            inCollapsedBlock = row.Kind == DiffEditRowKind.Unchanged;
+            inCollapsedBlock = row.Kind == DiffEditRowKind.Context;
         }
         MaxLineColumns = ComputeMaxLineColumns();
 
