@@ -4,6 +4,7 @@ using Avalonia.Media;
 using MultiGitGui.Core.DiffTool;
 using MultiGitGui.Core.Editor;
 using MultiGitGui.Core.Git;
+using MultiGitGui.Core.Git.Parsers;
 using MultiGitGui.Core.Merge;
 using MultiGitGui.Core.Models;
 using MultiGitGui.Core.Storage;
@@ -42,6 +43,7 @@ public sealed class MainWindow : Window
         """;
 
     private readonly CancellationTokenSource _lifetime = new();
+    private DiffEditorViewModel? _editor;
 
     public MainWindow(DiffToolArguments arguments, ILocalizationService localization, IDiffToolWindowStore? windowStore)
     {
@@ -69,7 +71,7 @@ public sealed class MainWindow : Window
     private void ShowUsage(DiffToolArguments arguments)
     {
         Title = ToolWindowChrome.FormatTitle(null);
-        WindowPlacementBehavior.Attach(this, null, "help", 760, 420, 480, 300);
+        WindowPlacementBehavior.Attach(this, null, "help", 900, 440, 480, 300);
         string? message = arguments.Error;
         DiffToolApp.ProgramExitCode = arguments.IsValid ? 0 : InvalidArgumentsExitCode;
         if (arguments.IsValid && !arguments.ShowHelp)
@@ -81,7 +83,7 @@ public sealed class MainWindow : Window
         var text = new SelectableTextBlock
         {
             Text = message is null ? UsageText : message + Environment.NewLine + Environment.NewLine + UsageText,
-            FontFamily = new FontFamily("Cascadia Mono, Consolas, monospace"),
+            Classes = { "mono" },
             TextWrapping = TextWrapping.Wrap,
             Margin = new Avalonia.Thickness(16),
         };
@@ -90,23 +92,39 @@ public sealed class MainWindow : Window
 
     private void OpenDiff(DiffToolArguments arguments, ILocalizationService localization, IDiffToolWindowStore? windowStore)
     {
+        Title = ToolWindowChrome.FormatTitle(arguments.TitlePath ?? arguments.RightPath);
+        WindowPlacementBehavior.Attach(this, windowStore, "diff", 1280, 800, 720, 420);
+        var caption = (arguments.LeftLabel ?? arguments.LeftPath) + " ↔ " + (arguments.RightLabel ?? arguments.RightPath);
+        DiffEditorUnsavedClose.Attach(this, () => _editor, localization);
+        Content = OpenShellContent.Create();
+        Opened += async (_, _) =>
+        {
+            try
+            {
+                var body = await LoadDiffAsync(arguments, localization);
+                Content = Chrome(body, localization, caption, _editor);
+            }
+            catch (OperationCanceledException)
+            {
+                // Closed while the diff was still being computed.
+            }
+        };
+    }
+
+    /// <summary>
+    /// Text files are aligned by git's own diff of the two paths; images and binary files go to
+    /// the read-only diff view, which compares their bytes.
+    /// </summary>
+    private async Task<Control> LoadDiffAsync(DiffToolArguments arguments, ILocalizationService localization)
+    {
         var leftPath = arguments.LeftPath!;
         var rightPath = arguments.RightPath!;
-        Title = ToolWindowChrome.FormatTitle(arguments.TitlePath ?? rightPath);
-        WindowPlacementBehavior.Attach(this, windowStore, "diff", 1280, 800, 720, 420);
-        var caption = (arguments.LeftLabel ?? leftPath) + " ↔ " + (arguments.RightLabel ?? rightPath);
-
         var kinds = new[] { DiffOpenProbe.Probe(leftPath), DiffOpenProbe.Probe(rightPath) };
         if (kinds.Contains(DiffOpenKind.Unsupported))
-        {
-            Content = Chrome(Notice(localization.Get("DiffUnsupportedFileType")), localization, caption, null);
-            return;
-        }
+            return Notice(localization.Get("DiffUnsupportedFileType"));
 
         if (kinds.Any(kind => kind is DiffOpenKind.Image or DiffOpenKind.Binary))
         {
-            // Images and binary files go through the read-only diff view, which compares their
-            // bytes as an image or reports them as binary.
             var diff = new DiffViewModel(localization, new DiffToolHost(), new FileDiffMediaSource(leftPath, rightPath));
             diff.Show(
                 new DiffDocument
@@ -114,15 +132,24 @@ public sealed class MainWindow : Window
                     Files = [new DiffFile { Path = Path.GetFileName(rightPath), Kind = ChangeKind.Modified, IsBinary = true }],
                     RawPatch = string.Empty,
                 },
-                new DiffLoadContext { RepositoryPath = Path.GetDirectoryName(Path.GetFullPath(rightPath)) ?? ".", Scope = DiffScope.WorkingTreeVsHead });
-            Content = Chrome(new DiffView { DataContext = diff }, localization, caption, null);
-            return;
+                new DiffLoadContext { RepositoryPath = Path.GetDirectoryName(Path.GetFullPath(rightPath)) ?? ".", Scope = DiffScope.HeadToWorkingTree });
+            return new DiffView { DataContext = diff };
         }
 
         var left = TextFileReader.Read(leftPath);
         var right = TextFileReader.Read(rightPath);
-        var editor = new DiffEditorViewModel(
-            new DiffEditSession(left.Text, right.Text),
+        // A missing side is empty text; lines then pair by position, which is already right.
+        DiffDocument? document = null;
+        if (File.Exists(leftPath) && File.Exists(rightPath))
+        {
+            var result = await new GitCli(new SimpleGitRunner()).RunNoIndexDiffAsync(leftPath, rightPath, _lifetime.Token);
+            // git diff --no-index exits 1 when the files differ.
+            if (result.LaunchError is null && result.ExitCode is 0 or 1)
+                document = UnifiedDiffParser.Parse(result.StandardOutput);
+        }
+
+        _editor = new DiffEditorViewModel(
+            new DiffEditSession(left.Text, right.Text, document),
             localization,
             SyntaxLanguageDetector.Detect(rightPath),
             side => side == DiffEditSide.Left ? leftPath : rightPath,
@@ -135,8 +162,7 @@ public sealed class MainWindow : Window
             RightReadOnly = arguments.ReadOnly,
             Notice = left.Error ?? right.Error,
         };
-        DiffEditorUnsavedClose.Attach(this, () => editor, localization);
-        Content = Chrome(new DiffEditorView { DataContext = editor }, localization, caption, editor);
+        return new DiffEditorView { DataContext = _editor };
     }
 
     /// <summary>

@@ -16,6 +16,7 @@ using MultiGitGui.Ui.Input;
 using MultiGitGui.Ui.Localization;
 using MultiGitGui.Ui.Themes;
 using MultiGitGui.Ui.ViewModels;
+using MultiGitGui.Ui.Views;
 
 namespace MultiGitGui.DiffTool;
 

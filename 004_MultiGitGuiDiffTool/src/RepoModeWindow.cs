@@ -55,11 +55,8 @@ public sealed partial class RepoModeWindow : Avalonia.Controls.Window
     private string? _editorTargetPath;
     private FileChange? _currentChange;
 
-    /// <summary>The window is its own DataContext: the markup binds the editor's commands and the split.</summary>
+    /// <summary>The window is its own DataContext: the markup binds the editor's commands.</summary>
     public DiffEditorViewModel EditorViewModel => _editorViewModel;
-
-    /// <summary>File list, splitter and the review/edit pane.</summary>
-    public ColumnDefinitions FileSplitColumns { get; } = new("320,Auto,*");
 
     /// <summary>
     /// Re-entrant calls (refresh button, F5, constructor) are dropped while a load runs rather than
@@ -283,7 +280,7 @@ public sealed partial class RepoModeWindow : Avalonia.Controls.Window
                 _diffViewModel.Show(identityDocument, new DiffLoadContext
                 {
                     RepositoryPath = _repositoryPath,
-                    Scope = DiffScope.WorkingTreeVsHead,
+                    Scope = DiffScope.HeadToWorkingTree,
                 });
             }
             return;
@@ -377,7 +374,7 @@ public sealed partial class RepoModeWindow : Avalonia.Controls.Window
         _diffViewModel.Show(document, new DiffLoadContext
         {
             RepositoryPath = _repositoryPath,
-            Scope = DiffScope.WorkingTreeVsHead,
+            Scope = DiffScope.HeadToWorkingTree,
         });
         _diffView.RevealFirstDifferenceWhenReady();
 

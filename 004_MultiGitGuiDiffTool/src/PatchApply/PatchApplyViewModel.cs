@@ -105,7 +105,7 @@ public sealed partial class PatchApplyViewModel : ObservableObject
         DiffViewModel.Show(single, new DiffLoadContext
         {
             RepositoryPath = _repositoryPath,
-            Scope = Core.Git.DiffScope.Unstaged
+            Scope = Core.Git.DiffScope.WorkingTree
         });
         PreviewShown?.Invoke(this, EventArgs.Empty);
     }
