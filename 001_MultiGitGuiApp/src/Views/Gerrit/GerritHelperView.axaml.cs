@@ -49,9 +49,9 @@ public partial class GerritHelperView : UserControl
             deleteButton.Content = new TrExtension("Delete").ProvideValue(serviceProvider);
             deleteButton.Bind(Visual.IsVisibleProperty, CreateBinding("ShowDelete", serviceProvider));
             // Inside the template the DataContext is the row item. $parent[UserControl] climbs to
-            // the view, and the cast lets the path reach the view model's command.
+            // the view, and the path reaches the view model's command through its DataContext.
             deleteButton.Bind(Button.CommandProperty,
-                CreateBinding("$parent[UserControl].((vm:GerritHelperViewModel)DataContext).DeleteSavedQueryCommand", serviceProvider));
+                CreateBinding("$parent[UserControl].DataContext.DeleteSavedQueryCommand", serviceProvider));
             // A path-less reflection binding resolves to the row's own DataContext, so the command
             // receives the saved query item itself.
             deleteButton.Bind(Button.CommandParameterProperty, new ReflectionBindingExtension().ProvideValue(serviceProvider));
