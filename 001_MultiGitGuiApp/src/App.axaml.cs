@@ -76,7 +76,7 @@ public partial class App : Application
         _ = StartAsync(desktop);
         base.OnFrameworkInitializationCompleted();
     }
-    private async Task StartAsync(IClassicDesktopStyleApplicationLifetime desktop)
+    internal async Task StartAsync(IClassicDesktopStyleApplicationLifetime desktop)
     {
         try
         {

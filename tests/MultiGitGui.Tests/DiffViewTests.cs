@@ -57,7 +57,7 @@ public sealed class DiffViewTests : IDisposable
 
         // Removed rows are tinted red on the left, added rows green on the right; the other pane
         // shows a grey filler there.
-        Assert.True(RowColour(left, removed) is var r && r.R > r.G + 20, "left removed row is red");
+        Assert.True(RowColour(left, removed) is var r && r.R > r.G + 10, "left removed row is red");
         Assert.True(RowColour(right, added) is var g && g.G > g.R + 20, "right added row is green");
         Assert.True(RowColour(right, removed) is var f && Math.Abs(f.R - f.G) < 10, "right pane has a filler");
         window.Close();

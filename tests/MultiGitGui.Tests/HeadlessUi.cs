@@ -4,13 +4,13 @@ using Avalonia.Headless;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
-using Avalonia.Themes.Fluent;
 
 namespace MultiGitGui.Tests;
 
 /// <summary>
 /// One headless Avalonia session (Skia drawing) shared by the UI tests; each test runs its body on
-/// the session's UI thread. xunit 2 has no Avalonia runner, so the session is started here.
+/// the session's UI thread. xunit 2 has no Avalonia runner, so the session is started here. The
+/// application is the program's own App (App.axaml: Fluent, DataGrid theme, base resources and styles).
 /// </summary>
 internal static class HeadlessUi
 {
@@ -18,7 +18,7 @@ internal static class HeadlessUi
         new(() => HeadlessUnitTestSession.StartNew(typeof(HeadlessUi)));
 
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<TestApp>()
+        AppBuilder.Configure<MultiGitGui.App.App>()
             .UseSkia()
             .WithInterFont()
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
@@ -39,10 +39,5 @@ internal static class HeadlessUi
         return buffer.Format == PixelFormat.Rgba8888
             ? Color.FromRgb(At(0), At(1), At(2))
             : Color.FromRgb(At(2), At(1), At(0));
-    }
-
-    private sealed class TestApp : Application
-    {
-        public override void Initialize() => Styles.Add(new FluentTheme());
     }
 }
