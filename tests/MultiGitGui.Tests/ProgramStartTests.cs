@@ -22,6 +22,9 @@ public sealed class ProgramStartTests : IDisposable
         var window = await StartAsync();
         var model = Assert.IsType<MainWindowViewModel>(window.DataContext);
         Assert.Single(window.GetVisualDescendants().OfType<SidebarView>());
+        model.Toasts.Show("toast");
+        Pump(window);
+        Assert.Contains(window.ToastItems.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == "toast");
 
         var tabs = window.FindControl<TabControl>("MainTabs")!;
         for (var index = 0; index < tabs.ItemCount; index++)
