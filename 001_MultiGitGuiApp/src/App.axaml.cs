@@ -291,7 +291,9 @@ public partial class App : Application
         catch (Exception) { }
         try { services.GetRequiredService<TrayService>().Dispose(); }
         catch (Exception) { }
-        try { services.Dispose(); }
+        // Some singletons are only IAsyncDisposable, which a plain Dispose refuses; the wait is
+        // bounded so a stuck service cannot hold the exit.
+        try { Task.Run(() => services.DisposeAsync().AsTask()).Wait(TimeSpan.FromSeconds(5)); }
         catch (Exception) { }
     }
 }
