@@ -125,19 +125,20 @@ public sealed class ChangesTests : IDisposable
     });
 
     [Fact]
-    public void Discarding_a_selected_line_asks_first_and_reverts_that_line_only() => HeadlessUi.Run(async () =>
+    public void Discarding_selected_lines_asks_first_and_reverts_that_change_only() => HeadlessUi.Run(async () =>
     {
         _first.Write("a.txt", "one\nTWO\nthree\nfour\nfive\nsix\nseven\neight\nnine\nTEN\n");
         var changes = await OpenChangesAsync();
         await SelectAsync(changes, "a.txt");
+        // The block over the first change: its removed (ghost) row and its added row, as a gutter drag selects them.
         var rows = changes.Diff.BuildSessionForView()!.Rows;
-        var added = rows.Select((row, index) => (row, index)).First(x => x.row.Kind == DiffEditRowKind.Added).index;
-        changes.Diff.PushBlockSelection(DiffEditSide.Right, [added]);
+        var block = rows.Select((row, index) => (row, index)).Where(x => x.row.Kind != DiffEditRowKind.Context).Take(2).Select(x => x.index).ToList();
+        changes.Diff.PushBlockSelection(DiffEditSide.Right, block);
 
         await changes.DiscardLinesCommand.ExecuteAsync(null);
 
         Assert.Single(_dialogs.Confirmations);
-        Assert.Equal("one\nthree\nfour\nfive\nsix\nseven\neight\nnine\nTEN\n", File.ReadAllText(Path.Combine(_first.Path, "a.txt")));
+        Assert.Equal("one\ntwo\nthree\nfour\nfive\nsix\nseven\neight\nnine\nTEN\n", File.ReadAllText(Path.Combine(_first.Path, "a.txt")));
     });
 
     [Fact]

@@ -2069,6 +2069,10 @@ public sealed partial class DiffViewModel : ObservableObject
             return null;
 
         var row = _worktreeSession.Rows[viewLine];
+        // The unified pane shows a removed line as a ghost row with no right side; it maps
+        // through the left, so a block over a changed line can revert it whole.
+        if (side == DiffEditSide.Right && row.RightIndex is null && !SideBySide)
+            side = DiffEditSide.Left;
         int sideLine;
         if (side == DiffEditSide.Right)
         {
