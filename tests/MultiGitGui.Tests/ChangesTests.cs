@@ -190,6 +190,33 @@ public sealed class ChangesTests : IDisposable
         Assert.Equal(2, _first.Git("log", "-1", "--format=%P").Trim().Split(' ').Length);
     });
 
+    [Fact]
+    public void Open_in_diff_tool_hands_heads_side_and_the_working_file_to_the_tool() => HeadlessUi.Run(async () =>
+    {
+        _first.Write("a.txt", "changed\n");
+        var changes = await OpenChangesAsync();
+        // A stand-in for the tool: records its arguments and the left side's text.
+        var record = Path.Combine(_data.Path, "tool.txt");
+        var tool = Path.Combine(_data.Path, "tool.sh");
+        File.WriteAllText(tool, $"#!/bin/sh\nprintf '%s\\n' \"$@\" \"$(cat \"$1\")\" > '{record}'\n");
+        File.SetUnixFileMode(tool, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        DiffToolLauncher.ExecutableOverride = tool;
+        try
+        {
+            await changes.OpenInDiffToolCommand.ExecuteAsync(changes.Groups[0].Tracked.Single());
+            await WaitAsync(() => File.Exists(record) && File.ReadAllText(record).EndsWith("ten\n"));
+        }
+        finally
+        {
+            DiffToolLauncher.ExecutableOverride = null;
+        }
+
+        var arguments = File.ReadAllLines(record);
+        Assert.Equal(Path.Combine(_first.Path, "a.txt"), arguments[1]);
+        Assert.Equal(["--left-label", "HEAD"], arguments[2..4]);
+        Assert.Equal(["nine", "ten"], arguments[^2..]);
+    });
+
     /// <summary>
     /// Builds the container, loads the workspace and shows the Changes tab for both repositories
     /// (or the first); waits for the groups of the repositories with changes.
