@@ -196,7 +196,7 @@ internal static class ServiceRegistration
         services.AddSingleton<BlameViewModel>();
         services.AddSingleton<SearchViewModel>(provider => new SearchViewModel(
             provider.GetRequiredService<IGitQueryService>(),
-            provider.GetRequiredService<MergedHistoryService>(),
+            provider.GetRequiredService<IGitHistoryService>(),
             provider.GetRequiredService<IBatchOperationRunner>(),
             provider.GetRequiredService<OperationCoordinator>(),
             provider.GetRequiredService<ILocalizationService>(),

@@ -40,6 +40,49 @@ public sealed class ProgramStartTests : IDisposable
     });
 
     [Fact]
+    public void Files_deletes_the_selected_file_after_the_confirmation() => HeadlessUi.Run(async () =>
+    {
+        using var repo = new GitRepoFixture();
+        repo.Write("junk.txt", "x");
+        repo.Commit("first");
+        var window = await StartAsync(repo.Path);
+        var model = (MainWindowViewModel)window.DataContext!;
+        model.Sidebar.TryGetRows(repo.Path, out var rows);
+        model.Sidebar.SelectRepository(rows[0]);
+        await model.Files.ReloadAsync();
+        model.Files.SelectedNode = model.Files.VisibleNodes.Single(n => n.Name == "junk.txt");
+
+        var delete = model.Files.DeleteCommand.ExecuteAsync(null);
+        Pump(window);
+        Assert.IsType<ConfirmDialogViewModel>(window.DialogHost.DialogContent).AcceptCommand.Execute(null);
+        await delete;
+
+        Assert.False(File.Exists(Path.Combine(repo.Path, "junk.txt")));
+        Close(window);
+    });
+
+    [Fact]
+    public void The_command_palette_narrows_to_the_typed_text_and_runs_fetch() => HeadlessUi.Run(async () =>
+    {
+        using var repo = new GitRepoFixture();
+        var window = await StartAsync(repo.Path);
+        var model = (MainWindowViewModel)window.DataContext!;
+
+        var palette = model.OpenCommandPaletteCommand.ExecuteAsync(null);
+        Pump(window);
+        var dialog = Assert.IsType<CommandPaletteDialogViewModel>(window.DialogHost.DialogContent);
+        dialog.Query = "fetch";
+        Assert.Equal("fetch", Assert.Single(dialog.Matches).Command.Id);
+        dialog.AcceptCommand.Execute(null);
+        Pump(window);
+
+        Assert.IsType<FetchDialogViewModel>(window.DialogHost.DialogContent);
+        ((IDialogViewModel)window.DialogHost.DialogContent!).RequestCancel();
+        await palette;
+        Close(window);
+    });
+
+    [Fact]
     public void A_dialog_shown_through_the_dialog_service_appears_in_the_dialog_host_with_its_template() => HeadlessUi.Run(async () =>
     {
         var window = await StartAsync();
@@ -66,9 +109,15 @@ public sealed class ProgramStartTests : IDisposable
     /// </summary>
     private ClassicDesktopStyleApplicationLifetime? _desktop;
 
-    private async Task<MainWindow> StartAsync()
+    private async Task<MainWindow> StartAsync(string? repositoryPath = null)
     {
         Directory.CreateDirectory(Path.Combine(_data.Path, "config"));
+        if (repositoryPath is not null)
+        {
+            File.WriteAllText(Path.Combine(_data.Path, "config", "workspace.json"), $$"""
+                { "schemaVersion": 5, "projects": [ { "name": "p", "repositories": [ { "path": "{{repositoryPath}}" } ] } ] }
+                """);
+        }
         File.WriteAllText(
             Path.Combine(_data.Path, "config", "settings.json"),
             """{ "schemaVersion": 13, "ui": { "setupWizardCompleted": true, "closeBehavior": "Exit" } }""");

@@ -79,6 +79,9 @@ public sealed partial class BlameViewModel : ObservableObject
     public bool CanShowHistory => !string.IsNullOrEmpty(FilePath);
     public event EventHandler<string>? HistoryRequested;
 
+    /// <summary>Raised with the selected line's commit, to show it in the history.</summary>
+    public event EventHandler<CommitInfo>? CommitRequested;
+
     public string Title => string.IsNullOrEmpty(FilePath)
         ? Localization.Get("BlameNoFile")
         : Localization.Format("BlameTitle", FilePath);
@@ -231,6 +234,13 @@ public sealed partial class BlameViewModel : ObservableObject
     {
         if (SelectedRow is not null)
             await _shell.CopyTextAsync(SelectedRow.Line.CommitId);
+    }
+
+    [RelayCommand]
+    private void ShowCommit()
+    {
+        if (SelectedRow is { Line: var line })
+            CommitRequested?.Invoke(this, new CommitInfo { Id = line.CommitId, Summary = line.Summary, AuthorName = line.AuthorName ?? string.Empty, AuthorWhen = line.AuthorWhen ?? default });
     }
 
     [RelayCommand(CanExecute = nameof(CanShowHistory))]

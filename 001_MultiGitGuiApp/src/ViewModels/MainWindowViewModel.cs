@@ -151,6 +151,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         Overview.UnpushedCommitResetRequested += (_, request) => _ = ResetToUnpushedCommitAsync(request);
         Changes.HistoryRequested += (_, path) => _ = ShowFileHistoryAsync(path);
         Blame.HistoryRequested += (_, path) => _ = ShowFileHistoryAsync(path);
+        Blame.CommitRequested += (_, commit) => { if (Sidebar.TryGetRows(Blame.RepositoryPath!, out var rows) && rows.Count > 0) _ = ShowCommitAsync(rows[0], commit); };
         Files.HistoryRequested += (_, path) => _ = ShowFileHistoryAsync(path);
         Files.BlameRequested += (_, path) => _ = ShowBlameAsync(Scope.PrimaryRepository ?? Scope.SingleRepository, path, null);
         Refs.AddRepositoryPathRequested += (_, path) => Sidebar.AddRepositoryPath(path);
@@ -412,7 +413,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         Refs.SetScope(value);
         Files.SetScope(value);
         Search.SetScope(value);
-        Terminal.SetRepository(value.PrimaryRepository ?? value.SingleRepository);
+        Terminal.SetRepositories(value.Repositories);
         NotifyScopeState();
         _ = LoadSelectedPageAsync();
         if (value.SingleRepository is { } repository)

@@ -30,7 +30,7 @@ public sealed partial class SearchViewModel : ObservableObject
     public const int DefaultMaxPerRepo = 500;
 
     private readonly IGitQueryService _queries;
-    private readonly MergedHistoryService _merged;
+    private readonly IGitHistoryService _history;
     private readonly IBatchOperationRunner _batch;
     private readonly OperationCoordinator _coordinator;
     private readonly ILocalizationService _localization;
@@ -43,7 +43,7 @@ public sealed partial class SearchViewModel : ObservableObject
 
     public SearchViewModel(
         IGitQueryService queries,
-        MergedHistoryService merged,
+        IGitHistoryService history,
         IBatchOperationRunner batch,
         OperationCoordinator coordinator,
         ILocalizationService localization,
@@ -51,7 +51,7 @@ public sealed partial class SearchViewModel : ObservableObject
         IShellService shell)
     {
         _queries = queries;
-        _merged = merged;
+        _history = history;
         _batch = batch;
         _coordinator = coordinator;
         _localization = localization;
@@ -453,8 +453,11 @@ public sealed partial class SearchViewModel : ObservableObject
         int maxPerRepo,
         CancellationToken cancellationToken)
     {
-        MergedHistoryPage page = await _merged.GetPageAsync(
-            new[] { target },
+        // The batch item already holds this repository's scheduler slot, so the log is read
+        // directly (through the scheduler again it would wait on itself).
+        var commits = await _history.GetLogAsync(
+            target.RepositoryPath,
+            target.RepositoryName,
             new LogQuery
             {
                 Skip = 0,
@@ -463,14 +466,13 @@ public sealed partial class SearchViewModel : ObservableObject
                 MessageFilter = message,
                 AuthorFilter = author,
             },
-            pageSize: maxPerRepo + 1,
             cancellationToken);
 
         // One extra row was requested, so a full extra row means the repository had more matches
         // than the cap. With a cap of 500, 501 returned commits mark the result truncated and only
         // 500 become hits.
-        bool truncated = page.Commits.Length > maxPerRepo;
-        var hits = page.Commits.Take(maxPerRepo).Select(commit => new SearchHitViewModel
+        bool truncated = commits.Length > maxPerRepo;
+        var hits = commits.Take(maxPerRepo).Select(commit => new SearchHitViewModel
         {
             Mode = message is not null ? SearchMode.CommitMessage : SearchMode.Author,
             RepositoryPath = target.RepositoryPath,

@@ -21,6 +21,9 @@ public sealed partial class TerminalPanelViewModel : ObservableObject
     private readonly object _bufferGate = new();
     private bool _publishPending;
     private CancellationTokenSource? _run;
+    private IReadOnlyList<RepositoryStatusViewModel> _repositories = [];
+    private readonly List<string> _history = new();
+    private int _historyIndex;
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(RunCommand))]
@@ -55,31 +58,50 @@ public sealed partial class TerminalPanelViewModel : ObservableObject
 
     public bool CanRun => !IsRunning && HasRepository && !string.IsNullOrWhiteSpace(CommandText);
 
+    public void SetRepository(RepositoryStatusViewModel? repository) => SetRepositories(repository is null ? [] : [repository]);
+
     /// <summary>
-    /// Commands run in the single selected repository; with none, the command box is disabled.
+    /// Commands run in each selected repository in turn; with none, the command box is disabled.
     /// </summary>
-    public void SetRepository(RepositoryStatusViewModel? repository)
+    public void SetRepositories(IReadOnlyList<RepositoryStatusViewModel> repositories)
     {
-        WorkingDirectory = repository?.RepositoryPath;
-        RepositoryName = repository?.DisplayName;
+        _repositories = repositories;
+        WorkingDirectory = repositories.FirstOrDefault()?.RepositoryPath;
+        RepositoryName = repositories.Count == 1 ? repositories[0].DisplayName
+            : repositories.Count > 1 ? Localization.Format("ScopeRepositories", repositories.Count) : null;
+    }
+
+    /// <summary>Puts an earlier command in the box: a negative step goes back, a positive one forward.</summary>
+    public void RecallHistory(int step)
+    {
+        if (_history.Count == 0)
+            return;
+        _historyIndex = Math.Clamp(_historyIndex + step, 0, _history.Count);
+        CommandText = _historyIndex < _history.Count ? _history[_historyIndex] : string.Empty;
     }
 
     [RelayCommand(CanExecute = nameof(CanRun))]
     private async Task RunAsync()
     {
         var commandLine = CommandText.Trim();
-        var directory = WorkingDirectory!;
+        var repositories = _repositories;
         CommandText = string.Empty;
+        _history.Remove(commandLine);
+        _history.Add(commandLine);
+        _historyIndex = _history.Count;
         IsRunning = true;
         using var run = new CancellationTokenSource();
         _run = run;
-        Append($"{RepositoryName}> {commandLine}");
         try
         {
-            var exitCode = await _runner.RunAsync(directory, commandLine, Append, run.Token);
-            if (exitCode != 0)
+            foreach (var repository in repositories)
             {
-                Append(Localization.Format("TerminalExitCode", exitCode));
+                Append($"{repository.DisplayName}> {commandLine}");
+                var exitCode = await _runner.RunAsync(repository.RepositoryPath, commandLine, Append, run.Token);
+                if (exitCode != 0)
+                {
+                    Append(Localization.Format("TerminalExitCode", exitCode));
+                }
             }
         }
         catch (OperationCanceledException)

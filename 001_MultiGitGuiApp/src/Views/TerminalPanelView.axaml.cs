@@ -6,7 +6,7 @@ using MultiGitGui.App.ViewModels;
 namespace MultiGitGui.App.Views;
 
 /// <summary>
-/// Enter runs the command; the output keeps its end in view as lines arrive.
+/// Enter runs the command, Up and Down recall earlier ones; the output keeps its end in view as lines arrive.
 /// </summary>
 public partial class TerminalPanelView : UserControl
 {
@@ -30,6 +30,12 @@ public partial class TerminalPanelView : UserControl
         if (e.Key == Key.Enter && DataContext is TerminalPanelViewModel model && model.RunCommand.CanExecute(null))
         {
             model.RunCommand.Execute(null);
+            e.Handled = true;
+        }
+        else if (e.Key is Key.Up or Key.Down && DataContext is TerminalPanelViewModel history)
+        {
+            history.RecallHistory(e.Key == Key.Up ? -1 : 1);
+            CommandBox.CaretIndex = CommandBox.Text?.Length ?? 0;
             e.Handled = true;
         }
     }
