@@ -1,12 +1,15 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using MultiGitGui.App.Converters;
 using MultiGitGui.App.ViewModels.Dialogs;
+using MultiGitGui.Core.Models;
 using MultiGitGui.Ui.Controls;
 using MultiGitGui.Ui.Localization;
 
@@ -149,6 +152,54 @@ namespace CompiledAvaloniaXaml
                 runButton.Classes.Add("primary");
 
                 return root;
+            }
+
+            /// <summary>
+            /// A localized value may come back either as a binding (so the text can follow a
+            /// language change) or as a plain value; bindings are attached with Bind, anything else
+            /// is set once with SetValue.
+            /// </summary>
+            private static void SetLocalized(AvaloniaObject target, AvaloniaProperty property, string key, IServiceProvider serviceProvider)
+            {
+                object value = new TrExtension(key).ProvideValue(serviceProvider);
+                if (value is BindingBase binding)
+                    target.Bind(property, binding);
+                else
+                    target.SetValue(property, value);
+            }
+
+            /// <summary>The include cell: a check box, off for a repository without stashes.</summary>
+            private static object Build_25(IServiceProvider serviceProvider)
+            {
+                var include = new CheckBox { HorizontalAlignment = HorizontalAlignment.Center };
+                include.Bind(CheckBox.IsCheckedProperty, new ReflectionBinding("Include"));
+                include.Bind(InputElement.IsEnabledProperty, new ReflectionBinding("HasStashes"));
+                return include;
+            }
+
+            /// <summary>The repository cell.</summary>
+            private static object Build_26(IServiceProvider serviceProvider)
+            {
+                var name = new TextBlock { Margin = new Thickness(6, 0), VerticalAlignment = VerticalAlignment.Center };
+                name.Bind(TextBlock.TextProperty, new ReflectionBinding("RepositoryName"));
+                return name;
+            }
+
+            /// <summary>The stash cell: the repository's stashes to pick from, or its empty label.</summary>
+            private static object Build_27(IServiceProvider serviceProvider)
+            {
+                var stashes = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Center };
+                stashes.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("Stashes"));
+                stashes.Bind(SelectingItemsControl.SelectedItemProperty, new ReflectionBinding("SelectedStash"));
+                stashes.Bind(Visual.IsVisibleProperty, new ReflectionBinding("HasStashes"));
+                stashes.ItemTemplate = new FuncDataTemplate<StashInfo>((stash, _) =>
+                    new TextBlock { Text = stash is null ? null : $"{stash.Ref}  {stash.Message}", TextTrimming = TextTrimming.CharacterEllipsis });
+
+                var empty = new TextBlock { Margin = new Thickness(6, 0), VerticalAlignment = VerticalAlignment.Center };
+                empty.Classes.Add("muted");
+                empty.Bind(TextBlock.TextProperty, new ReflectionBinding("EmptyLabel"));
+                empty.Bind(Visual.IsVisibleProperty, new ReflectionBinding("!HasStashes"));
+                return new Panel { Children = { stashes, empty } };
             }
 
             /// <summary>

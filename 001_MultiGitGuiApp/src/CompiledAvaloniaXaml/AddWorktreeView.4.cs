@@ -203,6 +203,31 @@ namespace CompiledAvaloniaXaml
                 // only once one is inherited or assigned.
                 return root;
             }
+
+            /// <summary>The select cell: whether this candidate is deleted.</summary>
+            private static object Build_31(IServiceProvider serviceProvider)
+            {
+                var select = new CheckBox { HorizontalAlignment = HorizontalAlignment.Center };
+                select.Bind(ToggleButton.IsCheckedProperty, new ReflectionBinding("IsChecked"));
+                return select;
+            }
+
+            /// <summary>The repository cell.</summary>
+            private static object Build_32(IServiceProvider serviceProvider)
+            {
+                var name = new TextBlock { Margin = new Thickness(6, 0), VerticalAlignment = VerticalAlignment.Center };
+                name.Bind(TextBlock.TextProperty, new ReflectionBinding("RepositoryName"));
+                return name;
+            }
+
+            /// <summary>The path cell, relative to the repository.</summary>
+            private static object Build_33(IServiceProvider serviceProvider)
+            {
+                var path = new TextBlock { Margin = new Thickness(6, 0), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+                path.Classes.Add("mono");
+                path.Bind(TextBlock.TextProperty, new ReflectionBinding("Path"));
+                return path;
+            }
         }
     }
 }

@@ -8,6 +8,8 @@ namespace CompiledAvaloniaXaml
     /// </summary>
     public partial class AddWorktreeView
     {
+        public static readonly Func<IServiceProvider, object> StashPicker = MergeDialogClosure.BuildDialogTree;
+        public static readonly Func<IServiceProvider, object> Clean = MergeDialogClosure.BuildCleanDialog;
         public static readonly Func<IServiceProvider, object> SetupWizard = AddWorktreeViewClosure.BuildWizardView;
         public static readonly Func<IServiceProvider, object> Clone = AddWorktreeViewClosure.BuildDialog;
         public static readonly Func<IServiceProvider, object> InitRepository = AddWorktreeViewClosure.Build;
