@@ -73,6 +73,8 @@ public partial class App : Application
         desktop.Exit += (_, _) => Shutdown();
         // Not awaited; StartAsync catches every exception itself, reports it and exits with code
         // 1.
+        // The visual style's pack installs once, before any window exists.
+        MultiGitGui.Ui.Theming.VisualStyleRuntime.Install(this, StartupVisualStyleProbe.Resolve(desktop.Args ?? Array.Empty<string>()));
         _ = StartAsync(desktop);
         base.OnFrameworkInitializationCompleted();
     }
