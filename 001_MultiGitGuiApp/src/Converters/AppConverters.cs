@@ -34,6 +34,7 @@ public static class AppConverters
     public static readonly IValueConverter OperationStateLabel = UiConverters.OperationStateLabel;
     public static readonly IValueConverter ChangeAreaBrush = UiConverters.ChangeAreaBrush;
     public static readonly IValueConverter ThemeName = UiConverters.ThemeName;
+    public static readonly IValueConverter CloseBehaviorName = UiConverters.CloseBehaviorName;
     public static readonly IValueConverter PixelGridLength = UiConverters.PixelGridLength;
     /// <summary>
     /// This is the only multi-value converter here, so it works only inside a MultiBinding, not a

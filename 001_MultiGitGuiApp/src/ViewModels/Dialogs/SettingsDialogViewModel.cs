@@ -42,6 +42,9 @@ public sealed partial class SettingsDialogViewModel : DialogViewModelBase<bool>
     [ObservableProperty] private bool _autoRefreshEnabled;
     [ObservableProperty] private int _autoRefreshIntervalSeconds;
     [ObservableProperty] private int _autoFetchIntervalMinutes;
+    /// <summary>How many Git commands run at once; 0 lets the scheduler choose.</summary>
+    [ObservableProperty] private int _localParallelism;
+    [ObservableProperty] private int _networkParallelism;
 
     [ObservableProperty] private string _executablePath;
     [ObservableProperty] private string _homeDirectory;
@@ -93,6 +96,8 @@ public sealed partial class SettingsDialogViewModel : DialogViewModelBase<bool>
         _autoRefreshEnabled = current.Concurrency.AutoRefreshEnabled;
         _autoRefreshIntervalSeconds = current.Concurrency.AutoRefreshIntervalSeconds;
         _autoFetchIntervalMinutes = current.Concurrency.AutoFetchIntervalMinutes;
+        _localParallelism = current.Concurrency.LocalParallelism;
+        _networkParallelism = current.Concurrency.NetworkParallelism;
         _executablePath = current.Git.ExecutablePath ?? string.Empty;
         _homeDirectory = current.Git.HomeDirectory ?? string.Empty;
         _globalConfigPath = current.Git.GlobalConfigPath ?? string.Empty;
@@ -215,6 +220,17 @@ public sealed partial class SettingsDialogViewModel : DialogViewModelBase<bool>
         IsSaving = true;
         try
         {
+            // A Git executable that cannot be run is refused; the check's message says why.
+            if (Nullify(ExecutablePath) is not null)
+            {
+                await ValidateGitAsync();
+                if (GitValidationFailed)
+                {
+                    ErrorMessage = GitValidationMessage;
+                    return;
+                }
+            }
+
             var relocation = PlanStorageChange();
             if (relocation is { IsValid: false })
             {
@@ -248,6 +264,8 @@ public sealed partial class SettingsDialogViewModel : DialogViewModelBase<bool>
                 s.Concurrency.AutoRefreshEnabled = AutoRefreshEnabled;
                 s.Concurrency.AutoRefreshIntervalSeconds = Math.Max(0, AutoRefreshIntervalSeconds);
                 s.Concurrency.AutoFetchIntervalMinutes = Math.Max(0, AutoFetchIntervalMinutes);
+                s.Concurrency.LocalParallelism = Math.Max(0, LocalParallelism);
+                s.Concurrency.NetworkParallelism = Math.Max(0, NetworkParallelism);
                 ApplyGit(s.Git);
             });
 

@@ -196,6 +196,10 @@ public static class UiConverters
         _ => Loc.Get("ThemeSystem")
     });
 
+    /// <summary>The label of a close behaviour: CloseBehaviorAsk, CloseBehaviorExit, CloseBehaviorMinimizeToTray.</summary>
+    public static readonly IValueConverter CloseBehaviorName = new FuncValueConverter<CloseBehavior, string>(behavior =>
+        Loc.Get("CloseBehavior" + behavior));
+
     public static readonly IValueConverter PixelGridLength = new FuncValueConverter<double, AvControls.GridLength>(value =>
         new AvControls.GridLength(double.IsFinite(value) ? Math.Max(0d, value) : 0d, AvControls.GridUnitType.Pixel));
 
