@@ -34,6 +34,12 @@ public sealed class RestartService : IRestartService
         {
             UseShellExecute = false,
         };
+        // Started as "dotnet MultiGitGui.dll", the host needs the assembly's path first.
+        if (Path.GetFileNameWithoutExtension(processPath) == "dotnet")
+        {
+            startInfo.ArgumentList.Add(Environment.GetCommandLineArgs()[0]);
+        }
+
         // ArgumentList passes each argument as a separate value, so no quoting has to be rebuilt.
         foreach (string argument in App.StartupArgs)
         {

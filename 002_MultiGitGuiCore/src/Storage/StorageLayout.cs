@@ -35,12 +35,12 @@ namespace MultiGitGui.Core.Storage
         public required StorageRootSource Source { get; init; }
 
         /// <summary>
-        /// True when DataRoot came from an env var or the bootstrap pointer, i.e. the user may
-        /// not change where it lives through the UI -- doing so would silently be overridden
+        /// True when DataRoot came from an env var or the command line (--data-dir), i.e. the user
+        /// may not change where it lives through the UI -- doing so would silently be overridden
         /// next start.
         /// </summary>
         public bool IsRootPinnedExternally => Source is StorageRootSource.Environment
-                                                  or StorageRootSource.Pointer;
+                                                  or StorageRootSource.CommandLine;
 
         /// <summary>Convenience: canonical settings-category file paths, used by every store ctor.</summary>
         public string SettingsFile => Path.Combine(SettingsDirectory, "settings.json");
