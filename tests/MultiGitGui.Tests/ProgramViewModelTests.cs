@@ -72,17 +72,6 @@ public sealed class ProgramViewModelTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Settings_saves_a_changed_setting_through_the_settings_store()
-    {
-        var dialog = _services.GetRequiredService<DialogViewModelFactory>().Settings();
-        dialog.AutoRefreshIntervalSeconds = 95;
-
-        await dialog.SaveCommand.ExecuteAsync(null);
-
-        Assert.Equal(95, _services.GetRequiredService<ISettingsStore>().Current.Concurrency.AutoRefreshIntervalSeconds);
-    }
-
-    [Fact]
     public async Task Clean_previews_an_untracked_file_and_the_clean_removes_it()
     {
         _repo.Write("junk.tmp", "x");

@@ -21,7 +21,7 @@ public sealed class SettingsDialogTests : IDisposable
     [Fact]
     public async Task A_saved_setting_is_in_settings_json_and_raises_Changed()
     {
-        using var services = Build();
+        await using var services = Build();
         var store = services.GetRequiredService<ISettingsStore>();
         AppSettings? changed = null;
         store.Changed += (_, settings) => changed = settings;
@@ -48,7 +48,7 @@ public sealed class SettingsDialogTests : IDisposable
     [Fact]
     public async Task A_git_executable_that_does_not_exist_is_refused_and_nothing_is_saved()
     {
-        using var services = Build();
+        await using var services = Build();
         var store = services.GetRequiredService<ISettingsStore>();
         var changes = 0;
         store.Changed += (_, _) => changes++;
@@ -71,7 +71,7 @@ public sealed class SettingsDialogTests : IDisposable
     [Fact]
     public async Task The_finished_wizard_is_recorded_and_not_offered_at_the_next_start()
     {
-        using (var services = Build())
+        await using (var services = Build())
         {
             Assert.False(services.GetRequiredService<ISettingsStore>().Current.Ui.SetupWizardCompleted);
             var wizard = services.GetRequiredService<DialogViewModelFactory>().SetupWizard();
@@ -88,7 +88,7 @@ public sealed class SettingsDialogTests : IDisposable
         }
 
         // App.MaybeShowSetupWizardAsync offers the wizard only while this is false.
-        using var next = Build();
+        await using var next = Build();
         var settings = next.GetRequiredService<ISettingsStore>().Current;
         Assert.True(settings.Ui.SetupWizardCompleted);
         Assert.False(settings.Ui.ReduceMotion);
