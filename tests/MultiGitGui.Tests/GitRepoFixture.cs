@@ -8,12 +8,14 @@ namespace MultiGitGui.Tests;
 /// </summary>
 internal sealed class GitRepoFixture : IDisposable
 {
-    private readonly TempFolder _folder = new();
+    private readonly TempFolder? _folder;
 
     /// <param name="bare">A bare repository, e.g. to serve as a remote.</param>
-    public GitRepoFixture(bool bare = false)
+    /// <param name="path">A folder to make it in (created, left on dispose); a temp folder when null.</param>
+    public GitRepoFixture(bool bare = false, string? path = null)
     {
-        Path = _folder.Path;
+        Path = path ?? (_folder = new TempFolder()).Path;
+        Directory.CreateDirectory(Path);
         Git(bare ? ["init", "-q", "--bare", "-b", "main"] : ["init", "-q", "-b", "main"]);
         Git("config", "user.name", "Test User");
         Git("config", "user.email", "test@example.com");
@@ -41,9 +43,12 @@ internal sealed class GitRepoFixture : IDisposable
     }
 
     /// <summary>Runs git in the repository; throws with stderr when it fails. Returns stdout.</summary>
-    public string Git(params string[] arguments)
+    public string Git(params string[] arguments) => Run(Path, arguments);
+
+    /// <summary>Runs git in <paramref name="directory"/>; throws with stderr when it fails. Returns stdout.</summary>
+    public static string Run(string directory, params string[] arguments)
     {
-        var start = new ProcessStartInfo("git") { WorkingDirectory = Path, RedirectStandardOutput = true, RedirectStandardError = true };
+        var start = new ProcessStartInfo("git") { WorkingDirectory = directory, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var argument in arguments)
         {
             start.ArgumentList.Add(argument);
@@ -58,5 +63,5 @@ internal sealed class GitRepoFixture : IDisposable
             : throw new InvalidOperationException($"git {string.Join(' ', arguments)} failed: {error}");
     }
 
-    public void Dispose() => _folder.Dispose();
+    public void Dispose() => _folder?.Dispose();
 }

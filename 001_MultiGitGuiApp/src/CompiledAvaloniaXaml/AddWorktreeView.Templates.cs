@@ -11,6 +11,7 @@ namespace CompiledAvaloniaXaml
         public static readonly Func<IServiceProvider, object> SetupWizard = AddWorktreeViewClosure.BuildWizardView;
         public static readonly Func<IServiceProvider, object> Clone = AddWorktreeViewClosure.BuildDialog;
         public static readonly Func<IServiceProvider, object> InitRepository = AddWorktreeViewClosure.Build;
+        public static readonly Func<IServiceProvider, object> ScanRepositories = AddWorktreeViewClosure.BuildScanReposDialog;
         public static readonly Func<IServiceProvider, object> Feedback = DialogBuildClosure.BuildDialog;
     }
 }
