@@ -14,6 +14,12 @@ internal sealed class ScriptedDialogs : IDialogService
 
     public Queue<string?> Prompts { get; } = new();
 
+    /// <summary>The prompts asked, in order.</summary>
+    public List<PromptRequest> PromptRequests { get; } = [];
+
+    /// <summary>The folders the folder picker answers with; null once empty.</summary>
+    public Queue<string> Folders { get; } = new();
+
     /// <summary>Messages shown (title: text), in order.</summary>
     public List<string> Messages { get; } = [];
 
@@ -23,11 +29,16 @@ internal sealed class ScriptedDialogs : IDialogService
 
     public Task<bool> ConfirmAsync(ConfirmRequest request) => Task.FromResult(true);
 
-    public Task<string?> PromptAsync(PromptRequest request) => Task.FromResult(Prompts.Dequeue());
+    public Task<string?> PromptAsync(PromptRequest request)
+    {
+        PromptRequests.Add(request);
+        return Task.FromResult(Prompts.Dequeue());
+    }
 
     public Task<PromptResult?> PromptWithOptionAsync(PromptRequest request) => throw new NotSupportedException();
 
-    public Task<string?> PickFolderAsync(string title, string? startPath = null) => Task.FromResult<string?>(null);
+    public Task<string?> PickFolderAsync(string title, string? startPath = null) =>
+        Task.FromResult(Folders.TryDequeue(out var folder) ? folder : null);
 
     public Task<string?> PickFileAsync(string title, string? startPath = null) => Task.FromResult<string?>(null);
 

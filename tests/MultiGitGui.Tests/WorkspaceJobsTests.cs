@@ -4,8 +4,10 @@ using MultiGitGui.App.Services;
 using MultiGitGui.App.ViewModels;
 using MultiGitGui.App.ViewModels.Dialogs;
 using MultiGitGui.Core.Bootstrap;
+using MultiGitGui.Core.Git;
 using MultiGitGui.Core.Services;
 using MultiGitGui.Core.Storage;
+using MultiGitGui.Ui.Localization;
 
 namespace MultiGitGui.Tests;
 
@@ -14,6 +16,9 @@ namespace MultiGitGui.Tests;
 /// ServiceRegistration joins them on a temp data folder. The user's side of each dialog comes from
 /// <see cref="ScriptedDialogs"/>, which works the real dialog view models.
 /// </summary>
+/// <remarks>Not run beside other tests: one test empties PATH for a moment.</remarks>
+[Collection(nameof(WorkspaceJobsTests))]
+[CollectionDefinition(nameof(WorkspaceJobsTests), DisableParallelization = true)]
 public sealed class WorkspaceJobsTests : IDisposable
 {
     private readonly TempFolder _data = new();
@@ -80,20 +85,27 @@ public sealed class WorkspaceJobsTests : IDisposable
     [Fact]
     public void Overview_shows_branch_and_changes_after_a_refresh() => HeadlessUi.Run(async () =>
     {
+        using var remote = new GitRepoFixture(bare: true);
         using var repo = new GitRepoFixture(path: Path.Combine(_work.Path, "repo"));
         repo.Write("a.txt", "one\n");
         repo.Commit("first");
         repo.Git("checkout", "-q", "-b", "topic");
+        repo.Git("remote", "add", "origin", remote.Path);
+        repo.Git("push", "-q", "-u", "origin", "topic");
+        repo.Write("a.txt", "two\n");
+        repo.Commit("unpushed");
         await NewProjectAsync("Work");
         Sidebar.AddRepositoryPath(repo.Path);
 
         repo.Write("a.txt", "changed\n");
         await Main.RefreshCommand.ExecuteAsync(null);
-        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        await WaitUntilAsync(() => Main.Overview.Rows[0].UnpushedCommits.Count > 0);
 
         var row = Assert.Single(Main.Overview.Rows);
         Assert.Equal("topic", row.BranchLabel);
+        Assert.Equal(1, row.Ahead);
         Assert.Equal(1, row.UnstagedCount);
+        Assert.Equal("unpushed", Assert.Single(row.UnpushedCommits).Summary);
     });
 
     [Fact]
@@ -145,6 +157,128 @@ public sealed class WorkspaceJobsTests : IDisposable
         Assert.Equal("trunk", GitRepoFixture.Run(directory, "branch", "--show-current").Trim());
         Assert.Equal("Initial commit", GitRepoFixture.Run(directory, "log", "-1", "--format=%s").Trim());
         Assert.Equal(directory, Assert.Single(Sidebar.Tree[0].Repositories).Status.RepositoryPath);
+    });
+
+    /// <summary>Lets the UI thread run posted work until the condition holds (at most ten seconds).</summary>
+    private static async Task WaitUntilAsync(Func<bool> condition)
+    {
+        for (var i = 0; i < 200 && !condition(); i++)
+        {
+            await Task.Delay(50);
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        }
+    }
+
+    [Fact]
+    public void A_blank_project_name_and_a_folder_that_is_no_repository_are_refused() => HeadlessUi.Run(async () =>
+    {
+        await NewProjectAsync("Work");
+        Assert.NotNull(_dialogs.PromptRequests[0].Validate!("  "));
+        Assert.Null(_dialogs.PromptRequests[0].Validate!("Work"));
+
+        _dialogs.Folders.Enqueue(_work.Path);
+        await Sidebar.AddRepositoryCommand.ExecuteAsync(Sidebar.Tree[0]);
+
+        Assert.Contains(Loc.Instance.Format("ErrorPathNotRepository", _work.Path), Assert.Single(_dialogs.Messages));
+        Assert.Empty(Sidebar.Tree[0].Children);
+    });
+
+    [Fact]
+    public void Scan_of_a_missing_folder_says_so_and_imports_nothing() => HeadlessUi.Run(async () =>
+    {
+        var missing = Path.Combine(_work.Path, "missing");
+        _dialogs.Answer<ScanDialogViewModel>(async scan =>
+        {
+            scan.Root = missing;
+            await scan.ScanCommand.ExecuteAsync(null);
+            Assert.Equal(Loc.Instance.Format("ErrorPathNotRepository", missing), scan.Notice);
+            Assert.False(scan.ImportCommand.CanExecute(null));
+            scan.CancelCommand.Execute(null);
+        });
+        await Sidebar.ScanFolderCommand.ExecuteAsync(null);
+
+        Assert.Empty(Sidebar.Tree);
+    });
+
+    [Fact]
+    public void Clone_dialog_refuses_a_bad_depth_and_an_empty_address_list() => HeadlessUi.Run(async () =>
+    {
+        _dialogs.Answer<CloneDialogViewModel>(clone =>
+        {
+            clone.TargetDirectory = _work.Path;
+            Assert.False(clone.CloneCommand.CanExecute(null));
+            clone.Urls = "file:///srv/repo.git";
+            clone.Depth = "abc";
+            Assert.NotNull(clone.Error);
+            Assert.False(clone.CloneCommand.CanExecute(null));
+            clone.Depth = "1";
+            Assert.True(clone.CloneCommand.CanExecute(null));
+            clone.CancelCommand.Execute(null);
+            return Task.CompletedTask;
+        });
+        await Sidebar.CloneCommand.ExecuteAsync(null);
+    });
+
+    [Fact]
+    public void Init_dialog_refuses_an_empty_folder_and_a_bad_branch_name() => HeadlessUi.Run(async () =>
+    {
+        _dialogs.Answer<InitRepositoryDialogViewModel>(init =>
+        {
+            init.Directory = " ";
+            Assert.Equal(Loc.Instance.Get("InitDirectoryRequired"), init.Error);
+            init.Directory = Path.Combine(_work.Path, "fresh");
+            init.InitialBranch = "bad..name";
+            Assert.NotNull(init.Error);
+            Assert.False(init.AcceptCommand.CanExecute(null));
+            init.CancelCommand.Execute(null);
+            return Task.CompletedTask;
+        });
+        await Sidebar.InitRepositoryCommand.ExecuteAsync(null);
+
+        Assert.False(Directory.Exists(Path.Combine(_work.Path, "fresh")));
+    });
+
+    [Fact]
+    public void Opening_the_folder_or_a_terminal_without_the_program_is_logged_not_thrown()
+    {
+        var shell = _services.GetRequiredService<IShellService>();
+        var log = _services.GetRequiredService<IOperationLog>();
+        var path = Environment.GetEnvironmentVariable("PATH");
+        try
+        {
+            // No program can be found, as on a machine that lacks a file manager and a terminal.
+            Environment.SetEnvironmentVariable("PATH", _work.Path);
+            shell.RevealInFileManager(_work.Path);
+            shell.OpenTerminal(_work.Path);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+
+        Assert.Equal(2, log.Entries.Count(e => e.Level == OperationLogLevel.Warning && e.Header.Contains(_work.Path)));
+    }
+
+    [Fact]
+    public void The_scan_clone_and_init_dialogs_have_templates() => HeadlessUi.Run(() =>
+    {
+        var host = new MultiGitGui.App.Views.DialogHost();
+        object[] dialogs =
+        [
+            new ScanDialogViewModel(_services.GetRequiredService<IRepositoryScanner>(), _dialogs, new(), [], null, [], null, Loc.Instance),
+            new CloneDialogViewModel(_dialogs, "", canAddToProject: false, Loc.Instance),
+            new InitRepositoryDialogViewModel(_dialogs, _services.GetRequiredService<IRepositoryMetadataSnapshotCache>(),
+                _services.GetRequiredService<IRepositoryOperationScheduler>(), _services.GetRequiredService<IGitQueryService>(),
+                [], null, null, Loc.Instance),
+        ];
+
+        foreach (var dialog in dialogs)
+        {
+            var view = Assert.IsType<Avalonia.Controls.ContentControl>(host.DataTemplates.First(t => t.Match(dialog)).Build(dialog));
+            Assert.IsType<Avalonia.Controls.Grid>(view.Content);
+        }
+
+        return Task.CompletedTask;
     });
 
     private async Task NewProjectAsync(string name)

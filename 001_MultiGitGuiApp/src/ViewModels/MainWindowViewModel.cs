@@ -504,6 +504,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
             {
                 row.Apply(change.Snapshot);
             }
+
+            // A row that is now ahead reads its unpushed commits (the overview's expander).
+            _ = Overview.RefreshUnpushedAsync(rows);
         }
 
         Changes.OnStateChangedBatch([change.RepositoryPath]);
