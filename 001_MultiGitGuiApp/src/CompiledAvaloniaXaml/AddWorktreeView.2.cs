@@ -174,7 +174,7 @@ namespace CompiledAvaloniaXaml
                 {
                     Width = new DataGridLength(160),
                     SortMemberPath = "RepositoryName",
-                    CellTemplate = new FuncDataTemplate<RevisionPreviewRowViewModel>((_, _) => (Control)Build_15(serviceProvider)),
+                    CellTemplate = new FuncDataTemplate<RevisionPreviewRowViewModel>((_, _) => (Control)BuildRepositoryCell(serviceProvider)),
                 };
                 SetLocalized(repositoryColumn, DataGridColumn.HeaderProperty, "ColRepository", serviceProvider);
                 previewGrid.Columns.Add(repositoryColumn);
@@ -183,7 +183,7 @@ namespace CompiledAvaloniaXaml
                 {
                     Width = new DataGridLength(90),
                     SortMemberPath = "ShortId",
-                    CellTemplate = new FuncDataTemplate<RevisionPreviewRowViewModel>((_, _) => (Control)Build_16(serviceProvider)),
+                    CellTemplate = new FuncDataTemplate<RevisionPreviewRowViewModel>((_, _) => (Control)BuildCommitCell(serviceProvider)),
                 };
                 SetLocalized(commitColumn, DataGridColumn.HeaderProperty, "ColCommit", serviceProvider);
                 previewGrid.Columns.Add(commitColumn);
@@ -192,7 +192,7 @@ namespace CompiledAvaloniaXaml
                 {
                     Width = new DataGridLength(1, DataGridLengthUnitType.Star),
                     SortMemberPath = "Plan",
-                    CellTemplate = new FuncDataTemplate<RevisionPreviewRowViewModel>((_, _) => (Control)Build_17(serviceProvider)),
+                    CellTemplate = new FuncDataTemplate<RevisionPreviewRowViewModel>((_, _) => (Control)BuildStateCell(serviceProvider)),
                 };
                 SetLocalized(stateColumn, DataGridColumn.HeaderProperty, "ColState", serviceProvider);
                 previewGrid.Columns.Add(stateColumn);
@@ -200,7 +200,7 @@ namespace CompiledAvaloniaXaml
                 var skipColumn = new DataGridTemplateColumn
                 {
                     Width = new DataGridLength(70),
-                    CellTemplate = new FuncDataTemplate<RevisionPreviewRowViewModel>((_, _) => (Control)Build_18(serviceProvider)),
+                    CellTemplate = new FuncDataTemplate<RevisionPreviewRowViewModel>((_, _) => (Control)BuildSkipCell(serviceProvider)),
                 };
                 SetLocalized(skipColumn, DataGridColumn.HeaderProperty, "Skip", serviceProvider);
                 previewGrid.Columns.Add(skipColumn);

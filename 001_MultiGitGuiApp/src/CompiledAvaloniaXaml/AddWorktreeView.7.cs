@@ -4,8 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml.Templates;
-using Avalonia.Markup.Xaml.XamlIl.Runtime;
+using Avalonia.Controls.Templates;
 using Avalonia.Media;
 using MultiGitGui.App.Converters;
 using MultiGitGui.App.ViewModels.Dialogs;
@@ -18,13 +17,10 @@ namespace CompiledAvaloniaXaml
     {
         private partial class AddWorktreeViewClosure
         {
-            public static unsafe object BuildDialogTree(IServiceProvider serviceProvider)
+            public static object BuildDialogTree(IServiceProvider serviceProvider)
             {
-                // The context carries the parent stack and target property used by every
-                // ApplyTranslation and CreateRowTemplate call below.
-                var context = CreateContext(serviceProvider);
+                var context = serviceProvider;
                 var root = new Grid();
-                context.IntermediateRoot = root;
                 root.Classes.Add("dialogPanel");
                 root.Classes.Add("xlarge");
                 // Row order matters: title, body, list, preview, footer. Only the list row is
@@ -173,13 +169,13 @@ namespace CompiledAvaloniaXaml
                 var actionColumn = new DataGridTemplateColumn();
                 ApplyTranslation(context, actionColumn, DataGridColumn.HeaderProperty, "InteractiveRebaseAction");
                 actionColumn.Width = new DataGridLength(110);
-                actionColumn.CellTemplate = CreateRowTemplate(context, &Build_28);
+                actionColumn.CellTemplate = CreateRowTemplate(context, Build_28);
                 todoGrid.Columns.Add(actionColumn);
 
                 var commitColumn = new DataGridTemplateColumn();
                 ApplyTranslation(context, commitColumn, DataGridColumn.HeaderProperty, "ColCommit");
                 commitColumn.Width = new DataGridLength(90);
-                commitColumn.CellTemplate = CreateRowTemplate(context, &Build_29);
+                commitColumn.CellTemplate = CreateRowTemplate(context, Build_29);
                 todoGrid.Columns.Add(commitColumn);
 
                 var messageColumn = new DataGridTemplateColumn();
@@ -188,13 +184,13 @@ namespace CompiledAvaloniaXaml
                 // and new-message widths leave, but never less than 120.
                 messageColumn.Width = new DataGridLength(1, DataGridLengthUnitType.Star);
                 messageColumn.MinWidth = 120;
-                messageColumn.CellTemplate = CreateRowTemplate(context, &Build_30);
+                messageColumn.CellTemplate = CreateRowTemplate(context, Build_30);
                 todoGrid.Columns.Add(messageColumn);
 
                 var newMessageColumn = new DataGridTemplateColumn();
                 ApplyTranslation(context, newMessageColumn, DataGridColumn.HeaderProperty, "InteractiveRebaseNewMessage");
                 newMessageColumn.Width = new DataGridLength(200);
-                newMessageColumn.CellTemplate = CreateRowTemplate(context, &Build_31);
+                newMessageColumn.CellTemplate = CreateRowTemplate(context, Build_31);
                 todoGrid.Columns.Add(newMessageColumn);
 
                 var movePanel = new StackPanel();
@@ -275,38 +271,43 @@ namespace CompiledAvaloniaXaml
                 return root;
             }
 
-            /// <summary>
-            /// Resolves a translation key through TrExtension with the target pushed as parent and
-            /// the target property set, so the extension sees the same service context it would get
-            /// from markup. The property is cleared and the parent popped before applying, keeping
-            /// the context stack balanced for the next call.
-            /// </summary>
-            private static void ApplyTranslation(XamlIlContext.Context<ResourceDictionary> context, AvaloniaObject target, AvaloniaProperty property, string key)
+            private static void ApplyTranslation(IServiceProvider context, AvaloniaObject target, AvaloniaProperty property, string key)
+                => ApplyTranslation(target, property, key, context);
+
+            /// <summary>A row cell template: each cell gets a fresh control from build.</summary>
+            private static IDataTemplate CreateRowTemplate(IServiceProvider context, Func<IServiceProvider, object> build)
+                => new FuncDataTemplate<InteractiveRebaseTodoRowViewModel>((_, _) => (Control)build(context));
+
+            /// <summary>The action picker (pick, reword, edit, squash, fixup, drop).</summary>
+            private static object Build_28(IServiceProvider serviceProvider)
             {
-                context.PushParent(target);
-                context.ProvideTargetProperty = property;
-                var value = new TrExtension(key).ProvideValue(context);
-                context.ProvideTargetProperty = null;
-                context.PopParent();
-                // TrExtension may return either a binding, which keeps the text live when the
-                // language changes, or a plain value; each is applied the way the property
-                // expects.
-                if (value is BindingBase binding)
-                    target.Bind(property, binding);
-                else
-                    target.SetValue(property, value);
+                var action = new ComboBox { Margin = new Thickness(4, 0), HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Center };
+                action.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("ActionChoices"));
+                action.Bind(SelectingItemsControl.SelectedItemProperty, new ReflectionBinding("SelectedAction") { Mode = BindingMode.TwoWay });
+                return action;
             }
 
-            private static unsafe DataTemplate CreateRowTemplate(XamlIlContext.Context<ResourceDictionary> context, delegate*<IServiceProvider, object> build)
+            private static object Build_29(IServiceProvider serviceProvider) => RowText("ShortId", mono: true);
+
+            private static object Build_30(IServiceProvider serviceProvider) => RowText("Summary", mono: false);
+
+            /// <summary>The new message, editable only for reword and squash.</summary>
+            private static object Build_31(IServiceProvider serviceProvider)
             {
-                var template = new DataTemplate();
-                context.PushParent(template);
-                template.DataType = typeof(InteractiveRebaseTodoRowViewModel);
-                // The content is built lazily per cell by the deferred factory, not once here; the
-                // function pointer is passed as an IntPtr and must stay a static method.
-                template.Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>((IntPtr)build, context);
-                context.PopParent();
-                return template;
+                var message = new TextBox { Margin = new Thickness(4, 2), AcceptsReturn = true, TextWrapping = TextWrapping.NoWrap, VerticalAlignment = VerticalAlignment.Center };
+                message.Bind(TextBox.TextProperty, new ReflectionBinding("NewMessage") { Mode = BindingMode.TwoWay });
+                message.Bind(Avalonia.Input.InputElement.IsEnabledProperty, new ReflectionBinding("NeedsNewMessage"));
+                return message;
+            }
+
+            private static Control RowText(string path, bool mono)
+            {
+                var text = new TextBlock { Margin = new Thickness(6, 0), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+                if (mono)
+                    text.Classes.Add("mono");
+                text.Bind(TextBlock.TextProperty, new ReflectionBinding(path));
+                text.Bind(ToolTip.TipProperty, new ReflectionBinding(path));
+                return text;
             }
         }
     }

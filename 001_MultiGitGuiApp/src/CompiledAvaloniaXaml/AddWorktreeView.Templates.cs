@@ -12,5 +12,8 @@ namespace CompiledAvaloniaXaml
         public static readonly Func<IServiceProvider, object> Clone = AddWorktreeViewClosure.BuildDialog;
         public static readonly Func<IServiceProvider, object> InitRepository = AddWorktreeViewClosure.Build;
         public static readonly Func<IServiceProvider, object> Feedback = DialogBuildClosure.BuildDialog;
+        public static readonly Func<IServiceProvider, object> Merge = MergeDialogClosure.BuildDialog;
+        public static readonly Func<IServiceProvider, object> Rebase = MergeDialogClosure.BuildContent;
+        public static readonly Func<IServiceProvider, object> InteractiveRebase = AddWorktreeViewClosure.BuildDialogTree;
     }
 }

@@ -967,6 +967,88 @@ public sealed partial class HistoryViewModel : ObservableObject
     }
 
     /// <summary>
+    /// Rewords the selected commit: the commit and those after it on the current branch are replayed
+    /// from its parent (or from the root), the commit with the message edited in the dialog.
+    /// </summary>
+    [RelayCommand]
+    private async Task EditCommitMessageAsync()
+    {
+        if (SelectedCommit is not { RepositoryPath.Length: > 0 } row) return;
+        var target = _scope.Repositories.FirstOrDefault(r => PathComparer.Equals(r.RepositoryPath, row.RepositoryPath));
+        if (target is null || !await EnsureLocalWritesAllowedAsync(row.RepositoryPath)) return;
+        var original = string.IsNullOrWhiteSpace(row.Commit.Body)
+            ? row.Commit.Summary
+            : row.Commit.Summary + "\n\n" + row.Commit.Body.TrimEnd();
+        var message = await _dialogs.ShowAsync(new EditCommitMessageDialogViewModel(Localization, row.ShortId, original, original));
+        if (message is null || message == original) return;
+
+        var isRoot = row.Commit.ParentIds.Length == 0;
+        var commits = await _scheduler.RunAsync(row.RepositoryPath, GitWorkKind.LocalRead,
+            token => _history.GetLogAsync(row.RepositoryPath, row.RepositoryName,
+                new LogQuery { Revision = isRoot ? "HEAD" : row.Commit.Id + "^..HEAD", Take = 500 }, token),
+            CancellationToken.None);
+        if (!commits.Any(c => c.Id == row.Commit.Id))
+        {
+            await _dialogs.ShowMessageAsync(Localization.Get("HistoryEditMessage"), Localization.Get("CommitDetailsNotReachable"));
+            return;
+        }
+
+        var items = commits.Reverse()
+            .Select(c => c.Id == row.Commit.Id
+                ? new RebaseTodoItem(c.Id, RebaseTodoAction.Reword, c.Summary, message)
+                : new RebaseTodoItem(c.Id, RebaseTodoAction.Pick, c.Summary, null))
+            .ToList();
+        var request = new RebaseRequest
+        {
+            Upstream = isRoot ? string.Empty : row.Commit.Id + "^",
+            Root = isRoot,
+            Interactive = true,
+            TodoContent = RebaseTodoBuilder.Build(items),
+            MessageFiles = RebaseTodoBuilder.BuildMessageFiles(items),
+            Autostash = GitSwitch.Enable
+        };
+        await _coordinator.RunAsync(Localization.Get("HistoryEditMessage"), 1,
+            (progress, token) => _operations.RebaseAsync(new[] { target.ToTarget() }, request, progress, token),
+            showSummary: true);
+    }
+
+    /// <summary>
+    /// Picks another loaded commit of the same repository and shows the diff from it to the
+    /// selected commit in the detail pane.
+    /// </summary>
+    [RelayCommand]
+    private async Task CompareWithCommitAsync()
+    {
+        if (SelectedCommit is not { RepositoryPath.Length: > 0 } row) return;
+        var others = Commits
+            .Where(c => c != row && PathComparer.Equals(c.RepositoryPath, row.RepositoryPath))
+            .Select(c => c.Commit)
+            .ToList();
+        if (await _dialogs.ShowAsync(new PickCommitDialogViewModel(others, Localization, "HistoryCompareWith")) is not { } other)
+            return;
+
+        var path = row.RepositoryPath;
+        try
+        {
+            var document = await _scheduler.RunAsync(path, GitWorkKind.LocalRead,
+                token => _queries.GetDiffAsync(path, new DiffRequest
+                {
+                    Scope = DiffScope.Range,
+                    FromRevision = other.Id,
+                    ToRevision = row.Commit.Id,
+                    ContextLines = Diff.ContextLines,
+                    IgnoreWhitespace = Diff.IgnoreWhitespace
+                }, token),
+                CancellationToken.None);
+            Diff.Show(document, new DiffLoadContext { RepositoryPath = path, Scope = DiffScope.Range, CommitId = row.Commit.Id });
+        }
+        catch (Exception ex)
+        {
+            Diff.ShowNotice(ex.Message);
+        }
+    }
+
+    /// <summary>
     /// Asks the rebase workbench whether local writes are blocked for the repository and shows the reason if so.
     /// </summary>
     private async Task<bool> EnsureLocalWritesAllowedAsync(string repositoryPath)

@@ -290,10 +290,13 @@ public sealed class GitQueryService : IGitQueryService
         List<string> args = ["diff"];
         switch (request.Scope)
         {
-            // "<rev>^!" means the commit against its parents. Commit scope without a ToRevision
-            // matches no case and falls through to a plain working-tree diff.
+            // "show" diffs the commit against its parents, and a root commit against the empty tree
+            // (a root's "<rev>^!" would compare it with the work tree). Commit scope without a
+            // ToRevision matches no case and falls through to a plain working-tree diff.
             case DiffScope.Commit when !string.IsNullOrEmpty(request.ToRevision):
-                args.Add(request.ToRevision + "^!");
+                args[0] = "show";
+                args.Add("--format=");
+                args.Add(request.ToRevision);
                 break;
             case DiffScope.Range:
                 // An empty FromRevision gives "..<to>", which git reads as HEAD..<to>.
