@@ -946,12 +946,8 @@ public sealed partial class HistoryViewModel : ObservableObject
         if (SelectedCommit is not { RepositoryPath.Length: > 0 } row) return;
         var target = _scope.Repositories.FirstOrDefault(r => PathComparer.Equals(r.RepositoryPath, row.RepositoryPath));
         if (target is null) return;
-        if (_rebaseWorkbench is not null)
-        {
-            _rebaseWorkbench.Show(target, RebaseWorkbenchOpenRequest.Interactive(row.Commit.Id + "^", autosquash: true));
-            return;
-        }
-
+        // Runs git's autosquash itself: the rebase workbench does not autosquash (it opens with
+        // autosquash off).
         var upstream = row.Commit.Id + "^";
         var request = new RebaseRequest
         {
