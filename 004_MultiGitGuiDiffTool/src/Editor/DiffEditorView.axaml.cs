@@ -115,9 +115,9 @@ public partial class DiffEditorView : UserControl
         if (sourceIndex < 0 || sourceIndex >= vm.Rows.Count)
             return false;
 
-        // navigate: false leaves scrolling to the pane calls below, which reveal by session index
+        // requestNavigation: false leaves scrolling to the pane calls below, which reveal by session index
         // rather than by position in Rows.
-        vm.RevealFirstDifference(navigate: false);
+        vm.RevealFirstDifference(requestNavigation: false);
         // Rows index and session index can differ, so the panes are scrolled by the row's
         // SessionIndex.
         int row = vm.Rows[sourceIndex].SessionIndex;
