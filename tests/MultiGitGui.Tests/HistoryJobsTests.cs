@@ -1,8 +1,12 @@
+using Avalonia.Controls;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using MultiGitGui.App;
 using MultiGitGui.App.Services;
 using MultiGitGui.App.ViewModels;
 using MultiGitGui.App.ViewModels.Dialogs;
+using MultiGitGui.App.Views;
 using MultiGitGui.Core.Bootstrap;
 using MultiGitGui.Core.Git;
 using MultiGitGui.Core.Models;
@@ -297,6 +301,35 @@ public sealed class HistoryJobsTests : IDisposable
         Assert.Equal(["Feature parts 1 and 2", "Add lib", "Initial commit"], Log("feature"));
         Assert.True(File.Exists(Path.Combine(_repo.Path, "feature4.txt")));
     }
+
+    [Fact]
+    public void The_history_dialogs_show_in_the_dialog_host_with_their_templates() => HeadlessUi.Run(() =>
+    {
+        var target = new[] { _row.ToTarget() };
+        var queries = _services.GetRequiredService<IGitQueryService>();
+        var scheduler = _services.GetRequiredService<IRepositoryOperationScheduler>();
+        object[] dialogs =
+        [
+            new MergeDialogViewModel(_services.GetRequiredService<RepositoryOperationsService>(), queries, scheduler, target, "feature", Loc.Instance, _dialogs),
+            new RebaseDialogViewModel(queries, scheduler, _services.GetRequiredService<IRepositoryStateService>(), target, "main", Loc.Instance, _dialogs),
+            _services.GetRequiredService<DialogViewModelFactory>().InteractiveRebase(_repo.Path, "repo", Loc.Instance, "main"),
+            new EditCommitMessageDialogViewModel(Loc.Instance, "abc1234", "Message", "Message"),
+            new PickCommitDialogViewModel([], Loc.Instance, "HistoryCompareWith"),
+        ];
+        var host = new DialogHost();
+        var window = new Window { Content = host, Width = 1200, Height = 900 };
+        window.Show();
+        foreach (var dialog in dialogs)
+        {
+            host.DialogContent = dialog;
+            Dispatcher.UIThread.RunJobs();
+            window.UpdateLayout();
+            Assert.Contains(host.GetVisualDescendants().OfType<Grid>(), g => g.Classes.Contains("dialogPanel"));
+        }
+
+        window.Close();
+        return Task.CompletedTask;
+    });
 
     private static InteractiveRebaseTodoRowViewModel Action(InteractiveRebaseTodoRowViewModel row, RebaseTodoAction action)
     {
