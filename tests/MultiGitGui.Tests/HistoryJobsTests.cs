@@ -142,6 +142,20 @@ public sealed class HistoryJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task Commit_details_dialog_shows_the_files_and_rewords_head()
+    {
+        await LoadAsync();
+        var dialog = _services.GetRequiredService<DialogViewModelFactory>().CommitDetails(_row, Row("Main work").Commit);
+        await dialog.OnShownAsync(CancellationToken.None);
+        Assert.Equal(("main.txt", 1), (Assert.Single(dialog.Files).Path, dialog.Files[0].Additions));
+
+        await dialog.EditMessageCommand.ExecuteAsync(null);
+        dialog.EditableMessage = "Main work, amended";
+        await dialog.SaveMessageCommand.ExecuteAsync(null);
+        Assert.Equal(["Main work, amended", "Add lib", "Initial commit"], Log("main"));
+    }
+
+    [Fact]
     public async Task Checkout_a_commit_create_a_branch_and_a_tag_there_and_check_out_main_again()
     {
         await LoadAsync();

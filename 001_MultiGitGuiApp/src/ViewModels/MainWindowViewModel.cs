@@ -146,7 +146,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         Sidebar.BatchInclusionChanged += (_, _) => NotifyScopeState();
         Sidebar.StatusMessageRequested += (_, message) => Toasts.Show(message);
         Overview.RepositoryActivated += (_, row) => SelectRepositoryTab(row, ChangesTab);
-        Overview.UnpushedCommitActivated += (_, row) => _ = ShowCommitAsync(row.Owner, row.Commit);
+        Overview.UnpushedCommitActivated += (_, row) => _ = _dialogs.ShowAsync(_dialogFactory.CommitDetails(row.Owner, row.Commit));
         Overview.UnpushedCommitHistoryRequested += (_, row) => _ = ShowCommitAsync(row.Owner, row.Commit);
         Overview.UnpushedCommitResetRequested += (_, request) => _ = ResetToUnpushedCommitAsync(request);
         Changes.HistoryRequested += (_, path) => _ = ShowFileHistoryAsync(path);
