@@ -318,6 +318,8 @@ public sealed partial class DiffViewModel : ObservableObject
         TruncationNotice = null;
         DiffStatusText = null;
         OnPropertyChanged(nameof(DiffStatusText));
+        // The view rebuilds its panes from the emptied rows, so the last file's session goes too.
+        DataChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public void Show(DiffDocument? document, DiffLoadContext? context = null)
@@ -2067,6 +2069,10 @@ public sealed partial class DiffViewModel : ObservableObject
             return null;
 
         var row = _worktreeSession.Rows[viewLine];
+        // The unified pane shows a removed line as a ghost row with no right side; it maps
+        // through the left, so a block over a changed line can revert it whole.
+        if (side == DiffEditSide.Right && row.RightIndex is null && !SideBySide)
+            side = DiffEditSide.Left;
         int sideLine;
         if (side == DiffEditSide.Right)
         {
