@@ -4,15 +4,20 @@ using MultiGitGui.App.ViewModels.Dialogs;
 namespace MultiGitGui.Tests;
 
 /// <summary>
-/// The user's side of the program's dialogs in tests: prompts answer from a queue, confirmations
-/// say yes, and a dialog view model is handed to the answer the test set for its type, which works
-/// it as a user would (its own properties and commands) until it closes itself.
+/// The user's side of the program's dialogs in tests: confirmations say yes, prompts answer from
+/// <see cref="Prompts"/> (else <see cref="PromptAnswer"/>), and each shown dialog view model is
+/// loaded as the window shows it, then handed to the next queued step (<see cref="Next{T}"/>) or the
+/// answer set for its type (<see cref="Answer{T}"/>), which works it as a user would until it
+/// closes itself.
 /// </summary>
 internal sealed class ScriptedDialogs : IDialogService
 {
     private readonly Dictionary<Type, Func<object, Task>> _answers = [];
+    private readonly Queue<Func<object, Task>> _steps = new();
 
     public Queue<string?> Prompts { get; } = new();
+
+    public string PromptAnswer { get; set; } = string.Empty;
 
     /// <summary>The prompts asked, in order.</summary>
     public List<PromptRequest> PromptRequests { get; } = [];
@@ -27,15 +32,19 @@ internal sealed class ScriptedDialogs : IDialogService
 
     public void Answer<T>(Func<T, Task> answer) => _answers[typeof(T)] = vm => answer((T)vm);
 
+    /// <summary>Queues the step for the next dialog view model shown.</summary>
+    public void Next<T>(Func<T, Task> step) => _steps.Enqueue(viewModel => step((T)viewModel));
+
     public Task<bool> ConfirmAsync(ConfirmRequest request) => Task.FromResult(true);
 
     public Task<string?> PromptAsync(PromptRequest request)
     {
         PromptRequests.Add(request);
-        return Task.FromResult(Prompts.Dequeue());
+        return Task.FromResult(Prompts.TryDequeue(out var answer) ? answer : PromptAnswer);
     }
 
-    public Task<PromptResult?> PromptWithOptionAsync(PromptRequest request) => throw new NotSupportedException();
+    public Task<PromptResult?> PromptWithOptionAsync(PromptRequest request) =>
+        Task.FromResult<PromptResult?>(new PromptResult(PromptAnswer, false));
 
     public Task<string?> PickFolderAsync(string title, string? startPath = null) =>
         Task.FromResult(Folders.TryDequeue(out var folder) ? folder : null);
@@ -50,19 +59,19 @@ internal sealed class ScriptedDialogs : IDialogService
 
     public Task ShowSummaryAsync(LastOperationRecord record) => Task.CompletedTask;
 
-    public Task<UnsavedEditsChoice> PromptUnsavedEditsAsync() => throw new NotSupportedException();
+    public Task<UnsavedEditsChoice> PromptUnsavedEditsAsync() => Task.FromResult(UnsavedEditsChoice.Cancel);
 
     public async Task<TResult?> ShowAsync<TResult>(object viewModel)
     {
         var dialog = (IDialogViewModel)viewModel;
-        var closed = new TaskCompletionSource<object?>();
+        var closed = new TaskCompletionSource<object?>(TaskCreationOptions.RunContinuationsAsynchronously);
         dialog.Completed = result => closed.TrySetResult(result);
         if (viewModel is IAsyncDialogLifecycle lifecycle)
         {
             await lifecycle.OnShownAsync(CancellationToken.None);
         }
 
-        await _answers[viewModel.GetType()](viewModel);
-        return (TResult?)await closed.Task;
+        await (_steps.TryDequeue(out var step) ? step : _answers[viewModel.GetType()])(viewModel);
+        return (TResult?)await closed.Task.WaitAsync(TimeSpan.FromSeconds(30));
     }
 }

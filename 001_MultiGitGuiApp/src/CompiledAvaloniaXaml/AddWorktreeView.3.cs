@@ -154,20 +154,6 @@ namespace CompiledAvaloniaXaml
                 return root;
             }
 
-            /// <summary>
-            /// A localized value may come back either as a binding (so the text can follow a
-            /// language change) or as a plain value; bindings are attached with Bind, anything else
-            /// is set once with SetValue.
-            /// </summary>
-            private static void SetLocalized(AvaloniaObject target, AvaloniaProperty property, string key, IServiceProvider serviceProvider)
-            {
-                object value = new TrExtension(key).ProvideValue(serviceProvider);
-                if (value is BindingBase binding)
-                    target.Bind(property, binding);
-                else
-                    target.SetValue(property, value);
-            }
-
             /// <summary>The include cell: a check box, off for a repository without stashes.</summary>
             private static object Build_25(IServiceProvider serviceProvider)
             {

@@ -15,5 +15,8 @@ namespace CompiledAvaloniaXaml
         public static readonly Func<IServiceProvider, object> InitRepository = AddWorktreeViewClosure.Build;
         public static readonly Func<IServiceProvider, object> ScanRepositories = AddWorktreeViewClosure.BuildScanReposDialog;
         public static readonly Func<IServiceProvider, object> Feedback = DialogBuildClosure.BuildDialog;
+        public static readonly Func<IServiceProvider, object> Merge = MergeDialogClosure.BuildDialog;
+        public static readonly Func<IServiceProvider, object> Rebase = MergeDialogClosure.BuildContent;
+        public static readonly Func<IServiceProvider, object> InteractiveRebase = AddWorktreeViewClosure.BuildDialogTree;
     }
 }
