@@ -23,6 +23,8 @@ internal sealed class WindowPlacementBehavior
 
     private readonly IDiffToolWindowStore? _store;
 
+    private readonly string _kind;
+
     private readonly int? _restoreX;
 
     private readonly int? _restoreY;
@@ -94,6 +96,7 @@ internal sealed class WindowPlacementBehavior
     {
         _window = window;
         _store = store;
+        _kind = kind;
 
         var placement = store?.GetPlacement(kind);
         // Stored dimensions of zero or less count as absent and fall back to the supplied
@@ -218,13 +221,14 @@ internal sealed class WindowPlacementBehavior
 
         // Values are copied into locals before Update so the callback does not read fields of this
         // behavior; width and height are rounded to whole units.
-        _store.Update(settings =>
+        var kind = _kind;
+        _store.Update(settings => settings.Windows[kind] = new DiffToolWindowPlacement
         {
-            settings.Default.Width = System.Math.Round(width);
-            settings.Default.Height = System.Math.Round(height);
-            settings.Default.X = x;
-            settings.Default.Y = y;
-            settings.Default.Maximized = maximized;
+            Width = System.Math.Round(width),
+            Height = System.Math.Round(height),
+            X = x,
+            Y = y,
+            Maximized = maximized,
         });
     }
 

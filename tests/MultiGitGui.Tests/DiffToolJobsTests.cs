@@ -1,0 +1,78 @@
+using Avalonia.Controls;
+using Avalonia.VisualTree;
+using MultiGitGui.Core.Bootstrap;
+using MultiGitGui.Core.DiffTool;
+using MultiGitGui.Core.Storage;
+using MultiGitGui.DiffTool;
+using MultiGitGui.Ui.Localization;
+using MultiGitGui.Ui.ViewModels;
+using MultiGitGui.Ui.Views;
+
+namespace MultiGitGui.Tests;
+
+/// <summary>The diff tool's jobs through the windows DiffToolApp.CreateWindow opens for a command line.</summary>
+public sealed class DiffToolJobsTests : IDisposable
+{
+    private readonly GitRepoFixture _repo = new();
+    private readonly TempFolder _data = new();
+
+    public void Dispose()
+    {
+        _repo.Dispose();
+        _data.Dispose();
+    }
+
+    [Fact]
+    public void Save_and_resolve_stages_the_merged_file_and_exits_zero() => HeadlessUi.Run(async () =>
+    {
+        _repo.Write("f.txt", "a\nb\nc\n");
+        _repo.Commit("base");
+        _repo.Git("checkout", "-q", "-b", "other");
+        _repo.Write("f.txt", "a\nB-theirs\nc\n");
+        _repo.Commit("theirs");
+        _repo.Git("checkout", "-q", "main");
+        var result = _repo.Write("f.txt", "a\nB-ours\nc\n");
+        _repo.Commit("ours");
+        Assert.Throws<InvalidOperationException>(() => _repo.Git("merge", "other"));
+        string Stage(int n)
+        {
+            var path = Path.Combine(_data.Path, $"stage{n}");
+            File.WriteAllText(path, _repo.Git("show", $":{n}:f.txt"));
+            return path;
+        }
+
+        var window = DiffToolApp.CreateWindow(
+            DiffToolArguments.Parse(["--merge", Stage(1), Stage(2), Stage(3), result, "--stage-on-resolve"]), new LocalizationService(), null);
+        window.Show();
+        MergeEditorViewModel? merge = null;
+        for (var wait = 0; wait < 200 && merge is not { CanSave: true }; wait++)
+        {
+            await Task.Delay(50);
+            merge = window.GetVisualDescendants().OfType<MergeEditorView>().FirstOrDefault()?.DataContext as MergeEditorViewModel;
+        }
+
+        merge!.AcceptOursCommand.Execute(null);
+        await merge.MarkResolvedCommand.ExecuteAsync(null);
+
+        Assert.Equal("a\nB-ours\nc\n", File.ReadAllText(result));
+        Assert.Equal(0, DiffToolApp.ProgramExitCode);
+        Assert.Equal("", _repo.Git("diff", "--name-only", "--diff-filter=U"));
+        window.Close();
+    });
+
+    [Fact]
+    public void A_window_reopens_at_the_size_remembered_for_its_mode() => HeadlessUi.Run(() =>
+    {
+        var file = _repo.Write("a.txt", "one\n");
+        DiffToolWindowStore Store() => new(StorageLocationService.Resolve(BootstrapOptions.Parse(["--data-dir", _data.Path])));
+
+        var window = DiffToolApp.CreateWindow(DiffToolArguments.Parse([file]), new LocalizationService(), Store());
+        window.Show();
+        window.Width = 700;
+        window.Close();
+
+        Assert.Equal(700, Store().GetPlacement("viewer").Width);
+        Assert.NotEqual(700, Store().GetPlacement("diff").Width);
+        return Task.CompletedTask;
+    });
+}
