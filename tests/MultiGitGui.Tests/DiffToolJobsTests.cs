@@ -3,7 +3,9 @@ using Avalonia.VisualTree;
 using MultiGitGui.Core.Bootstrap;
 using MultiGitGui.Core.DiffTool;
 using MultiGitGui.Core.Storage;
+using MultiGitGui.Core.Editor;
 using MultiGitGui.DiffTool;
+using MultiGitGui.DiffTool.Editor;
 using MultiGitGui.Ui.Localization;
 using MultiGitGui.Ui.ViewModels;
 using MultiGitGui.Ui.Views;
@@ -21,6 +23,30 @@ public sealed class DiffToolJobsTests : IDisposable
         _repo.Dispose();
         _data.Dispose();
     }
+
+    [Fact]
+    public void Compare_shows_word_changes_and_edits_copy_undo_and_save() => HeadlessUi.Run(async () =>
+    {
+        var left = _repo.Write("left.txt", "one\ntwo\nalpha beta\nfour\n");
+        var right = _repo.Write("right.txt", "one\ntwo  \nalpha BETA\nfour\nadded\n");
+        var view = await DiffToolStartTests.OpenAsync<MainWindow, DiffEditorView>(left, right);
+        var vm = (DiffEditorViewModel)view.DataContext!;
+
+        Assert.Equal(DiffEditRowKind.Modified, vm.Rows[2].Kind);
+        Assert.NotEmpty(vm.Rows[2].RightDiffSpans);
+        Assert.Equal(DiffEditRowKind.Modified, vm.Rows[1].Kind);
+        vm.SelectWhitespaceIgnoreChangesCommand.Execute(null);
+        Assert.Equal(DiffEditRowKind.Context, vm.Rows[1].Kind);
+
+        vm.NextDiffCommand.Execute(null);
+        vm.CopySelectionToLeftCommand.Execute(null);
+        Assert.Equal("alpha BETA", vm.Session.Left.GetLine(2));
+        vm.UndoCommand.Execute(null);
+        Assert.Equal("alpha beta", vm.Session.Left.GetLine(2));
+        vm.RedoCommand.Execute(null);
+        vm.SaveCommand.Execute(null);
+        Assert.Equal("one\ntwo\nalpha BETA\nfour\n", File.ReadAllText(left));
+    });
 
     [Fact]
     public void Save_and_resolve_stages_the_merged_file_and_exits_zero() => HeadlessUi.Run(async () =>

@@ -58,7 +58,7 @@ public sealed class DiffToolStartTests : IDisposable
     });
 
     /// <summary>Opens the window the arguments choose and waits until it shows its main view.</summary>
-    private static async Task<TView> OpenAsync<TWindow, TView>(params string[] args)
+    internal static async Task<TView> OpenAsync<TWindow, TView>(params string[] args)
         where TWindow : Window
         where TView : Control
     {

@@ -1249,6 +1249,9 @@ public sealed class DiffEditSession
 
             var leftLine = oldStart;
             var rightLine = newStart;
+            // The first removed row of the current run that has no right line yet: added lines
+            // pair with removed ones row by row (modified rows), as a side-by-side view shows them.
+            var pairAt = -1;
             foreach (var line in hunk.Lines)
             {
                 // The no-newline marker is not a line of either file, so it advances neither
@@ -1275,6 +1278,7 @@ public sealed class DiffEditSession
                             continue;
                         }
 
+                        pairAt = -1;
                         rows.Add(new DiffEditRow { Kind = DiffEditRowKind.Context, LeftIndex = leftLine++, RightIndex = rightLine++ });
                         break;
 
@@ -1284,6 +1288,11 @@ public sealed class DiffEditSession
                             continue;
                         }
 
+                        if (pairAt < 0 || pairAt >= rows.Count || rows[pairAt].RightIndex is not null)
+                        {
+                            pairAt = rows.Count;
+                        }
+
                         rows.Add(new DiffEditRow { Kind = DiffEditRowKind.Removed, LeftIndex = leftLine++ });
                         break;
 
@@ -1291,6 +1300,12 @@ public sealed class DiffEditSession
                         if (rightLine < 0 || rightLine >= rightLines.Count)
                         {
                             continue;
+                        }
+
+                        if (pairAt >= 0 && pairAt < rows.Count && rows[pairAt].RightIndex is null)
+                        {
+                            rows[pairAt++].RightIndex = rightLine++;
+                            break;
                         }
 
                         rows.Add(new DiffEditRow { Kind = DiffEditRowKind.Added, RightIndex = rightLine++ });
