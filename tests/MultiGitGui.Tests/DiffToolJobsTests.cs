@@ -1,9 +1,13 @@
 using Avalonia.Controls;
 using Avalonia.VisualTree;
+using MultiGitGui.App.Services;
 using MultiGitGui.Core.Bootstrap;
 using MultiGitGui.Core.DiffTool;
 using MultiGitGui.Core.Storage;
 using MultiGitGui.Core.Editor;
+using MultiGitGui.Core.Git;
+using MultiGitGui.Core.Services;
+using MultiGitGui.Core.Settings;
 using MultiGitGui.DiffTool;
 using MultiGitGui.DiffTool.Editor;
 using MultiGitGui.Ui.Localization;
@@ -51,15 +55,7 @@ public sealed class DiffToolJobsTests : IDisposable
     [Fact]
     public void Save_and_resolve_stages_the_merged_file_and_exits_zero() => HeadlessUi.Run(async () =>
     {
-        _repo.Write("f.txt", "a\nb\nc\n");
-        _repo.Commit("base");
-        _repo.Git("checkout", "-q", "-b", "other");
-        _repo.Write("f.txt", "a\nB-theirs\nc\n");
-        _repo.Commit("theirs");
-        _repo.Git("checkout", "-q", "main");
-        var result = _repo.Write("f.txt", "a\nB-ours\nc\n");
-        _repo.Commit("ours");
-        Assert.Throws<InvalidOperationException>(() => _repo.Git("merge", "other"));
+        var result = MakeConflict();
         string Stage(int n)
         {
             var path = Path.Combine(_data.Path, $"stage{n}");
@@ -100,5 +96,64 @@ public sealed class DiffToolJobsTests : IDisposable
         Assert.Equal(700, Store().GetPlacement("viewer").Width);
         Assert.NotEqual(700, Store().GetPlacement("diff").Width);
         return Task.CompletedTask;
+    });
+
+    /// <summary>f.txt conflicts (B-ours / B-theirs) in the middle of a merge of branch other.</summary>
+    private string MakeConflict()
+    {
+        _repo.Write("f.txt", "a\nb\nc\n");
+        _repo.Commit("base");
+        _repo.Git("checkout", "-q", "-b", "other");
+        _repo.Write("f.txt", "a\nB-theirs\nc\n");
+        _repo.Commit("theirs");
+        _repo.Git("checkout", "-q", "main");
+        var result = _repo.Write("f.txt", "a\nB-ours\nc\n");
+        _repo.Commit("ours");
+        Assert.Throws<InvalidOperationException>(() => _repo.Git("merge", "other"));
+        return result;
+    }
+
+    [Fact]
+    public void The_program_launches_revision_compare_and_conflict_merge_and_cleans_up_after_exit() => HeadlessUi.Run(async () =>
+    {
+        var storage = StorageLocationService.Resolve(BootstrapOptions.Parse(["--data-dir", _data.Path]));
+        var settings = new SettingsStore(storage);
+        var runner = new GitProcessRunner(new GitEnvironment(settings), new CommandTranscriptRecorder(), new OperationLog(storage));
+        IDiffToolLauncher launcher = new DiffToolLauncher(
+            new GitHistoryService(new LibGitRepositoryFactory(settings), runner), new LocalizationService(),
+            new GitQueryService(runner), new GitEnvironment(settings), storage);
+        // A stand-in tool that records its arguments and the text of every file it is handed.
+        var tool = Path.Combine(_data.Path, "tool.sh");
+        File.WriteAllText(tool, $"#!/bin/sh\nprintf '%s\\n' \"$@\" > {_data.Path}/args\nfor a; do [ -f \"$a\" ] && cat \"$a\"; done > {_data.Path}/seen\n");
+        File.SetUnixFileMode(tool, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        DiffToolLauncher.ExecutableOverride = tool;
+        try
+        {
+            async Task<string[]> LaunchAsync(Func<Func<Task>, Task<string?>> launch)
+            {
+                var exited = new TaskCompletionSource();
+                Assert.Null(await launch(() => { exited.SetResult(); return Task.CompletedTask; }));
+                await exited.Task.WaitAsync(TimeSpan.FromSeconds(20));
+                return File.ReadAllLines(Path.Combine(_data.Path, "args"));
+            }
+
+            var result = MakeConflict();
+            var merge = await LaunchAsync(onExit => launcher.LaunchMergeAsync(_repo.Path, "f.txt", onExit));
+            Assert.Contains("--stage-on-resolve", merge);
+            Assert.Equal(result, merge[4]);
+            Assert.Contains("B-theirs", File.ReadAllText(Path.Combine(_data.Path, "seen")));
+            Assert.False(File.Exists(merge[1]));
+
+            _repo.Git("merge", "--abort");
+            _repo.Write("f.txt", "changed\n");
+            var diff = await LaunchAsync(onExit => launcher.LaunchFileDiffAsync(_repo.Path, "HEAD", null, "f.txt", "f.txt", "HEAD", "working", onExit));
+            Assert.StartsWith("a\nB-ours\nc\n", File.ReadAllText(Path.Combine(_data.Path, "seen")));
+            Assert.Contains(_data.Path, diff);
+            Assert.False(File.Exists(diff[0]));
+        }
+        finally
+        {
+            DiffToolLauncher.ExecutableOverride = null;
+        }
     });
 }
