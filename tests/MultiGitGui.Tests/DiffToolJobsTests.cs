@@ -10,6 +10,8 @@ using MultiGitGui.Core.Services;
 using MultiGitGui.Core.Settings;
 using MultiGitGui.DiffTool;
 using MultiGitGui.DiffTool.Editor;
+using MultiGitGui.DiffTool.PatchApply;
+using MultiGitGui.DiffTool.Viewer;
 using MultiGitGui.Ui.Localization;
 using MultiGitGui.Ui.ViewModels;
 using MultiGitGui.Ui.Views;
@@ -96,6 +98,33 @@ public sealed class DiffToolJobsTests : IDisposable
         Assert.Equal(700, Store().GetPlacement("viewer").Width);
         Assert.NotEqual(700, Store().GetPlacement("diff").Width);
         return Task.CompletedTask;
+    });
+
+    [Fact]
+    public void A_patch_applies_one_file_and_the_viewer_shows_a_binary_notice() => HeadlessUi.Run(async () =>
+    {
+        _repo.Write("a.txt", "one\n");
+        _repo.Write("b.txt", "two\n");
+        _repo.Commit("first");
+        _repo.Write("a.txt", "ONE\n");
+        _repo.Write("b.txt", "TWO\n");
+        var patch = Path.Combine(_data.Path, "change.diff");
+        File.WriteAllText(patch, _repo.Git("diff"));
+        _repo.Git("checkout", "--", ".");
+
+        var window = (PatchApplyWindow)DiffToolApp.CreateWindow(
+            DiffToolArguments.Parse(["--apply-patch", patch, "--repo", _repo.Path]), new LocalizationService(), null);
+        window.Show();
+        await window.LoadPatchFromPathAsync(patch);
+        Assert.Equal(["a.txt", "b.txt"], window.ViewModel.Files.Select(f => f.DisplayPath));
+        await window.ViewModel.ApplyCurrentCommand.ExecuteAsync(null);
+        Assert.Equal(" M a.txt\n", _repo.Git("status", "--short"));
+        window.Close();
+
+        var binary = Path.Combine(_repo.Path, "b.bin");
+        File.WriteAllBytes(binary, [0, 1, 2, 0]);
+        var viewer = await DiffToolStartTests.OpenAsync<TextViewerWindow, TextViewerView>(binary);
+        Assert.Equal(new LocalizationService().Get("DiffToolRepoBinary"), ((TextViewerViewModel)viewer.DataContext!).Notice);
     });
 
     /// <summary>f.txt conflicts (B-ours / B-theirs) in the middle of a merge of branch other.</summary>
