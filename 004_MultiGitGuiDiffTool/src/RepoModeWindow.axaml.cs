@@ -81,6 +81,12 @@ public partial class RepoModeWindow
 
         _fileList.ItemTemplate = new FuncDataTemplate<RepoFileItem>((item, _) =>
         {
+            // A recycled row container is cleared with a null item on refresh; it shows nothing.
+            if (item is null)
+            {
+                return null;
+            }
+
             // Header rows get their own template and have no status, icon or tooltip.
             if (item.IsGroupHeader)
             {

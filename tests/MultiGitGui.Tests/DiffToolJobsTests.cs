@@ -127,6 +127,33 @@ public sealed class DiffToolJobsTests : IDisposable
         Assert.Equal(new LocalizationService().Get("DiffToolRepoBinary"), ((TextViewerViewModel)viewer.DataContext!).Notice);
     });
 
+    [Fact]
+    public void Repo_mode_groups_changes_and_refresh_lists_a_new_file() => HeadlessUi.Run(async () =>
+    {
+        _repo.Write("a.txt", "one\n");
+        _repo.Commit("first");
+        _repo.Write("a.txt", "ONE\n");
+        _repo.Write("new.txt", "x\n");
+        var window = DiffToolApp.CreateWindow(DiffToolArguments.Parse(["--repo", _repo.Path]), new LocalizationService(), null);
+        window.Show();
+        var list = window.FindControl<ListBox>("FileList")!;
+        async Task<string[]> RowsAsync(int count)
+        {
+            for (var wait = 0; wait < 200 && list.ItemCount != count; wait++)
+                await Task.Delay(50);
+            return list.Items.Cast<RepoFileItem>().Select(r => r.Display).ToArray();
+        }
+
+        var unstaged = new LocalizationService().Get("DiffToolGroupUnstaged");
+        var untracked = new LocalizationService().Get("DiffToolGroupUntracked");
+        Assert.Equal([unstaged, "a.txt", untracked, "new.txt"], await RowsAsync(4));
+        _repo.Write("later.txt", "y\n");
+        window.FindControl<Button>("RefreshButton")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal([unstaged, "a.txt", untracked, "later.txt", "new.txt"], await RowsAsync(5));
+        Assert.Equal("3 files", window.FindControl<TextBlock>("SummaryText")!.Text);
+        window.Close();
+    });
+
     /// <summary>f.txt conflicts (B-ours / B-theirs) in the middle of a merge of branch other.</summary>
     private string MakeConflict()
     {
