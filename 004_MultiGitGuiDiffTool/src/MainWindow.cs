@@ -149,7 +149,7 @@ public sealed class MainWindow : Window
         }
 
         _editor = new DiffEditorViewModel(
-            new DiffEditSession(left.Text, right.Text, document),
+            new DiffEditSession(left.Text, right.Text, document, pairChangedLines: true),
             localization,
             SyntaxLanguageDetector.Detect(rightPath),
             side => side == DiffEditSide.Left ? leftPath : rightPath,

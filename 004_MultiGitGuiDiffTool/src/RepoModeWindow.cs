@@ -446,7 +446,7 @@ public sealed partial class RepoModeWindow : Avalonia.Controls.Window
         }
 
         _editorViewModel.SetSession(
-            new DiffEditSession(leftText, workingText, document),
+            new DiffEditSession(leftText, workingText, document, pairChangedLines: true),
             SyntaxLanguageDetector.Detect(change.Path),
             workingEncoding,
             workingEol);

@@ -25,7 +25,9 @@ public sealed class DiffEditSession
     {
     }
 
-    public DiffEditSession(string leftText, string rightText, DiffDocument? document)
+    /// <param name="pairChangedLines">Pairs a hunk's removed and added lines row by row as modified
+    /// rows (the diff tool's editor); otherwise they stay separate removed and added rows.</param>
+    public DiffEditSession(string leftText, string rightText, DiffDocument? document, bool pairChangedLines = false)
     {
         Left = new EditableDocument(leftText);
         Right = new EditableDocument(rightText);
@@ -33,7 +35,7 @@ public sealed class DiffEditSession
         RightLineEols = FileLineEolMap.FromText(rightText);
         var leftLines  = Left.Lines;
         var rightLines = Right.Lines;
-        foreach (var row in BuildAlignment(leftLines, rightLines, document))
+        foreach (var row in BuildAlignment(leftLines, rightLines, document, pairChangedLines))
         {
             Rows.Add(row);
         }
@@ -1216,7 +1218,8 @@ public sealed class DiffEditSession
     private static List<DiffEditRow> BuildAlignment(
         IReadOnlyList<string> leftLines,
         IReadOnlyList<string> rightLines,
-        DiffDocument? document)
+        DiffDocument? document,
+        bool pairChangedLines)
     {
         var rows = new List<DiffEditRow>();
         var file = document?.Files.FirstOrDefault();
@@ -1250,7 +1253,7 @@ public sealed class DiffEditSession
             var leftLine = oldStart;
             var rightLine = newStart;
             // The first removed row of the current run that has no right line yet: added lines
-            // pair with removed ones row by row (modified rows), as a side-by-side view shows them.
+            // pair with removed ones row by row (modified rows) when pairChangedLines is set.
             var pairAt = -1;
             foreach (var line in hunk.Lines)
             {
@@ -1302,7 +1305,7 @@ public sealed class DiffEditSession
                             continue;
                         }
 
-                        if (pairAt >= 0 && pairAt < rows.Count && rows[pairAt].RightIndex is null)
+                        if (pairChangedLines && pairAt >= 0 && pairAt < rows.Count && rows[pairAt].RightIndex is null)
                         {
                             rows[pairAt++].RightIndex = rightLine++;
                             break;
