@@ -25,7 +25,9 @@ public sealed class DiffEditSession
     {
     }
 
-    public DiffEditSession(string leftText, string rightText, DiffDocument? document)
+    /// <param name="pairChangedLines">Pairs a hunk's removed and added lines row by row as modified
+    /// rows (the diff tool's editor); otherwise they stay separate removed and added rows.</param>
+    public DiffEditSession(string leftText, string rightText, DiffDocument? document, bool pairChangedLines = false)
     {
         Left = new EditableDocument(leftText);
         Right = new EditableDocument(rightText);
@@ -33,7 +35,7 @@ public sealed class DiffEditSession
         RightLineEols = FileLineEolMap.FromText(rightText);
         var leftLines  = Left.Lines;
         var rightLines = Right.Lines;
-        foreach (var row in BuildAlignment(leftLines, rightLines, document))
+        foreach (var row in BuildAlignment(leftLines, rightLines, document, pairChangedLines))
         {
             Rows.Add(row);
         }
@@ -1216,7 +1218,8 @@ public sealed class DiffEditSession
     private static List<DiffEditRow> BuildAlignment(
         IReadOnlyList<string> leftLines,
         IReadOnlyList<string> rightLines,
-        DiffDocument? document)
+        DiffDocument? document,
+        bool pairChangedLines)
     {
         var rows = new List<DiffEditRow>();
         var file = document?.Files.FirstOrDefault();
@@ -1249,6 +1252,9 @@ public sealed class DiffEditSession
 
             var leftLine = oldStart;
             var rightLine = newStart;
+            // The first removed row of the current run that has no right line yet: added lines
+            // pair with removed ones row by row (modified rows) when pairChangedLines is set.
+            var pairAt = -1;
             foreach (var line in hunk.Lines)
             {
                 // The no-newline marker is not a line of either file, so it advances neither
@@ -1275,6 +1281,7 @@ public sealed class DiffEditSession
                             continue;
                         }
 
+                        pairAt = -1;
                         rows.Add(new DiffEditRow { Kind = DiffEditRowKind.Context, LeftIndex = leftLine++, RightIndex = rightLine++ });
                         break;
 
@@ -1284,6 +1291,11 @@ public sealed class DiffEditSession
                             continue;
                         }
 
+                        if (pairAt < 0 || pairAt >= rows.Count || rows[pairAt].RightIndex is not null)
+                        {
+                            pairAt = rows.Count;
+                        }
+
                         rows.Add(new DiffEditRow { Kind = DiffEditRowKind.Removed, LeftIndex = leftLine++ });
                         break;
 
@@ -1291,6 +1303,12 @@ public sealed class DiffEditSession
                         if (rightLine < 0 || rightLine >= rightLines.Count)
                         {
                             continue;
+                        }
+
+                        if (pairChangedLines && pairAt >= 0 && pairAt < rows.Count && rows[pairAt].RightIndex is null)
+                        {
+                            rows[pairAt++].RightIndex = rightLine++;
+                            break;
                         }
 
                         rows.Add(new DiffEditRow { Kind = DiffEditRowKind.Added, RightIndex = rightLine++ });
