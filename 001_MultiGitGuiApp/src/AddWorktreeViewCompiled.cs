@@ -3,12 +3,15 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using MultiGitGui.App.Converters;
 using MultiGitGui.Ui.Localization;
 
 #nullable disable
+
+namespace CompiledAvaloniaXaml;
 
 public partial class AddWorktreeView
 {
@@ -20,18 +23,9 @@ public partial class AddWorktreeView
         /// </summary>
         public static object BuildContent(IServiceProvider serviceProvider)
         {
-            var context = CreateContext(serviceProvider);
-
             void SetTranslated(AvaloniaObject target, AvaloniaProperty property, string key)
             {
-                // The translation extension reads the parent stack and target property from the
-                // context, so both must be set before ProvideValue and cleared afterwards, or the
-                // next call would see a stale target.
-                context.PushParent(target);
-                context.ProvideTargetProperty = property;
-                object value = new TrExtension(key).ProvideValue((IServiceProvider)context);
-                context.ProvideTargetProperty = null;
-                context.PopParent();
+                object value = new TrExtension(key).ProvideValue(serviceProvider);
                 // The extension can return a binding, so the text follows later changes, or a
                 // plain value; each needs its own way of being applied.
                 if (value is BindingBase binding)
@@ -61,10 +55,6 @@ public partial class AddWorktreeView
             // Title and footer keep their own height, and the body takes all remaining space
             // between them.
             var root = new Grid { RowDefinitions = new RowDefinitions("Auto,*,Auto") };
-            // The root is registered and pushed before any child is built, so translation lookups
-            // made while building children can reach it.
-            context.IntermediateRoot = root;
-            context.PushParent(root);
             root.Classes.Add("dialogPanel");
             root.Classes.Add("medium");
 
@@ -170,10 +160,6 @@ public partial class AddWorktreeView
             footer.Classes.Add("dialogFooter");
             Grid.SetRow(footer, 2);
             root.Children.Add(footer);
-
-            // Matches the push of the root above; the parent stack is empty again when the tree is
-            // returned.
-            context.PopParent();
             return root;
         }
     }

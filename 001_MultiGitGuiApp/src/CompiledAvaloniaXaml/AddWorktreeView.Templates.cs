@@ -12,5 +12,6 @@ namespace CompiledAvaloniaXaml
         public static readonly Func<IServiceProvider, object> Clone = AddWorktreeViewClosure.BuildDialog;
         public static readonly Func<IServiceProvider, object> InitRepository = AddWorktreeViewClosure.Build;
         public static readonly Func<IServiceProvider, object> Feedback = DialogBuildClosure.BuildDialog;
+        public static readonly Func<IServiceProvider, object> AddWorktree = AddWorktreeViewClosure.BuildContent;
     }
 }
