@@ -1235,7 +1235,8 @@ public sealed class GitQueryService : IGitQueryService
                 continue;
             }
 
-            (int? ahead, int? behind) = ParseTrackField(fields[4]);
+            // An upstream with an empty track field is in sync: 0/0, not null.
+            (int? ahead, int? behind) = fields[3].Length > 0 && fields[4].Length == 0 ? (0, 0) : ParseTrackField(fields[4]);
             string? remoteName = null;
             string? nameWithoutRemote = null;
             if (isRemote)
@@ -1281,8 +1282,8 @@ public sealed class GitQueryService : IGitQueryService
             return (null, null);
         }
 
-        int? ahead = null;
-        int? behind = null;
+        int? ahead = 0;
+        int? behind = 0;
         foreach (string token in value.Trim('[', ']').Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
             string[] parts = token.Split(' ', StringSplitOptions.RemoveEmptyEntries);
