@@ -89,34 +89,42 @@ public sealed class RefsJobsTests : IDisposable
         Assert.False(GitValidation.ValidateBranchName(name).IsValid);
 
     [Fact]
-    public async Task Remotes_are_added_given_a_url_and_removed()
+    public async Task Remotes_are_added_renamed_given_a_url_and_removed()
     {
         await _refs.ReloadLocalAsync();
         _dialogs.Prompts.Enqueue("backup");
         _dialogs.Prompts.Enqueue(_remote.Path);
         await _refs.AddRemoteCommand.ExecuteAsync(null);
         _refs.SelectedRemote = _refs.Remotes.Single(r => r.Name == "backup");
+        _dialogs.Prompts.Enqueue("mirror");
+        await _refs.RenameRemoteCommand.ExecuteAsync(null);
+        _refs.SelectedRemote = _refs.Remotes.Single(r => r.Name == "mirror");
         _dialogs.Prompts.Enqueue("/elsewhere.git");
         await _refs.EditRemoteUrlCommand.ExecuteAsync(null);
-        Assert.Equal("/elsewhere.git", _repo.Git("remote", "get-url", "backup").Trim());
+        Assert.Equal("/elsewhere.git", _repo.Git("remote", "get-url", "mirror").Trim());
 
-        _refs.SelectedRemote = _refs.Remotes.Single(r => r.Name == "backup");
+        _refs.SelectedRemote = _refs.Remotes.Single(r => r.Name == "mirror");
         await _refs.RemoveRemoteCommand.ExecuteAsync(null);
         Assert.Equal(["origin"], _refs.Remotes.Select(r => r.Name));
     }
 
     [Fact]
-    public async Task Tags_are_created_pushed_and_deleted()
+    public async Task Tags_are_created_lightweight_and_annotated_pushed_and_deleted()
     {
         await _refs.ReloadLocalAsync();
-        _dialogs.Prompts.Enqueue("v1");
+        _dialogs.Prompts.Enqueue("v0");
+        _dialogs.Prompts.Enqueue("");
         await _refs.CreateTagCommand.ExecuteAsync(null);
+        _dialogs.Prompts.Enqueue("v1");
+        _dialogs.Prompts.Enqueue("Release one");
+        await _refs.CreateTagCommand.ExecuteAsync(null);
+        Assert.Equal("commit tag", _repo.Git("for-each-ref", "--format=%(objecttype)", "refs/tags").ReplaceLineEndings(" ").Trim());
         _refs.SelectedTag = _refs.Tags.Single(t => t.Name == "v1");
         await _refs.PushTagCommand.ExecuteAsync(null);
         Assert.Equal("v1", _remote.Git("tag").Trim());
 
         await _refs.DeleteTagCommand.ExecuteAsync(null);
-        Assert.Empty(_repo.Git("tag").Trim());
+        Assert.Equal("v0", _repo.Git("tag").Trim());
     }
 
     [Fact]
@@ -171,7 +179,7 @@ public sealed class RefsJobsTests : IDisposable
     }
 
     [Fact]
-    public async Task A_worktree_is_added_through_its_dialog_locked_unlocked_removed_and_pruned()
+    public async Task A_worktree_is_added_through_its_dialog_moved_locked_unlocked_removed_and_pruned()
     {
         var path = Path.Combine(_data.Path, "wt");
         _dialogs.Answer<AddWorktreeDialogViewModel>(dialog =>
@@ -183,6 +191,11 @@ public sealed class RefsJobsTests : IDisposable
         });
         await _refs.AddWorktreeCommand.ExecuteAsync(null);
         Assert.Contains(_refs.Worktrees, w => w.Branch == "wt-branch");
+        _refs.SelectedWorktree = _refs.Worktrees.Single(w => !w.IsMain);
+        path = Path.Combine(_data.Path, "wt2");
+        _dialogs.Prompts.Enqueue(path);
+        await _refs.MoveWorktreeCommand.ExecuteAsync(null);
+        Assert.True(File.Exists(Path.Combine(path, "readme.txt")));
 
         _refs.SelectedWorktree = _refs.Worktrees.Single(w => !w.IsMain);
         await _refs.LockWorktreeCommand.ExecuteAsync(null);

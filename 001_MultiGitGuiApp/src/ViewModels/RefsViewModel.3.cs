@@ -341,6 +341,33 @@ public sealed partial class RefsViewModel : ObservableObject
     }
 
     [RelayCommand]
+    private async Task MoveWorktreeAsync()
+    {
+        if (Repository is null || SelectedWorktree is not { IsMain: false } worktree)
+        {
+            return;
+        }
+
+        var newPath = await dialogs.PromptAsync(new PromptRequest
+        {
+            Title = Localization.Get("MoveWorktree"),
+            Label = Localization.Get("WorktreePath"),
+            InitialValue = worktree.Path,
+            Validate = value => string.IsNullOrWhiteSpace(value) ? Localization.Get("WorktreePath") : null
+        });
+        if (newPath is null || newPath == worktree.Path)
+        {
+            return;
+        }
+
+        await coordinator.RunSingleAsync(
+            Localization.Get("MoveWorktree"),
+            token => commands.MoveWorktreeAsync(Repository.RepositoryPath, worktree.Path, newPath, token),
+            Repository.RepositoryPath);
+        await ReloadLocalAsync();
+    }
+
+    [RelayCommand]
     private async Task PruneWorktreesAsync()
     {
         if (Repository is null)

@@ -861,6 +861,34 @@ public sealed partial class RefsViewModel : ObservableObject
     }
 
     [RelayCommand]
+    private async Task RenameRemoteAsync()
+    {
+        if (Repository is null || SelectedRemote is null)
+        {
+            return;
+        }
+
+        var remote = SelectedRemote;
+        var name = await dialogs.PromptAsync(new PromptRequest
+        {
+            Title = Localization.Get("RenameRemote"),
+            Label = Localization.Get("ColName"),
+            InitialValue = remote.Name,
+            Validate = value => GitValidation.ValidateRemoteName(value).Error
+        });
+        if (name is null || name == remote.Name)
+        {
+            return;
+        }
+
+        await coordinator.RunSingleAsync(
+            Localization.Get("RenameRemote"),
+            token => commands.RenameRemoteAsync(Repository.RepositoryPath, remote.Name, name, token),
+            Repository.RepositoryPath);
+        await ReloadLocalAsync();
+    }
+
+    [RelayCommand]
     private async Task EditRemoteUrlAsync()
     {
         if (Repository is null || SelectedRemote is null)
@@ -970,11 +998,22 @@ public sealed partial class RefsViewModel : ObservableObject
             return;
         }
 
+        // A message makes the tag annotated; an empty one keeps it lightweight.
+        var message = await dialogs.PromptAsync(new PromptRequest
+        {
+            Title = Localization.Get("CreateTag"),
+            Label = Localization.Get("TagMessage")
+        });
+        if (message is null)
+        {
+            return;
+        }
+
         await coordinator.RunSingleAsync(
             Localization.Get("CreateTag"),
             token => commands.CreateTagAsync(
                 Repository.RepositoryPath,
-                new TagRequest { Name = name },
+                new TagRequest { Name = name, Message = message.Length == 0 ? null : message, Annotated = message.Length > 0 },
                 token),
             Repository.RepositoryPath);
         await ReloadLocalAsync();

@@ -1127,6 +1127,18 @@ public sealed class GitCommandService : IGitCommandService, IGitRebaseCommands
             cancellationToken);
     }
 
+    public Task<GitCommandResult> RenameRemoteAsync(string repositoryPath, string name, string newName, CancellationToken cancellationToken)
+    {
+        GitValidation.ValidateRemoteName(newName).ThrowIfInvalid(nameof(newName));
+
+        return Run(
+            repositoryPath,
+            new[] { "remote", "rename", name, newName },
+            network: false,
+            label: $"Rename remote {name}",
+            cancellationToken);
+    }
+
     public Task<GitCommandResult> SetRemoteUrlAsync(string repositoryPath, string name, string url, bool pushUrl, CancellationToken cancellationToken)
     {
         GitValidation.ValidateRemoteName(name).ThrowIfInvalid(nameof(name));

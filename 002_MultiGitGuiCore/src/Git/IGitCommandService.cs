@@ -79,6 +79,7 @@ public interface IGitCommandService
     Task<GitCommandResult> PushTagAsync(string repositoryPath, string remote, string name, bool delete, CancellationToken cancellationToken);
     Task<GitCommandResult> AddRemoteAsync(string repositoryPath, string name, string url, CancellationToken cancellationToken);
     Task<GitCommandResult> RemoveRemoteAsync(string repositoryPath, string name, CancellationToken cancellationToken);
+    Task<GitCommandResult> RenameRemoteAsync(string repositoryPath, string name, string newName, CancellationToken cancellationToken);
     /// <summary>
     /// With pushUrl set, only the push URL changes and fetches keep the old one.
     /// </summary>
