@@ -18,5 +18,6 @@ namespace CompiledAvaloniaXaml
         public static readonly Func<IServiceProvider, object> Merge = MergeDialogClosure.BuildDialog;
         public static readonly Func<IServiceProvider, object> Rebase = MergeDialogClosure.BuildContent;
         public static readonly Func<IServiceProvider, object> InteractiveRebase = AddWorktreeViewClosure.BuildDialogTree;
+        public static readonly Func<IServiceProvider, object> AddWorktree = AddWorktreeViewClosure.BuildContent;
     }
 }
