@@ -46,7 +46,7 @@ public partial class GerritHelperView : UserControl
             var deleteButton = new Button();
             grid.Children.Add(deleteButton);
             Grid.SetColumn(deleteButton, 1);
-            deleteButton.Content = new TrExtension("Delete").ProvideValue(serviceProvider);
+            deleteButton.Bind(ContentControl.ContentProperty, (BindingBase)new TrExtension("Delete").ProvideValue(serviceProvider));
             deleteButton.Bind(Visual.IsVisibleProperty, CreateBinding("ShowDelete", serviceProvider));
             // Inside the template the DataContext is the row item. $parent[UserControl] climbs to
             // the view, and the path reaches the view model's command through its DataContext.
@@ -105,7 +105,7 @@ public partial class GerritHelperView : UserControl
 
             var openButton = new Button();
             panel.Children.Add(openButton);
-            openButton.Content = new TrExtension("GerritOpenInBrowserShort").ProvideValue(serviceProvider);
+            openButton.Bind(ContentControl.ContentProperty, (BindingBase)new TrExtension("GerritOpenInBrowserShort").ProvideValue(serviceProvider));
             openButton.Bind(Button.CommandProperty,
                 CreateBinding("$parent[UserControl].DataContext.OpenInBrowserCommand", serviceProvider));
             openButton.Bind(Button.CommandParameterProperty, new ReflectionBindingExtension().ProvideValue(serviceProvider));
@@ -115,7 +115,7 @@ public partial class GerritHelperView : UserControl
 
             var cherryPickButton = new Button();
             panel.Children.Add(cherryPickButton);
-            cherryPickButton.Content = new TrExtension("GerritCherryPick").ProvideValue(serviceProvider);
+            cherryPickButton.Bind(ContentControl.ContentProperty, (BindingBase)new TrExtension("GerritCherryPick").ProvideValue(serviceProvider));
             cherryPickButton.Bind(Button.CommandProperty,
                 CreateBinding("$parent[UserControl].DataContext.CherryPickCommand", serviceProvider));
             cherryPickButton.Bind(Button.CommandParameterProperty, new ReflectionBindingExtension().ProvideValue(serviceProvider));
