@@ -3,6 +3,11 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using MultiGitGui.App;
+using MultiGitGui.App.Markdown;
+using MultiGitGui.App.Services;
+using MultiGitGui.App.ViewModels.Dialogs;
 using MultiGitGui.Core.Bootstrap;
 using MultiGitGui.Core.Feedback;
 using MultiGitGui.Core.Storage;
@@ -11,17 +16,19 @@ using MultiGitGui.Core.Update;
 namespace MultiGitGui.Tests;
 
 /// <summary>
-/// Update check, download and feedback through UpdateClient and FeedbackClient sharing one HttpClient made as
-/// ServiceRegistration makes it (https://updates.example/, no timeout), against stubs/update started on a free
-/// loopback port. The handler connects updates.example to the stub and trusts only the stub's certificate, as the
+/// Update check, download and feedback through the update and feedback dialogs as ServiceRegistration.Build joins
+/// them (and UpdateClient alone for the download's error paths), with one HttpClient made as ServiceRegistration
+/// makes it (https://updates.example/, no timeout), against stubs/update started on a free loopback port. The handler connects updates.example to the stub and trusts only the stub's certificate, as the
 /// hosts file and SSL_CERT_FILE do for a run.
 /// </summary>
 public sealed class UpdateServerTests : IDisposable
 {
     private readonly TempFolder _temp = new();
     private readonly string _releases;
-    private readonly IStoragePathProvider _storage;
+    private readonly StorageLocationService _storage;
+    private readonly List<string> _launched = [];
     private Process? _stub;
+    private ServiceProvider? _services;
 
     public UpdateServerTests()
     {
@@ -31,30 +38,33 @@ public sealed class UpdateServerTests : IDisposable
 
     public void Dispose()
     {
+        _services?.DisposeAsync().AsTask().GetAwaiter().GetResult();
         _stub?.Kill();
         _stub?.WaitForExit();
         _temp.Dispose();
     }
 
     [Fact]
-    public async Task A_newer_release_is_found_and_downloaded_with_a_matching_hash()
+    public async Task The_update_dialog_finds_a_newer_release_and_hands_the_verified_download_to_the_installer()
     {
-        var installer = Release("0.9.0", 1000);
-        var http = StartStub();
-        var client = new UpdateClient(http, _storage);
-        Assert.False(UpdateVersion.IsNewer((await client.GetLatestAsync(default)).Version, "1.0.0"));
+        Release("0.9.0", 1000);
+        var services = Container(StartStub());
+        var upToDate = await OpenUpdateDialogAsync(services);
+        Assert.Equal(UpdateDialogState.UpToDate, upToDate.State);
 
-        installer = Release("1.2.0", 300_000);
+        var installer = Release("1.2.0", 300_000);
         File.WriteAllText(Path.Combine(_releases, "1.2.0", "changelog.md"), "# 1.2.0\n- faster status\n");
-        var manifest = await client.GetLatestAsync(default);
-        Assert.True(UpdateVersion.IsNewer(manifest.Version, "1.0.0"));
-        Assert.Contains("faster status", await client.GetChangelogAsync(manifest.ChangelogUrl, default));
+        var dialog = await OpenUpdateDialogAsync(services);
+        Assert.Equal(UpdateDialogState.Available, dialog.State);
+        await WaitAsync(() => dialog.Changelog.Count == 2);
+        Assert.Equal("faster status", Assert.Single(Assert.IsType<MarkdownBulletBlock>(dialog.Changelog[1]).Inlines).Text);
 
-        var progress = new Recorder();
-        var path = await client.DownloadInstallerAsync(manifest.Installer, progress, default);
+        await dialog.DownloadAndInstallCommand.ExecuteAsync(null);
 
-        Assert.Equal(File.ReadAllBytes(installer), File.ReadAllBytes(path));
-        Assert.Equal(300_000, progress.Last?.BytesDownloaded);
+        Assert.Null(dialog.ErrorMessage);
+        Assert.Equal(File.ReadAllBytes(installer), File.ReadAllBytes(Assert.Single(_launched)));
+        // Progress reports arrive on the thread pool, not necessarily in order.
+        await WaitAsync(() => services.GetRequiredService<UpdateCoordinator>().DownloadedBytes > 0);
     }
 
     [Fact]
@@ -86,21 +96,48 @@ public sealed class UpdateServerTests : IDisposable
     }
 
     [Fact]
-    public async Task Feedback_is_delivered_to_the_stub()
+    public async Task The_feedback_dialog_refuses_an_empty_text_and_delivers_feedback_to_the_stub()
     {
-        var client = new FeedbackClient(StartStub());
+        var dialog = Container(StartStub()).GetRequiredService<DialogViewModelFactory>().Feedback();
+        dialog.Nickname = "tester";
+        dialog.Contact = "tester@example.invalid";
+        dialog.Content = "  ";
+        Assert.False(dialog.SubmitCommand.CanExecute(null));
 
-        await client.SubmitAsync(new FeedbackRequest
-        {
-            Nickname = "tester",
-            Contact = "tester@example.invalid",
-            Os = FeedbackSystemInfo.Describe("1.0.0", "git version 2.43.0", "en-US"),
-            Content = "The status view is fast.",
-        }, default);
+        dialog.Content = "The status view is fast.";
+        await dialog.SubmitCommand.ExecuteAsync(null);
 
+        Assert.Null(dialog.ErrorMessage);
         var stored = JsonDocument.Parse(Assert.Single(File.ReadAllLines(Path.Combine(_temp.Path, "feedback.jsonl")))).RootElement;
         Assert.Equal("tester", stored.GetProperty("nickname").GetString());
+        Assert.Equal("tester@example.invalid", stored.GetProperty("contact").GetString());
         Assert.Equal("The status view is fast.", stored.GetProperty("content").GetString());
+    }
+
+    /// <summary>
+    /// The program's container with the stub's client and an installer launcher that records the file it is
+    /// handed (Linux installations only point at the website, so the install step is the Windows one).
+    /// </summary>
+    private ServiceProvider Container(HttpClient http) =>
+        _services = ServiceRegistration.Build(_storage, services => services
+            .AddSingleton(http)
+            .AddSingleton<IUpdateInstallerLauncher>(new RecordingLauncher(_launched)));
+
+    private static async Task<UpdateDialogViewModel> OpenUpdateDialogAsync(IServiceProvider services)
+    {
+        var dialog = services.GetRequiredService<DialogViewModelFactory>().Update();
+        await WaitAsync(() => dialog.State != UpdateDialogState.Checking);
+        return dialog;
+    }
+
+    private static async Task WaitAsync(Func<bool> condition)
+    {
+        for (var i = 0; i < 200 && !condition(); i++)
+        {
+            await Task.Delay(50);
+        }
+
+        Assert.True(condition());
     }
 
     private string Release(string version, int size)
@@ -140,10 +177,14 @@ public sealed class UpdateServerTests : IDisposable
         return new HttpClient(handler) { BaseAddress = new Uri("https://updates.example/"), Timeout = Timeout.InfiniteTimeSpan };
     }
 
-    private sealed class Recorder : IProgress<DownloadProgress>
+    private sealed class RecordingLauncher(List<string> launched) : IUpdateInstallerLauncher
     {
-        public DownloadProgress? Last { get; private set; }
+        public bool CanInstall(UpdateManifest manifest) => true;
 
-        public void Report(DownloadProgress value) => Last = value;
+        public bool LaunchAndExit(string installerPath, UpdateManifest manifest)
+        {
+            launched.Add(installerPath);
+            return true;
+        }
     }
 }

@@ -15,6 +15,7 @@ namespace CompiledAvaloniaXaml
         public static readonly Func<IServiceProvider, object> InitRepository = AddWorktreeViewClosure.Build;
         public static readonly Func<IServiceProvider, object> ScanRepositories = AddWorktreeViewClosure.BuildScanReposDialog;
         public static readonly Func<IServiceProvider, object> Feedback = DialogBuildClosure.BuildDialog;
+        public static readonly Func<IServiceProvider, object> Update = DialogBuildClosure.BuildUpdateDialog;
         public static readonly Func<IServiceProvider, object> Merge = MergeDialogClosure.BuildDialog;
         public static readonly Func<IServiceProvider, object> Rebase = MergeDialogClosure.BuildContent;
         public static readonly Func<IServiceProvider, object> InteractiveRebase = AddWorktreeViewClosure.BuildDialogTree;
