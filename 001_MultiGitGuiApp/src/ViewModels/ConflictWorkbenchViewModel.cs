@@ -88,7 +88,7 @@ public sealed partial class ConflictWorkbenchViewModel
     [RelayCommand]
     private async Task RefreshAsync()
     {
-        await _targeted.RunAsync([Repository.RepositoryPath]).ConfigureAwait(false);
+        await _targeted.RunAsync([Repository.RepositoryPath]);
         Rebuild();
     }
 
@@ -97,7 +97,7 @@ public sealed partial class ConflictWorkbenchViewModel
     {
         // Refresh again instead of trusting the shown list. If conflicts reappeared, the dialog
         // stays open.
-        await _targeted.RunAsync([Repository.RepositoryPath]).ConfigureAwait(false);
+        await _targeted.RunAsync([Repository.RepositoryPath]);
         Rebuild();
         if (HasConflicts) return;
 
@@ -134,7 +134,7 @@ public sealed partial class ConflictWorkbenchViewModel
         // in the list.
         async Task RefreshAfterEditorExit()
         {
-            await _targeted.RunAsync([Repository.RepositoryPath]).ConfigureAwait(false);
+            await _targeted.RunAsync([Repository.RepositoryPath]);
             Rebuild();
         }
 
@@ -162,7 +162,7 @@ public sealed partial class ConflictWorkbenchViewModel
             // swallowed so the first error stays the one reported.
             try
             {
-                await _targeted.RunAsync([Repository.RepositoryPath]).ConfigureAwait(false);
+                await _targeted.RunAsync([Repository.RepositoryPath]);
                 Rebuild();
             }
             catch
@@ -217,7 +217,7 @@ public sealed partial class ConflictWorkbenchViewModel
         {
             // Without a coordinator and staging service, no side is taken; the repository is only
             // refreshed.
-            await _targeted.RunAsync([Repository.RepositoryPath]).ConfigureAwait(false);
+            await _targeted.RunAsync([Repository.RepositoryPath]);
         }
 
         Rebuild();

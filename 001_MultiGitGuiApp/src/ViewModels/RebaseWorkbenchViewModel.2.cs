@@ -361,6 +361,7 @@ public sealed partial class RebaseWorkbenchViewModel
         SwapBranchUpstreamCommand.NotifyCanExecuteChanged();
         AddCommitCommand.NotifyCanExecuteChanged();
         OnPropertyChanged(nameof(CanEditPlan));
+        OnPropertyChanged(nameof(CanStart));
         OnPropertyChanged(nameof(PrimaryActionLabel));
         OnPropertyChanged(nameof(SupportsUpdateRefs));
         OnPropertyChanged(nameof(SupportsReapplyCherryPicks));

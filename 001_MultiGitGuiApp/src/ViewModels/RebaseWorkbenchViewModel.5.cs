@@ -123,7 +123,7 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
         }
 
         IsInitializing = false;
-        if (Phase == RebaseWorkbenchPhase.Loading)
+        if (Phase is RebaseWorkbenchPhase.Loading or RebaseWorkbenchPhase.Planning)
         {
             ProgressIndeterminate = false;
             // Clear the status only if it still shows the loading text, so a message set during
