@@ -59,6 +59,16 @@ public sealed class RebaseWorkbenchTests : IDisposable
     }
 
     [Fact]
+    public async Task Squash_joins_the_group_head_message_with_the_squashed_rows_message()
+    {
+        var workbench = await OpenAsync();
+        Set(workbench, "feat 3", RebaseTodoAction.Squash).NewMessage = "three";
+        await workbench.StartCommand.ExecuteAsync(null);
+        Assert.Equal(RebaseWorkbenchPhase.Completed, workbench.Phase);
+        Assert.Equal("feat 2\n\nthree", _repo.Git("log", "-1", "--format=%B", "HEAD~1").Trim());
+    }
+
+    [Fact]
     public async Task A_conflict_stops_the_session_and_continue_finishes_it()
     {
         var workbench = await OpenAsync();

@@ -521,7 +521,9 @@ public sealed partial class RebaseWorkbenchViewModel
         }
         else
         {
+            // No replay runs any more (aborted, or back to planning), so no progress text stays.
             ProgressIndeterminate = false;
+            StatusText = null;
         }
 
         if (Phase == RebaseWorkbenchPhase.Completed)

@@ -633,9 +633,10 @@ public sealed class RebaseSessionService : IRebaseSessionService
                 // message, separated by a blank line.
                 if (line.Action != RebaseTodoAction.Fixup)
                 {
-                    // Planned messages are taken in order, one per message-bearing row. Only after
-                    // they run out is the original commit message read from Git.
-                    var message = TakePlannedMessage(state) ?? await MessageForAsync(repositoryPath, sha, line, cancellationToken)
+                    // Planned messages are taken in order, one per message-bearing (reword or squash)
+                    // row; the pick heading a group keeps its own message, read from Git.
+                    var planned = line.Action is RebaseTodoAction.Reword or RebaseTodoAction.Squash ? TakePlannedMessage(state) : null;
+                    var message = planned ?? await MessageForAsync(repositoryPath, sha, line, cancellationToken)
                         .ConfigureAwait(false);
                     state.SquashMessage = string.IsNullOrEmpty(state.SquashMessage)
                         ? message
