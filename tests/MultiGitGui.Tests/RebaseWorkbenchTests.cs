@@ -73,14 +73,17 @@ public sealed class RebaseWorkbenchTests : IDisposable
     {
         var workbench = await OpenAsync();
         Set(workbench, "feat 1", RebaseTodoAction.Drop);
+        Set(workbench, "feat 2", RebaseTodoAction.Reword).NewMessage = "feat two";
         await workbench.StartCommand.ExecuteAsync(null);
         Assert.Equal(RebaseWorkbenchPhase.ConflictStop, workbench.Phase);
+        // The next start finds the stopped session again (the interrupt banner opens it).
+        Assert.True(await _services.GetRequiredService<RebaseWorkbenchHost>().HasRestorableSessionAsync(_repo.Path));
 
         _repo.Write("a.txt", "two\n");
         _repo.Git("add", "a.txt");
         await workbench.ContinueCommand.ExecuteAsync(null);
         Assert.Equal(RebaseWorkbenchPhase.Completed, workbench.Phase);
-        Assert.Equal("feat 4\nfeat 3\nfeat 2\nbase", _repo.Git("log", "--format=%s").Trim());
+        Assert.Equal("feat 4\nfeat 3\nfeat two\nbase", _repo.Git("log", "--format=%s").Trim());
     }
 
     [Fact]

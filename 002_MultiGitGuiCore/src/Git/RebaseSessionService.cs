@@ -336,6 +336,12 @@ public sealed class RebaseSessionService : IRebaseSessionService
                 return await InspectCoreAsync(repositoryPath, lastResult, true, cancellationToken).ConfigureAwait(false);
             }
 
+            // A reword row stopped by a conflict still takes its planned message once resolved.
+            var stoppedTodo = RebaseSessionStore.TryReadTodo(paths.TransformedTodo);
+            if (stoppedTodo is not null && CommitLines(stoppedTodo).ElementAtOrDefault(state.NextIndex) is { Action: RebaseTodoAction.Reword }
+                && TakePlannedMessage(state) is { } rewordMessage)
+                lastResult = await _rebase.AmendMessageOnlyAsync(repositoryPath, rewordMessage, cancellationToken).ConfigureAwait(false);
+
             state.NextIndex++;
             state.Pause = RebaseReplayPause.None;
             RebaseSessionStore.Save(paths, state);

@@ -31,11 +31,13 @@ public sealed record RebaseSessionSnapshot
     public bool ReplayActive { get; init; }
 
     /// <summary>
-    /// Needs an active replay flag and one of the in-flight phases; a stale ReplayActive left in a
-    /// finished or degraded phase does not count.
+    /// Needs an active replay flag and one of the in-flight phases (a stop included); a stale
+    /// ReplayActive left in a finished or degraded phase does not count.
     /// </summary>
     public bool IsReplayInProgress =>
         ReplayActive && Phase is RebaseSessionPhase.Starting
+            or RebaseSessionPhase.Running or RebaseSessionPhase.EditStop or RebaseSessionPhase.EmptyStop
+            or RebaseSessionPhase.ConflictStop or RebaseSessionPhase.ErrorStop
             or RebaseSessionPhase.Replaying
             or RebaseSessionPhase.Resuming
             or RebaseSessionPhase.Pausing
