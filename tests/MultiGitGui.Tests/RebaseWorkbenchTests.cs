@@ -59,13 +59,16 @@ public sealed class RebaseWorkbenchTests : IDisposable
     }
 
     [Fact]
-    public async Task Squash_joins_the_group_head_message_with_the_squashed_rows_message()
+    public async Task Squash_joins_the_group_head_message_with_the_squashed_rows_message_and_takes_the_chosen_date()
     {
+        _repo.Git("commit", "--amend", "--no-edit", "--date=2020-01-02T03:04:05+00:00");
         var workbench = await OpenAsync();
-        Set(workbench, "feat 3", RebaseTodoAction.Squash).NewMessage = "three";
+        Set(workbench, "feat 4", RebaseTodoAction.Squash).NewMessage = "four";
+        workbench.SelectedSquashDate = workbench.SquashDateChoices.Single(c => c.Value == SquashDatePolicy.Latest);
         await workbench.StartCommand.ExecuteAsync(null);
         Assert.Equal(RebaseWorkbenchPhase.Completed, workbench.Phase);
-        Assert.Equal("feat 2\n\nthree", _repo.Git("log", "-1", "--format=%B", "HEAD~1").Trim());
+        Assert.Equal("feat 3\n\nfour", _repo.Git("log", "-1", "--format=%B").Trim());
+        Assert.Equal("2020-01-02T03:04:05+00:00", _repo.Git("log", "-1", "--format=%aI").Trim());
     }
 
     [Fact]

@@ -136,7 +136,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             },
             ShowHistoryTab = () => SelectedTabIndex = HistoryTab,
             OpenConflicts = _conflictWorkbench.ShowDialogAsync,
-            OpenForceWithLeasePush = _ => Operations.PushCommand.ExecuteAsync(null),
+            OpenForceWithLeasePush = Operations.PushForceWithLeaseAsync,
             LaunchWorktreeDiff = path => _diffTool.LaunchRepoDiff(path)!,
         });
         Refs.AttachBackgroundFetch(backgroundFetch);

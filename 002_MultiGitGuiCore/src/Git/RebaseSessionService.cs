@@ -805,11 +805,11 @@ public sealed class RebaseSessionService : IRebaseSessionService
 
         string? authorDate = null;
         // With the default date policy the first commit of the group is the date source. Any other
-        // policy uses the last commit. A date is passed only for Author or Refresh.
+        // policy uses the last commit. Refresh passes no date, so the commit takes the current one.
         var dateSource = state.SquashDate != default(SquashDatePolicy)
             ? lastSha
             : state.SquashFirstSha ?? lastSha;
-        if (state.SquashDate is SquashDatePolicy.Author or SquashDatePolicy.Refresh)
+        if (state.SquashDate is not SquashDatePolicy.Refresh)
             authorDate = await ReadCommitAuthorWhenAsync(repositoryPath, dateSource, cancellationToken).ConfigureAwait(false);
 
         var commit = await _rebase.CommitAsync(
