@@ -366,7 +366,7 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
         && TargetBranch.Trim().Length > 0
         && Rows.Count > 0;
     public bool CanContinue => !IsWorking && Phase is RebaseWorkbenchPhase.EditStop or RebaseWorkbenchPhase.SplitStop or RebaseWorkbenchPhase.ConflictStop or RebaseWorkbenchPhase.ErrorStop or RebaseWorkbenchPhase.Foreign;
-    public bool CanSkip => !IsWorking && Phase is RebaseWorkbenchPhase.EditStop or RebaseWorkbenchPhase.SplitStop or RebaseWorkbenchPhase.EmptyStop or RebaseWorkbenchPhase.ErrorStop or RebaseWorkbenchPhase.Foreign;
+    public bool CanSkip => !IsWorking && Phase is RebaseWorkbenchPhase.EditStop or RebaseWorkbenchPhase.SplitStop or RebaseWorkbenchPhase.ConflictStop or RebaseWorkbenchPhase.EmptyStop or RebaseWorkbenchPhase.ErrorStop or RebaseWorkbenchPhase.Foreign;
     public bool CanKeepEmpty => !IsWorking && Phase == RebaseWorkbenchPhase.EmptyStop;
     public bool CanAbort => !IsWorking && Phase is RebaseWorkbenchPhase.Starting or RebaseWorkbenchPhase.Continuing or RebaseWorkbenchPhase.EditStop or RebaseWorkbenchPhase.SplitStop or RebaseWorkbenchPhase.ConflictStop or RebaseWorkbenchPhase.EmptyStop or RebaseWorkbenchPhase.ErrorStop or RebaseWorkbenchPhase.Foreign;
     /// <summary>
