@@ -171,6 +171,8 @@ public partial class RepoModeWindow
         _fileList.SelectionChanged += OnSelectionChanged;
         // LoadAsync handles its own exceptions, so the awaited lambda raises nothing to the event.
         _refreshButton.Click += async (_, _) => await LoadAsync();
+        // Check again reads the selected file's diff against the working tree anew.
+        this.FindControl<Button>("RevalidateButton")!.Click += async (_, _) => await ReloadCurrentReviewAsync();
         // F5 is the standard refresh key, same as the refresh button.
         KeyDown += (_, e) =>
         {

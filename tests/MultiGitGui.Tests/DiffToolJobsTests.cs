@@ -12,6 +12,7 @@ using MultiGitGui.DiffTool;
 using MultiGitGui.DiffTool.Editor;
 using MultiGitGui.DiffTool.PatchApply;
 using MultiGitGui.DiffTool.Viewer;
+using MultiGitGui.Ui.Controls;
 using MultiGitGui.Ui.Localization;
 using MultiGitGui.Ui.ViewModels;
 using MultiGitGui.Ui.Views;
@@ -43,6 +44,7 @@ public sealed class DiffToolJobsTests : IDisposable
         Assert.Equal(DiffEditRowKind.Modified, vm.Rows[1].Kind);
         vm.SelectWhitespaceIgnoreChangesCommand.Execute(null);
         Assert.Equal(DiffEditRowKind.Context, vm.Rows[1].Kind);
+        Assert.Equal(DiffEditRowKind.Context, view.FindControl<AlignedDiffView>("RightPane")!.ShownKind!(vm.Session.Rows[1]));
 
         vm.NextDiffCommand.Execute(null);
         vm.CopySelectionToLeftCommand.Execute(null);

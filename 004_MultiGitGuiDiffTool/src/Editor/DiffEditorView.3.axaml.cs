@@ -105,11 +105,16 @@ public partial class DiffEditorView : UserControl
             vm.Clipboard = new AvaloniaClipboard(clipboard);
     }
 
-    /// <summary>The panes copy through the view model, so copied text goes to the same clipboard.</summary>
+    /// <summary>
+    /// The panes copy through the view model, so copied text goes to the same clipboard, and tint
+    /// rows by its row kinds.
+    /// </summary>
     private void WirePaneClipboard()
     {
         if (ViewModel is not { } vm)
             return;
+        LeftPane.ShownKind = vm.ShownKind;
+        RightPane.ShownKind = vm.ShownKind;
         LeftPane.CopyTextAsync = vm.CopyPaneText;
         RightPane.CopyTextAsync = vm.CopyPaneText;
         InlinePane.CopyTextAsync = vm.CopyPaneText;

@@ -2007,6 +2007,7 @@ public sealed partial class DiffEditorViewModel : ObservableObject
     private void RebuildRows()
     {
         Rows.Clear();
+        _shownKinds.Clear();
         UpdateGutterWidths();
 
         // Compute difference blocks.
@@ -2099,7 +2100,16 @@ public sealed partial class DiffEditorViewModel : ObservableObject
         }
         ApplySelection();
         OnPropertyChanged(nameof(DiffStatText));
+        WordLevelSpansUpdated?.Invoke();
     }
+
+    private readonly Dictionary<DiffEditRow, DiffEditRowKind> _shownKinds = new();
+
+    /// <summary>
+    /// The kind the panes tint a session row as: its render row's kind, in which a whitespace-only
+    /// change counts as context while whitespace is ignored.
+    /// </summary>
+    public DiffEditRowKind ShownKind(DiffEditRow row) => _shownKinds.TryGetValue(row, out var kind) ? kind : row.Kind;
 
     public Task? DeferredWordLevelTask { get; private set; }
 
@@ -2237,6 +2247,7 @@ public sealed partial class DiffEditorViewModel : ObservableObject
         }
 
         Rows.Add(vm);
+        _shownKinds[vm.Source] = vm.Kind;
     }
 
     public int FirstRenderIndexOf(int sessionIndex)

@@ -163,7 +163,7 @@ public sealed partial class AlignedDiffView
             return paint.Filler;
         if (ghost)
             return Side == DiffEditSide.Left ? paint.AddedFill : paint.RemovedFill;
-        return row.Kind switch
+        return (ShownKind?.Invoke(row) ?? row.Kind) switch
         {
             DiffEditRowKind.Added => paint.AddedFill,
             DiffEditRowKind.Removed => paint.RemovedFill,
