@@ -83,6 +83,8 @@ internal sealed class WindowPlacementBehavior
 
         _propertyChangedHooked = true;
         _window.PropertyChanged += OnPropertyChanged;
+        // Position is no styled property, so a move alone reaches only this event.
+        _window.PositionChanged += (_, _) => CaptureIfNormal();
     }
 
     private WindowPlacementBehavior(
@@ -267,8 +269,9 @@ internal sealed class WindowPlacementBehavior
         try
         {
             // Only normal-state bounds are kept, so restoring from maximized reopens at the
-            // previous normal size and position.
-            if (_window.WindowState != WindowState.Normal)
+            // previous normal size and position. A closed window reads as (0, 0), so the bounds
+            // captured while it was shown stand.
+            if (_window.WindowState != WindowState.Normal || !_window.IsVisible)
             {
                 return;
             }

@@ -95,9 +95,11 @@ public sealed class DiffToolJobsTests : IDisposable
         var window = DiffToolApp.CreateWindow(DiffToolArguments.Parse([file]), new LocalizationService(), Store());
         window.Show();
         window.Width = 700;
+        window.Position = new Avalonia.PixelPoint(40, 30);
         window.Close();
 
         Assert.Equal(700, Store().GetPlacement("viewer").Width);
+        Assert.Equal(40, Store().GetPlacement("viewer").X);
         Assert.NotEqual(700, Store().GetPlacement("diff").Width);
         return Task.CompletedTask;
     });
