@@ -155,6 +155,14 @@ public sealed class DiffToolJobsTests : IDisposable
         window.FindControl<Button>("RefreshButton")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         Assert.Equal([unstaged, "a.txt", untracked, "later.txt", "new.txt"], await RowsAsync(5));
         Assert.Equal("3 files", window.FindControl<TextBlock>("SummaryText")!.Text);
+
+        // Check again reads the selected a.txt anew.
+        _repo.Write("a.txt", "ONE\nTWO\n");
+        window.FindControl<Button>("RevalidateButton")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        var review = (DiffViewModel)window.FindControl<DiffView>("DiffView")!.DataContext!;
+        for (var wait = 0; wait < 200 && !review.Rows.Any(r => r.Text == "TWO"); wait++)
+            await Task.Delay(50);
+        Assert.Contains(review.Rows, r => r.Text == "TWO");
         window.Close();
     });
 
