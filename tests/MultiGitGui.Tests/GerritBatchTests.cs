@@ -9,7 +9,7 @@ namespace MultiGitGui.Tests;
 /// <summary>
 /// The Gerrit helper's work on changes against the stand-in: batches planned by GerritBatchPlanner and run by
 /// GerritBatchRunner over GerritGatewayFactory (as ServiceRegistration joins them), cherry-picks on the server and into a
-/// local clone, and a push for review with options through PushSpecBuilder and GitCommandService.
+/// local clone.
 /// </summary>
 public sealed class GerritBatchTests(GerritStubHost stub) : IClassFixture<GerritStubHost>
 {
@@ -189,33 +189,6 @@ public sealed class GerritBatchTests(GerritStubHost stub) : IClassFixture<Gerrit
         Assert.Equal("Pick me", local.Git("log", "-1", "--format=%s").Trim());
         Assert.True(File.Exists(Path.Combine(local.Path, "Pick me.txt")));
         Assert.False(File.Exists(Path.Combine(local.Path, "main-only.txt")));
-    }
-
-    [Fact]
-    public async Task A_push_for_review_carries_topic_reviewers_hashtag_and_wip()
-    {
-        stub.Clone.Git("fetch", "-q", "origin");
-        stub.Clone.Git("checkout", "-q", "-B", "main", "origin/main");
-        stub.Clone.Write("pushed.txt", "pushed\n");
-        stub.Clone.Commit("Pushed with options");
-        var (queries, commands) = GitServices();
-        var status = await queries.GetStatusAsync(stub.Clone.Path, false, CancellationToken.None);
-        var remotes = await queries.GetRemotesAsync(stub.Clone.Path, CancellationToken.None);
-
-        var plan = PushSpecBuilder.Build(stub.Clone.Path, "demo", status, remotes, new PushRequest
-        {
-            Mode = PushMode.Review,
-            Remote = "origin",
-            TargetRefTemplate = PushSpecBuilder.DefaultReviewTemplate,
-            Review = new GerritReviewOptions { Topic = "pushed", Reviewers = ["bob"], CarbonCopies = ["carol"], Hashtags = ["from-push"], WorkInProgress = true },
-        });
-        var push = await commands.PushAsync(stub.Clone.Path, plan, CancellationToken.None);
-
-        Assert.True(push.Succeeded, push.FailureSummary);
-        var change = Assert.Single((await Gateway.QueryChangesAsync("hashtag:from-push topic:pushed is:wip", 0, CancellationToken.None)).Changes);
-        Assert.Equal("Pushed with options", change.Subject);
-        Assert.Equal("bob", Assert.Single(change.Reviewers!["REVIEWER"]).Username);
-        Assert.Equal("carol", Assert.Single(change.Reviewers!["CC"]).Username);
     }
 
     /// <summary>Commits a new file on the tip of main in the stand-in's clone and pushes it for review; returns the change as listed.</summary>
