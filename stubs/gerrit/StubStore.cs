@@ -277,9 +277,8 @@ public sealed partial class StubStore
                 case "remove-private": change.Private = false; break;
                 case "m" or "message": change.Messages[^1].Message += "\n\n" + value.Replace('_', ' '); break;
                 case "l" or "label":
-                    var split = value.IndexOfAny(['+', '-']);
-                    var name = split < 0 ? value : value[..split];
-                    Vote(change, user.Id, name, split < 0 ? 1 : int.Parse(value[split..]));
+                    var vote = LabelVote().Match(value);
+                    Vote(change, user.Id, vote.Groups[1].Value, vote.Groups[2].Success ? int.Parse(vote.Groups[2].Value) : 1);
                     break;
             }
         }
@@ -348,4 +347,8 @@ public sealed partial class StubStore
 
     [GeneratedRegex(@"^Change-Id: (I[0-9a-f]{40})\s*$", RegexOptions.Multiline)]
     private static partial Regex ChangeIdFooter();
+
+    /// <summary>A push's label vote, <c>Code-Review+2</c> or <c>Verified</c> (+1); the sign before the last digits splits it.</summary>
+    [GeneratedRegex(@"^(.+?)([+-]\d+)?$")]
+    private static partial Regex LabelVote();
 }
