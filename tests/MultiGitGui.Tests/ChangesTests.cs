@@ -130,15 +130,31 @@ public sealed class ChangesTests : IDisposable
         _first.Write("a.txt", "one\nTWO\nthree\nfour\nfive\nsix\nseven\neight\nnine\nTEN\n");
         var changes = await OpenChangesAsync();
         await SelectAsync(changes, "a.txt");
-        // The block over the first change: its removed (ghost) row and its added row, as a gutter drag selects them.
-        var rows = changes.Diff.BuildSessionForView()!.Rows;
-        var block = rows.Select((row, index) => (row, index)).Where(x => x.row.Kind != DiffEditRowKind.Context).Take(2).Select(x => x.index).ToList();
-        changes.Diff.PushBlockSelection(DiffEditSide.Right, block);
+        SelectFirstChange(changes);
 
         await changes.DiscardLinesCommand.ExecuteAsync(null);
 
         Assert.Single(_dialogs.Confirmations);
         Assert.Equal("one\ntwo\nthree\nfour\nfive\nsix\nseven\neight\nnine\nTEN\n", File.ReadAllText(Path.Combine(_first.Path, "a.txt")));
+    });
+
+    [Fact]
+    public void Staging_one_hunk_puts_only_that_hunk_in_the_index_and_unstaging_takes_it_out() => HeadlessUi.Run(async () =>
+    {
+        _first.Write("a.txt", "one\nTWO\nthree\nfour\nfive\nsix\nseven\neight\nnine\nTEN\n");
+        var changes = await OpenChangesAsync();
+        await SelectAsync(changes, "a.txt");
+        SelectFirstChange(changes);
+
+        await changes.StageHunkCommand.ExecuteAsync(null);
+        var cached = _first.Git("diff", "--cached");
+        Assert.Contains("+TWO", cached);
+        Assert.DoesNotContain("TEN", cached);
+
+        await WaitAsync(() => !changes.Diff.IsBusy && changes.Diff.Document is not null);
+        SelectFirstChange(changes);
+        await changes.UnstageHunkCommand.ExecuteAsync(null);
+        Assert.Equal("", _first.Git("diff", "--cached"));
     });
 
     [Fact]
@@ -241,6 +257,14 @@ public sealed class ChangesTests : IDisposable
     {
         changes.SelectedChange = changes.Groups.SelectMany(g => g.All).First(c => c.Path == path);
         await WaitAsync(() => changes.Diff.Document?.Files.Any(f => f.Path == path) == true && !changes.Diff.IsBusy);
+    }
+
+    /// <summary>The block over the first change: its removed (ghost) row and its added row, as a gutter drag selects them.</summary>
+    private static void SelectFirstChange(ChangesViewModel changes)
+    {
+        var rows = changes.Diff.BuildSessionForView()!.Rows;
+        var block = rows.Select((row, index) => (row, index)).Where(x => x.row.Kind != DiffEditRowKind.Context).Take(2).Select(x => x.index).ToList();
+        changes.Diff.PushBlockSelection(DiffEditSide.Right, block);
     }
 
     private static async Task WaitAsync(Func<bool> condition)

@@ -432,6 +432,47 @@ public sealed partial class ChangesViewModel : ObservableObject
             linesOnly: true);
     }
 
+    /// <summary>Stages the preview's selected hunks, or its selected lines when there are any.</summary>
+    [RelayCommand]
+    private Task StageHunkAsync() => ApplyHunkAsync(
+        Localization.Get("StageHunk"),
+        applyHunks: _staging.StageHunksAsync,
+        applyLines: _staging.StageLinesAsync,
+        staged: true);
+
+    /// <summary>
+    /// Unstages the preview's selected hunks or lines. The preview diffs HEAD against the work
+    /// tree, so the selection is looked up in the HEAD-to-index diff the reverse apply must fit:
+    /// hunks by their start lines, lines by kind and text in the staged hunk over the same HEAD lines.
+    /// </summary>
+    [RelayCommand]
+    private Task UnstageHunkAsync() => ApplyHunkAsync(
+        Localization.Get("UnstageHunk"),
+        applyHunks: async (path, file, hunks, token) =>
+        {
+            var staged = await StagedSideAsync(path, file, token);
+            return await _staging.UnstageHunksAsync(path, staged, hunks.Select(h => MatchHunk(staged, h) ?? h).ToList(), token);
+        },
+        applyLines: async (path, file, hunk, lines, token) =>
+        {
+            var staged = await StagedSideAsync(path, file, token);
+            var wanted = lines.Select(i => (hunk.Lines[i].Kind, hunk.Lines[i].Text)).ToHashSet();
+            var match = staged.Hunks.FirstOrDefault(h =>
+                h.OldStart <= hunk.OldStart + hunk.OldCount && hunk.OldStart <= h.OldStart + h.OldCount) ?? hunk;
+            var indices = Enumerable.Range(0, match.Lines.Length)
+                .Where(i => match.Lines[i].Kind != DiffLineKind.Context && wanted.Contains((match.Lines[i].Kind, match.Lines[i].Text)))
+                .ToHashSet();
+            return await _staging.UnstageLinesAsync(path, staged, match, indices, token);
+        },
+        staged: true);
+
+    /// <summary>
+    /// The file's HEAD-to-index diff; the preview's own file when nothing of it is staged (git
+    /// then refuses the apply).
+    /// </summary>
+    private async Task<DiffFile> StagedSideAsync(string repositoryPath, DiffFile file, CancellationToken token)
+        => (await _staging.GetPatchSourceAsync(repositoryPath, file.Path, staged: true, token)).Files.FirstOrDefault() ?? file;
+
     private async Task ApplyHunkAsync(
         string operationName,
         Func<string, DiffFile, IReadOnlyList<DiffHunk>, CancellationToken, Task<GitCommandResult>> applyHunks,
