@@ -318,6 +318,10 @@ public sealed partial class DiffViewModel : ObservableObject
         TruncationNotice = null;
         DiffStatusText = null;
         OnPropertyChanged(nameof(DiffStatusText));
+        // The last file's summary line and floating hunk header go with it.
+        ShowSummary = false;
+        OnPropertyChanged(nameof(ShowSummary));
+        _hunkHeaders = null;
         // The view rebuilds its panes from the emptied rows, so the last file's session goes too.
         DataChanged?.Invoke(this, EventArgs.Empty);
     }

@@ -113,7 +113,8 @@ namespace MultiGitGui.Ui.Views
                 : (int)(scrollY / RowHeight);
             string? headerText = _boundViewModel.GetHunkHeaderAtViewLine(topViewLine);
 
-            FloatingHunkBar.IsVisible = headerText != null;
+            // At the very top the first row is in sight itself; the bar would cover it.
+            FloatingHunkBar.IsVisible = headerText != null && scrollY > 0;
             FloatingHunkText.Text = headerText ?? string.Empty;
         }
 
