@@ -20,5 +20,6 @@ namespace CompiledAvaloniaXaml
         public static readonly Func<IServiceProvider, object> Rebase = MergeDialogClosure.BuildContent;
         public static readonly Func<IServiceProvider, object> InteractiveRebase = AddWorktreeViewClosure.BuildDialogTree;
         public static readonly Func<IServiceProvider, object> AddWorktree = AddWorktreeViewClosure.BuildContent;
+        public static readonly Func<IServiceProvider, object> GerritCherryPick = DialogBuildClosure2.BuildCherryPickDialog;
     }
 }

@@ -95,7 +95,7 @@ namespace CompiledAvaloniaXaml
                 // height cap (180 and 220), and each list is hidden when it has no entries.
                 localPanel.Children.Add(CreateRepositoryList("Recommended", "HasRecommended", 180, BuildContent, services));
                 localPanel.Children.Add(CreateFieldLabel("GerritCherryPickAllRepos", "HasRemaining", services));
-                localPanel.Children.Add(CreateRepositoryList("Remaining", "HasRemaining", 220, BuildRemainingItem, services));
+                localPanel.Children.Add(CreateRepositoryList("Remaining", "HasRemaining", 220, BuildContent, services));
 
                 var remoteGuidance = CreateWarningText();
                 remoteGuidance.Bind(TextBlock.TextProperty, new ReflectionBinding("SelectedRemoteGuidance"));
