@@ -2,6 +2,9 @@ using Microsoft.Extensions.DependencyInjection;
 using MultiGitGui.App;
 using MultiGitGui.App.Services;
 using MultiGitGui.App.Services.Gerrit;
+using MultiGitGui.App.ViewModels.Dialogs.Gerrit;
+using MultiGitGui.Core.Models;
+using MultiGitGui.Core.Services;
 using MultiGitGui.Core.Settings;
 
 namespace MultiGitGui.Tests;
@@ -27,5 +30,39 @@ public sealed class GerritHelperTests(GerritStubHost server) : IClassFixture<Ger
 
         Assert.Null(helper.ErrorMessage);
         Assert.Contains(helper.Changes, c => c.Subject == "Helper change");
+    }
+
+    [Fact]
+    public async Task A_change_is_cherry_picked_into_the_workspace_repository_the_dialog_matches_by_remote()
+    {
+        server.Clone.Git("checkout", "-q", "-B", "main", "origin/main");
+        server.Clone.Write("picked.txt", "picked\n");
+        server.Clone.Commit("Pick into local");
+        server.Clone.Git("push", "-q", "origin", "HEAD:refs/for/main");
+        using var local = new GitRepoFixture();
+        local.Git("remote", "add", "origin", server.Remote("bob"));
+        local.Git("fetch", "-q", "origin");
+        local.Git("checkout", "-q", "-b", "work", "origin/main");
+        var dialogs = new ScriptedDialogs();
+        dialogs.Answer<GerritCherryPickDialogViewModel>(dialog =>
+        {
+            Assert.Equal(local.Path, Assert.Single(dialog.Recommended).Path);
+            dialog.SelectRepositoryCommand.Execute(dialog.Recommended[0]);
+            dialog.ConfirmCommand.Execute(null);
+            return Task.CompletedTask;
+        });
+        await using var services = ServiceRegistration.Build(server.Storage(), s => s.AddSingleton<IDialogService>(dialogs));
+        services.GetRequiredService<ISettingsStore>().Update(s => s.Gerrit.BaseUrl = server.BaseUrl);
+        var connection = services.GetRequiredService<DialogViewModelFactory>().GerritConnection();
+        (connection.Username, connection.Token) = ("alice", "alice-pw");
+        connection.SaveCommand.Execute(null);
+        services.GetRequiredService<IWorkspaceStore>().Update(w => w.Projects.Add(new Project { Name = "demo", Repositories = { new RepositoryEntry { Path = local.Path } } }));
+        var helper = services.GetRequiredService<GerritHelperFactory>().GetOrCreate();
+        await helper.RefreshAsync();
+
+        await helper.CherryPickCommand.ExecuteAsync(helper.Changes.First(c => c.Subject == "Pick into local"));
+
+        Assert.Equal("Pick into local", local.Git("log", "-1", "--format=%s").Trim());
+        Assert.True(File.Exists(Path.Combine(local.Path, "picked.txt")));
     }
 }
