@@ -12,6 +12,7 @@ using MultiGitGui.DiffTool;
 using MultiGitGui.DiffTool.Editor;
 using MultiGitGui.DiffTool.PatchApply;
 using MultiGitGui.DiffTool.Viewer;
+using MultiGitGui.Ui.Controls;
 using MultiGitGui.Ui.Localization;
 using MultiGitGui.Ui.ViewModels;
 using MultiGitGui.Ui.Views;
@@ -43,6 +44,7 @@ public sealed class DiffToolJobsTests : IDisposable
         Assert.Equal(DiffEditRowKind.Modified, vm.Rows[1].Kind);
         vm.SelectWhitespaceIgnoreChangesCommand.Execute(null);
         Assert.Equal(DiffEditRowKind.Context, vm.Rows[1].Kind);
+        Assert.Equal(DiffEditRowKind.Context, view.FindControl<AlignedDiffView>("RightPane")!.ShownKind!(vm.Session.Rows[1]));
 
         vm.NextDiffCommand.Execute(null);
         vm.CopySelectionToLeftCommand.Execute(null);
@@ -93,9 +95,11 @@ public sealed class DiffToolJobsTests : IDisposable
         var window = DiffToolApp.CreateWindow(DiffToolArguments.Parse([file]), new LocalizationService(), Store());
         window.Show();
         window.Width = 700;
+        window.Position = new Avalonia.PixelPoint(40, 30);
         window.Close();
 
         Assert.Equal(700, Store().GetPlacement("viewer").Width);
+        Assert.Equal(40, Store().GetPlacement("viewer").X);
         Assert.NotEqual(700, Store().GetPlacement("diff").Width);
         return Task.CompletedTask;
     });
@@ -151,6 +155,14 @@ public sealed class DiffToolJobsTests : IDisposable
         window.FindControl<Button>("RefreshButton")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         Assert.Equal([unstaged, "a.txt", untracked, "later.txt", "new.txt"], await RowsAsync(5));
         Assert.Equal("3 files", window.FindControl<TextBlock>("SummaryText")!.Text);
+
+        // Check again reads the selected a.txt anew.
+        _repo.Write("a.txt", "ONE\nTWO\n");
+        window.FindControl<Button>("RevalidateButton")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        var review = (DiffViewModel)window.FindControl<DiffView>("DiffView")!.DataContext!;
+        for (var wait = 0; wait < 200 && !review.Rows.Any(r => r.Text == "TWO"); wait++)
+            await Task.Delay(50);
+        Assert.Contains(review.Rows, r => r.Text == "TWO");
         window.Close();
     });
 
