@@ -5,6 +5,11 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 
+// Test classes run one at a time: the view models reach Dispatcher.UIThread from any thread, and a
+// reach from another class's test while the session sets up the next test's dispatcher takes it
+// from the session's thread, which ends the session.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MultiGitGui.Tests;
 
 /// <summary>

@@ -121,6 +121,9 @@ public sealed class HistoryJobsTests : IDisposable
     {
         await LoadAsync(allRefs: true);
         _history.SelectedCommit = Row("Feature part 3 touches lib");
+        // The selection's own diff loads first, so it cannot land over the compare's.
+        await _history.ReloadSelectedDetailsAsync();
+        await Eventually(() => _history.Diff.Document is not null);
         _dialogs.Next<PickCommitDialogViewModel>(pick =>
         {
             pick.SelectedCommit = pick.Commits.Single(c => c.Summary == "Add lib");
