@@ -45,6 +45,9 @@ public sealed class DiffToolJobsTests : IDisposable
         vm.SelectWhitespaceIgnoreChangesCommand.Execute(null);
         Assert.Equal(DiffEditRowKind.Context, vm.Rows[1].Kind);
         Assert.Equal(DiffEditRowKind.Context, view.FindControl<AlignedDiffView>("RightPane")!.ShownKind!(vm.Session.Rows[1]));
+        vm.InlineView = true;
+        Assert.Equal(DiffEditRowKind.Context, vm.InlineDisplaySession!.Rows[1].Kind);
+        vm.InlineView = false;
 
         vm.NextDiffCommand.Execute(null);
         vm.CopySelectionToLeftCommand.Execute(null);

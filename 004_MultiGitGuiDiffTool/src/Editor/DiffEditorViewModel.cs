@@ -137,6 +137,8 @@ public sealed partial class DiffEditorViewModel : ObservableObject
         OnPropertyChanged(nameof(IsWhitespaceIgnoreChanges));
         OnPropertyChanged(nameof(IsWhitespaceIgnoreAll));
         RebuildRows();
+        if (InlineView)
+            RebuildInlineDisplaySession();
     }
 
     partial void OnWordLevelDiffChanged(bool value)
@@ -488,7 +490,7 @@ public sealed partial class DiffEditorViewModel : ObservableObject
         for (var i = 0; i < _session.Rows.Count; i++)
         {
             var row = _session.Rows[i];
-            switch (row.Kind)
+            switch (ShownKind(row))
             {
                 case DiffEditRowKind.Modified:
                     lines.Add(_session.GetText(DiffEditSide.Left, row) ?? string.Empty);
