@@ -21,7 +21,7 @@ public class LocalizationTests
     }
 
     [Fact]
-    public void A_language_without_its_table_shows_the_English_text_and_raises_LanguageChanged()
+    public void Choosing_zh_Hans_shows_the_Chinese_table_with_the_English_placeholders_and_English_switches_back()
     {
         var english = new LocalizationService();
         english.SetLanguage("en");
@@ -30,14 +30,19 @@ public class LocalizationTests
         var changed = 0;
         service.LanguageChanged += (_, _) => changed++;
 
-        // No Chinese table ships, so every key falls back to the English table.
         service.SetLanguage("zh-Hans");
 
         Assert.Equal(1, changed);
-        Assert.Equal("zh-Hans", service.LanguageId);
+        Assert.Equal("取消", service.Get("Cancel"));
+        Assert.Equal(english.L.Keys.Order(), service.L.Keys.Order());
         foreach (var key in english.L.Keys)
-            Assert.Equal(english.Get(key), service.Get(key));
-        Assert.Equal("NoSuchKey", service.Get("NoSuchKey"));
-        Assert.Equal("NoSuchKey", service.Format("NoSuchKey", 1));
+            Assert.Equal(Placeholders(english.Get(key)), Placeholders(service.Get(key)));
+
+        service.SetLanguage("en");
+
+        Assert.Equal("Cancel", service.Get("Cancel"));
     }
+
+    private static string[] Placeholders(string text) =>
+        System.Text.RegularExpressions.Regex.Matches(text, @"\{[^}]*\}").Select(m => m.Value).Order().ToArray();
 }
