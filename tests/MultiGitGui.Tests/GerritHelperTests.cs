@@ -3,6 +3,7 @@ using MultiGitGui.App;
 using MultiGitGui.App.Services;
 using MultiGitGui.App.Services.Gerrit;
 using MultiGitGui.App.ViewModels.Dialogs.Gerrit;
+using MultiGitGui.Core.Gerrit;
 using MultiGitGui.Core.Models;
 using MultiGitGui.Core.Services;
 using MultiGitGui.Core.Settings;
@@ -35,10 +36,7 @@ public sealed class GerritHelperTests(GerritStubHost server) : IClassFixture<Ger
     [Fact]
     public async Task A_change_is_cherry_picked_into_the_workspace_repository_the_dialog_matches_by_remote()
     {
-        server.Clone.Git("checkout", "-q", "-B", "main", "origin/main");
-        server.Clone.Write("picked.txt", "picked\n");
-        server.Clone.Commit("Pick into local");
-        server.Clone.Git("push", "-q", "origin", "HEAD:refs/for/main");
+        PushFromMain("picked.txt", "Pick into local");
         using var local = new GitRepoFixture();
         local.Git("remote", "add", "origin", server.Remote("bob"));
         local.Git("fetch", "-q", "origin");
@@ -52,10 +50,7 @@ public sealed class GerritHelperTests(GerritStubHost server) : IClassFixture<Ger
             return Task.CompletedTask;
         });
         await using var services = ServiceRegistration.Build(server.Storage(), s => s.AddSingleton<IDialogService>(dialogs));
-        services.GetRequiredService<ISettingsStore>().Update(s => s.Gerrit.BaseUrl = server.BaseUrl);
-        var connection = services.GetRequiredService<DialogViewModelFactory>().GerritConnection();
-        (connection.Username, connection.Token) = ("alice", "alice-pw");
-        connection.SaveCommand.Execute(null);
+        ConnectAsAlice(services);
         services.GetRequiredService<IWorkspaceStore>().Update(w => w.Projects.Add(new Project { Name = "demo", Repositories = { new RepositoryEntry { Path = local.Path } } }));
         var helper = services.GetRequiredService<GerritHelperFactory>().GetOrCreate();
         await helper.RefreshAsync();
@@ -64,5 +59,48 @@ public sealed class GerritHelperTests(GerritStubHost server) : IClassFixture<Ger
 
         Assert.Equal("Pick into local", local.Git("log", "-1", "--format=%s").Trim());
         Assert.True(File.Exists(Path.Combine(local.Path, "picked.txt")));
+    }
+
+    [Fact]
+    public async Task Turning_the_open_only_filter_off_lets_a_typed_query_list_a_merged_change()
+    {
+        PushFromMain("merged.txt", "Merged change");
+        await using var services = ServiceRegistration.Build(server.Storage());
+        ConnectAsAlice(services);
+        var helper = services.GetRequiredService<GerritHelperFactory>().GetOrCreate();
+        await helper.RefreshAsync();
+        var number = helper.Changes.First(c => c.Subject == "Merged change").Number;
+        var gateway = services.GetRequiredService<IGerritGatewayFactory>().CreateIfConfigured()!;
+        await gateway.PostReviewAsync(number, "current", new GerritReviewInput { Labels = new() { ["Code-Review"] = 2 } }, CancellationToken.None);
+        await gateway.SubmitChangeAsync(number, CancellationToken.None);
+
+        helper.SelectedQueryItem = helper.QueryListItems.Single(i => i.IsCustomQuery);
+        helper.CustomQuery = "status:merged";
+        await helper.RefreshAsync();
+        var openOnly = helper.Changes.ToList();
+        helper.OnlyOpenChanges = false;
+        await helper.RefreshAsync();
+
+        Assert.DoesNotContain(openOnly, c => c.Number == number);
+        Assert.Null(helper.ErrorMessage);
+        Assert.Contains(helper.Changes, c => c.Number == number);
+    }
+
+    /// <summary>A commit on the server's main pushed for review.</summary>
+    private void PushFromMain(string file, string subject)
+    {
+        server.Clone.Git("checkout", "-q", "-B", "main", "origin/main");
+        server.Clone.Write(file, file + "\n");
+        server.Clone.Commit(subject);
+        server.Clone.Git("push", "-q", "origin", "HEAD:refs/for/main");
+    }
+
+    /// <summary>The program pointed at the stand-in and connected as alice through the connection dialog.</summary>
+    private void ConnectAsAlice(IServiceProvider services)
+    {
+        services.GetRequiredService<ISettingsStore>().Update(s => s.Gerrit.BaseUrl = server.BaseUrl);
+        var connection = services.GetRequiredService<DialogViewModelFactory>().GerritConnection();
+        (connection.Username, connection.Token) = ("alice", "alice-pw");
+        connection.SaveCommand.Execute(null);
     }
 }
