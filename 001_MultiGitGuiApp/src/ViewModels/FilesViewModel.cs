@@ -296,6 +296,11 @@ public sealed partial class FilesViewModel : ObservableObject
     private void ClearSearch()
     {
         FilterText = string.Empty;
+        if (IsSearching)
+        {
+            Notice = null;
+        }
+
         IsSearching = false;
         ClearSearchResults();
     }

@@ -566,7 +566,6 @@ public sealed partial class SearchViewModel : ObservableObject
             LineNumber = match.LineNumber,
             Title = match.Line.Trim(),
             TitleSpans = BuildHighlightSpans(match.Line.Trim(), needle),
-            Subtitle = $"{match.Path}:{match.LineNumber}",
         }).ToList();
         return (hits, truncated);
     }
