@@ -128,10 +128,12 @@ public sealed partial class WindowLayoutState : ObservableObject
 
             // The Max keeps the upper bound at or above DockedPanelMinHeight, so Math.Clamp never
             // sees max below min. With 600 available the cap is 600 - 140 - 4 = 456. Before any
-            // height is measured (0), the cap falls to 120, so the panel docks at 120.
+            // height is measured (0), only the minimum applies, so the stored height is kept.
             var maximum = Math.Max(
                 DockedPanelMinHeight,
-                _outputPanelAvailableHeight - MainContentMinHeight - OutputSplitterHeight
+                _outputPanelAvailableHeight <= 0
+                    ? OutputPanelHeight
+                    : _outputPanelAvailableHeight - MainContentMinHeight - OutputSplitterHeight
             );
             var clamped = Math.Clamp(OutputPanelHeight, DockedPanelMinHeight, maximum);
             return Pixel(clamped);
@@ -190,6 +192,7 @@ public sealed partial class WindowLayoutState : ObservableObject
         // Stored sidebar widths are whole pixels in 180..900. This upper bound matches
         // GetDockedSidebarWidth.
         var clamped = Math.Clamp(Math.Round(width), DockedSidebarMinWidth, 900);
+        SidebarWidth = clamped;
         // Changes under one pixel are ignored so small drags do not keep rewriting settings.
         if (Math.Abs(_settings.Current.Ui.SidebarWidth - clamped) < 1)
         {
@@ -244,6 +247,7 @@ public sealed partial class WindowLayoutState : ObservableObject
     {
         // Stored output heights are whole pixels in 80..1200.
         var clamped = Math.Clamp(Math.Round(height), 80, 1200);
+        OutputPanelHeight = clamped;
         if (Math.Abs(_settings.Current.Ui.OutputPanelHeight - clamped) < 1)
         {
             return;

@@ -424,8 +424,8 @@ namespace MultiGitGui.App.Views
 
 		private void WireSplitterPersistence()
 		{
-			SidebarSplitter.PointerReleased += OnSidebarSplitterPointerReleased;
-			OutputSplitter.PointerReleased += OnOutputSplitterPointerReleased;
+			SidebarSplitter.AddHandler(PointerReleasedEvent, OnSidebarSplitterPointerReleased, handledEventsToo: true);
+			OutputSplitter.AddHandler(PointerReleasedEvent, OnOutputSplitterPointerReleased, handledEventsToo: true);
 		}
 
 		private void OnSidebarSplitterPointerReleased(object? sender, PointerReleasedEventArgs e)
