@@ -1,11 +1,17 @@
+using Avalonia.Controls;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using MultiGitGui.App;
+using MultiGitGui.App.Controls;
 using MultiGitGui.App.Services;
 using MultiGitGui.App.ViewModels;
 using MultiGitGui.App.ViewModels.Dialogs;
+using MultiGitGui.App.Views;
 using MultiGitGui.Core.Bootstrap;
 using MultiGitGui.Core.Editor;
 using MultiGitGui.Core.Storage;
+using MultiGitGui.Ui.Localization;
 
 namespace MultiGitGui.Tests;
 
@@ -158,6 +164,22 @@ public sealed class ChangesTests : IDisposable
     });
 
     [Fact]
+    public void Stage_hunk_with_only_a_caret_in_the_diff_shows_the_notice_and_leaves_the_index() => HeadlessUi.Run(async () =>
+    {
+        _first.Write("a.txt", "one\nTWO\nthree\nfour\nfive\nsix\nseven\neight\nnine\nTEN\n");
+        var changes = await OpenChangesAsync();
+        var window = Show(changes);
+        await SelectAsync(changes, "a.txt");
+        Dispatcher.UIThread.RunJobs();
+
+        // The diff view sends its selection (none but a caret) on; the answering dialogs throw the notice shown.
+        var notice = await Assert.ThrowsAsync<InvalidOperationException>(() => changes.StageHunkCommand.ExecuteAsync(null));
+        Assert.Equal($"{Loc.Get("StageHunk")}: {Loc.Get("DiffNoPreview")}", notice.Message);
+        Assert.Equal("", _first.Git("diff", "--cached"));
+        window.Close();
+    });
+
+    [Fact]
     public void Add_to_gitignore_ignores_the_selected_untracked_file() => HeadlessUi.Run(async () =>
     {
         _first.Write("build.log", "noise\n");
@@ -173,15 +195,7 @@ public sealed class ChangesTests : IDisposable
     [Fact]
     public void Merge_conflicts_are_resolved_in_the_changes_tab_and_the_workbench_and_the_merge_continues() => HeadlessUi.Run(async () =>
     {
-        _first.Git("checkout", "-q", "-b", "feature");
-        _first.Write("a.txt", "feature\n");
-        _first.Write("b.txt", "feature\n");
-        _first.Commit("feature");
-        _first.Git("checkout", "-q", "main");
-        _first.Write("a.txt", "main\n");
-        _first.Write("b.txt", "main\n");
-        _first.Commit("main");
-        Assert.Throws<InvalidOperationException>(() => _first.Git("merge", "feature"));
+        MergeWithConflicts();
         var changes = await OpenChangesAsync();
         Assert.Equal(["a.txt", "b.txt"], changes.Groups[0].Conflicts.Select(c => c.Path));
 
@@ -204,6 +218,45 @@ public sealed class ChangesTests : IDisposable
         Assert.Equal("", _first.Git("status", "--short"));
         Assert.Equal("feature\n", File.ReadAllText(Path.Combine(_first.Path, "b.txt")));
         Assert.Equal(2, _first.Git("log", "-1", "--format=%P").Trim().Split(' ').Length);
+    });
+
+    [Fact]
+    public void A_conflict_beside_an_untracked_file_is_selected_in_its_list_and_resolved_from_there() => HeadlessUi.Run(async () =>
+    {
+        MergeWithConflicts();
+        _first.Write("note.txt", "loose\n");
+        var changes = await OpenChangesAsync();
+        var window = Show(changes);
+        ChangesFileGrid Grid(Func<RepositoryChangesGroupViewModel, object> list) =>
+            window.GetVisualDescendants().OfType<ChangesFileGrid>().Single(g => g.ItemsSource == list(changes.Groups[0]));
+
+        // A click in the Untracked list, then one in the Conflicts list: a.txt is selected and the
+        // Untracked list shows none.
+        Grid(g => g.Untracked).SelectedItem = changes.Groups[0].Untracked[0];
+        Dispatcher.UIThread.RunJobs();
+        Grid(g => g.Conflicts).SelectedItem = changes.Groups[0].Conflicts[0];
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("a.txt", changes.SelectedChange?.Path);
+        Assert.Null(Grid(g => g.Untracked).SelectedItem);
+        Assert.True(changes.MarkResolvedCommand.CanExecute(null));
+
+        // A status reload puts a new a.txt in place; its list shows it.
+        await changes.RefreshCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Same(changes.Groups[0].Conflicts[0], changes.SelectedChange);
+        Assert.Same(changes.SelectedChange, Grid(g => g.Conflicts).SelectedItem);
+
+        await changes.TakeOursCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        Grid(g => g.Conflicts).SelectedItem = changes.Groups[0].Conflicts.Single(c => c.Path == "b.txt");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("b.txt", changes.SelectedChange?.Path);
+        _first.Write("b.txt", "main and feature\n");
+        await changes.MarkResolvedCommand.ExecuteAsync(null);
+
+        Assert.Equal(["M  b.txt", "?? note.txt"], _first.Git("status", "--short").TrimEnd().Split('\n'));
+        Assert.Equal("main\n", File.ReadAllText(Path.Combine(_first.Path, "a.txt")));
+        window.Close();
     });
 
     [Fact]
@@ -251,6 +304,29 @@ public sealed class ChangesTests : IDisposable
         main.SelectedTabIndex = MainWindowViewModel.ChangesTab;
         await WaitAsync(() => main.Changes.Groups.Count == groups);
         return main.Changes;
+    }
+
+    /// <summary>Merges a feature branch into main in the first repository; a.txt and b.txt conflict.</summary>
+    private void MergeWithConflicts()
+    {
+        _first.Git("checkout", "-q", "-b", "feature");
+        _first.Write("a.txt", "feature\n");
+        _first.Write("b.txt", "feature\n");
+        _first.Commit("feature");
+        _first.Git("checkout", "-q", "main");
+        _first.Write("a.txt", "main\n");
+        _first.Write("b.txt", "main\n");
+        _first.Commit("main");
+        Assert.Throws<InvalidOperationException>(() => _first.Git("merge", "feature"));
+    }
+
+    /// <summary>The Changes tab's view over the model, shown in a window.</summary>
+    private static Window Show(ChangesViewModel changes)
+    {
+        var window = new Window { Width = 1400, Height = 900, Content = new ChangesView { DataContext = changes } };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return window;
     }
 
     private static async Task SelectAsync(ChangesViewModel changes, string path)

@@ -588,15 +588,15 @@ public partial class DiffView : UserControl
     private void PushBlockToViewModel()
     {
         if (_boundViewModel is null || _selection is null) return;
-        // Only a staging block selection is sent on. Any other selection state sends nulls, so
-        // staging commands never act on a stale block.
+        // Only a staging block selection is sent on. Any other selection state sends no side and
+        // no lines, so staging commands never act on a stale block.
         if (_selection.IsStagingBlock && _selection.HasBlock && _selection.Side is { } side)
         {
             _boundViewModel.PushBlockSelection(side, _selection.GetBlockViewLines());
         }
         else
         {
-            _boundViewModel.PushBlockSelection(null, null);
+            _boundViewModel.PushBlockSelection(null, Array.Empty<int>());
         }
     }
 
