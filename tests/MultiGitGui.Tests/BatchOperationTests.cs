@@ -148,13 +148,15 @@ public sealed class BatchOperationTests : IDisposable
     [Fact]
     public void Clean_deletes_the_previewed_file_and_one_click_clean_resets_to_upstream() => Run(async () =>
     {
+        _a.Write("junk.tmp", "x");
         _b.Write("junk.tmp", "x");
 
         var clean = await OpenAsync<CleanDialogViewModel>(_model.Operations.CleanCommand, d => !d.IsBusy && d.Candidates.Count > 0);
-        Assert.Equal("junk.tmp", Assert.Single(clean.Candidates).Path);
+        Assert.Equal(["A", "B"], clean.Candidates.Where(c => c.Path == "junk.tmp").Select(c => c.RepositoryName).Order());
         clean.DeleteCommand.Execute(null);
         (await DialogAsync<ConfirmDialogViewModel>()).AcceptCommand.Execute(null);
-        await SummaryAsync(RepositoryOperationState.Success);
+        await SummaryAsync(RepositoryOperationState.Success, RepositoryOperationState.Success);
+        Assert.False(File.Exists(Path.Combine(_a.Path, "junk.tmp")));
         Assert.False(File.Exists(Path.Combine(_b.Path, "junk.tmp")));
 
         Commit(_b, "local only");

@@ -471,14 +471,18 @@ public sealed partial class RepositoryOperationsController(
         await coordinator.RunAsync(localization.Get("Clean"), scoped.Count,
             async (progress, token) =>
             {
-                BatchSummary? last = null;
+                var summaries = new List<BatchSummary>();
                 // One call per repository, each given only that repository's paths. The
-                // coordinator receives the last call's summary.
+                // coordinator receives one summary holding the items of every call.
                 foreach (var target in scoped)
-                    last = await operations.CleanAsync([target], result.Request with { Paths = selected[target.RepositoryPath] }, progress, token);
-                // Reached only when no target had selected paths. It returns a zero-duration
-                // summary named after the operation.
-                return last ?? new BatchSummary { OperationName = localization.Get("Clean"), Duration = TimeSpan.Zero };
+                    summaries.Add(await operations.CleanAsync([target], result.Request with { Paths = selected[target.RepositoryPath] }, progress, token));
+                return new BatchSummary
+                {
+                    OperationName = localization.Get("Clean"),
+                    Items = [.. summaries.SelectMany(static s => s.Items)],
+                    Duration = summaries.Aggregate(TimeSpan.Zero, static (sum, s) => sum + s.Duration),
+                    WasCanceled = summaries.Any(static s => s.WasCanceled),
+                };
             });
     }
 
