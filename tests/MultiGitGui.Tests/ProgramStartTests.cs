@@ -3,6 +3,11 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using MultiGitGui.App;
+using MultiGitGui.App.Services;
+using MultiGitGui.Core.Bootstrap;
+using MultiGitGui.Core.Storage;
 using MultiGitGui.App.ViewModels;
 using MultiGitGui.App.ViewModels.Dialogs;
 using MultiGitGui.App.Views;
@@ -101,6 +106,28 @@ public sealed class ProgramStartTests : IDisposable
         Pump(window);
         Assert.False(window.DialogLayer.IsVisible);
         Close(window);
+    });
+
+    [Fact]
+    public void A_dialog_shown_right_after_a_nested_one_closes_is_the_one_shown() => HeadlessUi.Run(async () =>
+    {
+        await using var services = ServiceRegistration.Build(StorageLocationService.Resolve(BootstrapOptions.Parse(["--data-dir", _data.Path])));
+        var dialogs = (DialogService)services.GetRequiredService<IDialogService>();
+        var window = new MainWindow();
+        dialogs.Attach(window);
+        window.Show();
+        var parent = dialogs.ShowMessageAsync("parent", "p");
+        Pump(window);
+        var nested = dialogs.ShowMessageAsync("nested", "n");
+        Pump(window);
+        ((IDialogViewModel)window.DialogHost.DialogContent!).RequestCancel();
+        await nested;
+
+        var next = dialogs.ShowMessageAsync("next", "x");
+        Pump(window);
+        Assert.Equal("next", Assert.IsType<MessageDialogViewModel>(window.DialogHost.DialogContent).Title);
+        window.Close();
+        await Task.WhenAll(parent, next);
     });
 
     /// <summary>

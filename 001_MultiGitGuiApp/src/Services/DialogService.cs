@@ -19,6 +19,7 @@ public sealed class DialogService : IDialogService
     private readonly Stack<TaskCompletionSource<object?>> _completionStack = new();
     private MainWindow? _window;
     private long _restoreEpoch;
+    private Action? _pendingRestore;
 
     public DialogService(ILocalizationService localization, IOperationLog log, IShellService shell)
     {
@@ -129,6 +130,12 @@ public sealed class DialogService : IDialogService
         _completionStack.Push(completion);
         dialog.Completed = result => completion.TrySetResult(result);
 
+        // A parent restore still queued from a nested close is applied now and its posted copy is
+        // skipped, so the new dialog stacks on the parent rather than on the closed dialog.
+        Interlocked.Increment(ref _restoreEpoch);
+        Action? pendingRestore = _pendingRestore;
+        _pendingRestore = null;
+        pendingRestore?.Invoke();
         object? previous = _window.DialogHost.DialogContent;
         IInputElement? previousFocus = _window.FocusManager!.GetFocusedElement();
         // Only non-empty content is pushed here, but focus is always pushed. So _focusStack holds
@@ -205,15 +212,21 @@ public sealed class DialogService : IDialogService
                 // first. That close path increments _restoreEpoch, which stops a stale parent from
                 // being put back into a hidden layer.
                 long epoch = _restoreEpoch;
+                Action restore = () =>
+                {
+                    _pendingRestore = null;
+                    _window!.DialogHost.DialogContent = parentViewModel;
+                    _window.ResetDialogPlacement();
+                    MainWindow.FocusElement(focusToRestore);
+                };
+                _pendingRestore = restore;
                 Dispatcher.UIThread.Post(() =>
                 {
                     if (_window is null || _window.IsClosed || _restoreEpoch != epoch)
                     {
                         return;
                     }
-                    _window.DialogHost.DialogContent = parentViewModel;
-                    _window.ResetDialogPlacement();
-                    MainWindow.FocusElement(focusToRestore);
+                    restore();
                 }, DispatcherPriority.Background);
             }
             else
@@ -221,6 +234,7 @@ public sealed class DialogService : IDialogService
                 // This is the bottom dialog's focus entry, which has no matching _stack entry.
                 IInputElement? restoredFocus = _focusStack.Count > 0 ? _focusStack.Pop() : null;
                 Interlocked.Increment(ref _restoreEpoch);
+                _pendingRestore = null;
                 await _window.AnimateDialogOutAsync();
                 _window.DialogFrame.UnfreezeBackdrop();
                 _window.DialogHost.DialogContent = null;
