@@ -325,6 +325,14 @@ public sealed class RefreshSession : IRefreshSession
             }
         }
 
+        foreach (string path in localFailedPaths)
+        {
+            if (!outcomes.ContainsKey(path))
+            {
+                failed++;
+            }
+        }
+
         return (total - failed - skipped, failed, skipped);
     }
 
