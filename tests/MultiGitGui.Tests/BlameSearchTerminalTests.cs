@@ -56,6 +56,19 @@ public sealed class BlameSearchTerminalTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Back_after_blaming_another_repository_does_not_blame_the_old_file_there()
+    {
+        var blame = _services.GetRequiredService<BlameViewModel>();
+        await blame.LoadAsync(_alpha.Path, "main.txt", _first);
+        await blame.LoadAsync(_beta.Path, "main.txt", null);
+
+        await blame.GoBackCommand.ExecuteAsync(null);
+
+        Assert.Null(blame.Notice);
+        Assert.Equal("needle in beta", blame.Rows.Single().Line.Text);
+    }
+
+    [Fact]
     public async Task Search_finds_file_content_in_both_repositories_grouped_by_repository()
     {
         var groups = await SearchAsync(SearchMode.Content, "needle");

@@ -91,8 +91,10 @@ public sealed partial class BlameViewModel : ObservableObject
     public async Task LoadAsync(string repositoryPath, string filePath, string? revision, int? scrollToLine = null)
     {
         // Save the current view before replacing it, so GoBack can return to it. The first load
-        // has no view to save.
-        if (!string.IsNullOrEmpty(FilePath) && RepositoryPath is not null)
+        // has no view to save. Views saved from another repository are dropped.
+        if (RepositoryPath is not null && !string.Equals(RepositoryPath, repositoryPath, PathUtilities.PathComparison))
+            _history.Clear();
+        else if (!string.IsNullOrEmpty(FilePath) && RepositoryPath is not null)
             _history.Push((FilePath!, Revision));
 
         RepositoryPath = repositoryPath;
