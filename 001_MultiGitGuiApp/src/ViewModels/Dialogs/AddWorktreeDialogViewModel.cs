@@ -81,7 +81,7 @@ public sealed partial class AddWorktreeDialogViewModel : DialogViewModelBase<Add
 		{
 			Error = Localization.Get(Resources.ResourceKey.WorktreePathRequired);
 		}
-		else if (Directory.Exists(path) && Directory.EnumerateFileSystemEntries(path).Any())
+		else if (Directory.Exists(path) && HasEntries(path))
 		{
 			Error = Localization.Get(Resources.ResourceKey.WorktreePathNotEmpty);
 		}
@@ -106,6 +106,18 @@ public sealed partial class AddWorktreeDialogViewModel : DialogViewModelBase<Add
 		// hand.
 		OnPropertyChanged(nameof(CanAccept));
 		AcceptCommand.NotifyCanExecuteChanged();
+	}
+
+	private static bool HasEntries(string path)
+	{
+		try
+		{
+			return Directory.EnumerateFileSystemEntries(path).Any();
+		}
+		catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
+		{
+			return false;
+		}
 	}
 
 	[RelayCommand]
