@@ -189,6 +189,28 @@ public sealed class HistoryJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task Checkout_leaves_a_repository_the_user_skipped_in_the_preview()
+    {
+        using var second = new GitRepoFixture();
+        second.Write("b.txt", "b\n");
+        second.Commit("Beta start");
+        second.Git("branch", "feature");
+        var secondRow = new RepositoryStatusViewModel(new RepositoryEntry { Path = second.Path }, "project", Loc.Instance);
+        var controller = _services.GetRequiredService<RepositoryOperationsController>();
+        controller.Attach(() => new RepositoryScope { Repositories = [_row, secondRow] }, name => name);
+        _dialogs.Next<CheckoutDialogViewModel>(async checkout =>
+        {
+            checkout.Branch = "feature";
+            await checkout.InspectCommand.ExecuteAsync(null);
+            checkout.Preview[1].Skip = true;
+            await checkout.CheckoutCommand.ExecuteAsync(null);
+        });
+        await controller.CheckoutCommand.ExecuteAsync(null);
+        Assert.Equal("feature", _repo.Git("rev-parse", "--abbrev-ref", "HEAD").Trim());
+        Assert.Equal("main", second.Git("rev-parse", "--abbrev-ref", "HEAD").Trim());
+    }
+
+    [Fact]
     public async Task Cherry_pick_a_feature_commit_to_main_revert_it_and_reset_to_a_commit()
     {
         await LoadAsync(allRefs: true);

@@ -563,10 +563,12 @@ public sealed partial class CheckoutDialogViewModel : AsyncGitDialogViewModelBas
         IReadOnlyList<RepositoryPlan<Core.Git.CheckoutCandidate>> plans,
         string branch)
     {
-        var previous = Preview.ToDictionary(
-            p => p.Candidate.RepositoryPath, p => p, PathUtilities.PathComparer);
-        var names = _targets.ToDictionary(
-            t => t.RepositoryPath, t => t.RepositoryName, PathUtilities.PathComparer);
+        var previous = Preview
+            .GroupBy(p => p.Candidate.RepositoryPath, PathUtilities.PathComparer)
+            .ToDictionary(g => g.Key, g => g.First(), PathUtilities.PathComparer);
+        var names = _targets
+            .GroupBy(t => t.RepositoryPath, PathUtilities.PathComparer)
+            .ToDictionary(g => g.Key, g => g.First().RepositoryName, PathUtilities.PathComparer);
         Preview.Clear();
         var rows = new List<CheckoutPreviewRowViewModel>(plans.Count);
         foreach (var plan in plans)
@@ -586,7 +588,8 @@ public sealed partial class CheckoutDialogViewModel : AsyncGitDialogViewModelBas
                     : null),
                 CreateFromHead = prior?.CreateFromHead
                     ?? (CreateIfMissing && !plan.Item.HasLocalBranch
-                        && plan.Item.RemotesWithBranch.Count == 0)
+                        && plan.Item.RemotesWithBranch.Count == 0),
+                Skip = prior?.Skip ?? false
             };
             row.PropertyChanged += (_, _) => Recalculate();
             rows.Add(row);
