@@ -342,6 +342,16 @@ public sealed class HistoryJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task Interactive_rebase_lists_every_commit_of_a_long_branch()
+    {
+        _repo.Git("checkout", "-q", "feature");
+        _repo.Git("-c", "alias.many=!for i in $(seq 500); do git commit -q --allow-empty -m more$i; done", "many");
+        var rebase = _services.GetRequiredService<DialogViewModelFactory>().InteractiveRebase(_repo.Path, "repo", Loc.Instance, "main~1");
+        await rebase.LoadCommitsCommand.ExecuteAsync(null);
+        Assert.Equal(503, rebase.Items.Count);
+    }
+
+    [Fact]
     public void The_history_dialogs_show_in_the_dialog_host_with_their_templates() => HeadlessUi.Run(() =>
     {
         var target = new[] { _row.ToTarget() };

@@ -170,7 +170,7 @@ public sealed partial class InteractiveRebaseDialogViewModel : AsyncGitDialogVie
                 new LogQuery
                 {
                     Revision = upstream + "..HEAD",
-                    Take = 500
+                    Take = int.MaxValue
                 },
                 token),
             cancellationToken).ConfigureAwait(true);
