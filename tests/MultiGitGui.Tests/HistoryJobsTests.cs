@@ -256,6 +256,22 @@ public sealed class HistoryJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task Merge_keeps_a_dirty_repository_the_user_included()
+    {
+        _repo.Write("main.txt", "main, edited\n");
+        await LoadAsync(allRefs: true);
+        _history.SelectedCommit = Row("Feature part 3 touches lib");
+        _dialogs.Next<MergeDialogViewModel>(async merge =>
+        {
+            Assert.Single(merge.Preview).Skip = false;
+            await merge.MergeCommand.ExecuteAsync(null);
+        });
+        await _history.MergeCommitCommand.ExecuteAsync(null);
+
+        Assert.Equal(Row("Feature part 3 touches lib").Commit.Id, _repo.Git("log", "-1", "--format=%P", "main").Split(' ', StringSplitOptions.TrimEntries)[^1]);
+    }
+
+    [Fact]
     public async Task Rebase_the_branch_onto_main()
     {
         _repo.Git("checkout", "-q", "feature");

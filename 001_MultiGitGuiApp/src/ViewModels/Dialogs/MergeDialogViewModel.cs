@@ -282,17 +282,25 @@ public sealed partial class MergeDialogViewModel : AsyncGitDialogViewModelBase<P
             .Where(p => p.Skip)
             .Select(p => p.Inspection.RepositoryPath)
             .ToHashSet(PathComparer);
+        var included = Preview
+            .Where(p => !p.Skip && p.Inspection.IsDirty)
+            .Select(p => p.Inspection.RepositoryPath)
+            .ToHashSet(PathComparer);
         Preview.Clear();
         var rows = new List<RevisionPreviewRowViewModel>(plans.Count);
         foreach (var plan in plans)
         {
             var row = new RevisionPreviewRowViewModel { Inspection = plan.Item, Localization = Localization };
             row.DefaultSkipForDirty(true);
-            // The user's skip is applied after the dirty default, so a repository the user skipped
-            // stays skipped in the live rows.
+            // The user's choice is applied after the dirty default, so a repository the user skipped
+            // stays skipped, and a dirty one the user included stays included, in the live rows.
             if (skipped.Contains(plan.Identity.RepositoryPath))
             {
                 row.Skip = true;
+            }
+            else if (included.Contains(plan.Identity.RepositoryPath))
+            {
+                row.Skip = false;
             }
             row.PropertyChanged += (_, _) => Recalculate();
             rows.Add(row);
