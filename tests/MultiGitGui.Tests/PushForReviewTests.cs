@@ -4,6 +4,7 @@ using MultiGitGui.App.Services;
 using MultiGitGui.App.ViewModels;
 using MultiGitGui.App.ViewModels.Dialogs;
 using MultiGitGui.Core.Models;
+using MultiGitGui.Core.Settings;
 using MultiGitGui.Ui.Localization;
 
 namespace MultiGitGui.Tests;
@@ -44,5 +45,29 @@ public sealed class PushForReviewTests(GerritStubHost stub) : IClassFixture<Gerr
 
         var found = await stub.Factory().CreateIfConfigured()!.QueryChangesAsync("topic:two-step hashtag:dialog is:wip reviewer:bob cc:carol", 0, CancellationToken.None);
         Assert.Equal(["First for review", "Second for review"], found.Changes.Select(c => c.Subject).Order());
+    }
+
+    [Fact]
+    public async Task A_restored_target_branch_is_kept_when_the_remote_branches_load_for_a_specific_branch()
+    {
+        using var repo = new GitRepoFixture();
+        repo.Git("remote", "add", "origin", stub.Remote("alice"));
+        repo.Git("fetch", "-q", "origin");
+        repo.Git("reset", "-q", "--hard", "origin/main");
+        var dialogs = new ScriptedDialogs();
+        await using var services = ServiceRegistration.Build(stub.Storage(), s => s.AddSingleton<IDialogService>(dialogs));
+        services.GetRequiredService<ISettingsStore>().Update(s => s.Push.LastUsed.TargetBranch = "release");
+        var row = new RepositoryStatusViewModel(new RepositoryEntry { Path = repo.Path }, "demo", services.GetRequiredService<ILocalizationService>());
+        var controller = services.GetRequiredService<RepositoryOperationsController>();
+        controller.Attach(() => new RepositoryScope { Repositories = [row], PrimaryRepository = row }, name => name);
+
+        dialogs.Next<PushDialogViewModel>(async push =>
+        {
+            push.SelectedTargetSource = push.TargetSourceOptions.Single(o => o.Value == PushTargetSource.SpecificBranch);
+            await push.RefreshPreviewCommand.ExecuteAsync(null);
+            Assert.Equal("release", push.TargetBranch);
+            push.RequestCancel();
+        });
+        await controller.PushCommand.ExecuteAsync(null);
     }
 }

@@ -398,10 +398,11 @@ public sealed partial class PushDialogViewModel : AsyncGitDialogViewModelBase<Pu
                 }
             }
 
-            // Only replace the branch if the user has not changed it since the load began. names
-            // is an ordinal SortedSet, so First() is the ordinal-smallest name, not a preferred
-            // branch.
-            if (names.Count > 0 && TargetBranch.Equals(targetBranchAtStart, StringComparison.Ordinal))
+            // Only replace the placeholder default branch, and only if the user has not changed it
+            // since the load began. names is an ordinal SortedSet, so First() is the
+            // ordinal-smallest name, not a preferred branch.
+            if (names.Count > 0 && TargetBranch.Equals(targetBranchAtStart, StringComparison.Ordinal)
+                && TargetBranch.Equals(GitDefaults.DefaultRemoteBranches[0], StringComparison.Ordinal))
             {
                 TargetBranch = names.First();
             }
