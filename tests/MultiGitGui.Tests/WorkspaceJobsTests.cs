@@ -201,6 +201,29 @@ public sealed class WorkspaceJobsTests : IDisposable
     });
 
     [Fact]
+    public void Scan_can_be_stopped_and_two_quick_option_changes_list_each_repository_once() => HeadlessUi.Run(async () =>
+    {
+        using var one = new GitRepoFixture(path: Path.Combine(_work.Path, "scan", "one"));
+        using var two = new GitRepoFixture(path: Path.Combine(_work.Path, "scan", "two"));
+        var scan = new ScanDialogViewModel(_services.GetRequiredService<IRepositoryScanner>(), _dialogs, new(), [],
+            Path.Combine(_work.Path, "scan"), [], null, Loc.Instance);
+
+        var first = scan.ScanCommand.ExecuteAsync(null);
+        Assert.True(scan.ScanCommand.CanExecute(null));
+        scan.IncludeBare = !scan.IncludeBare;
+        scan.FollowSymbolicLinks = !scan.FollowSymbolicLinks;
+        await first;
+        do
+        {
+            await Task.Delay(300);
+        }
+        while (scan.IsScanning);
+        await Task.Delay(300);
+
+        Assert.Equal(["one", "two"], scan.Results.Select(r => r.Name).Order());
+    });
+
+    [Fact]
     public void Clone_dialog_refuses_a_bad_depth_and_an_empty_address_list() => HeadlessUi.Run(async () =>
     {
         _dialogs.Answer<CloneDialogViewModel>(clone =>

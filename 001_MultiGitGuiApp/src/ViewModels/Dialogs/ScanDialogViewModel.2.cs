@@ -93,7 +93,7 @@ public sealed partial class ScanDialogViewModel : DialogViewModelBase<ScanDialog
         }
     }
 
-    [RelayCommand]
+    [RelayCommand(AllowConcurrentExecutions = true)]
     private async Task ScanAsync()
     {
         // The same command starts and stops a scan. Cancelling here ends the running RunScanAsync
@@ -114,10 +114,10 @@ public sealed partial class ScanDialogViewModel : DialogViewModelBase<ScanDialog
         // The old scan must finish before a new one starts, or both would clear and fill Results
         // at the same time. Awaiting it does not throw on cancel because RunScanAsync catches
         // that.
-        _scanCancellation?.Cancel();
-        if (_activeScan is not null)
+        while (_activeScan is { IsCompleted: false } running)
         {
-            await _activeScan;
+            _scanCancellation?.Cancel();
+            await running;
         }
 
         _activeScan = RunScanAsync();
