@@ -250,5 +250,17 @@ public sealed class RefsJobsTests : IDisposable
         Assert.True(File.Exists(Path.Combine(_repo.Path, "src", "s.txt")));
     }
 
+    [Fact]
+    public async Task Sparse_checkout_dialog_applied_with_no_pattern_leaves_the_folders_checked_out()
+    {
+        _dialogs.Answer<SparseCheckoutDialogViewModel>(dialog =>
+        {
+            dialog.ApplyCommand.Execute(null);
+            return Task.CompletedTask;
+        });
+        await _refs.OpenSparseCheckoutCommand.ExecuteAsync(null);
+        Assert.True(File.Exists(Path.Combine(_repo.Path, "src", "s.txt")));
+    }
+
     private BranchInfo Branch(string name) => _refs.LocalBranches.Single(b => b.Name == name);
 }

@@ -153,7 +153,7 @@ public sealed partial class SparseCheckoutDialogViewModel
     private void Apply()
     {
         // Passes a snapshot of the list, so later changes to Patterns do not reach the result.
-        Close(new SparseCheckoutDialogResult(false, Cone, [.. Patterns]));
+        Close(new SparseCheckoutDialogResult(!IsEnabled, Cone, [.. Patterns]));
     }
 
     [RelayCommand]
