@@ -135,6 +135,7 @@ public sealed partial class UpdateDialogViewModel : DialogViewModelBase<bool>, I
 
         var operationCancellation = BeginOperation();
         State = UpdateDialogState.Downloading;
+        NotifyCommands();
         ErrorMessage = null;
         // Seeds the total from the coordinator so a download already under way shows its size
         // before the next progress event.
