@@ -751,6 +751,7 @@ public sealed partial class RefsViewModel : ObservableObject
 
         IsRemoteRefreshing = true;
         RemoteStatusText = Localization.Get("RefsRemoteRefreshing");
+        var fetchFailed = false;
         try
         {
             // The setting is kept within 10..1800 seconds; for example 5 becomes 10 and 3600
@@ -777,12 +778,16 @@ public sealed partial class RefsViewModel : ObservableObject
         }
         catch (Exception ex)
         {
+            fetchFailed = true;
             RemoteStatusText = Localization.Format("RefsRemoteFetchFailed", ex.Message);
         }
         finally
         {
             IsRemoteRefreshing = false;
-            UpdateRemoteStatusText();
+            if (!fetchFailed)
+            {
+                UpdateRemoteStatusText();
+            }
             // Cleared so that the next invocation starts a new fetch.
             _remoteRefreshTask = null;
         }
