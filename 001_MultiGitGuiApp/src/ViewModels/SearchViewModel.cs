@@ -232,6 +232,7 @@ public sealed partial class SearchViewModel : ObservableObject
 
         CancellationTokenSource cancellation = new();
         _searchCancellation = cancellation;
+        CancellationToken searchToken = cancellation.Token;
         long generation = ++_searchGeneration;
         var targets = _scope.Targets;
         // A non-empty scope can still have no targets. The source is released here because no run
@@ -274,7 +275,7 @@ public sealed partial class SearchViewModel : ObservableObject
                             // ends, so repeated searches do not leave registrations on the
                             // long-lived batch token.
                             using var linked =
-                                CancellationTokenSource.CreateLinkedTokenSource(ct, cancellation.Token);
+                                CancellationTokenSource.CreateLinkedTokenSource(ct, searchToken);
                             var (hits, truncated) =
                                 await SearchOneAsync(target, mode, needle, maxPerRepo, linked.Token);
                             // Repositories with no hits are never recorded, so they produce no
