@@ -42,6 +42,7 @@ public sealed class NativeDialogWindow : Window
 
         // Resizing goes through the edge grips added below.
         CanResize = true;
+        WindowDecorations = WindowDecorations.None;
         WindowStartupLocation = WindowStartupLocation.Manual;
         // The window is not shown activated, so it does not take focus away from the owner when it
         // appears.
