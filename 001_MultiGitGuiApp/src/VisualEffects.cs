@@ -40,6 +40,18 @@ internal static class VisualEffects
             return;
         }
 
+        if (enabled)
+        {
+            window.TransparencyLevelHint =
+            [
+                Avalonia.Controls.WindowTransparencyLevel.Mica,
+                Avalonia.Controls.WindowTransparencyLevel.AcrylicBlur,
+                Avalonia.Controls.WindowTransparencyLevel.Blur,
+                Avalonia.Controls.WindowTransparencyLevel.None
+            ];
+            return;
+        }
+
         window.TransparencyLevelHint =
         [
             Avalonia.Controls.WindowTransparencyLevel.None
