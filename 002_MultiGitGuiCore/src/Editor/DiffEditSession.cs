@@ -220,7 +220,7 @@ public sealed class DiffEditSession
     /// </summary>
     public void InsertLine(DiffEditSide side, int rowIndex, string text)
     {
-        if (rowIndex < -1 || rowIndex > Rows.Count)
+        if (rowIndex < -1 || rowIndex >= Rows.Count)
         {
             return;
         }
@@ -697,7 +697,7 @@ public sealed class DiffEditSession
             {
                 // Each InsertLine adds a row, so the anchor moves by one row per line. The lines
                 // then land below the block in their original order.
-                InsertLine(thisSide, rowStart + count - 1 + i, otherTexts[i]);
+                InsertLine(thisSide, rowEnd - 1 + i, otherTexts[i]);
             }
         }
         else
