@@ -9,5 +9,5 @@ using System.Text.Json.Serialization.Metadata;
 /// <summary>
 /// Sends feedback over the HttpClient it is given to an endpoint chosen by the provider.
 /// </summary>
-public sealed class FeedbackClient(HttpClient httpClient, IFeedbackEndpointProvider endpointProvider) : IDisposable {
+public sealed partial class FeedbackClient(HttpClient httpClient, IFeedbackEndpointProvider endpointProvider) : IDisposable {
 }
