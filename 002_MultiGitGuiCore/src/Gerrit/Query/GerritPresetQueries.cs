@@ -19,7 +19,13 @@ public static class GerritPresetQueries
         }
 
         // The prefix is joined by a space, which the query syntax treats as AND. For example,
-        // "owner:self" becomes "is:open owner:self".
+        // "owner:self" becomes "is:open owner:self". A base query holding OR is parenthesised,
+        // because AND binds tighter than OR and the prefix must apply to all of it.
+        if (onlyOpen && baseQuery.Contains("OR", StringComparison.Ordinal))
+        {
+            return "is:open (" + baseQuery + ")";
+        }
+
         return onlyOpen ? "is:open " + baseQuery : baseQuery;
     }
 
