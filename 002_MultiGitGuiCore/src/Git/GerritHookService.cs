@@ -133,7 +133,7 @@ public sealed class GerritHookService : IGerritHookService
                 }
             }
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             // Cancellation is rethrown so the caller sees it as cancellation, not as a failed
             // install message.
