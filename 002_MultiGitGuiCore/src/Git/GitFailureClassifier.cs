@@ -71,13 +71,13 @@ internal static class GitFailureClassifier
             return GitFailureKind.Network;
         }
 
-        // Tested before RemoteRejected; a server-side rejection line containing "rejected] " would
-        // otherwise land here, so ordering decides between them.
+        // Tested before RemoteRejected; only the local "[rejected] " marker matches here, so a
+        // server-side "[remote rejected]" line falls through to the hook and remote checks.
         if (Contains(haystack,
                 "non-fast-forward",
                 "fetch first",
                 "stale info",
-                "rejected] ",
+                "[rejected] ",
                 "! [rejected]"))
         {
             return GitFailureKind.NonFastForward;
