@@ -100,6 +100,24 @@ public sealed class GitLayerTests : IDisposable
     }
 
     [Fact]
+    public async Task Log_decorates_a_commit_with_its_annotated_tag()
+    {
+        _repo.Git("tag", "-a", "v1", "-m", "release");
+
+        var log = await _history.GetLogAsync(_repo.Path, "repo", new LogQuery(), CancellationToken.None);
+
+        Assert.Contains("v1", log[0].Refs);
+    }
+
+    [Fact]
+    public async Task File_history_author_filter_ignores_case()
+    {
+        var log = await _history.GetLogAsync(_repo.Path, "repo", new LogQuery { Paths = ["a.txt"], AuthorFilter = "test user" }, CancellationToken.None);
+
+        Assert.Equal(["first"], log.Select(commit => commit.Summary));
+    }
+
+    [Fact]
     public async Task Blame_attributes_each_line_to_its_commit()
     {
         _repo.Write("a.txt", "one\ntwo\nthree\nfour\n");

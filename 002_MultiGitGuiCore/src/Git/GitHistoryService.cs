@@ -112,9 +112,12 @@ namespace MultiGitGui.Core.Git
             {
                 // Symbolic refs are resolved so HEAD decorates the same commit as the branch it
                 // points at.
-                string? sha  = reference.ResolveToDirectReference()?.TargetIdentifier;
+                GitObject? target = reference.ResolveToDirectReference()?.Target;
 
-                // don't materialise the target object - only the ref name is needed here
+                // annotated tags are peeled so they decorate the commit they point at
+                while (target is TagAnnotation tag)
+                    target = tag.Target;
+                string? sha  = target?.Sha;
                 if (sha is null)
                     continue;
 
@@ -212,7 +215,11 @@ namespace MultiGitGui.Core.Git
             }
 
             if (query.AuthorFilter is { Length: > 0 } author)
+            {
+                args.Add("--regexp-ignore-case");
+                args.Add("--fixed-strings");
                 args.Add("--author=" + author);
+            }
 
             if (query.Since is { } since)
                 args.Add($"--since={since:O}");
