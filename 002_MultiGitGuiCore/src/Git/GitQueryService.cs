@@ -769,12 +769,17 @@ public sealed class GitQueryService : IGitQueryService
         if (!string.IsNullOrEmpty(query.Revision))
         {
             GitValidation.ValidateRevision(query.Revision).ThrowIfInvalid("Revision");
-            args.Add(query.Revision);
         }
 
         // -e marks the next argument as the pattern even if it starts with "-".
         args.Add("-e");
         args.Add(query.Pattern);
+
+        // The revision to search follows the pattern.
+        if (!string.IsNullOrEmpty(query.Revision))
+        {
+            args.Add(query.Revision);
+        }
 
         if (query.PathSpecs.Count > 0)
         {
@@ -1233,7 +1238,7 @@ public sealed class GitQueryService : IGitQueryService
             string shortName = fields[2];
 
             // The auto-generated 'origin/HEAD -> origin/main' pointer is noise in a branch list.
-            if (isRemote && shortName.EndsWith("/HEAD", StringComparison.Ordinal))
+            if (isRemote && fullName.EndsWith("/HEAD", StringComparison.Ordinal))
             {
                 continue;
             }
