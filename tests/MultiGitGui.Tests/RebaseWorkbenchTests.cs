@@ -90,6 +90,20 @@ public sealed class RebaseWorkbenchTests : IDisposable
     }
 
     [Fact]
+    public async Task Skip_passes_a_conflicted_squash_row()
+    {
+        var workbench = await OpenAsync();
+        Set(workbench, "feat 1", RebaseTodoAction.Drop);
+        Set(workbench, "feat 2", RebaseTodoAction.Squash);
+        await workbench.StartCommand.ExecuteAsync(null);
+        Assert.Equal(RebaseWorkbenchPhase.ConflictStop, workbench.Phase);
+
+        await workbench.SkipCommand.ExecuteAsync(null);
+        Assert.Equal(RebaseWorkbenchPhase.Completed, workbench.Phase);
+        Assert.Equal("feat 4\nfeat 3\nbase", _repo.Git("log", "--format=%s").Trim());
+    }
+
+    [Fact]
     public async Task Abort_restores_the_original_head()
     {
         var head = _repo.Git("rev-parse", "HEAD").Trim();

@@ -169,6 +169,8 @@ public sealed class RebaseSessionService : IRebaseSessionService
             return Fail(paths, $"Could not resolve target branch '{targetBranch}'.");
         if (string.IsNullOrWhiteSpace(status.HeadCommitId))
             return Fail(paths, "Could not resolve HEAD for the rebase session.");
+        if (spec.Autostash != GitSwitch.Enable && (status.StagedCount > 0 || status.UnstagedCount > 0))
+            return Fail(paths, "The worktree has uncommitted changes. Commit or stash them, or enable autostash.");
 
         // Keeps the state that PersistTransform just saved, including message files and
         // reconciliation flags, and resets every field of the run. Stale values from a previous
@@ -392,6 +394,13 @@ public sealed class RebaseSessionService : IRebaseSessionService
             // An edit stop has already advanced NextIndex, so advancing again would skip a row
             // that was never applied. Every other pause sits on the stopped row, and that row is
             // the one skipped.
+            if (state.Pause == RebaseReplayPause.Conflict)
+            {
+                lastResult = await _rebase.ResetAsync(repositoryPath, ResetMode.Hard, "HEAD", cancellationToken)
+                    .ConfigureAwait(false);
+                if (!lastResult.Succeeded)
+                    return await InspectCoreAsync(repositoryPath, lastResult, true, cancellationToken).ConfigureAwait(false);
+            }
             if (state.Pause != RebaseReplayPause.Edit)
                 state.NextIndex++;
         }
