@@ -67,10 +67,10 @@ public sealed record RebaseTodoLine
 
     private string FormatMergeLine()
     {
-        // A merge line parsed without a flag gets "-C" when rewritten, so reformatting always
-        // yields an explicit flag.
+        // A merge line parsed without a flag gets "-C" when rewritten; a line with no commit id
+        // is written with no flag, since a flag needs a commit id after it.
         var flag = MergeFlag ?? "-C";
-        var line = $"merge {flag} {CommitId} {Label}";
+        var line = string.IsNullOrEmpty(CommitId) ? $"merge {Label}" : $"merge {flag} {CommitId} {Label}";
         if (!string.IsNullOrEmpty(Subject))
             return line + " # " + Subject;
         return line;
