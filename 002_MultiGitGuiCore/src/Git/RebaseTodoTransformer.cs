@@ -231,6 +231,7 @@ public static class RebaseTodoTransformer
             add.CommitId,
             add.Subject);
         lines.Insert(insertIndex, line);
+        segments[^1].Add(insertIndex);
     }
 
     private static void ReorderWithinSegments(
