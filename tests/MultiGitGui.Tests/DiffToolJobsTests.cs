@@ -90,6 +90,18 @@ public sealed class DiffToolJobsTests : IDisposable
     });
 
     [Fact]
+    public async Task A_heading_underline_inside_a_conflict_keeps_the_later_conflicts()
+    {
+        var storage = StorageLocationService.Resolve(BootstrapOptions.Parse(["--data-dir", _data.Path]));
+        var runner = new GitProcessRunner(new GitEnvironment(new SettingsStore(storage)), new CommandTranscriptRecorder(), new OperationLog(storage));
+        var plan = await new MultiGitGui.Core.Merge.MergePlanBuilder(new GitCli(runner)).MergeAsync(
+            "1\nx\n2\n3\n4\ny\n5\n", "1\nTitle\n==========\n2\n3\n4\nY ours\n5\n", "1\nX theirs\n2\n3\n4\nY theirs\n5\n",
+            CancellationToken.None);
+        Assert.Equal(2, plan.Document!.Conflicts.Length);
+        Assert.Equal(["Title", "=========="], plan.Document.Conflicts[0].OursLines.ToArray());
+    }
+
+    [Fact]
     public void A_window_reopens_at_the_size_remembered_for_its_mode() => HeadlessUi.Run(() =>
     {
         var file = _repo.Write("a.txt", "one\n");

@@ -60,7 +60,7 @@ public static class MergeDocumentParser
                 baseLines = Slice(lines, baseStart, cursor);
             }
 
-            if (cursor < lines.Length && lines[cursor].StartsWith(TheirsMarker, StringComparison.Ordinal))
+            if (cursor < lines.Length && IsTheirsMarker(lines[cursor]))
             {
                 theirsStart = cursor + 1;
                 cursor = theirsStart;
@@ -108,8 +108,12 @@ public static class MergeDocumentParser
     public static bool IsMarker(string line) =>
         IsOursMarker(line) ||
         line.StartsWith(BaseMarker, StringComparison.Ordinal) ||
-        line.StartsWith(TheirsMarker, StringComparison.Ordinal) ||
+        IsTheirsMarker(line) ||
         IsEndMarker(line);
+
+    private static bool IsTheirsMarker(string line) =>
+        line.StartsWith(TheirsMarker, StringComparison.Ordinal) &&
+        (line.Length == TheirsMarker.Length || line[TheirsMarker.Length] != '=');
 
     private static ImmutableArray<string> Slice(ImmutableArray<string> lines, int start, int endExclusive)
     {
