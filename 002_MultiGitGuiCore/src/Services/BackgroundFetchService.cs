@@ -167,20 +167,29 @@ public sealed class BackgroundFetchService : IBackgroundFetchService, IAsyncDisp
     private void EnsureDrainLocked(string reason)
     {
         // A running drain is reused only while its token is live; a cancelled drain may still be
-        // winding down, so a new one with a fresh token starts alongside it.
+        // winding down, so a new one with a fresh token starts once it has finished.
         if (_drainTask is { IsCompleted: false } && _batchCancellation is { IsCancellationRequested: false }) return;
         _batchCancellation?.Dispose();
         _batchCancellation = new CancellationTokenSource();
         var token = _batchCancellation.Token;
-        _drainTask = Task.Run(() => DrainAsync(reason, token), CancellationToken.None);
+        var previous = _drainTask;
+        _drainTask = Task.Run(async () =>
+        {
+            if (previous is not null) await previous.ConfigureAwait(false);
+            await DrainAsync(reason, token).ConfigureAwait(false);
+        }, CancellationToken.None);
     }
 
     private async Task DrainAsync(string reason, CancellationToken cancellationToken)
     {
         try
         {
+            List<BackgroundFetchItemChanged> repended = [];
             while (true)
             {
+                // Events for targets re-pended on the previous pass are raised here, outside the lock.
+                foreach (var change in repended) Raise(change);
+                repended.Clear();
                 List<BatchTarget> batch;
                 lock (_gate)
                 {
@@ -190,13 +199,18 @@ public sealed class BackgroundFetchService : IBackgroundFetchService, IAsyncDisp
                     if (_pendingTargets.IsEmpty)
                     {
                         // Nothing pending and nothing to re-queue: the drain stops here.
-                        if (_requeueAfterSuspend.IsEmpty) return;
+                        if (_requeueAfterSuspend.IsEmpty)
+                        {
+                            // Marks this drain as finished so a later Enqueue starts a new one.
+                            _batchCancellation?.Cancel();
+                            return;
+                        }
                         foreach (var (key, target) in _requeueAfterSuspend.ToArray())
                         {
                             _requeueAfterSuspend.TryRemove(key, out _);
                             _pending[key] = 0;
                             _pendingTargets[key] = target;
-                            Raise(new BackgroundFetchItemChanged(key, BackgroundFetchItemState.Pending, null, null, reason));
+                            repended.Add(new BackgroundFetchItemChanged(key, BackgroundFetchItemState.Pending, null, null, reason));
                         }
                         // Loops back so the re-pended targets are taken as the next batch.
                         continue;
