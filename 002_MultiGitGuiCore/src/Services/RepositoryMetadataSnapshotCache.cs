@@ -58,7 +58,7 @@ public sealed class RepositoryMetadataSnapshotCache : IRepositoryMetadataSnapsho
             // only surfaces if that refresh fails.
             if (state.Entries.TryGetValue(field, out var fresh) &&
                 !fresh.IsStale &&
-                fresh.Value is T freshValue)
+                TryProject<T>(fresh.Value, out var freshValue))
             {
                 return Task.FromResult(new RepositoryMetadataSnapshot<T>(
                     freshValue,
@@ -165,7 +165,7 @@ public sealed class RepositoryMetadataSnapshotCache : IRepositoryMetadataSnapsho
             // The result is read back from the entries, not from the task, because the task
             // carries no value; a failed load that kept a stale value yields that stale snapshot
             // only after the rethrow, so faulted loads surface their exception here.
-            if (state.Entries.TryGetValue(field, out var entry) && entry.Value is T value)
+            if (state.Entries.TryGetValue(field, out var entry) && TryProject<T>(entry.Value, out var value))
                 return new RepositoryMetadataSnapshot<T>(value, entry.CapturedAtUtc, entry.IsStale);
         }
 
@@ -225,6 +225,18 @@ public sealed class RepositoryMetadataSnapshotCache : IRepositoryMetadataSnapsho
                 state.InFlight.Remove(field);
             }
         }
+    }
+
+    private static bool TryProject<T>(object? stored, out T value)
+    {
+        if (stored is T typed)
+        {
+            value = typed;
+            return true;
+        }
+
+        value = default!;
+        return stored is null && default(T) is null;
     }
 
     private sealed class RepositoryFieldState
