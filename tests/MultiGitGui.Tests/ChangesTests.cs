@@ -10,6 +10,8 @@ using MultiGitGui.App.ViewModels.Dialogs;
 using MultiGitGui.App.Views;
 using MultiGitGui.Core.Bootstrap;
 using MultiGitGui.Core.Editor;
+using MultiGitGui.Core.Models;
+using MultiGitGui.Core.Services;
 using MultiGitGui.Core.Storage;
 using MultiGitGui.Ui.Localization;
 
@@ -285,6 +287,21 @@ public sealed class ChangesTests : IDisposable
         Assert.Equal(["--left-label", "HEAD"], arguments[2..4]);
         Assert.Equal(["nine", "ten"], arguments[^2..]);
     });
+
+    [Fact]
+    public async Task Discard_against_an_unknown_baseline_fails_and_keeps_the_file()
+    {
+        _first.Write("a.txt", "changed\n");
+        var storage = StorageLocationService.Resolve(BootstrapOptions.Parse(["--data-dir", _data.Path]));
+        _services = ServiceRegistration.Build(storage, services => services.AddSingleton<IDialogService>(_dialogs));
+        var change = new FileChange { Path = "a.txt", Area = ChangeArea.Unstaged, Kind = ChangeKind.Modified };
+
+        var result = await _services.GetRequiredService<StagingService>().DiscardAsync(
+            _first.Path, [change], "1111111111111111111111111111111111111111", CancellationToken.None);
+
+        Assert.False(result.Succeeded);
+        Assert.Equal("changed\n", File.ReadAllText(Path.Combine(_first.Path, "a.txt")));
+    }
 
     /// <summary>
     /// Builds the container, loads the workspace and shows the Changes tab for both repositories

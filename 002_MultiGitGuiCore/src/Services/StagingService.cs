@@ -159,7 +159,7 @@ public sealed class StagingService(
             {
                 var trackedPaths = PathsOf(tracked);
                 // The baseline is passed through unchecked; an unknown revision makes every path
-                // fail, so all tracked paths end up unstaged and deleted.
+                // fail, and the discard stops with that failure before anything is deleted.
                 result = await commands.RestoreFromRevisionAsync(repositoryPath, baselineRevision, trackedPaths, token);
                 if (!result.Succeeded)
                 {
@@ -173,6 +173,11 @@ public sealed class StagingService(
                         }
                         else
                         {
+                            if (!IsEmptyIndexError(single.FailureSummary))
+                            {
+                                return single;
+                            }
+
                             failedAdded.Add(change.Path);
                             result = single;
                         }
