@@ -475,6 +475,8 @@ public sealed class StorageLocationService : IStoragePathProvider
             _overridesStore.Save(Path.Combine(plan.Target.DataRoot, "storage.json"), newOverrides, plan.Target.BackupDirectory, 5);
             _overrides = newOverrides;
             Layout = plan.Target;
+            // From here on the new directories hold the live data and must never be rolled back.
+            copiedRoots.Clear();
             EnsureDirectories(Layout);
             // A failed pointer write is not treated as a failure: the switch stands, and the
             // warning from PersistPointer tells the user how to pass the location explicitly.
