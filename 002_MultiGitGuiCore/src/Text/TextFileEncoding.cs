@@ -50,7 +50,9 @@ public static class TextFileEncoding
 	/// </summary>
 	public static string DetectEol(byte[] bytes)
 	{
-		// Works on raw bytes. The first LF or CRLF found decides, and a lone CR is skipped.
+		// Works on raw bytes; UTF-16 input with a BOM is re-encoded as UTF-8 first. The first LF or CRLF found decides, and a lone CR is skipped.
+		EditorEncoding detected = DetectEncoding(bytes);
+		if (detected is EditorEncoding.Utf16Le or EditorEncoding.Utf16Be) bytes = Encoding.UTF8.GetBytes(PayloadEncoding(detected).GetString(bytes, 2, bytes.Length - 2));
 		for (int i = 0; i + 1 < bytes.Length; i++)
 		{
 			// In mixed files the first ending wins: "a\nb\r\n" gives "\n".
