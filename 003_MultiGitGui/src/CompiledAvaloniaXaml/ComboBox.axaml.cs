@@ -7,6 +7,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -102,6 +103,10 @@ namespace CompiledAvaloniaXaml
                 BindTemplate(contentPresenter, Layoutable.MarginProperty, TemplatedControl.PaddingProperty);
                 BindTemplate(contentPresenter, ContentControl.HorizontalContentAlignmentProperty, ComboBox.HorizontalContentAlignmentProperty);
                 BindTemplate(contentPresenter, ContentControl.VerticalContentAlignmentProperty, ComboBox.VerticalContentAlignmentProperty);
+                contentPresenter.Bind(Visual.IsVisibleProperty, new TemplateBinding(ComboBox.IsEditableProperty)
+                {
+                    Converter = BoolConverters.Not
+                });
 
                 var editableTextBox = new TextBox();
                 grid.Children.Add(editableTextBox);
