@@ -8,6 +8,7 @@ using MultiGitGui.Core.Editor;
 using MultiGitGui.Core.Git;
 using MultiGitGui.Core.Services;
 using MultiGitGui.Core.Settings;
+using MultiGitGui.Core.SyntaxHighlighting;
 using MultiGitGui.DiffTool;
 using MultiGitGui.DiffTool.Editor;
 using MultiGitGui.DiffTool.PatchApply;
@@ -57,6 +58,16 @@ public sealed class DiffToolJobsTests : IDisposable
         vm.RedoCommand.Execute(null);
         vm.SaveCommand.Execute(null);
         Assert.Equal("one\ntwo\nalpha BETA\nfour\n", File.ReadAllText(left));
+    });
+
+    [Fact]
+    public void A_viewer_line_keeps_its_text_when_its_syntax_spans_change() => HeadlessUi.Run(() =>
+    {
+        var block = new InlineDiffTextBlock { Text = "int x;" };
+        block.SyntaxSpans = [new SyntaxSpan(0, 3, SyntaxTokenKind.Keyword)];
+        block.SyntaxSpans = [new SyntaxSpan(0, 3, SyntaxTokenKind.Type)];
+        Assert.Equal("int x;", string.Concat(block.Inlines!.OfType<Avalonia.Controls.Documents.Run>().Select(r => r.Text)));
+        return Task.CompletedTask;
     });
 
     [Fact]

@@ -54,6 +54,8 @@ public sealed class InlineDiffTextBlock : SelectableTextBlock
         // If Text is set first then Spans/SyntaxSpans are added (or vice versa), keep both in sync.
         TextProperty.Changed.AddClassHandler<InlineDiffTextBlock>(static (block, _) =>
         {
+            if (!block._rebuilding)
+                block._sourceText = block.Text;
             // Text changes rebuild only when some spans are set. Otherwise the plain Text is shown
             // as it is.
             if (!block.Spans.IsDefaultOrEmpty
@@ -93,6 +95,9 @@ public sealed class InlineDiffTextBlock : SelectableTextBlock
 
     private bool _rebuilding;
 
+    // The last Text set from outside, kept because rebuilding clears Text.
+    private string? _sourceText;
+
     private void Rebuild()
     {
         // Repeated calls are guarded by _rebuilding so re-entry from property-changed
@@ -115,9 +120,9 @@ public sealed class InlineDiffTextBlock : SelectableTextBlock
 
     private void RebuildCore()
     {
-        // Text is read before it is cleared below, because all offsets in the spans refer to this
+        // The original Text is kept in _sourceText, because all offsets in the spans refer to this
         // original string.
-        var text = Text ?? string.Empty;
+        var text = _sourceText ?? string.Empty;
         var inlines = Inlines;
         if (inlines is null)
             return;
@@ -130,7 +135,11 @@ public sealed class InlineDiffTextBlock : SelectableTextBlock
 
         // With no spans at all, the inlines stay cleared and Text renders on its own.
         if (!hasDiffSpans && !hasSyntaxSpans && !hasSearchSpans)
+        {
+            if (text.Length > 0 && Text != text)
+                SetCurrentValue(TextProperty, text);
             return;
+        }
 
         // Clear Text so the Inlines built below are the only content shown.
         if (Text is { Length: > 0 })
