@@ -242,7 +242,7 @@ public static class WallpaperBackdrop
             // Sigma is measured in target pixels, so halving the resolution halves it to keep the
             // same blur on screen.
             var halfSigma = Math.Max(0.01f, deviceSigma / 2f);
-            using var halfBlur = SKImageFilter.CreateBlur(halfSigma, halfSigma, SKShaderTileMode.Clamp);
+            using var halfBlur = SKImageFilter.CreateBlur(halfSigma / sx, halfSigma / sy, SKShaderTileMode.Clamp);
             using var halfPaint = new SKPaint
             {
                 ImageFilter = halfBlur,
