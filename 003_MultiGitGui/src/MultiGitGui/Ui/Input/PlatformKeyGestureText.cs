@@ -68,7 +68,7 @@ public static partial class PlatformKeyGestureText
             {
                 return KeyGesture.Parse(NormalizeForParse(localized)).ToString("p", null);
             }
-            catch (FormatException)
+            catch (Exception ex) when (ex is FormatException or ArgumentException)
             {
                 // A token that does not parse stays as written instead of failing the whole
                 // sentence.
