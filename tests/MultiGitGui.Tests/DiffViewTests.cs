@@ -118,6 +118,26 @@ public sealed class DiffViewTests : IDisposable
         return Task.CompletedTask;
     });
 
+    [Fact]
+    public void Next_hunk_in_a_newly_shown_document_goes_to_its_first_hunk() => HeadlessUi.Run(() =>
+    {
+        _repo.Write("b.txt", string.Concat(Enumerable.Range(1, 20).Select(i => $"{i}\n")));
+        _repo.Commit("b");
+        _repo.Write("b.txt", string.Concat(Enumerable.Range(1, 20).Select(i => i is 2 or 18 ? "x\n" : $"{i}\n")));
+        DiffDocument Parse() => UnifiedDiffParser.Parse(_repo.Git("diff", "--no-color", "b.txt"));
+        var (window, _, vm) = Open();
+        DiffRowViewModel? scrolled = null;
+        vm.ScrollToRowRequested += (_, row) => scrolled = row;
+        vm.Show(Parse());
+        vm.GoToNextHunkCommand.Execute(null);
+        vm.GoToNextHunkCommand.Execute(null);
+        vm.Show(Parse());
+        vm.GoToNextHunkCommand.Execute(null);
+        Assert.Same(vm.Rows.First(r => r.RowKind == DiffRowKind.HunkHeader), scrolled);
+        window.Close();
+        return Task.CompletedTask;
+    });
+
     private (Window Window, DiffView View, DiffViewModel ViewModel) Open(DiffLoadContext? context = null)
     {
         var host = new ClipboardHost();

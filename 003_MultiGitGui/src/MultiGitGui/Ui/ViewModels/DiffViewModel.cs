@@ -336,6 +336,7 @@ public sealed partial class DiffViewModel : ObservableObject
         RecreateWorktreeSession();
         _softRowLimit = DefaultSoftRowLimit;
         _expandedFiles = new HashSet<string>(StringComparer.Ordinal);
+        _navigationIndex = -1;
         // Collapse all but the first file.
         if (document?.Files is { Length: > 0 } files)
         {
@@ -459,6 +460,7 @@ public sealed partial class DiffViewModel : ObservableObject
         RecreateWorktreeSession();
         _softRowLimit = DefaultSoftRowLimit;
         _expandedFiles = new HashSet<string>(StringComparer.Ordinal);
+        _navigationIndex = -1;
         if (entry.Document.Files is { Length: > 0 } files)
             _expandedFiles.Add(files[0].Path);
         Render(entry.Document);
