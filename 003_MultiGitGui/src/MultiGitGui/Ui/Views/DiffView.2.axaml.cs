@@ -104,10 +104,10 @@ namespace MultiGitGui.Ui.Views
         {
             if (_boundViewModel == null || FloatingHunkBar == null) return;
 
-            // The floating header always reads from the left or unified pane, since both
-            // side-by-side panes share the same view lines; the row-height division only runs when
-            // neither pane exists.
-            var pane = LeftPane ?? UnifiedPane;
+            // The floating header reads from the left pane in side-by-side mode and the unified
+            // pane otherwise, since both side-by-side panes share the same view lines; the
+            // row-height division only runs when that pane does not exist.
+            var pane = _boundViewModel.SideBySide ? LeftPane : UnifiedPane;
             int topViewLine = pane != null
                 ? pane.ViewLineAtScrollTop()
                 : (int)(scrollY / RowHeight);
