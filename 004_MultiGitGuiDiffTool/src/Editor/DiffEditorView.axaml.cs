@@ -64,9 +64,9 @@ public partial class DiffEditorView : UserControl
         double delta = Math.Abs(e.Delta.Y) > Math.Abs(e.Delta.X) ? e.Delta.Y : e.Delta.X;
         if (delta == 0) return;
 
-        // Clamped to [0, HScroll.Maximum]; for example offset 20 with delta -1 gives -20, which
+        // Clamped to [0, HScroll.Maximum]; for example offset 20 with delta 1 gives -20, which
         // clamps to 0.
-        vm.HScrollOffset = Math.Clamp(vm.HScrollOffset + (delta * 40), 0, HScroll.Maximum);
+        vm.HScrollOffset = Math.Clamp(vm.HScrollOffset - (delta * 40), 0, HScroll.Maximum);
         e.Handled = true;
     }
 
