@@ -61,6 +61,43 @@ public sealed class DiffToolJobsTests : IDisposable
     });
 
     [Fact]
+    public void Next_difference_and_next_inline_diff_move_on_in_the_inline_view() => HeadlessUi.Run(async () =>
+    {
+        var left = _repo.Write("left.txt", "a\nb\nc\nd\ne\nf\ng\n");
+        var right = _repo.Write("right.txt", "A\nb\nc\nD\ne\nf\nG\n");
+        var vm = (DiffEditorViewModel)(await DiffToolStartTests.OpenAsync<MainWindow, DiffEditorView>(left, right)).DataContext!;
+        vm.InlineView = true;
+        vm.RevealFirstDifference(requestNavigation: false);
+        vm.NextInlineDiffCommand.Execute(null);
+        Assert.Equal(3, vm.Selection.BlockStart);
+        vm.NextDiffCommand.Execute(null);
+        Assert.Equal(6, vm.Selection.BlockStart);
+    });
+
+    [Fact]
+    public void Replace_all_also_replaces_in_a_collapsed_block() => HeadlessUi.Run(async () =>
+    {
+        var left = _repo.Write("left.txt", "a\nfoo1\nfoo2\nb\n");
+        var right = _repo.Write("right.txt", "a\nbar1\nbar2\nb\n");
+        var vm = (DiffEditorViewModel)(await DiffToolStartTests.OpenAsync<MainWindow, DiffEditorView>(left, right)).DataContext!;
+        vm.ToggleBlockCollapseCommand.Execute(vm.Rows[1]);
+        vm.SearchQuery = "foo";
+        vm.ReplaceText = "x";
+        vm.ReplaceAllCommand.Execute(null);
+        Assert.Equal("x2", vm.Session.Left.GetLine(2));
+    });
+
+    [Fact]
+    public void A_right_click_in_the_inline_view_of_two_empty_files_does_not_throw() => HeadlessUi.Run(async () =>
+    {
+        var left = _repo.Write("left.txt", "");
+        var right = _repo.Write("right.txt", "");
+        var vm = (DiffEditorViewModel)(await DiffToolStartTests.OpenAsync<MainWindow, DiffEditorView>(left, right)).DataContext!;
+        vm.InlineView = true;
+        vm.PrepareInlinePaneContextMenu(0);
+    });
+
+    [Fact]
     public void A_viewer_line_keeps_its_text_when_its_syntax_spans_change() => HeadlessUi.Run(() =>
     {
         var block = new InlineDiffTextBlock { Text = "int x;" };

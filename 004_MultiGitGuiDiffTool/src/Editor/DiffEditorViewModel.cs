@@ -947,7 +947,8 @@ public sealed partial class DiffEditorViewModel : ObservableObject
 
         // Added display lines belong to the right pane; Deleted and context lines are treated as
         // left.
-        var paneSide = _inlineDisplaySession.Rows[displayLine].Kind == DiffEditRowKind.Added
+        var paneSide = displayLine < _inlineDisplaySession.Rows.Count
+            && _inlineDisplaySession.Rows[displayLine].Kind == DiffEditRowKind.Added
             ? DiffEditSide.Right
             : DiffEditSide.Left;
 
@@ -1576,9 +1577,16 @@ public sealed partial class DiffEditorViewModel : ObservableObject
             Notice = _localization.Format("DiffEditorReplacedCount", count);
         // Replacing changes the text, so matches are recounted before moving on; selectFirst is
         // false so the cursor does not jump back to the top.
+        var previousMatch = SearchCurrentMatch;
+        var previousCount = SearchMatchCount;
         RecomputeSearch(selectFirst: false);
         if (SearchMatchCount > 0)
+        {
+            // Steps on from the match before the replaced row, or from the row itself when it
+            // still matches.
+            SearchCurrentMatch = SearchMatchCount < previousCount ? previousMatch - 1 : previousMatch;
             MoveSearch(1);
+        }
     }
 
     [RelayCommand]
@@ -1587,6 +1595,9 @@ public sealed partial class DiffEditorViewModel : ObservableObject
         if (SearchQuery.Length == 0)
             return;
         var count = 0;
+        var collapsed = _collapsedBlocks.ToList();
+        _collapsedBlocks.Clear();
+        RebuildRows();
         _session.BeginBatch();
         try
         {
@@ -1598,6 +1609,8 @@ public sealed partial class DiffEditorViewModel : ObservableObject
         finally
         {
             _session.EndBatch();
+            _collapsedBlocks.UnionWith(collapsed);
+            RebuildRows();
         }
 
         Notice = count > 0 ? _localization.Format("DiffEditorReplacedCount", count) : null;
@@ -1764,9 +1777,7 @@ public sealed partial class DiffEditorViewModel : ObservableObject
 
     private void NavigateConflict(int direction)
     {
-        // _selectionAnchor is a session index but is used here as a render row index; the two
-        // match only while no rows are hidden or doubled.
-        var current = _selectionAnchor >= 0 ? _selectionAnchor : -1;
+        var current = AnchorRenderRow(direction);
         var n = Rows.Count;
         for (var offset = 1; offset <= n; offset++)
         {
@@ -1805,7 +1816,7 @@ public sealed partial class DiffEditorViewModel : ObservableObject
 
     private void NavigateInline(int direction)
     {
-        var current = _selectionAnchor >= 0 ? _selectionAnchor : -1;
+        var current = AnchorRenderRow(direction);
         var n = Rows.Count;
         for (var offset = 1; offset <= n; offset++)
         {
@@ -1822,6 +1833,19 @@ public sealed partial class DiffEditorViewModel : ObservableObject
         }
 
         Notice = _localization.Get("DiffEditorNoInlineDiffs");
+    }
+
+    /// <summary>
+    /// The render row of the session row <c>_selectionAnchor</c> that a scan steps on from: its
+    /// last render row going forward (inline view shows a Modified row twice), else its first;
+    /// -1 with no anchor or a hidden one.
+    /// </summary>
+    private int AnchorRenderRow(int direction)
+    {
+        var current = _selectionAnchor >= 0 ? FirstRenderIndexOf(_selectionAnchor) : -1;
+        while (direction > 0 && current >= 0 && current + 1 < Rows.Count && Rows[current + 1].SessionIndex == _selectionAnchor)
+            current++;
+        return current;
     }
 
     [RelayCommand]
@@ -1849,7 +1873,7 @@ public sealed partial class DiffEditorViewModel : ObservableObject
             return;
         }
 
-        var current = _selectionAnchor >= 0 ? _selectionAnchor : 0;
+        var current = _selectionAnchor >= 0 ? FirstRenderIndexOf(_selectionAnchor) : 0;
         (int Start, int Count) target;
         if (direction > 0)
         {
@@ -2492,9 +2516,8 @@ public sealed partial class DiffEditorViewModel : ObservableObject
         if (row is null) return;
         var text = side == DiffEditSide.Left ? row.LeftText : row.RightText;
         if (text.Length == 0) return;
-        // Uses whatever TopLevel lookup returns for null rather than Clipboard. With whitespace
-        // shown, marks are removed before copying.
-        var clipboard = TopLevel.GetTopLevel(null)?.Clipboard;
+        // Uses the Clipboard property. With whitespace shown, marks are removed before copying.
+        var clipboard = Clipboard;
         if (clipboard is not null)
             await clipboard.SetTextAsync(ShowWhitespace ? WhitespaceDisplay.Hide(text) : text);
     }
