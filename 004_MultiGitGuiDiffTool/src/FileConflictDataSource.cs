@@ -64,9 +64,9 @@ public sealed class FileConflictDataSource : IConflictDataSource
             // Invalid UTF-8 is raised as its own error rather than shown as empty text.
             throw new TextEncodingException(path, ex);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
+        catch (Exception ex) when (ex is FileNotFoundException or DirectoryNotFoundException or ArgumentException)
         {
-            // Unreadable files and bad paths are treated like missing ones: empty text.
+            // Files gone before the read and bad paths are treated like missing ones: empty text.
             return string.Empty;
         }
     }
