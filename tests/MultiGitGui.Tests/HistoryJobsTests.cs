@@ -189,6 +189,21 @@ public sealed class HistoryJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task Checkout_runs_on_a_repository_listed_in_two_selected_projects()
+    {
+        var twice = new RepositoryStatusViewModel(new RepositoryEntry { Path = _repo.Path }, "other", Loc.Instance);
+        var controller = _services.GetRequiredService<RepositoryOperationsController>();
+        controller.Attach(() => new RepositoryScope { Repositories = [_row, twice] }, name => name);
+        _dialogs.Next<CheckoutDialogViewModel>(async checkout =>
+        {
+            checkout.Branch = "feature";
+            await checkout.CheckoutCommand.ExecuteAsync(null);
+        });
+        await controller.CheckoutCommand.ExecuteAsync(null);
+        Assert.Equal("feature", _repo.Git("rev-parse", "--abbrev-ref", "HEAD").Trim());
+    }
+
+    [Fact]
     public async Task Checkout_leaves_a_repository_the_user_skipped_in_the_preview()
     {
         using var second = new GitRepoFixture();

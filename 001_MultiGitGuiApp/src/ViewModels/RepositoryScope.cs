@@ -87,9 +87,11 @@ public sealed record RepositoryScope
     /// <see cref="RepositoryStatusViewModel.IsIncludedInBatch"/> checkbox is never
     /// consulted - a single repository operation (fetch / pull / push) always targets just that repository.
     /// A multi-repo scope keeps only the rows the user left checked, and yields an empty list when none are.
+    /// A repository listed in two selected projects is targeted once.
     /// </remarks>
     public IReadOnlyList<BatchTarget> Targets => Repositories
         .Where(r => Repositories.Count == 1 || r.IsIncludedInBatch)
+        .DistinctBy(r => r.RepositoryPath, PathUtilities.PathComparer)
         .Select(r => r.ToTarget())
         .ToList();
 
