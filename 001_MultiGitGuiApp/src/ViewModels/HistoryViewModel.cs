@@ -981,7 +981,7 @@ public sealed partial class HistoryViewModel : ObservableObject
         var isRoot = row.Commit.ParentIds.Length == 0;
         var commits = await _scheduler.RunAsync(row.RepositoryPath, GitWorkKind.LocalRead,
             token => _history.GetLogAsync(row.RepositoryPath, row.RepositoryName,
-                new LogQuery { Revision = isRoot ? "HEAD" : row.Commit.Id + "^..HEAD", Take = 500 }, token),
+                new LogQuery { Revision = isRoot ? "HEAD" : row.Commit.Id + "^..HEAD", Take = int.MaxValue }, token),
             CancellationToken.None);
         if (!commits.Any(c => c.Id == row.Commit.Id))
         {
