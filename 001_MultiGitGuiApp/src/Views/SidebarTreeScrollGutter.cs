@@ -12,7 +12,7 @@ namespace MultiGitGui.App.Views;
 /// viewport — i.e., when the vertical scrollbar is actually visible. When
 /// the tree fits entirely, there's no scrollbar to clear and we want the
 /// rows to span the full panel width; otherwise the rows shrink for no
-/// reason and look obviously broken (see issue #13).
+/// reason and look obviously broken.
 /// </para>
 /// </summary>
 public static class SidebarTreeScrollGutter

@@ -1,7 +1,7 @@
 namespace MultiGitGui.Core.Editor;
 
 /// <summary>
-/// Pure geometry for the aligned diff view (#234): formulas that map a pointer position to a
+/// Pure geometry for the aligned diff view: formulas that map a pointer position to a
 /// view line / text column, scroll computations, plus the fixed line-height metrics.
 /// </summary>
 public static class AlignedDiffHitTest
@@ -12,34 +12,34 @@ public static class AlignedDiffHitTest
     /// <summary>Width of the per-side line-number gutter.</summary>
     public const double GutterWidth = 52;
 
-    /// <summary>#269: leftmost moved-marker sub-zone inside the gutter (left of the numbers).</summary>
+    /// <summary>Leftmost moved-marker sub-zone inside the gutter (left of the numbers).</summary>
     public const double MovedMarkerWidth = 14;
 
     /// <summary>Right padding after the number inside the gutter.</summary>
     public const double GutterNumberRightPadding = 4;
 
-    /// <summary>Fraction of the viewport a navigated-to diff may start below the top (#268).</summary>
+    /// <summary>Fraction of the viewport a navigated-to diff may start below the top.</summary>
     public const double NavigateRevealFraction = 0.3;
 
     /// <summary>
     /// Fraction of the viewport height, measured from its top, within which a navigated-to
-    /// target keeps the current scroll (#268).
+    /// target keeps the current scroll.
     /// </summary>
     public const double NavigateRevealSkipBandFraction = 0.4;
 
-    /// <summary>Minimum visible-text margin (columns) kept around the caret (#268).</summary>
+    /// <summary>Minimum visible-text margin (columns) kept around the caret.</summary>
     public const int CaretRevealMarginColumns = 3;
 
-    /// <summary>Edge zone (px) for selection-drag auto-scroll (#268).</summary>
+    /// <summary>Edge zone (px) for selection-drag auto-scroll.</summary>
     public const double DragAutoScrollEdge = 24;
 
-    /// <summary>Auto-scroll speed cap (px per move event) for selection drags (#268).</summary>
+    /// <summary>Auto-scroll speed cap (px per move event) for selection drags.</summary>
     public const double DragAutoScrollMaxStep = 48;
 
-    /// <summary>True when x is over the gutter (#269: Line ADD/REMOVE menu zone).</summary>
+    /// <summary>True when x is over the gutter (Line ADD/REMOVE menu zone).</summary>
     public static bool IsGutter(double x, double gutterWidth) => x < gutterWidth;
 
-    /// <summary>True when x is over the leftmost moved-marker sub-zone (#269).</summary>
+    /// <summary>True when x is over the leftmost moved-marker sub-zone.</summary>
     public static bool IsMovedMarkerZone(double x, double gutterWidth) => x < MovedMarkerWidth;
 
     /// <summary>Gutter width for a document whose file line numbers go up to <paramref name="maxFileLineNumber"/>.</summary>
@@ -133,7 +133,7 @@ public static class AlignedDiffHitTest
         if (!viewportOverscroll)
             return contentHeight - viewportHeight;
 
-        // #268: allow bottom space so the target can scroll up to 30% of viewport height below
+        // Allow bottom space so the target can scroll up to 30% of viewport height below
         // the top edge when the scroll range otherwise cannot reach it.
         return Math.Max(0, contentHeight - viewportHeight * NavigateRevealFraction);
     }
@@ -149,7 +149,7 @@ public static class AlignedDiffHitTest
     }
 
     /// <summary>
-    /// Vertical scroll that reveals a target (navigate / locator jump, #268): the target top lands
+    /// Vertical scroll that reveals a target (navigate / locator jump): the target top lands
     /// at <c>tY - NavigateRevealFraction * viewportHeight</c>, but when the target already sits
     /// within <c>[0, NavigateRevealSkipBandFraction * viewportHeight]</c>
     /// of the viewport top the current scroll is kept (immediate skip).

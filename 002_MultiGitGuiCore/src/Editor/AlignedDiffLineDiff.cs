@@ -10,7 +10,7 @@ public sealed record AlignedDiffLineDiffResult(
     ImmutableArray<InlineSpan> RightSpans);
 
 /// <summary>
-/// Per-line text + word-level diff payload for an aligned-diff view line (#305). Pure, platform-
+/// Per-line text + word-level diff payload for an aligned-diff view line. Pure, platform-
 /// neutral: the renderer draws spans from the returned strings only.
 /// </summary>
 /// <remarks>

@@ -32,7 +32,7 @@ public sealed class GerritBatchRunner : IGerritBatchRunner
         _gatewayFactory = gatewayFactory;
     }
 
-    /// <summary>P2: test seam — use this gateway instead of resolving config; avoids a global singleton on static ctor.</summary>
+    /// <summary>Test seam — use this gateway instead of resolving config; avoids a global singleton on static ctor.</summary>
     public void SetGatewayForTesting(IGerritGateway gateway) => _gatewayOverride = gateway;
 
     /// <summary>
@@ -217,7 +217,7 @@ public sealed class GerritBatchRunner : IGerritBatchRunner
                 ? GerritChangeOutcomeKind.Uncertain
                 : GerritChangeOutcomeKind.Failed;
 
-            // P1: sanitize BEFORE embedding in outcome (concern discussion point 2); both Message and Detail
+            // Sanitize BEFORE embedding in outcome; both Message and Detail
             var safeMsg = Sanitize(gex.Message);
             return new GerritChangeOutcome
             {
@@ -238,7 +238,7 @@ public sealed class GerritBatchRunner : IGerritBatchRunner
 
     private async Task<GerritChangeOutcome> RunReviewAsync(GerritPlannedChange item, CancellationToken ct)
     {
-        // P1 #11: re-fetch the change to verify CurrentRevision before posting
+        // Re-fetch the change to verify CurrentRevision before posting
         if (string.IsNullOrWhiteSpace(item.CurrentRevision))
         {
             return new GerritChangeOutcome
@@ -265,7 +265,7 @@ public sealed class GerritBatchRunner : IGerritBatchRunner
             };
         }
 
-        // P1 #9: Check against change's permitted labels; drop disallowed requests
+        // Check against change's permitted labels; drop disallowed requests
         var labelsToApply = new Dictionary<string, int>();
         foreach (var kv in item.EffectiveLabels)
         {
@@ -444,7 +444,7 @@ public sealed class GerritBatchRunner : IGerritBatchRunner
 
     private async Task<GerritChangeOutcome> RunSubmitAsync(GerritPlannedChange item, CancellationToken ct)
     {
-        // P1 #12: guard CurrentRevision before Submit POST
+        // Guard CurrentRevision before Submit POST
         if (string.IsNullOrWhiteSpace(item.CurrentRevision))
         {
             return new GerritChangeOutcome
@@ -458,7 +458,7 @@ public sealed class GerritBatchRunner : IGerritBatchRunner
 
         try
         {
-            // P2 #13 / discussion #11: explicit Rebase before Submit
+            // Explicit Rebase before Submit
             await Gateway.RebaseRevisionAsync(item.Number, item.CurrentRevision!, ct);
             await Gateway.SubmitChangeAsync(item.Number, ct);
             return new GerritChangeOutcome { Number = item.Number, Subject = item.Subject, Kind = GerritChangeOutcomeKind.Succeeded, Message = "Submitted." };
