@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Text.Json;
 
@@ -89,7 +90,7 @@ public sealed partial class ChangesViewModel : ObservableObject
                 Warning = publishedTargets.Count > 0
                     ? Localization.Get("AmendPublishedWarningShort")
                     : null,
-                AffectedRepositories = new ReadOnlyListView<string>(AmendPreview
+                AffectedRepositories = new ReadOnlyCollection<string>(AmendPreview
                     .Select(i => $"{i.RepositoryName}: {(i.HeadCommitId is { Length: >= 8 } oid ? oid[..8] : "?")} {i.HeadSummary}")
                     .ToList()),
                 ConfirmLabel = Localization.Get("AmendLastCommit"),
@@ -187,7 +188,7 @@ public sealed partial class ChangesViewModel : ObservableObject
             .ToList();
 
         var groupsBeingDiscarded = selected.GroupBy(c => c.Repository)
-            .ToDictionary(g => g.Key, g => (IReadOnlyList<FileChange>)new ReadOnlyListView<FileChange>(g.Select(c => c.Change).ToList()));
+            .ToDictionary(g => g.Key, g => (IReadOnlyList<FileChange>)new ReadOnlyCollection<FileChange>(g.Select(c => c.Change).ToList()));
 
         // Nothing selected returns silently, without a dialog.
         if (groupsBeingDiscarded.Count == 0)
@@ -207,7 +208,7 @@ public sealed partial class ChangesViewModel : ObservableObject
                     ? Localization.Get("DiscardFileCountOne")
                     : Localization.Format("DiscardFileCountMany", total),
                 Warning = Localization.Get("CleanWarning"),
-                AffectedRepositories = new ReadOnlyListView<string>(groupsBeingDiscarded.Keys.Select(k => k.DisplayName).ToList()),
+                AffectedRepositories = new ReadOnlyCollection<string>(groupsBeingDiscarded.Keys.Select(k => k.DisplayName).ToList()),
                 ConfirmLabel = Localization.Get("DiscardFile"),
                 IsDestructive = true
             });

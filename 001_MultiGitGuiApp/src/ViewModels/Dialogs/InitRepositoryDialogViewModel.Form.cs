@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MultiGitGui.App.Services;
@@ -32,7 +33,7 @@ public sealed partial class InitRepositoryDialogViewModel : AsyncGitDialogViewMo
         _scheduler = scheduler;
         _queries = queries;
         _existingPath = existingPath;
-        ProjectOptions = new ReadOnlyListView<ProjectOption>(
+        ProjectOptions = new ReadOnlyCollection<ProjectOption>(
             projects.Select(project => new ProjectOption(project.Id, project.Name)).ToList());
         // Without a default id the first project is preselected; with no projects the selection
         // stays null.

@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MultiGitGui.App.Services;
@@ -326,7 +327,7 @@ public sealed partial class RebaseDialogViewModel : AsyncGitDialogViewModelBase<
             // Keeps the order of _targets and matches paths with PathComparer.
             list.AddRange(_targets.Where(t => Preview.Any(p =>
                 !p.Skip && p.IsActionable && PathComparer.Equals(p.Inspection.RepositoryPath, t.RepositoryPath))));
-            return new ReadOnlyListView<BatchTarget>(list);
+            return new ReadOnlyCollection<BatchTarget>(list);
         }
     }
 

@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MultiGitGui.App.Services;
@@ -174,6 +175,6 @@ public sealed partial class StashPickerDialogViewModel : AsyncGitDialogViewModel
         // Only picks that resolved to a current stash index are passed on. Index -1 marks a stash
         // that has vanished.
         selections.AddRange(prepared.Plans.Select(p => p.Item).Where(s => s.Index >= 0));
-        Close(new StashPickResult(new ReadOnlyListView<StashSelection>(selections), pop, restoreIndex));
+        Close(new StashPickResult(new ReadOnlyCollection<StashSelection>(selections), pop, restoreIndex));
     }
 }
