@@ -55,7 +55,7 @@ public sealed partial class FileChangeViewModel : ObservableObject
     [ObservableProperty]
     private bool _isStatsUnknown;
 
-    // v3.4.5 FB-1: missing stats must not be indistinguishable from “0/0”.
+    // Missing stats must not be indistinguishable from “0/0”.
     public string LineStatsText => IsStatsUnknown
         ? MultiGitGui.Core.Models.LineStatsText.FormatUnknown()
         : MultiGitGui.Core.Models.LineStatsText.Format(Additions, Deletions, IsBinary);

@@ -4,7 +4,7 @@ namespace MultiGitGui.Core.Git;
 
 /// <summary>
 /// Interleaves <c>exec git commit --amend --date=…</c> lines after squash groups.
-/// Superseded by workbench replay rewrite (ADR-0054).
+/// Superseded by workbench replay rewrite.
 /// </summary>
 [Obsolete("Native-sequencer exec path. The workbench replay engine (ADR-0054) uses commit --date.")]
 public static class RebaseSquashDatePlanner

@@ -9,8 +9,8 @@ using MultiGitGui.Ui.Localization;
 namespace MultiGitGui.App.ViewModels.Dialogs;
 
 /// <summary>
-/// Shown when the confirmed operation no longer matches the preview
-/// (S4.7/S6.6): material changes (or newly raised blockers) since it was
+/// Shown when the confirmed operation no longer matches the preview:
+/// material changes (or newly raised blockers) since it was
 /// captured.
 /// </summary>
 public sealed partial class PlanDiffDialogViewModel : DialogViewModelBase<bool>

@@ -12,7 +12,7 @@ using MultiGitGui.Ui.Localization;
 namespace MultiGitGui.App.ViewModels.Dialogs;
 
 /// <summary>
-/// The batch summary (S4.3): one row per repository, problems first, with
+/// The batch summary: one row per repository, problems first, with
 /// the captured git transcript of the selected row (or of the whole run).
 /// Accepting (or the window close) returns true.
 /// </summary>
@@ -191,7 +191,7 @@ public sealed partial class SummaryDialogViewModel : DialogViewModelBase<bool>
             return;
         }
 
-        // Header plus one row per item (S4.9).
+        // Header plus one row per item.
         StringBuilder builder = new();
         // Tab-separated, so the copy pastes into spreadsheet columns. The exit-code heading reuses
         // the output format with an empty argument, trimmed.

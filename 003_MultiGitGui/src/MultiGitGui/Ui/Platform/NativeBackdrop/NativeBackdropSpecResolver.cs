@@ -3,9 +3,9 @@ using MultiGitGui.Core.Settings;
 namespace MultiGitGui.Ui.Platform.NativeBackdrop;
 
 /// <summary>
-/// Pure, priority-ordered resolution of the ADR 004 effect model: capability gates +
+/// Pure, priority-ordered resolution of the effect model: capability gates +
 /// OS material selection + the tint/alpha compositor. No Avalonia/AppKit/DWM here —
-/// it is fully unit-testable on Linux (ADR 007: resolver must not depend on the live
+/// it is fully unit-testable on Linux (the resolver must not depend on the live
 /// OS session in tests).
 /// </summary>
 public static class NativeBackdropSpecResolver
@@ -70,7 +70,7 @@ public static class NativeBackdropSpecResolver
         };
     }
 
-    /// <summary>Windows materials offered for this OS, in ADR 004 order.</summary>
+    /// <summary>Windows materials offered for this OS, in priority order.</summary>
     public static IReadOnlyList<WindowsBackdropMaterial> AvailableWindowsMaterials(NativeBackdropCapabilities capabilities)
     {
         // Non-Windows platforms get an empty list, which ToOfferedMaterial treats as "leave the
@@ -152,7 +152,7 @@ public static class NativeBackdropSpecResolver
 
         var wanted = options.WindowsMaterial;
 
-        // Popups/flyouts (ADR 001, 04 §4.1): tinted material only when the private APIs are
+        // Popups/flyouts: tinted material only when the private APIs are
         // allowed; blur stays blur, everything else becomes acrylic.
         if (isPopup)
         {
@@ -166,7 +166,7 @@ public static class NativeBackdropSpecResolver
         return wanted switch
         {
             WindowsBackdropMaterial.Mica => capabilities.IsWindows11 ? NativeBackdropKind.Mica : NativeBackdropKind.Acrylic,
-            // ADR 004 MicaAlt decision: DwmSetWindowAttribute(DWMWA_SYSTEMBACKDROP_TYPE) when
+            // MicaAlt: DwmSetWindowAttribute(DWMWA_SYSTEMBACKDROP_TYPE) when
             // available — never the unverifiable SetWindowCompositionAttribute mode 1.
             WindowsBackdropMaterial.MicaAlt => capabilities.HasSystemBackdropType
                 ? NativeBackdropKind.MicaAlt
@@ -200,7 +200,7 @@ public static class NativeBackdropSpecResolver
         };
     }
 
-    // ADR 004: Mica/MicaAlt are near-opaque by design → compress; Acrylic gets extra headroom.
+    // Mica/MicaAlt are near-opaque by design → compress; Acrylic gets extra headroom.
     private static double AlphaFactor(NativeBackdropKind kind) => kind switch
     {
         NativeBackdropKind.Mica or NativeBackdropKind.MicaAlt => 0.45,

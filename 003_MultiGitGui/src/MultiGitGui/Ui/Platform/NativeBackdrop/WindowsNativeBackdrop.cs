@@ -8,7 +8,7 @@ namespace MultiGitGui.Ui.Platform.NativeBackdrop;
 /// Supported Windows path: DwmSetWindowAttribute for dark mode, corners, native border
 /// suppression and DWMWA_SYSTEMBACKDROP_TYPE. The undocumented user32!SetWindowCompositionAttribute
 /// accent policy is kept ONLY for the TintedAcrylic material, whose tint strength
-/// DWM_SYSTEMBACKDROP_TYPE cannot express (ADR 004).
+/// DWM_SYSTEMBACKDROP_TYPE cannot express.
 /// </summary>
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
 internal static class WindowsNativeBackdrop
@@ -73,7 +73,7 @@ internal static class WindowsNativeBackdrop
             // A rejected DWM call must not prevent the accent policy below.
         }
 
-        // Translucency is a capability, not a debug flag (ADR 004).
+        // Translucency is a capability, not a debug flag.
         ApplyAccentPolicy(handle, spec, capabilities);
     }
 
