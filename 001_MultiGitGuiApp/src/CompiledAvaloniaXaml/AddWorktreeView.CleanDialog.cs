@@ -130,9 +130,9 @@ namespace CompiledAvaloniaXaml
                 selectColumn.Width = new DataGridLength(40);
                 selectColumn.MinWidth = 40;
                 selectColumn.CanUserResize = false;
-                // Every cell gets a fresh control from Build_31, so no control instance is shared
+                // Every cell gets a fresh control from BuildCleanSelectCell, so no control instance is shared
                 // between rows.
-                selectColumn.CellTemplate = new FuncDataTemplate<CleanCandidateViewModel>((_, _) => (Control)Build_31(serviceProvider));
+                selectColumn.CellTemplate = new FuncDataTemplate<CleanCandidateViewModel>((_, _) => (Control)BuildCleanSelectCell(serviceProvider));
                 dataGrid.Columns.Add(selectColumn);
 
                 var repositoryColumn = new DataGridTemplateColumn();
@@ -142,7 +142,7 @@ namespace CompiledAvaloniaXaml
                 // through SortMemberPath, which must match a property name on
                 // CleanCandidateViewModel.
                 repositoryColumn.SortMemberPath = "RepositoryName";
-                repositoryColumn.CellTemplate = new FuncDataTemplate<CleanCandidateViewModel>((_, _) => (Control)Build_32(serviceProvider));
+                repositoryColumn.CellTemplate = new FuncDataTemplate<CleanCandidateViewModel>((_, _) => (Control)BuildCleanRepositoryCell(serviceProvider));
                 dataGrid.Columns.Add(repositoryColumn);
 
                 var pathColumn = new DataGridTemplateColumn();
@@ -151,7 +151,7 @@ namespace CompiledAvaloniaXaml
                 // pixel columns leave.
                 pathColumn.Width = new DataGridLength(1, DataGridLengthUnitType.Star);
                 pathColumn.SortMemberPath = "Path";
-                pathColumn.CellTemplate = new FuncDataTemplate<CleanCandidateViewModel>((_, _) => (Control)Build_33(serviceProvider));
+                pathColumn.CellTemplate = new FuncDataTemplate<CleanCandidateViewModel>((_, _) => (Control)BuildCleanPathCell(serviceProvider));
                 dataGrid.Columns.Add(pathColumn);
 
                 // Footer
@@ -205,7 +205,7 @@ namespace CompiledAvaloniaXaml
             }
 
             /// <summary>The select cell: whether this candidate is deleted.</summary>
-            private static object Build_31(IServiceProvider serviceProvider)
+            private static object BuildCleanSelectCell(IServiceProvider serviceProvider)
             {
                 var select = new CheckBox { HorizontalAlignment = HorizontalAlignment.Center };
                 select.Bind(ToggleButton.IsCheckedProperty, new ReflectionBinding("IsChecked"));
@@ -213,7 +213,7 @@ namespace CompiledAvaloniaXaml
             }
 
             /// <summary>The repository cell.</summary>
-            private static object Build_32(IServiceProvider serviceProvider)
+            private static object BuildCleanRepositoryCell(IServiceProvider serviceProvider)
             {
                 var name = new TextBlock { Margin = new Thickness(6, 0), VerticalAlignment = VerticalAlignment.Center };
                 name.Bind(TextBlock.TextProperty, new ReflectionBinding("RepositoryName"));
@@ -221,7 +221,7 @@ namespace CompiledAvaloniaXaml
             }
 
             /// <summary>The path cell, relative to the repository.</summary>
-            private static object Build_33(IServiceProvider serviceProvider)
+            private static object BuildCleanPathCell(IServiceProvider serviceProvider)
             {
                 var path = new TextBlock { Margin = new Thickness(6, 0), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
                 path.Classes.Add("mono");

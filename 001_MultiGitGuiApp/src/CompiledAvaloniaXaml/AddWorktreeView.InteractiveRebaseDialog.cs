@@ -169,13 +169,13 @@ namespace CompiledAvaloniaXaml
                 var actionColumn = new DataGridTemplateColumn();
                 ApplyTranslation(context, actionColumn, DataGridColumn.HeaderProperty, "InteractiveRebaseAction");
                 actionColumn.Width = new DataGridLength(110);
-                actionColumn.CellTemplate = CreateRowTemplate(context, Build_28);
+                actionColumn.CellTemplate = CreateRowTemplate(context, BuildTodoActionCell);
                 todoGrid.Columns.Add(actionColumn);
 
                 var commitColumn = new DataGridTemplateColumn();
                 ApplyTranslation(context, commitColumn, DataGridColumn.HeaderProperty, "ColCommit");
                 commitColumn.Width = new DataGridLength(90);
-                commitColumn.CellTemplate = CreateRowTemplate(context, Build_29);
+                commitColumn.CellTemplate = CreateRowTemplate(context, BuildTodoCommitCell);
                 todoGrid.Columns.Add(commitColumn);
 
                 var messageColumn = new DataGridTemplateColumn();
@@ -184,13 +184,13 @@ namespace CompiledAvaloniaXaml
                 // and new-message widths leave, but never less than 120.
                 messageColumn.Width = new DataGridLength(1, DataGridLengthUnitType.Star);
                 messageColumn.MinWidth = 120;
-                messageColumn.CellTemplate = CreateRowTemplate(context, Build_30);
+                messageColumn.CellTemplate = CreateRowTemplate(context, BuildTodoMessageCell);
                 todoGrid.Columns.Add(messageColumn);
 
                 var newMessageColumn = new DataGridTemplateColumn();
                 ApplyTranslation(context, newMessageColumn, DataGridColumn.HeaderProperty, "InteractiveRebaseNewMessage");
                 newMessageColumn.Width = new DataGridLength(200);
-                newMessageColumn.CellTemplate = CreateRowTemplate(context, Build_31);
+                newMessageColumn.CellTemplate = CreateRowTemplate(context, BuildTodoNewMessageCell);
                 todoGrid.Columns.Add(newMessageColumn);
 
                 var movePanel = new StackPanel();
@@ -279,7 +279,7 @@ namespace CompiledAvaloniaXaml
                 => new FuncDataTemplate<InteractiveRebaseTodoRowViewModel>((_, _) => (Control)build(context));
 
             /// <summary>The action picker (pick, reword, edit, squash, fixup, drop).</summary>
-            private static object Build_28(IServiceProvider serviceProvider)
+            private static object BuildTodoActionCell(IServiceProvider serviceProvider)
             {
                 var action = new ComboBox { Margin = new Thickness(4, 0), HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Center };
                 action.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("ActionChoices"));
@@ -287,12 +287,12 @@ namespace CompiledAvaloniaXaml
                 return action;
             }
 
-            private static object Build_29(IServiceProvider serviceProvider) => RowText("ShortId", mono: true);
+            private static object BuildTodoCommitCell(IServiceProvider serviceProvider) => RowText("ShortId", mono: true);
 
-            private static object Build_30(IServiceProvider serviceProvider) => RowText("Summary", mono: false);
+            private static object BuildTodoMessageCell(IServiceProvider serviceProvider) => RowText("Summary", mono: false);
 
             /// <summary>The new message, editable only for reword and squash.</summary>
-            private static object Build_31(IServiceProvider serviceProvider)
+            private static object BuildTodoNewMessageCell(IServiceProvider serviceProvider)
             {
                 var message = new TextBox { Margin = new Thickness(4, 2), AcceptsReturn = true, TextWrapping = TextWrapping.NoWrap, VerticalAlignment = VerticalAlignment.Center };
                 message.Bind(TextBox.TextProperty, new ReflectionBinding("NewMessage") { Mode = BindingMode.TwoWay });

@@ -91,9 +91,9 @@ namespace CompiledAvaloniaXaml
                 var includeColumn = new DataGridTemplateColumn();
                 SetLocalized(includeColumn, DataGridColumn.HeaderProperty, "IncludeInBatch", serviceProvider);
                 includeColumn.Width = new DataGridLength(70);
-                // Build_25, Build_26 and Build_27 each produce the content of one cell, in the
+                // BuildStashIncludeCell, BuildStashRepositoryCell and BuildStashCell each produce the content of one cell, in the
                 // same order as the columns are added.
-                includeColumn.CellTemplate = CreateCellTemplate(Build_25, serviceProvider);
+                includeColumn.CellTemplate = CreateCellTemplate(BuildStashIncludeCell, serviceProvider);
                 dataGrid.Columns.Add(includeColumn);
 
                 var repositoryColumn = new DataGridTemplateColumn();
@@ -102,7 +102,7 @@ namespace CompiledAvaloniaXaml
                 // The cell is a template, so sorting by this column needs an explicit member path
                 // to sort on.
                 repositoryColumn.SortMemberPath = "RepositoryName";
-                repositoryColumn.CellTemplate = CreateCellTemplate(Build_26, serviceProvider);
+                repositoryColumn.CellTemplate = CreateCellTemplate(BuildStashRepositoryCell, serviceProvider);
                 dataGrid.Columns.Add(repositoryColumn);
 
                 var stashesColumn = new DataGridTemplateColumn();
@@ -110,7 +110,7 @@ namespace CompiledAvaloniaXaml
                 // The stashes column takes all width left after the fixed 70 and 160 pixel
                 // columns.
                 stashesColumn.Width = new DataGridLength(1, DataGridLengthUnitType.Star);
-                stashesColumn.CellTemplate = CreateCellTemplate(Build_27, serviceProvider);
+                stashesColumn.CellTemplate = CreateCellTemplate(BuildStashCell, serviceProvider);
                 dataGrid.Columns.Add(stashesColumn);
 
                 // Footer with count and buttons
@@ -155,7 +155,7 @@ namespace CompiledAvaloniaXaml
             }
 
             /// <summary>The include cell: a check box, off for a repository without stashes.</summary>
-            private static object Build_25(IServiceProvider serviceProvider)
+            private static object BuildStashIncludeCell(IServiceProvider serviceProvider)
             {
                 var include = new CheckBox { HorizontalAlignment = HorizontalAlignment.Center };
                 include.Bind(CheckBox.IsCheckedProperty, new ReflectionBinding("Include"));
@@ -164,7 +164,7 @@ namespace CompiledAvaloniaXaml
             }
 
             /// <summary>The repository cell.</summary>
-            private static object Build_26(IServiceProvider serviceProvider)
+            private static object BuildStashRepositoryCell(IServiceProvider serviceProvider)
             {
                 var name = new TextBlock { Margin = new Thickness(6, 0), VerticalAlignment = VerticalAlignment.Center };
                 name.Bind(TextBlock.TextProperty, new ReflectionBinding("RepositoryName"));
@@ -172,7 +172,7 @@ namespace CompiledAvaloniaXaml
             }
 
             /// <summary>The stash cell: the repository's stashes to pick from, or its empty label.</summary>
-            private static object Build_27(IServiceProvider serviceProvider)
+            private static object BuildStashCell(IServiceProvider serviceProvider)
             {
                 var stashes = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Center };
                 stashes.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("Stashes"));

@@ -8,6 +8,6 @@ public partial class AddWorktreeView
     private partial class DialogBuildClosure
     {
         /// <summary>The update dialog's changelog panel: the blocks stacked with a small gap.</summary>
-        private static object Build_3(IServiceProvider serviceProvider) => new StackPanel { Spacing = 4 };
+        private static object BuildChangelogPanel(IServiceProvider serviceProvider) => new StackPanel { Spacing = 4 };
     }
 }

@@ -223,7 +223,7 @@ public partial class AddWorktreeView
 
             var changelogList = new ItemsControl
             {
-                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_3(serviceProvider)),
+                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildChangelogPanel(serviceProvider)),
             };
             changelogList.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("Changelog"));
             availablePanel.Children.Add(changelogList);

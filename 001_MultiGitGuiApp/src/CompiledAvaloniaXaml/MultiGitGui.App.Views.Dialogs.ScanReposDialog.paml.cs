@@ -215,11 +215,11 @@ namespace CompiledAvaloniaXaml
                 selectColumn.CanUserResize = false;
                 // The selection column has an empty header and a fixed 40 pixel width with
                 // resizing off, so the checkbox cell cannot be squeezed below its content.
-                selectColumn.CellTemplate = CreateCellTemplate(serviceProvider, &Build_3);
+                selectColumn.CellTemplate = CreateCellTemplate(serviceProvider, &BuildScanSelectCell);
                 results.Columns.Add(selectColumn);
                 // Sorting by this column uses the Name property named here, which must match a
                 // property on ScanResultViewModel or sorting has nothing to compare.
-                results.Columns.Add(CreateTemplateColumn(serviceProvider, "ColName", 140, 100, "Name", &Build_4));
+                results.Columns.Add(CreateTemplateColumn(serviceProvider, "ColName", 140, 100, "Name", &BuildScanNameCell));
                 var kindColumn = new DataGridTextColumn();
                 SetOrBind(kindColumn, DataGridColumn.HeaderProperty, Tr(serviceProvider, "ColKind"));
                 kindColumn.Width = new DataGridLength(90);
@@ -229,9 +229,9 @@ namespace CompiledAvaloniaXaml
                 // no template.
                 kindColumn.Binding = new ReflectionBinding("Kind");
                 results.Columns.Add(kindColumn);
-                results.Columns.Add(CreateTemplateColumn(serviceProvider, "ColBranch", 120, 80, "Branch", &Build_5));
-                results.Columns.Add(CreateTemplateColumn(serviceProvider, "ColPath", 260, 160, "Path", &Build_6));
-                results.Columns.Add(CreateTemplateColumn(serviceProvider, "ColUrl", 160, 120, "OriginUrl", &Build_7));
+                results.Columns.Add(CreateTemplateColumn(serviceProvider, "ColBranch", 120, 80, "Branch", &BuildScanBranchCell));
+                results.Columns.Add(CreateTemplateColumn(serviceProvider, "ColPath", 260, 160, "Path", &BuildScanPathCell));
+                results.Columns.Add(CreateTemplateColumn(serviceProvider, "ColUrl", 160, 120, "OriginUrl", &BuildScanOriginUrlCell));
 
                 var warnings = new ListBox();
                 root.Children.Add(warnings);

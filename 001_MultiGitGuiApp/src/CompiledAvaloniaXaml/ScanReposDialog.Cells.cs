@@ -12,7 +12,7 @@ namespace CompiledAvaloniaXaml
         private partial class AddWorktreeViewClosure
         {
             /// <summary>The scan grid's selection cell: the row's checkbox.</summary>
-            private static object Build_3(IServiceProvider serviceProvider)
+            private static object BuildScanSelectCell(IServiceProvider serviceProvider)
             {
                 var checkBox = new CheckBox();
                 checkBox.Bind(ToggleButton.IsCheckedProperty, new ReflectionBinding("IsChecked"));
@@ -22,16 +22,16 @@ namespace CompiledAvaloniaXaml
             }
 
             /// <summary>The scan grid's name cell.</summary>
-            private static object Build_4(IServiceProvider serviceProvider) => BuildTextCell("Name");
+            private static object BuildScanNameCell(IServiceProvider serviceProvider) => BuildTextCell("Name");
 
             /// <summary>The scan grid's branch cell.</summary>
-            private static object Build_5(IServiceProvider serviceProvider) => BuildTextCell("Branch");
+            private static object BuildScanBranchCell(IServiceProvider serviceProvider) => BuildTextCell("Branch");
 
             /// <summary>The scan grid's path cell.</summary>
-            private static object Build_6(IServiceProvider serviceProvider) => BuildTextCell("Path");
+            private static object BuildScanPathCell(IServiceProvider serviceProvider) => BuildTextCell("Path");
 
             /// <summary>The scan grid's origin URL cell.</summary>
-            private static object Build_7(IServiceProvider serviceProvider) => BuildTextCell("OriginUrl");
+            private static object BuildScanOriginUrlCell(IServiceProvider serviceProvider) => BuildTextCell("OriginUrl");
 
             private static TextBlock BuildTextCell(string path)
             {
