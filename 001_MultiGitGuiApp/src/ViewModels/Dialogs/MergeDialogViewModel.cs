@@ -1,5 +1,6 @@
 namespace MultiGitGui.App.ViewModels.Dialogs;
 
+using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MultiGitGui.Core.Git;
@@ -233,7 +234,7 @@ public sealed partial class MergeDialogViewModel : AsyncGitDialogViewModelBase<P
             var targets = new List<BatchTarget>();
             // The result follows the order of the targets, not the order of the preview rows.
             targets.AddRange(_targets.Where(t => Preview.Any(p => !p.Skip && p.IsActionable && PathComparer.Equals(p.Inspection.RepositoryPath, t.RepositoryPath))));
-            return new ReadOnlyListView<BatchTarget>(targets);
+            return new ReadOnlyCollection<BatchTarget>(targets);
         }
     }
 
