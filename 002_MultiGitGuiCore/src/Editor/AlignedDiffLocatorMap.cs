@@ -1,7 +1,7 @@
 namespace MultiGitGui.Core.Editor;
 
 /// <summary>
-/// Pure derivation of the aligned difference locator (#257): aggregates view lines onto a
+/// Pure derivation of the aligned difference locator: aggregates view lines onto a
 /// fixed pixel column of N vertical pixels (each covering several lines), and back.
 /// </summary>
 public static class AlignedDiffLocatorMap
@@ -36,18 +36,17 @@ public static class AlignedDiffLocatorMap
     }
 
     /// <summary>
-    /// The viewport band (top and height) within the bar for a visible view-line range, so
+    /// The viewport band (top and bottom edge) within the bar for a visible view-line range, so
     /// the viewport-location strip reflects exactly the view lines both panels show.
     /// </summary>
-    public static (double Top, double Height) ViewportYRange(int firstVisibleViewLine, int lastVisibleViewLine, double barHeight, int viewLineCount)
+    public static (double Top, double Bottom) ViewportYRange(int firstVisibleViewLine, int lastVisibleViewLine, double barHeight, int viewLineCount)
     {
         if (viewLineCount <= 0 || barHeight <= 0) return (0, 0);
         firstVisibleViewLine = Math.Clamp(firstVisibleViewLine, 0, viewLineCount - 1);
         lastVisibleViewLine = Math.Clamp(lastVisibleViewLine, firstVisibleViewLine, viewLineCount - 1);
         var top = firstVisibleViewLine * barHeight / viewLineCount;
         var bottom = (lastVisibleViewLine + 1) * barHeight / viewLineCount;
-        // The bottom edge is capped at barHeight, so the returned height is really the bottom
-        // coordinate relative to the bar top.
+        // The bottom edge is capped at barHeight.
         return (top, Math.Min(barHeight, bottom));
     }
 
