@@ -281,7 +281,7 @@ public sealed partial class RebaseWorkbenchViewModel : ObservableObject, IDialog
                 return false;
             }
 
-            // Range log lists newest first; replay order is the reverse.
+            // Range log lists oldest first; the rows list newest first.
             Rows.Clear();
             ReplayCurrentRow = null;
             foreach (var commit in commits.AsEnumerable().Reverse())
