@@ -105,5 +105,43 @@ public sealed class CoordinatorTests : IDisposable
         Assert.Equal(1, snapshot.UnstagedCount);
     }
 
+    [Fact]
+    public async Task A_background_fetch_the_runner_reports_cancelled_is_not_run_again_and_again()
+    {
+        var storage = StorageLocationService.Resolve(BootstrapOptions.Parse(["--data-dir", _data.Path]));
+        var runner = new CancellingFetchRunner();
+        var fetch = new BackgroundFetchService(runner, _state, new SettingsStore(storage), new OperationLog(storage));
+        var cancelled = new TaskCompletionSource();
+        fetch.ItemChanged += (_, change) =>
+        {
+            if (change.State == BackgroundFetchItemState.Canceled) cancelled.TrySetResult();
+        };
+
+        fetch.Enqueue([Target(_first.Path, "first")], "test");
+        await cancelled.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await Task.Delay(500);
+        await fetch.DisposeAsync();
+
+        Assert.Equal(1, runner.Runs);
+    }
+
+    /// <summary>A fetch runner whose every target comes back cancelled while the drain itself is not.</summary>
+    private sealed class CancellingFetchRunner : IFetchBatchRunner
+    {
+        public int Runs;
+
+        public Task<BatchSummary> RunFetchAsync(IReadOnlyList<BatchTarget> targets, FetchRequest request,
+            IProgress<BatchItemUpdate> progress, CancellationToken cancellationToken)
+        {
+            Interlocked.Increment(ref Runs);
+            return Task.FromResult(new BatchSummary
+            {
+                OperationName = "Fetch",
+                Duration = TimeSpan.Zero,
+                Items = [.. targets.Select(target => new BatchItemUpdate { Target = target, State = RepositoryOperationState.Canceled })],
+            });
+        }
+    }
+
     private static BatchTarget Target(string path, string name) => new() { RepositoryPath = path, RepositoryName = name };
 }

@@ -282,7 +282,8 @@ public sealed class BackgroundFetchService : IBackgroundFetchService, IAsyncDisp
                 updates.Writer.TryComplete();
                 await pump;
                 // Each target gets its result from the summary. Targets with no result
-                // are reported cancelled so no row stays at fetching.
+                // are reported cancelled so no row stays at fetching. Only a cancelled drain
+                // re-queues them; otherwise the drain would fetch them again without end.
                 var byPath = summary.Items.ToDictionary(
                     item => PathUtilities.Normalize(item.Target.RepositoryPath), PathUtilities.PathComparer);
                 foreach (var target in batch)
@@ -290,12 +291,13 @@ public sealed class BackgroundFetchService : IBackgroundFetchService, IAsyncDisp
                     var key = PathUtilities.Normalize(target.RepositoryPath);
                     if (!byPath.TryGetValue(key, out var item))
                     {
-                        CompleteOne(target, BackgroundFetchItemState.Canceled, "Cancelled.", reason, requeue: true);
+                        CompleteOne(target, BackgroundFetchItemState.Canceled, "Cancelled.", reason,
+                            requeue: cancellationToken.IsCancellationRequested);
                         continue;
                     }
                     var state = MapState(item.State);
                     CompleteOne(target, state, item.Message, reason,
-                        requeue: state == BackgroundFetchItemState.Canceled);
+                        requeue: state == BackgroundFetchItemState.Canceled && cancellationToken.IsCancellationRequested);
                     if (state is BackgroundFetchItemState.Failed or BackgroundFetchItemState.Canceled)
                         MarkStaleSafely(target);
                 }
