@@ -1,5 +1,7 @@
 using MultiGitGui.Core;
 using MultiGitGui.Core.Bootstrap;
+using MultiGitGui.Core.Models;
+using MultiGitGui.Core.Services;
 using MultiGitGui.Core.Settings;
 using MultiGitGui.Core.Storage;
 
@@ -29,6 +31,39 @@ public class SettingsStorageTests
         Assert.Equal("en", second.Current.Ui.Language);
         Assert.Equal("https://review.example/", second.Current.Gerrit.BaseUrl);
         Assert.Empty(second.LoadMessages);
+    }
+
+    [Fact]
+    public void A_settings_change_that_throws_leaves_the_saved_queries_as_they_were()
+    {
+        using var temp = new TempFolder();
+        var store = new SettingsStore(StorageLocationService.Resolve(BootstrapOptions.Parse(["--data-dir", temp.Path])));
+        store.Update(settings => settings.Gerrit.SavedQueries.Add(new GerritSavedQuery { Name = "mine", Query = "is:open owner:self" }));
+
+        Assert.Throws<InvalidOperationException>(() => store.Update(settings =>
+        {
+            settings.Gerrit.SavedQueries[0].Name = "renamed";
+            throw new InvalidOperationException();
+        }));
+
+        Assert.Equal("mine", Assert.Single(store.Current.Gerrit.SavedQueries).Name);
+    }
+
+    [Fact]
+    public async Task A_workspace_change_whose_background_save_failed_is_written_at_shutdown()
+    {
+        using var temp = new TempFolder();
+        var storage = StorageLocationService.Resolve(BootstrapOptions.Parse(["--data-dir", temp.Path]));
+        var store = new WorkspaceStore(storage, new SettingsStore(storage));
+        // A folder in the file's place makes the debounced write fail.
+        Directory.CreateDirectory(storage.Layout.WorkspaceFile);
+
+        store.UpdateSoon(workspace => workspace.Projects.Add(new Project { Name = "kept" }));
+        await Task.Delay(2000);
+        Directory.Delete(storage.Layout.WorkspaceFile);
+        await store.DisposeAsync();
+
+        Assert.Contains("kept", File.ReadAllText(storage.Layout.WorkspaceFile));
     }
 
     [Fact]

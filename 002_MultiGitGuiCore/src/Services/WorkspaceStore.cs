@@ -166,14 +166,14 @@ public sealed class WorkspaceStore : IWorkspaceStore, IDisposable, IAsyncDisposa
     {
         lock (_gate)
         {
-            // Cleared before writing; if the write throws, the state is no longer marked dirty.
-            _dirty = false;
             Current.SchemaVersion = 5;
             _store.Save(
                 _paths.Layout.WorkspaceFile,
                 Current,
                 _paths.Layout.BackupDirectory,
                 _settings.Current.Log.RetainedFileCount);
+            // Cleared only after the write; if it throws, the state stays dirty for the next save.
+            _dirty = false;
         }
     }
 

@@ -541,8 +541,8 @@ public sealed class GerritOptions
     public List<GerritRecentReviewerSet> RecentReviewers { get; set; } = new List<GerritRecentReviewerSet>();
 
     /// <summary>
-    /// ToList gives the copy new lists, so adding or removing entries in one does not change the
-    /// other.
+    /// The copy gets new lists, so adding or removing entries in one does not change the other;
+    /// saved queries are cloned too, so editing one in the copy leaves the original.
     /// </summary>
     public GerritOptions Clone() => new GerritOptions
     {
@@ -551,7 +551,7 @@ public sealed class GerritOptions
         AutoRefreshEnabled = AutoRefreshEnabled,
         AutoRefreshIntervalSeconds = AutoRefreshIntervalSeconds,
         DetailWidth = DetailWidth,
-        SavedQueries = SavedQueries.ToList(),
+        SavedQueries = SavedQueries.Select(query => query.Clone()).ToList(),
         RecentReviewers = RecentReviewers.ToList(),
     };
 }
