@@ -424,12 +424,17 @@ public sealed partial class RepoModeWindow : Avalonia.Controls.Window
             }
             else
             {
-                TextFileEncoding.DetectEncoding(show.StandardOutputBytes);
+                var encoding = TextFileEncoding.DetectEncoding(show.StandardOutputBytes);
+                var bom = TextFileEncoding.BomFor(encoding).Length;
                 try
                 {
-                    // Strict UTF-8 without BOM handling: invalid bytes throw and leave the left
-                    // side empty with a notice, rather than inserting replacement characters.
-                    leftText = new System.Text.UTF8Encoding(false, throwOnInvalidBytes: true).GetString(show.StandardOutputBytes);
+                    // Decoded in the detected encoding past its BOM, as the working side is. UTF-8
+                    // is strict: invalid bytes throw and leave the left side empty with a notice,
+                    // rather than inserting replacement characters.
+                    leftText = (encoding is EditorEncoding.Utf16Le or EditorEncoding.Utf16Be
+                            ? TextFileEncoding.PayloadEncoding(encoding)
+                            : new System.Text.UTF8Encoding(false, throwOnInvalidBytes: true))
+                        .GetString(show.StandardOutputBytes, bom, show.StandardOutputBytes.Length - bom);
                 }
                 catch (System.Text.DecoderFallbackException e)
                 {

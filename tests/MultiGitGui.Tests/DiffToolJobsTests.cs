@@ -128,10 +128,12 @@ public sealed class DiffToolJobsTests : IDisposable
             merge = window.GetVisualDescendants().OfType<MergeEditorView>().FirstOrDefault()?.DataContext as MergeEditorViewModel;
         }
 
-        merge!.AcceptOursCommand.Execute(null);
+        // A line typed above the conflict by hand stays when the conflict is accepted.
+        merge!.ResultDocument.InsertLines(1, ["by hand"]);
+        merge.AcceptOursCommand.Execute(null);
         await merge.MarkResolvedCommand.ExecuteAsync(null);
 
-        Assert.Equal("a\nB-ours\nc\n", File.ReadAllText(result));
+        Assert.Equal("a\nby hand\nB-ours\nc\n", File.ReadAllText(result));
         Assert.Equal(0, DiffToolApp.ProgramExitCode);
         Assert.Equal("", _repo.Git("diff", "--name-only", "--diff-filter=U"));
         window.Close();
@@ -226,6 +228,25 @@ public sealed class DiffToolJobsTests : IDisposable
         for (var wait = 0; wait < 200 && !review.Rows.Any(r => r.Text == "TWO"); wait++)
             await Task.Delay(50);
         Assert.Contains(review.Rows, r => r.Text == "TWO");
+        window.Close();
+    });
+
+    [Fact]
+    public void Repo_mode_edit_reads_the_head_side_of_a_file_with_a_bom_without_it() => HeadlessUi.Run(async () =>
+    {
+        _repo.Write("a.txt", "\uFEFFone\ntwo\n");
+        _repo.Commit("first");
+        _repo.Write("a.txt", "\uFEFFone\nTWO\n");
+        var window = DiffToolApp.CreateWindow(DiffToolArguments.Parse(["--repo", _repo.Path]), new LocalizationService(), null);
+        window.Show();
+        var edit = window.FindControl<RadioButton>("EditModeRadio")!;
+        edit.IsChecked = true;
+        edit.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        var editor = (DiffEditorViewModel)window.FindControl<DiffEditorView>("EditorPane")!.DataContext!;
+        for (var wait = 0; wait < 200 && !editor.Session.Left.Lines.Contains("two"); wait++)
+            await Task.Delay(50);
+
+        Assert.Equal("one", editor.Session.Left.GetLine(0));
         window.Close();
     });
 

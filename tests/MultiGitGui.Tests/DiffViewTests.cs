@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Windows.Input;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
@@ -134,6 +135,25 @@ public sealed class DiffViewTests : IDisposable
         vm.Show(Parse());
         vm.GoToNextHunkCommand.Execute(null);
         Assert.Same(vm.Rows.First(r => r.RowKind == DiffRowKind.HunkHeader), scrolled);
+        window.Close();
+        return Task.CompletedTask;
+    });
+
+    [Fact]
+    public void Dragging_one_side_by_side_scrollbar_scrolls_both_panes() => HeadlessUi.Run(() =>
+    {
+        _repo.Write("c.txt", new string('x', 400) + "\n");
+        _repo.Commit("c");
+        _repo.Write("c.txt", new string('y', 400) + "\n");
+        var (window, view, vm) = Open();
+        vm.Show(UnifiedDiffParser.Parse(_repo.Git("diff", "--no-color", "c.txt")));
+        vm.SideBySide = true;
+        window.UpdateLayout();
+
+        view.FindControl<ScrollBar>("LeftHScroll")!.Value = 100;
+
+        Assert.True(view.FindControl<AlignedDiffView>("LeftPane")!.ScrollX > 0);
+        Assert.True(view.FindControl<AlignedDiffView>("RightPane")!.ScrollX > 0);
         window.Close();
         return Task.CompletedTask;
     });

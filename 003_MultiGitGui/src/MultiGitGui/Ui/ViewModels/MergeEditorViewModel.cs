@@ -26,6 +26,8 @@ public sealed partial class MergeEditorViewModel : ObservableObject
     private readonly Func<Task<bool>>? _markResolved;
     private readonly List<MergeConflictBlock> _conflicts = new();
     private List<(int Start, int Length)> _resultSpans = new();
+    // The Result lines as of the last change, to place the next edit.
+    private List<string> _resultLinesBefore = new();
     // per-source display model (built once in ApplyLoadedPlan; never mutated by accept)
     private ImmutableArray<MergeSideRow> _sideRows = ImmutableArray<MergeSideRow>.Empty;
     private int[] _conflictFirstRow = Array.Empty<int>();
@@ -62,6 +64,7 @@ public sealed partial class MergeEditorViewModel : ObservableObject
         // of markers, so the dependent properties and both commands are refreshed on every change.
         ResultDocument.Changed += (_, _) =>
         {
+            ShiftSpansForEdit();
             OnPropertyChanged(nameof(HasUnresolvedMarkers));
             OnPropertyChanged(nameof(HasUnsavedEdits));
             OnPropertyChanged(nameof(CanSave));
@@ -482,7 +485,7 @@ public sealed partial class MergeEditorViewModel : ObservableObject
         _resultSpans[conflictIndex] = (span.Start, replacement.Count);
         for (var i = conflictIndex + 1; i < _resultSpans.Count; i++)
         {
-            var later = _resultSpans[i];
+            var later = beforeSpans[i];
             _resultSpans[i] = (later.Start + delta, later.Length);
         }
 
@@ -564,6 +567,35 @@ public sealed partial class MergeEditorViewModel : ObservableObject
                 .. block.TheirsLines,
             ],
         };
+
+    /// <summary>
+    /// Moves the spans past a text edit by its line delta, and widens or narrows the span that
+    /// holds it, so a hand edit in the Result pane keeps every later accept on its own lines.
+    /// Accepts, undo and load set the spans again after their edit.
+    /// </summary>
+    private void ShiftSpansForEdit()
+    {
+        var lines = ResultDocument.Lines;
+        var before = _resultLinesBefore;
+        var prefix = 0;
+        while (prefix < lines.Count && prefix < before.Count && lines[prefix] == before[prefix])
+            prefix++;
+        var suffix = 0;
+        while (suffix < lines.Count - prefix && suffix < before.Count - prefix
+               && lines[lines.Count - 1 - suffix] == before[before.Count - 1 - suffix])
+            suffix++;
+        var editEnd = before.Count - suffix;
+        var delta = lines.Count - before.Count;
+        for (var i = 0; i < _resultSpans.Count; i++)
+        {
+            var (start, length) = _resultSpans[i];
+            if (start >= editEnd)
+                _resultSpans[i] = (start + delta, length);
+            else if (start <= prefix && prefix < start + length && editEnd <= start + length)
+                _resultSpans[i] = (start, length + delta);
+        }
+        _resultLinesBefore = lines.ToList();
+    }
 
     private bool IsSpanInDocument((int Start, int Length) span)
         => span.Start >= 0 && span.Length >= 0 && span.Start + span.Length <= ResultDocument.LineCount;

@@ -494,9 +494,9 @@ public partial class DiffView : UserControl
         else if (ReferenceEquals(bar, LeftHScroll)) target = LeftPane;
         else if (ReferenceEquals(bar, RightHScroll)) target = RightPane;
         if (target is null) return;
-        _suppressScrollSync = true;
+        // Not suppressed: the pane's ScrollX handler then keeps the opposite pane in step, and
+        // its bar update writes under suppression, so nothing echoes back here.
         target.SetCurrentValue(AlignedDiffView.ScrollXProperty, bar.Value);
-        _suppressScrollSync = false;
     }
 
     private void UpdateHScrollBars()
