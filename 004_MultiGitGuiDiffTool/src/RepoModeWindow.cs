@@ -487,10 +487,12 @@ public sealed partial class RepoModeWindow : Avalonia.Controls.Window
     /// </summary>
     private void SetPaneMode(bool edit)
     {
+        // Edit pressed again while editing reloads nothing, so unsaved edits stay.
+        var entering = edit && !_editMode;
         _editMode = edit;
         _diffView.IsVisible = !edit;
         _editorView.IsVisible = edit;
-        if (!edit || _currentChange is null)
+        if (!entering || _currentChange is null)
         {
             return;
         }
@@ -510,8 +512,12 @@ public sealed partial class RepoModeWindow : Avalonia.Controls.Window
         {
             // Uses CancellationToken.None so closing the window does not interrupt staging. Any
             // failure becomes an editor notice and returns false.
-            await _cli.StageFileAsync(path, CancellationToken.None);
-            return true;
+            var result = await _cli.StageFileAsync(path, CancellationToken.None);
+            if (!result.Succeeded)
+            {
+                _editorViewModel.Notice = result.FailureSummary;
+            }
+            return result.Succeeded;
         }
         catch (Exception e)
         {

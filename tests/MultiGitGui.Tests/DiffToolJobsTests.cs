@@ -128,9 +128,18 @@ public sealed class DiffToolJobsTests : IDisposable
             merge = window.GetVisualDescendants().OfType<MergeEditorView>().FirstOrDefault()?.DataContext as MergeEditorViewModel;
         }
 
-        // A line typed above the conflict by hand stays when the conflict is accepted.
-        merge!.ResultDocument.InsertLines(1, ["by hand"]);
+        // A line typed above the conflict by hand (Enter at the start of its first marker, then
+        // up) stays when the conflict is accepted, also after the two are undone and redone.
+        var typing = new AlignedEditor(merge!.ResultSession!, merge.ResultSelection!);
+        merge.ResultSelection!.PressBody(DiffEditSide.Left, new ViewPosition(1, 0));
+        typing.InsertNewLine();
+        merge.ResultSelection.PressBody(DiffEditSide.Left, new ViewPosition(1, 0));
+        typing.InsertText("by hand");
         merge.AcceptOursCommand.Execute(null);
+        merge.ResultSession.Undo();
+        merge.ResultSession.Undo();
+        merge.ResultSession.Redo();
+        merge.ResultSession.Redo();
         await merge.MarkResolvedCommand.ExecuteAsync(null);
 
         Assert.Equal("a\nby hand\nB-ours\nc\n", File.ReadAllText(result));
@@ -232,7 +241,7 @@ public sealed class DiffToolJobsTests : IDisposable
     });
 
     [Fact]
-    public void Repo_mode_edit_reads_the_head_side_of_a_file_with_a_bom_without_it() => HeadlessUi.Run(async () =>
+    public void Repo_mode_edit_reads_a_bom_file_keeps_typed_text_and_reports_a_failed_stage() => HeadlessUi.Run(async () =>
     {
         _repo.Write("a.txt", "\uFEFFone\ntwo\n");
         _repo.Commit("first");
@@ -247,6 +256,19 @@ public sealed class DiffToolJobsTests : IDisposable
             await Task.Delay(50);
 
         Assert.Equal("one", editor.Session.Left.GetLine(0));
+
+        // Edit pressed again keeps what was typed.
+        editor.Session.SetText(DiffEditSide.Right, 1, "typed");
+        edit.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await Task.Delay(500);
+        Assert.Equal("typed", editor.Session.Right.GetLine(1));
+
+        // Mark resolved while another git holds the index says so and stages nothing.
+        File.WriteAllText(Path.Combine(_repo.Path, ".git", "index.lock"), "");
+        await editor.MarkResolvedCommand.ExecuteAsync(null);
+        Assert.Contains("index.lock", editor.Notice);
+        File.Delete(Path.Combine(_repo.Path, ".git", "index.lock"));
+        Assert.Equal("", _repo.Git("diff", "--cached", "--name-only"));
         window.Close();
     });
 

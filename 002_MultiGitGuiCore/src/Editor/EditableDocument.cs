@@ -248,10 +248,12 @@ public sealed class EditableDocument
             {
                 _undo.PopFromBottom();
             }
+
+            // A recorded edit clears the redo history. An edit made while recording is off is
+            // undone by its owner's own history, so the redo history stays for that owner.
+            _redo.Clear();
         }
 
-        // Any new edit clears the redo history, including edits made while recording is off.
-        _redo.Clear();
         IsDirty = true;
         Changed?.Invoke(this, EventArgs.Empty);
     }

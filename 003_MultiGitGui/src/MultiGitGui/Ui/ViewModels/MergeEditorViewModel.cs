@@ -26,7 +26,7 @@ public sealed partial class MergeEditorViewModel : ObservableObject
     private readonly Func<Task<bool>>? _markResolved;
     private readonly List<MergeConflictBlock> _conflicts = new();
     private List<(int Start, int Length)> _resultSpans = new();
-    // The Result lines as of the last change, to place the next edit.
+    // The Result lines as of the last edit or span update, to place the next hand edit.
     private List<string> _resultLinesBefore = new();
     // per-source display model (built once in ApplyLoadedPlan; never mutated by accept)
     private ImmutableArray<MergeSideRow> _sideRows = ImmutableArray<MergeSideRow>.Empty;
@@ -64,7 +64,6 @@ public sealed partial class MergeEditorViewModel : ObservableObject
         // of markers, so the dependent properties and both commands are refreshed on every change.
         ResultDocument.Changed += (_, _) =>
         {
-            ShiftSpansForEdit();
             OnPropertyChanged(nameof(HasUnresolvedMarkers));
             OnPropertyChanged(nameof(HasUnsavedEdits));
             OnPropertyChanged(nameof(CanSave));
@@ -357,6 +356,9 @@ public sealed partial class MergeEditorViewModel : ObservableObject
     private void RebuildResultSession()
     {
         ResultSession = DiffEditSession.CreateFromExistingLeftDocument(ResultDocument);
+        // A hand edit in the Result pane comes through the session, once per finished edit.
+        ResultSession.Changed += (_, _) => ShiftSpansForEdit();
+        _resultLinesBefore = ResultDocument.Lines.ToList();
         ResultSelection = new AlignedSelection(ResultSession);
         OnPropertyChanged(nameof(ResultSession));
         OnPropertyChanged(nameof(ResultSelection));
@@ -485,9 +487,10 @@ public sealed partial class MergeEditorViewModel : ObservableObject
         _resultSpans[conflictIndex] = (span.Start, replacement.Count);
         for (var i = conflictIndex + 1; i < _resultSpans.Count; i++)
         {
-            var later = beforeSpans[i];
+            var later = _resultSpans[i];
             _resultSpans[i] = (later.Start + delta, later.Length);
         }
+        _resultLinesBefore = ResultDocument.Lines.ToList();
 
         // Accepting also makes that conflict the current one, so a per-block accept on a
         // non-current block moves the highlight to it.
@@ -541,6 +544,7 @@ public sealed partial class MergeEditorViewModel : ObservableObject
         // The whole file is replaced in one call, so one undo step reverts every conflict at once.
         ResultDocument.ReplaceLines(0, ResultDocument.LineCount, lines);
         _resultSpans = spans;
+        _resultLinesBefore = ResultDocument.Lines.ToList();
         // After a whole-file accept, the highlight returns to the first conflict, and undo or redo
         // does the same.
         CurrentConflictIndex = 0;
@@ -569,9 +573,9 @@ public sealed partial class MergeEditorViewModel : ObservableObject
         };
 
     /// <summary>
-    /// Moves the spans past a text edit by its line delta, and widens or narrows the span that
-    /// holds it, so a hand edit in the Result pane keeps every later accept on its own lines.
-    /// Accepts, undo and load set the spans again after their edit.
+    /// Moves the spans past a hand edit by its line delta, and widens or narrows the span that
+    /// holds it, so every later accept stays on its own lines. Load, accepts and their undo set
+    /// the spans themselves and take a new snapshot, so this finds no change after them.
     /// </summary>
     private void ShiftSpansForEdit()
     {
@@ -665,6 +669,7 @@ public sealed partial class MergeEditorViewModel : ObservableObject
             CurrentConflictIndex = 0;
         }
 
+        _resultLinesBefore = ResultDocument.Lines.ToList();
         ApplyCurrentConflictHighlight(CurrentConflictIndex);
         ResultSession?.RebuildLeftIdentityRows();
         OnPropertyChanged(nameof(MergeEditorCountText));
@@ -689,6 +694,7 @@ public sealed partial class MergeEditorViewModel : ObservableObject
             CurrentConflictIndex = acceptedIndex;
         }
 
+        _resultLinesBefore = ResultDocument.Lines.ToList();
         ApplyCurrentConflictHighlight(CurrentConflictIndex);
         ResultSession?.RebuildLeftIdentityRows();
         OnPropertyChanged(nameof(MergeEditorCountText));
