@@ -424,21 +424,14 @@ public sealed partial class RepoModeWindow : Avalonia.Controls.Window
             }
             else
             {
-                var encoding = TextFileEncoding.DetectEncoding(show.StandardOutputBytes);
-                var bom = TextFileEncoding.BomFor(encoding).Length;
-                try
+                // Decoded as the working side is: in the detected encoding past its BOM, and strict
+                // UTF-8, so invalid bytes leave the left side empty with a notice rather than
+                // replacement characters.
+                var decoded = TextFileReader.Decode(show.StandardOutputBytes);
+                leftText = decoded.Text;
+                if (decoded.Error is not null)
                 {
-                    // Decoded in the detected encoding past its BOM, as the working side is. UTF-8
-                    // is strict: invalid bytes throw and leave the left side empty with a notice,
-                    // rather than inserting replacement characters.
-                    leftText = (encoding is EditorEncoding.Utf16Le or EditorEncoding.Utf16Be
-                            ? TextFileEncoding.PayloadEncoding(encoding)
-                            : new System.Text.UTF8Encoding(false, throwOnInvalidBytes: true))
-                        .GetString(show.StandardOutputBytes, bom, show.StandardOutputBytes.Length - bom);
-                }
-                catch (System.Text.DecoderFallbackException e)
-                {
-                    _editorViewModel.Notice = _localization.Get("MergeEditorEncodingNotSupported") + " " + e.Message;
+                    _editorViewModel.Notice = _localization.Get("MergeEditorEncodingNotSupported") + " " + decoded.Error;
                 }
             }
         }
